@@ -1,0 +1,4 @@
+namespace AshCombatCore
+{
+    public enum TrainingTier { Recruit, Trained, Veteran, Elite }
+}
