@@ -7,10 +7,9 @@ using Ascent.AI;
 using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;
-using Ascent.Maps.Pathfinder;
+using static Ascent.Maps.Pathfinder;
 using Ascent.Worlds;
 using Godot;
-using Pos = Godot.Vector3;
 
 namespace AshCombatCore;
 
@@ -28,8 +27,8 @@ internal static class Choke {
 
     private sealed class Hold {
         public Point Choke;
-        public Pos Spot;
-        public Pos PostCentre;
+        public Vector3 Spot;
+        public Vector3 PostCentre;
         public double Since, LastContact; // last sight near this post
         public Task Move;
     }
@@ -172,7 +171,7 @@ internal static class Choke {
     private static string Who(Agent a) => a.Faction == FactionDecOf.Player
         ? a.ShortNameOrLabel : $"{a.ShortNameOrLabel} ({Game.SideOf(a)})";
 
-    private static double PlanarM(Pos p, Pos q)
+    private static double PlanarM(Vector3 p, Vector3 q)
     {
         var dx = p.X - q.X;
         var dz = p.Z - q.Z;
@@ -243,7 +242,7 @@ internal static class Choke {
     // A spot two to six tiles back from the post side of the pair, up to four
     // tiles to either side, scored by ChokeRules; of the best six, the first
     // that nobody else holds and the man can reach.
-    private static Pos? SpotFor(Agent a, Map map, Point c, Pos postCentre, int slot)
+    private static Vector3? SpotFor(Agent a, Map map, Point c, Vector3 postCentre, int slot)
     {
         var walk = map.MapDataCache.GetTraversableTileTypeLayer();
         var edges = map.MapDataCache.GetTraversableWallLayer();
@@ -292,7 +291,7 @@ internal static class Choke {
             {
                 if (members.Count == 0) continue;
                 var any = members[0];
-                var known = Shelter.LastKnownOf(any.Faction)
+                var known = Shelter.LastKnownOf(any.Faction).Select(k => (target: k.enemy, pos: k.at))
                     .Where(k => k.target != null && !k.target.IsDeadOrDowned &&
                                 fm.IsRelationshipHostile(any.Faction, k.target.Faction) &&
                                 PlanarM(k.pos, centre) <= 40).ToList();

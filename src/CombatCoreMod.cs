@@ -141,7 +141,7 @@ namespace AshCombatCore
                 {
                     // A failure in the release is logged and goes no further, so closing a world
                     // can never throw out of this handler.
-                    try { WorldScope.Closed(); }
+                    try { WorldScope.Reset("the world closed"); }
                     catch (Exception ex) { Log("world scope: release at the menu failed: " + ex.Message); }
                 });
                 host.OnGameTick(Perf.Timed("NearMiss.Scan", NearMiss.Scan));

@@ -285,7 +285,7 @@ internal static class CombatMedic
     {
         try
         {
-            var s = a.Stats.GetValue(StatDecOf.GlobalWorkSpeed);
+            double s = a.Stats.GetValue(StatDecOf.GlobalWorkSpeed);
             if (a is Human h) s *= h.Mood.WorkSpeedModifier * CombatMedicRules.SkillSpeed(h.Skills?.GetLevel(SkillDecOf.Medical) ?? 0);
             return s;
         }
@@ -643,7 +643,7 @@ internal static class CombatMedic
                 catch { }
                 var contact = InContact(d);
                 CombatCoreMod.Log($"Combat medic: {Who(best)} ({bestTier}, {Game.SideOf(best)}, treatment {Quality(best):0.0#}, {MedicineCarried(best)} medicine) goes to {Who(d)}, {(standing ? "standing" : "down")} {bestDist:0} m away on foot ({PlanarM(best.PositionWorld, d.PositionWorld):0} m straight) — {woundCount} untreated wound(s), bleeding {bleed:0.00}{(contact ? " — under fire: the bleeding only" : "")}{(lastResort ? " — last resort, nobody else to send" : "")}");
-                if (IsColonist(best)) DragAnim.Watch(best, colonistDown: true);
+                if (IsColonist(best)) DragAnim.Watch(best, select: true);
                 // Out of reach, the walk is started now. In reach, a colonist is only refreshed,
                 // and an NPC gets a hold task.
                 if (PlanarM(best.PositionWorld, d.PositionWorld) > 1.8)

@@ -7,7 +7,7 @@ using Ascent.AI;
 using Ascent.Entities;
 using Ascent.Engine;
 using Ascent.Maps;
-using Ascent.Maps.Pathfinder;
+using static Ascent.Maps.Pathfinder;
 using Ascent.Worlds;
 using Godot;
 using AI = Ascent.AI;
@@ -385,11 +385,11 @@ internal static class CoverDowned
         foreach (var n in Fight.ThreatsNear(a, 4))
         {
             if (!CoverDownedRules.InLine(P(n.PositionWorld), P(a.PositionWorld), P(f.PositionWorld))) continue;
-            bool none = false;
+            bool none = false; var hit = default(Vector3);
             try
             {
                 none = LineOfSight.IsVisibleTo(n, a, a.Map, n.PositionWorld,
-                    n.Posture?.GetCurrentPosture() ?? PostureTypeOf.Standing, out _, false);
+                    n.Posture?.GetCurrentPosture() ?? PostureTypeOf.Standing, ref hit, false);
             }
             catch { none = true; }
             if (none) return true;

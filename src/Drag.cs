@@ -504,7 +504,7 @@ internal static class Drag
             Agent taken = by;
             // A dragger given by Dev is taken as he is, with none of the checks below.
             var takenM = by != null ? PlanarM(by.PositionWorld, d.PositionWorld) : double.MaxValue;
-            var taken_tier = by != null ? CombatCoreMod.TrainingOf(by).Tier : TrainingTier.Regular;
+            var taken_tier = by != null ? CombatCoreMod.TrainingOf(by).Tier : TrainingTier.Trained;
 
             if (by == null)
             {

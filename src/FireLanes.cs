@@ -7,7 +7,7 @@ using Ascent.AI;
 using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;
-using Ascent.Maps.Pathfinder;
+using static Ascent.Maps.Pathfinder;
 using Ascent.Worlds;
 
 namespace AshCombatCore;

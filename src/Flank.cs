@@ -6,9 +6,8 @@ using Ascent;
 using Ascent.AI;
 using Ascent.Engine;
 using Ascent.Entities;
-using Ascent.Helpers;
 using Ascent.Maps;
-using Ascent.Maps.Pathfinder;
+using static Ascent.Maps.Pathfinder;
 using Ascent.Worlds;
 using Godot;
 

@@ -52,7 +52,7 @@ internal static class Game
         if (fm == null || a.Faction == null) return Side.Neutral;
         FactionRelationship r = fm.GetRelationship(a.Faction, FactionDecOf.Player);
         return Sides.Classify(false, r == FactionRelationship.Hostile ? Band.Hostile
-             : r == FactionRelationship.Neutral ? Band.Neutral : Band.Ally);
+             : r == FactionRelationship.Neutral ? Band.Neutral : Band.Friendly);
     }
 
     /// Living agents of the pawn's own faction within the radius that pass the panic-spread roll,

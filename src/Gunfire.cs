@@ -73,6 +73,13 @@ internal static class Gunfire
         catch { return false; }
     }
 
+    /// Hungry: a person whose food need has run low, the game's own mark for going to eat.
+    internal static bool Hungry(Agent a)
+    {
+        try { return a is Human h && h.Needs?.Food?.IsLow == true; }
+        catch { return false; }
+    }
+
     private static string InTheFight(Agent a)
     {
         if (TreatingABleeder(a)) return "treating a casualty who is bleeding";

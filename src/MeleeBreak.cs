@@ -219,11 +219,11 @@ static class MeleeBreak
         if (d.LengthSquared() < 0.01f) return null;
         d = d.Normalized();
         var offsets = to == MeleeRules.BreakTo.Friend
-            ? new[] { 2, MeleeRules.BreakNear, MeleeRules.BreakNear + 4, 1, MeleeRules.BreakNear + 1 }
-            : new[] { MeleeRules.BreakStep, MeleeRules.BreakStep + 1, MeleeRules.BreakStep + 3, MeleeRules.BreakStep + 2, MeleeRules.BreakNear + 1 };
+            ? new[] { 2, MeleeRules.BehindFriendTiles, MeleeRules.BehindFriendTiles + 4, 1, MeleeRules.BehindFriendTiles + 1 }
+            : new[] { MeleeRules.StepBackTiles, MeleeRules.StepBackTiles + 1, MeleeRules.StepBackTiles + 3, MeleeRules.StepBackTiles + 2, MeleeRules.BehindFriendTiles + 1 };
         foreach (var off in offsets)
         {
-            var dest = (c + d * off).ToMapSpace().ToWorldSpace();
+            var dest = (anchor + d * off).ToMapSpace().ToWorldSpace();
             if (foes.Any(e => Adjacent2(dest, e.PositionWorld))) continue;
             var step = new TaskMove(a, dest, false, false);
             if (step.CanComplete())

@@ -39,7 +39,7 @@ namespace AshCombatCore
             bool breaks = roll < chance;
             Checks++;
             if (breaks) Broke++; else Held++;
-            note = $"morale check {(breaks ? "FAILED" : "held")}: roll {roll:0.00} against {chance:P0} ({t.Tier}, discipline {t.Discipline:0.00}{(level != SuppressionLevel.Steady ? ", " + level : "")}{(shock > 0 ? $", shock {shock:0.00}" : "")})";
+            note = $"morale check {(breaks ? "FAILED" : "held")}: roll {roll:0.00} against {chance:P0} ({t.Tier}, discipline {t.Discipline:0.00}{(level != SuppressionLevel.Calm ? ", " + level : "")}{(shock > 0 ? $", shock {shock:0.00}" : "")})";
             return breaks;
         }
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Godot;
 using Ascent.AI;
-using Ascent.Common;
 using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;

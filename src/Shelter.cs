@@ -5,7 +5,7 @@ using Ascent.AI;
 using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;
-using Ascent.Maps.Pathfinder;
+using static Ascent.Maps.Pathfinder;
 using Ascent.Worlds;
 using Godot;
 
@@ -208,7 +208,7 @@ namespace AshCombatCore
 			}
 			return ShelterRules.StillAThreat(e.IsDeadOrDowned, e.IsSpawned, fled, leaving);
 		}
-		private static bool UnderFire(Agent a)
+		internal static bool UnderFire(Agent a)
 		{
 			try
 			{
@@ -650,6 +650,8 @@ namespace AshCombatCore
 		{
 			return a != null && States.ContainsKey(a);
 		}
+		/// <summary>Can an enemy his side knows of see him, crouched, where he stands?</summary>
+		internal static bool SeenByKnownEnemy(Agent a) => a != null && SeenAt(a, ThreatsTo(a, out _), a.PositionWorld);
 		internal static string Report()
 		{
 			return (Off ? "take shelter (OFF)" : "take shelter") +

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using RenriMex.FieldLog;
 using RenriMex.NativeKit;
 using Ascent.AI;
 using Ascent.Entities;
@@ -216,7 +215,7 @@ internal static class Surrender
             var safe = foe is null ? (double.IsNaN(tid.SafeSince) ? clock : tid.SafeSince) : double.NaN;
             Ours[a] = (tid.Since, safe);
             var verdict = SurrenderRules.Free(nearest, double.IsNaN(safe) ? double.NaN : clock - safe);
-            if (verdict != SurrenderRules.Release.Stay)
+            if (verdict != SurrenderRules.Release.None)
             {
                 Ours.Remove(a);
                 LastHealth.Remove(a); HitsSince.Remove(a);

@@ -72,8 +72,8 @@ internal static class Targeting
         if (pick.FiringAtUs && !near.FiringAtUs) return "it is firing at us";
         if (pick.ArmedRanged && !near.ArmedRanged) return "it has a gun";
         if (pick.ArmedMelee && !near.ArmedMelee && !near.ArmedRanged) return "armed and closing";
-        if (tier >= TrainingTier.Cover && pick.Exposed && !near.Exposed) return "it is in the open";
-        if (tier >= TrainingTier.Cover && pick.HealthRatio < near.HealthRatio) return "it is wounded";
+        if (tier >= TrainingTier.Veteran && pick.Exposed && !near.Exposed) return "it is in the open";
+        if (tier >= TrainingTier.Veteran && pick.HealthRatio < near.HealthRatio) return "it is wounded";
         return "a better target overall";
     }
 
@@ -195,7 +195,7 @@ internal static class Targeting
         if (!TargetPriority.Uses(tier)) return; // this tier keeps vanilla's pick
         Fresh++;
 
-        List<Agent> cand = Fight.ThreatsNear(a, 8f, w.WeaponDec.Range + 1f)
+        List<Agent> cand = Fight.ThreatsNear(a, 8, w.WeaponDec.Range + 1f)
             .Where(t => t == cur || (a.Attack.CanAttackTarget(t, out _, w, allowHelp: true) && !Bystander(a, t)))
             .ToList();
         if (!cand.Contains(cur)) cand.Add(cur);
@@ -323,7 +323,7 @@ internal static class Targeting
         try { w = a.Inventory?.PrimaryWeapon; } catch { }
         TrainingTier tier = CombatCoreMod.TrainingOf(a).Tier;
         List<Agent> near = w == null ? new List<Agent>()
-            : Fight.ThreatsNear(a, 8f, (w.WeaponDec.IsRanged ? w.WeaponDec.Range : 2f) + 1f)
+            : Fight.ThreatsNear(a, 8, (w.WeaponDec.IsRanged ? w.WeaponDec.Range : 2f) + 1f)
                    .Where(t => a.Attack.CanAttackTarget(t, out _, w, allowHelp: true) && !Bystander(a, t))
                    .ToList();
 
@@ -337,8 +337,8 @@ internal static class Targeting
         }
 
         var cand = near.Select(t => (t, c: CandidateOf(a, t, clock))).ToList();
-        // FullTeeth: whoever is firing at us, then the nearest; other tiers go by score.
-        var pick = tier == TrainingTier.FullTeeth
+        // Elite: whoever is firing at us, then the nearest; other tiers go by score.
+        var pick = tier == TrainingTier.Elite
             ? cand.OrderByDescending(x => x.c.FiringAtUs).ThenBy(x => x.c.DistM).First().t
             : cand.Select(x => (x.t, x.c, s: TargetPriority.Score(x.c, tier)))
                   .OrderByDescending(x => double.IsNaN(x.s) ? double.MinValue : x.s)

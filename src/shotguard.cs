@@ -97,6 +97,24 @@ internal static class LoaderHarmony
         pm.Invoke(patcher, new object?[] { target, Activator.CreateInstance(hm, prefix), null, null, null });
         return "the loader's Harmony";
     }
+
+    /// <summary>
+    /// The same for a postfix, through <c>LoaderCopy</c>; a missing target or postfix is not
+    /// patched and the answer names which one is missing.
+    /// </summary>
+    internal static string Postfix(MethodBase target, MethodInfo postfix, Harmony ours, string id)
+    {
+        if (target == null || postfix == null)
+            return "nothing: " + (postfix == null ? "the postfix method" : "the game method for " + postfix.DeclaringType?.Name + "." + postfix.Name) + " was not found";
+        var loader = RenriMex.NativeKit.LoaderCopy.TryCreate(id);
+        if (loader == null)
+        {
+            ours.Patch(target, postfix: new HarmonyMethod(postfix));
+            return "the core's Harmony";
+        }
+        loader.Patch(target, new MethodInfo[] { null, postfix, null, null });
+        return "the loader's Harmony";
+    }
 }
 
 /// <summary>
