@@ -26,7 +26,6 @@ static class Program
     static readonly Dictionary<string, AgentGroup> groups = new Dictionary<string, AgentGroup>(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<Agent, string> watched = new Dictionary<Agent, string>();
     static readonly List<string> written = new List<string>();
-    static Assembly mod;
     static LoaderHost loader;
     static Dictionary<string, object> saved;
     static long logAt;
@@ -99,7 +98,7 @@ static class Program
         var assemblies = Directory.GetFiles(Path.Combine(dir, "Assemblies"), "*.dll").OrderBy(f => f, StringComparer.Ordinal)
             .Select(Assembly.LoadFrom).ToArray();
         Console.WriteLine("game: loaded " + string.Join(", ", assemblies.Select(a => a.GetName().Name)) + " from " + dir);
-        mod = assemblies.FirstOrDefault(a => a.GetType("AshCombatCore.CombatCoreMod") != null)
+        Assembly mod = assemblies.FirstOrDefault(a => a.GetType("AshCombatCore.CombatCoreMod") != null)
             ?? throw new Exception("no AshCombatCore.CombatCoreMod in " + Path.Combine(dir, "Assemblies"));
         if (viaLoader)
         {
@@ -241,7 +240,8 @@ static class Program
         }
     }
 
-    // agent NAME FACTION X Z [weapon=DEC] [rounds=N] [reserve=N] [medicine=N] [skill=N] [wound=PART:AMOUNT[:TYPE]]... [downed] [drafted] [group=G]
+    // agent NAME FACTION X Z [weapon=DEC] [rounds=N] [reserve=N] [medicine=N] [skill=N] [wound=PART:AMOUNT[:TYPE[:treated]]]...
+//   [downed] [drafted] [group=G]
     static void Spawn(Map map, string[] w)
     {
         Need(map);
@@ -254,6 +254,7 @@ static class Program
         {
             string[] p = wound.Split(':');
             Wound(h, p[0], double.Parse(p[1], Inv), p.Length > 2 ? p[2] : "Ballistic");
+            if (p.Length > 3 && p[3] == "treated") h.Health.AllInjuries.Last().Treat(0.5f);
         }
         for (int i = 0; o.Contains("downed") && !h.Health.IsDowned && i < 12; i++)
             Wound(h, i % 2 == 0 ? "LeftLeg" : "RightLeg", 10, "Ballistic");
@@ -295,7 +296,8 @@ static class Program
             Weapon gun = a.Inventory.PrimaryWeapon;
             string rounds = gun == null ? "unarmed" : gun.UsesAmmo
                 ? $"{gun.WeaponDec.DecName} {gun.CurrentAmmo}/{gun.WeaponDec.MagazineSize} +{a.Inventory.GetStoredQuantity(gun.WeaponDec.Ammo)}" : gun.WeaponDec.DecName;
-            Console.WriteLine($"  {a.ShortNameOrLabel,-8} {a.Faction?.DecName,-8} at {P(a.PositionWorld)}  {a.Posture.GetCurrentPosture().DecName,-9}"
+            string at = a.IsSpawned || hp.IsDead ? "at " + P(a.PositionWorld) : "off the map";
+            Console.WriteLine($"  {a.ShortNameOrLabel,-8} {a.Faction?.DecName,-8} {at}  {a.Posture.GetCurrentPosture().DecName,-9}"
                 + $" task {(a.ActiveTask == null ? "none" : a.ActiveTask.GetType().Name + " '" + a.ActiveTask.InfoReadoutString + "'")}{Job(a)}");
             Console.WriteLine($"           health {hp.HealthRatio:P0}{(hp.IsDead ? " DEAD" : hp.IsDowned ? " DOWNED" : "")}, bleeding {hp.BleedRate:0.##}/h,"
                 + $" blood lost {hp.BloodLoss:P0}, {rounds}{(a.Combat.IsDrafted ? ", drafted" : "")}"
@@ -428,6 +430,7 @@ static class Program
         Entity e => e.ShortNameOrLabel,
         IDictionary d => "{" + string.Join(", ", d.Keys.Cast<object>().Select(k => k + "=" + Show(d[k]))) + "}",
         IEnumerable e => "[" + string.Join(", ", e.Cast<object>().Select(Show)) + "]",
+        double or float => ((IFormattable)o).ToString("0.###", Inv),
         IFormattable f => f.ToString(null, Inv),
         _ => o.ToString(),
     };

@@ -4,7 +4,6 @@
 // adds its decs (behaviour trees, animation, alerts) in LoadAI, in its own file.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using Ascent.Audio;
 using Ascent.Entities;
 using Ascent.Maps;
@@ -88,8 +87,7 @@ namespace Ascent.Worlds
         /// <summary>Puts the dec into the database of its type and of each base type.</summary>
         internal static T Add<T>(T dec) where T : global::Dec.Dec
         {
-            for (Type t = dec.GetType(); t != typeof(object); t = t.BaseType)
-                typeof(global::Dec.Database<>).MakeGenericType(t).GetMethod("Add", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { dec });
+            global::Dec.DecLoader.Register(dec);
             return dec;
         }
     }
