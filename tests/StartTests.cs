@@ -2,7 +2,7 @@ using RenriMex.NativeKit;
 
 namespace AshCombatCore.Tests;
 
-// Jobs 1-2: the start through the game's mod loader, and a second route standing down.
+// Jobs 1-2 and 46: the start through the game's mod loader, a second route standing down, an Off switch.
 public class StartTests
 {
     [Fact]
@@ -20,5 +20,13 @@ public class StartTests
         var mark = ModGame.Mark();
         CombatCoreMod.StartFromLoader(new Dictionary<string, object> { ["Route"] = "test loader" });
         Assert.Contains("already started through the game mod loader; the copy loaded through the test loader stands down.", ModGame.Log(mark));
+    }
+
+    [Fact]
+    public void An_off_switch_present_at_start_is_named_in_the_log()
+    {
+        ModGame.Start(); // with ashcombatcore.noadvance present
+        Assert.Contains("raid advances by bounds OFF (ashcombatcore.noadvance present): only on a mod's order", ModGame.Log());
+        Assert.DoesNotContain("melee break-off OFF", ModGame.Log());
     }
 }

@@ -48,8 +48,14 @@ public static class ModGame
         started = true;
         File.Delete(LogPath);
         GameDecs.Load();
-        var asm = Assembly.LoadFrom(Path.Combine(ModDir, "Assemblies", "AshCombatCore.dll"));
-        new Dec.DecLoader(LoaderReports.Add, asm).AddFolder(Path.Combine(ModDir, "Decs")).Finish();
+        // One Off switch, read at start (the Off-switch job): raids then advance only on a mod's order.
+        DevFile("noadvance");
+        try
+        {
+            var asm = Assembly.LoadFrom(Path.Combine(ModDir, "Assemblies", "AshCombatCore.dll"));
+            new Dec.DecLoader(LoaderReports.Add, asm).AddFolder(Path.Combine(ModDir, "Decs")).Finish();
+        }
+        finally { DevFile("noadvance", null); }
         Frames(30); // the first cadence: graft into the trees, check the alert decs
     }
 
