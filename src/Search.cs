@@ -462,7 +462,7 @@ namespace AshCombatCore
 
             foreach (var a in op.Team)
             {
-                if (op.Spot.TryGetValue(a, out var s) && PlanarM(a.PositionWorld, s) > 1.2)
+                if (op.Spot.TryGetValue(a, out var s) && T(a.PositionWorld) != T(s))
                 {
                     if (!op.Moves.TryGetValue(a, out var mine) || a.ActiveTask != mine) Hand(a);
                 }
@@ -559,7 +559,7 @@ namespace AshCombatCore
                 var why = NotReady(a);
                 if (why != null) { Why(why); return null; }
                 if (!op.Spot.TryGetValue(a, out var spot)) return null;
-                if (PlanarM(a.PositionWorld, spot) > 1.2)
+                if (T(a.PositionWorld) != T(spot))
                 {
                     if (op.Moves.TryGetValue(a, out var mine) && a.ActiveTask == mine) return mine;
                     var move = new TaskMove(a, spot, false, false);

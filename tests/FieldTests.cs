@@ -58,10 +58,11 @@ public class FieldTests
         ann.Combat.IsDrafted = true;
         ModGame.Frames(60);
         var mark = ModGame.Mark();
+        long ran = Pace.Ran; // the log names only the first 30 in a run
         ann.Tasks.Add(new TaskMove(ann, new Vector3I(5, 0, 25).ToWorldSpace()));
         ModGame.Seconds(1.5);
         Assert.True(ann.PositionWorld.Z > 5 + 1.6 * 1.5 + 1, ModGame.Log(mark));
-        Assert.Contains("Pace: Ann (Colony) was walking (TaskMove) in a fight — runs", ModGame.Log(mark));
+        Assert.True(Pace.Ran > ran);
     }
 
     // 43: a raider gone to ground behind sandbags has its toil ask for the crouch it wants.

@@ -52,7 +52,8 @@ namespace Ascent.Entities
                 if (Attack.IsAttacking) Attack.AbortAttack();
                 return;
             }
-            if (activeTask == null || activeTask.IsDone || activeIsOrder && !Tasks.Contains(activeTask) || Tasks.Count > 0 && activeTask != Tasks[0])
+            if (activeTask != null && activeTask.IsDone) activeTask = null;   // a finished task is no longer the agent's task
+            if (activeTask == null || activeIsOrder && !Tasks.Contains(activeTask) || Tasks.Count > 0 && activeTask != Tasks[0])
                 RefreshActiveTask();
             activeTask?.Tick(dt);
             if (activeTask != null && activeTask.IsDone && activeIsOrder) Tasks.Remove(activeTask);
