@@ -38,10 +38,6 @@ namespace Dec
             this.assemblies = assemblies ?? Array.Empty<Assembly>();
         }
 
-        /// <summary>Reads one folder's dec files in one go: every *.xml under it, in path order.</summary>
-        public static void LoadFolder(string decsFolder, params Assembly[] assemblies) =>
-            new DecLoader(null, assemblies).AddFolder(decsFolder).Finish();
-
         /// <summary>Reads decs from one XML text in one go.</summary>
         public static void LoadXml(string xml, params Assembly[] assemblies) =>
             new DecLoader(null, assemblies).AddXml(xml).Finish();

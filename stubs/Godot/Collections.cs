@@ -25,14 +25,7 @@ namespace Godot
         public static implicit operator Variant(GodotObject v) => new Variant(v);
 
         public string AsString() => Obj?.ToString() ?? "";
-        public bool AsBool() => Obj is bool b ? b : throw Wrong("bool");
-        public long AsInt64() => Obj is long l ? l : throw Wrong("int");
-        public int AsInt32() => (int)AsInt64();
-        public double AsDouble() => Obj is double d ? d : Obj is long l ? l : throw Wrong("float");
-        public float AsSingle() => (float)AsDouble();
         public Vector3 AsVector3() => Obj is Vector3 v ? v : throw Wrong("Vector3");
-        public Rid AsRid() => Obj is Rid r ? r : throw Wrong("Rid");
-        public GodotObject AsGodotObject() => Obj as GodotObject;
 
         InvalidCastException Wrong(string to) => new InvalidCastException($"Variant holds {Obj?.GetType().Name ?? "nil"}, not {to}");
 

@@ -16,7 +16,6 @@ namespace Godot
         public bool Visible { get; set; } = true;
 
         public void Show() => Visible = true;
-        public void Hide() => Visible = false;
 
         /// <summary>Visible, inside the tree, and every CanvasItem above it visible too.</summary>
         public bool IsVisibleInTree()
@@ -30,7 +29,6 @@ namespace Godot
 
     public class Control : CanvasItem
     {
-        public string TooltipText { get; set; } = "";
     }
 
     public class BaseButton : Control

@@ -28,7 +28,6 @@ namespace Godot
     {
         public abstract int GetWidth();
         public abstract int GetHeight();
-        public Vector2 GetSize() => new Vector2(GetWidth(), GetHeight());
         /// <summary>A copy of the texture's pixels.</summary>
         public abstract Image GetImage();
     }
@@ -73,7 +72,6 @@ namespace Godot
 
         public int GetWidth() => width;
         public int GetHeight() => height;
-        public Format GetFormat() => format;
         public bool IsEmpty() => width == 0 || height == 0;
         // the stand-in never holds a compressed (GPU) format
         public bool IsCompressed() => false;

@@ -41,7 +41,6 @@ namespace Godot
         public static float Cos(float s) => MathF.Cos(s);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float DegToRad(float deg) => deg * (Pi / 180f);
-        public static float RadToDeg(float rad) => rad * (180f / Pi);
 
         public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
         public static double Lerp(double from, double to, double weight) => from + (to - from) * weight;

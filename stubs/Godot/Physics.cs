@@ -17,8 +17,6 @@ namespace Godot
 
         internal static Rid Next() => new Rid(++last);
 
-        public bool IsValid => Id != 0;
-
         public static bool operator ==(Rid a, Rid b) => a.Id == b.Id;
         public static bool operator !=(Rid a, Rid b) => a.Id != b.Id;
         public bool Equals(Rid o) => Id == o.Id;

@@ -58,8 +58,6 @@ namespace Godot
         }
 
         public Collections.Array<Node> GetChildren() => new Collections.Array<Node>(children);
-        public int GetChildCount() => children.Count;
-        public Node GetChild(int idx) => children[idx < 0 ? children.Count + idx : idx];
         public Node GetParent() => parent;
         public SceneTree GetTree() => tree;
         public bool IsInsideTree() => tree != null;
@@ -153,12 +151,6 @@ namespace Godot
         {
             get => GlobalTransform.Origin;
             set => GlobalTransform = new Transform3D(GlobalTransform.Basis, value);
-        }
-
-        public Vector3 GlobalRotation
-        {
-            get => GlobalTransform.Basis.GetEuler();
-            set => GlobalTransform = new Transform3D(Basis.FromEuler(value).Scaled(GlobalTransform.Basis.Scale), GlobalTransform.Origin);
         }
 
         /// <summary>The 3D world of this node's viewport; null outside the tree, as in Godot.</summary>

@@ -28,7 +28,6 @@ namespace Godot
         public int FindBone(string name) => bones.FindIndex(b => b.Name == name);
         public int GetBoneCount() => bones.Count;
         public string GetBoneName(int boneIdx) => bones[boneIdx].Name;
-        public int GetBoneParent(int boneIdx) => bones[boneIdx].Parent;
         public void SetBoneParent(int boneIdx, int parentIdx) => bones[boneIdx].Parent = parentIdx;
 
         public Transform3D GetBoneRest(int boneIdx) => bones[boneIdx].Rest;
@@ -47,8 +46,6 @@ namespace Godot
         public void SetBonePosePosition(int boneIdx, Vector3 position) => bones[boneIdx].Position = position;
         public Quaternion GetBonePoseRotation(int boneIdx) => bones[boneIdx].Rotation;
         public void SetBonePoseRotation(int boneIdx, Quaternion rotation) => bones[boneIdx].Rotation = rotation;
-        public Vector3 GetBonePoseScale(int boneIdx) => bones[boneIdx].Scale;
-        public void SetBonePoseScale(int boneIdx, Vector3 scale) => bones[boneIdx].Scale = scale;
 
         /// <summary>The bone's pose relative to its parent bone.</summary>
         public Transform3D GetBonePose(int boneIdx)

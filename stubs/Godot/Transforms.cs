@@ -173,8 +173,6 @@ namespace Godot
             - M(1, 0) * (M(0, 1) * M(2, 2) - M(2, 1) * M(0, 2))
             + M(2, 0) * (M(0, 1) * M(1, 2) - M(1, 1) * M(0, 2));
 
-        public readonly Basis Transposed() => new Basis(Row0, Row1, Row2);
-
         public readonly Basis Inverse()
         {
             float co0 = M(1, 1) * M(2, 2) - M(1, 2) * M(2, 1);
@@ -269,8 +267,6 @@ namespace Godot
             return new Transform3D(new Basis(r.X * scale.X, r.Y * scale.Y, r.Z * scale.Z), Origin.Lerp(to.Origin, weight));
         }
 
-        public readonly Transform3D Translated(Vector3 offset) => new Transform3D(Basis, Origin + offset);
-
         public static Transform3D operator *(Transform3D a, Transform3D b) => new Transform3D(a.Basis * b.Basis, a * b.Origin);
         public static Vector3 operator *(Transform3D t, Vector3 v) => t.Basis * v + t.Origin;
         public static bool operator ==(Transform3D a, Transform3D b) => a.Basis == b.Basis && a.Origin == b.Origin;
@@ -289,7 +285,6 @@ namespace Godot
         public Aabb(Vector3 position, Vector3 size) { Position = position; Size = size; }
 
         public Vector3 End { readonly get => Position + Size; set => Size = value - Position; }
-        public readonly Vector3 GetCenter() => Position + Size * 0.5f;
 
         public static bool operator ==(Aabb a, Aabb b) => a.Position == b.Position && a.Size == b.Size;
         public static bool operator !=(Aabb a, Aabb b) => !(a == b);

@@ -15,9 +15,7 @@ namespace Godot
         public static Vector3 One => new Vector3(1, 1, 1);
         public static Vector3 Up => new Vector3(0, 1, 0);
         public static Vector3 Down => new Vector3(0, -1, 0);
-        public static Vector3 Right => new Vector3(1, 0, 0);
         public static Vector3 Left => new Vector3(-1, 0, 0);
-        public static Vector3 Forward => new Vector3(0, 0, -1);
         public static Vector3 Back => new Vector3(0, 0, 1);
 
         public float this[int i]
@@ -35,12 +33,10 @@ namespace Godot
             return l == 0 ? Zero : new Vector3(X / l, Y / l, Z / l);
         }
 
-        public readonly bool IsNormalized() => MathF.Abs(LengthSquared() - 1f) < 1e-6f;
         public readonly float Dot(Vector3 b) => X * b.X + Y * b.Y + Z * b.Z;
         public readonly Vector3 Cross(Vector3 b) => new Vector3(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
         public readonly float DistanceTo(Vector3 b) => (b - this).Length();
         public readonly float DistanceSquaredTo(Vector3 b) => (b - this).LengthSquared();
-        public readonly Vector3 DirectionTo(Vector3 b) => (b - this).Normalized();
         public readonly Vector3 Lerp(Vector3 to, float weight) => this + (to - this) * weight;
 
         public readonly Vector3 MoveToward(Vector3 to, float delta)
@@ -53,22 +49,14 @@ namespace Godot
         /// <summary>Rotated around a unit axis by an angle in radians (right-handed).</summary>
         public readonly Vector3 Rotated(Vector3 axis, float angle) => new Basis(axis, angle) * this;
 
-        public readonly float AngleTo(Vector3 to) => MathF.Atan2(Cross(to).Length(), Dot(to));
         public readonly Vector3 Abs() => new Vector3(MathF.Abs(X), MathF.Abs(Y), MathF.Abs(Z));
         public readonly Vector3 Sign() => new Vector3(MathF.Sign(X), MathF.Sign(Y), MathF.Sign(Z));
         public readonly Vector3 Floor() => new Vector3(MathF.Floor(X), MathF.Floor(Y), MathF.Floor(Z));
-        public readonly Vector3 Ceil() => new Vector3(MathF.Ceiling(X), MathF.Ceiling(Y), MathF.Ceiling(Z));
         // Godot rounds halves away from zero
         public readonly Vector3 Round() => new Vector3(MathF.Round(X, MidpointRounding.AwayFromZero),
             MathF.Round(Y, MidpointRounding.AwayFromZero), MathF.Round(Z, MidpointRounding.AwayFromZero));
         public readonly Vector3 Clamp(Vector3 min, Vector3 max) =>
             new Vector3(Math.Clamp(X, min.X, max.X), Math.Clamp(Y, min.Y, max.Y), Math.Clamp(Z, min.Z, max.Z));
-
-        public readonly Vector3 LimitLength(float length = 1f)
-        {
-            float l = Length();
-            return l > 0 && length < l ? this / l * length : this;
-        }
 
         public readonly bool IsZeroApprox() => Mathf.IsZeroApprox(X) && Mathf.IsZeroApprox(Y) && Mathf.IsZeroApprox(Z);
         public readonly bool IsEqualApprox(Vector3 b) => Mathf.IsEqualApprox(X, b.X) && Mathf.IsEqualApprox(Y, b.Y) && Mathf.IsEqualApprox(Z, b.Z);
@@ -107,9 +95,7 @@ namespace Godot
         public static Vector3I One => new Vector3I(1, 1, 1);
         public static Vector3I Up => new Vector3I(0, 1, 0);
         public static Vector3I Down => new Vector3I(0, -1, 0);
-        public static Vector3I Right => new Vector3I(1, 0, 0);
         public static Vector3I Left => new Vector3I(-1, 0, 0);
-        public static Vector3I Forward => new Vector3I(0, 0, -1);
         public static Vector3I Back => new Vector3I(0, 0, 1);
 
         public int this[int i]
