@@ -14,13 +14,8 @@ namespace Godot
         Variant(object o) { Obj = o; }
 
         public static implicit operator Variant(string v) => new Variant(v);
-        public static implicit operator Variant(bool v) => new Variant(v);
-        public static implicit operator Variant(int v) => new Variant((long)v);
         public static implicit operator Variant(long v) => new Variant(v);
-        public static implicit operator Variant(float v) => new Variant((double)v);
-        public static implicit operator Variant(double v) => new Variant(v);
         public static implicit operator Variant(Vector3 v) => new Variant(v);
-        public static implicit operator Variant(Vector3I v) => new Variant(v);
         public static implicit operator Variant(Rid v) => new Variant(v);
         public static implicit operator Variant(GodotObject v) => new Variant(v);
 
@@ -71,15 +66,7 @@ namespace Godot
                 set => map[key] = value;
             }
 
-            public int Count => map.Count;
-            public ICollection<Variant> Keys => map.Keys;
-            public ICollection<Variant> Values => map.Values;
-
-            public void Add(Variant key, Variant value) => map.Add(key, value);
             public bool ContainsKey(Variant key) => map.ContainsKey(key);
-            public bool Remove(Variant key) => map.Remove(key);
-            public bool TryGetValue(Variant key, out Variant value) => map.TryGetValue(key, out value);
-            public void Clear() => map.Clear();
             public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => map.GetEnumerator();
             IEnumerator IEnumerable.GetEnumerator() => map.GetEnumerator();
         }

@@ -7,15 +7,13 @@ namespace Godot
 {
     public enum Key : long
     {
-        None = 0, Space = 32,
-        A = 65, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
+        None = 0,
+        R = 82
     }
 
     public class CanvasItem : Node
     {
         public bool Visible { get; set; } = true;
-
-        public void Show() => Visible = true;
 
         /// <summary>Visible, inside the tree, and every CanvasItem above it visible too.</summary>
         public bool IsVisibleInTree()
@@ -36,7 +34,6 @@ namespace Godot
         bool pressed;
 
         public bool ToggleMode { get; set; }
-        public bool Disabled { get; set; }
 
         /// <summary>Godot's toggled signal: the new pressed state of a toggle button.</summary>
         public event Action<bool> Toggled;

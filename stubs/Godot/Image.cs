@@ -26,8 +26,6 @@ namespace Godot
 
     public abstract class Texture2D : Resource
     {
-        public abstract int GetWidth();
-        public abstract int GetHeight();
         /// <summary>A copy of the texture's pixels.</summary>
         public abstract Image GetImage();
     }
@@ -39,8 +37,6 @@ namespace Godot
         public static ImageTexture CreateFromImage(Image image) =>
             image == null ? null : new ImageTexture { image = image.Copy() };
 
-        public override int GetWidth() => image?.GetWidth() ?? 0;
-        public override int GetHeight() => image?.GetHeight() ?? 0;
         public override Image GetImage() => image?.Copy();
     }
 
@@ -50,8 +46,8 @@ namespace Godot
 
         internal ViewportTexture(Viewport viewport) { this.viewport = viewport; }
 
-        public override int GetWidth() => viewport.PixelSize.X;
-        public override int GetHeight() => viewport.PixelSize.Y;
+        public int GetWidth() => viewport.PixelSize.X;
+        public int GetHeight() => viewport.PixelSize.Y;
 
         /// <summary>Nothing draws here, so the image is the viewport's size in Godot's default clear colour.</summary>
         public override Image GetImage()
@@ -72,7 +68,6 @@ namespace Godot
 
         public int GetWidth() => width;
         public int GetHeight() => height;
-        public bool IsEmpty() => width == 0 || height == 0;
         // the stand-in never holds a compressed (GPU) format
         public bool IsCompressed() => false;
         public Error Decompress() => Error.Ok;

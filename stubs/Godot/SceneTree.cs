@@ -8,7 +8,7 @@ using System.IO;
 
 namespace Godot
 {
-    public enum Error { Ok = 0, Failed = 1, Unavailable = 2, FileNotFound = 7, FileCantOpen = 12, FileCantWrite = 13, FileCantRead = 14, FileUnrecognized = 15, FileCorrupt = 16 }
+    public enum Error { Ok = 0, FileCantWrite = 13 }
 
     public class GodotObject
     {
@@ -129,15 +129,6 @@ namespace Godot
             get => Transform.Origin;
             set => Transform = new Transform3D(Transform.Basis, value);
         }
-
-        /// <summary>Euler angles (YXZ) of the local basis, in radians.</summary>
-        public Vector3 Rotation
-        {
-            get => Transform.Basis.GetEuler();
-            set => Transform = new Transform3D(Basis.FromEuler(value).Scaled(Transform.Basis.Scale), Transform.Origin);
-        }
-
-        public bool Visible { get; set; } = true;
 
         Transform3D ParentGlobal => GetParent() is Node3D p ? p.GlobalTransform : Transform3D.Identity;
 

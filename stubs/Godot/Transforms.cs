@@ -5,7 +5,7 @@ using System;
 
 namespace Godot
 {
-    public enum EulerOrder { Xyz, Xzy, Yxz, Yzx, Zxy, Zyx }
+    public enum EulerOrder { Xyz, Xzy, Yxz, Yzx, Zxy }
 
     public struct Quaternion : IEquatable<Quaternion>
     {
@@ -20,7 +20,6 @@ namespace Godot
             X = axis.X * s; Y = axis.Y * s; Z = axis.Z * s; W = MathF.Cos(angle * 0.5f);
         }
 
-        public Quaternion(Basis basis) { this = basis.GetQuaternion(); }
 
         public static Quaternion Identity => new Quaternion(0, 0, 0, 1);
 
@@ -28,7 +27,6 @@ namespace Godot
         public readonly float Length() => MathF.Sqrt(LengthSquared());
         public readonly Quaternion Normalized() { float l = Length(); return new Quaternion(X / l, Y / l, Z / l, W / l); }
         public readonly float Dot(Quaternion b) => X * b.X + Y * b.Y + Z * b.Z + W * b.W;
-        public readonly Quaternion Inverse() => new Quaternion(-X, -Y, -Z, W);
 
         /// <summary>Spherical interpolation along the shorter arc, as Godot's Slerp.</summary>
         public readonly Quaternion Slerp(Quaternion to, float weight)
@@ -48,18 +46,6 @@ namespace Godot
                 scale0 * Z + scale1 * to1.Z, scale0 * W + scale1 * to1.W);
         }
 
-        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
-            a.W * b.X + a.X * b.W + a.Y * b.Z - a.Z * b.Y,
-            a.W * b.Y + a.Y * b.W + a.Z * b.X - a.X * b.Z,
-            a.W * b.Z + a.Z * b.W + a.X * b.Y - a.Y * b.X,
-            a.W * b.W - a.X * b.X - a.Y * b.Y - a.Z * b.Z);
-
-        public static Vector3 operator *(Quaternion q, Vector3 v)
-        {
-            var u = new Vector3(q.X, q.Y, q.Z);
-            Vector3 uv = u.Cross(v);
-            return v + (uv * q.W + u.Cross(uv)) * 2f;
-        }
 
         public static bool operator ==(Quaternion a, Quaternion b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
@@ -150,24 +136,6 @@ namespace Godot
 
         public static Basis FromScale(Vector3 scale) => new Basis(scale.X, 0, 0, 0, scale.Y, 0, 0, 0, scale.Z);
 
-        /// <summary>Euler angles of this rotation; only the YXZ order (Godot's default) is written.</summary>
-        public readonly Vector3 GetEuler(EulerOrder order = EulerOrder.Yxz)
-        {
-            if (order != EulerOrder.Yxz) throw new NotSupportedException("stand-in: GetEuler knows the YXZ order only");
-            float m12 = M(1, 2);
-            if (m12 < 1f - 1e-5f)
-            {
-                if (m12 > -(1f - 1e-5f))
-                {
-                    if (M(1, 0) == 0 && M(0, 1) == 0 && M(0, 2) == 0 && M(2, 0) == 0 && M(0, 0) == 1)
-                        return new Vector3(MathF.Atan2(-m12, M(1, 1)), 0, 0);
-                    return new Vector3(MathF.Asin(-m12), MathF.Atan2(M(0, 2), M(2, 2)), MathF.Atan2(M(1, 0), M(1, 1)));
-                }
-                return new Vector3(MathF.PI * 0.5f, MathF.Atan2(M(0, 1), M(0, 0)), 0);
-            }
-            return new Vector3(-MathF.PI * 0.5f, -MathF.Atan2(M(0, 1), M(0, 0)), 0);
-        }
-
         public readonly float Determinant() =>
             M(0, 0) * (M(1, 1) * M(2, 2) - M(2, 1) * M(1, 2))
             - M(1, 0) * (M(0, 1) * M(2, 2) - M(2, 1) * M(0, 2))
@@ -231,7 +199,6 @@ namespace Godot
             return b.GetQuaternion();
         }
 
-        public readonly Basis Scaled(Vector3 scale) => FromScale(scale) * this;
 
         public static Basis operator *(Basis a, Basis b) => new Basis(a * b.Column(0), a * b.Column(1), a * b.Column(2));
         public static Vector3 operator *(Basis b, Vector3 v) => new Vector3(b.Row0.Dot(v), b.Row1.Dot(v), b.Row2.Dot(v));

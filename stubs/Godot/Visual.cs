@@ -17,9 +17,9 @@ namespace Godot
 
     public class BaseMaterial3D : Material
     {
-        public enum ShadingModeEnum { Unshaded = 0, PerPixel = 1, PerVertex = 2 }
-        public enum TransparencyEnum { Disabled = 0, Alpha = 1, AlphaScissor = 2, AlphaHash = 3, AlphaDepthPrePass = 4 }
-        public enum CullModeEnum { Back = 0, Front = 1, Disabled = 2 }
+        public enum ShadingModeEnum { Unshaded = 0, PerPixel = 1 }
+        public enum TransparencyEnum { Disabled = 0, Alpha = 1 }
+        public enum CullModeEnum { Back = 0, Disabled = 2 }
 
         public Texture2D AlbedoTexture { get; set; }
         public Color AlbedoColor { get; set; } = new Color(1, 1, 1, 1);

@@ -67,12 +67,6 @@ namespace Ascent.AI
 
         public TaskExecute(Agent agent, Agent target) : base(agent) { this.target = target; }
 
-        public override Entity AttackTarget => target;
-
-        protected override bool StillValid() => base.StillValid() && target != null && target.IsSpawned && !target.Health.IsDead;
-
-        public override bool IsEquivalent(Task other) => other is TaskExecute e && e.target == target;
-
         protected override IEnumerable<Toil> MakeToils()
         {
             yield return new ToilMoveToContact(target, true);
@@ -133,8 +127,6 @@ namespace Ascent.AI
     public class TaskSleep : Task
     {
         public TaskSleep(Agent agent) : base(agent) { }
-
-        public override bool AllowRangedAttacks => false;
 
         protected override IEnumerable<Toil> MakeToils()
         {

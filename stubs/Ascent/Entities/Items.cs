@@ -49,7 +49,7 @@ namespace Ascent.Entities
 
     public enum WeaponHolsterType { Hip, Back, Shoulder }
 
-    public enum WeaponSlot { Primary, Secondary }
+    public enum WeaponSlot { Primary }
 
     /// <summary>How a ranged weapon fires: spread (degrees), recoil per shot, burst and timing (seconds).</summary>
     public class RangedAttackProps

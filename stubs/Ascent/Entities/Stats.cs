@@ -13,7 +13,6 @@ namespace Ascent.Entities
     public static class SkillDecOf
     {
         public static SkillDec Medical => global::Dec.Database<SkillDec>.Get("Medical");
-        public static SkillDec Shooting => global::Dec.Database<SkillDec>.Get("Shooting");
     }
 
     public class StatDec : global::Dec.Dec

@@ -29,7 +29,6 @@ namespace Ascent.Entities
         public enum WallOrientation
         {
             Horizontal,
-            North = Horizontal,
             Vertical,
             West = Vertical,
         }

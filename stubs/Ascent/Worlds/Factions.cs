@@ -26,7 +26,6 @@ namespace Ascent.Worlds
         public static FactionDec Player => global::Dec.Database<FactionDec>.Get("Player");
         public static FactionDec Raiders => global::Dec.Database<FactionDec>.Get("Raiders");
         public static FactionDec Traders => global::Dec.Database<FactionDec>.Get("Traders");
-        public static FactionDec Allies => global::Dec.Database<FactionDec>.Get("Allies");
     }
 
     /// <summary>A faction's standing with the others, keyed by the other's DecName.</summary>
