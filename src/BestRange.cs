@@ -102,7 +102,7 @@ internal static class BestRange
         if (FireDiscipline.Holding(a)) return "holding fire (an ambush stays put)";
         if (Pursuit.Has(a)) return "chasing";
         if (MeleeBreak.Has(a) || CombatMedic.Has(a) || Drag.Has(a) || CoverDowned.Has(a) || GuardPost.Posted(a)
-            || Escort.Has(a) || Search.Has(a) || Choke.Has(a) || Flanking.Has(a) || Regroup.Has(a))
+            || Escort.Has(a) || Search.Has(a) || Choke.Has(a) || Flanking.Has(a) || Regroup.Has(a) || Suppressive.Has(a))
             return "on another job";
         if (Fight.LevelOf(a) == SuppressionLevel.Pinned) return "pinned";
         return null;

@@ -39,6 +39,7 @@ internal static class Peek
         public PostureType Down, Posture;
         public int Want, Fired, AmmoAt;
         public double Since;
+        public Vector3 Home;
         public bool Lean, Started, Attacking;
     }
 
@@ -104,6 +105,7 @@ internal static class Peek
         var rises = Above(from);
         Agent target = null;
         PostureType posture = null;
+        Vector3? side = null;
         bool lean = false, blocked = false;
         // Over the cover: the lowest posture that gives a line to a threat whose line is clear.
         foreach (var p in rises)
@@ -122,8 +124,9 @@ internal static class Peek
             {
                 foreach (var t in threats)
                 {
-                    if (!LeanLine(a, t, p, LeanM)) continue;
-                    if (FireLanes.LaneBlocked(a, a.PositionWorld, t)) { blocked = true; continue; }
+                    side = LeanLine(a, t, p, LeanM);
+                    if (side == null) continue;
+                    if (FireLanes.LaneBlocked(a, side.Value, t)) { blocked = true; continue; }
                     target = t; posture = p; lean = true; break;
                 }
                 if (target != null) break;
@@ -136,12 +139,13 @@ internal static class Peek
         double next = q == null ? 1.0 : q.BurstCount > 1 ? q.DelayBetweenShots : q.CycleTime;
         var up = new Up
         {
-            Target = target, Down = from, Posture = posture, Since = now, Lean = lean,
+            Target = target, Down = from, Posture = posture, Since = now, Lean = lean, Home = a.PositionWorld,
             Want = Math.Max(1, PeekRounds.Want(tier, first, next, UpCapS)),
             AmmoAt = w.UsesAmmo ? w.CurrentAmmo : 0,
         };
         Ups[a] = up;
         if (posture != from) a.Combat.DesiredPosture = posture;
+        if (lean) a.MoveTo(side.Value);
         Rises++;
         if (lean) Leans++;
         if (Rises <= LogFirst)
@@ -157,13 +161,13 @@ internal static class Peek
         return new List<PostureType>();
     }
 
-    /// <summary>Sideways to the line to the threat, m to either side: does either point see it.</summary>
-    private static bool LeanLine(Agent a, Agent t, PostureType posture, double m)
+    /// <summary>Sideways to the line to the threat, m to either side: the point that sees it, or null.</summary>
+    private static Vector3? LeanLine(Agent a, Agent t, PostureType posture, double m)
     {
         var here = a.PositionWorld;
         foreach (var side in new[] { -1.0, 1.0 })
-            if (Fight.SeenAt(a, new List<Agent> { t }, Aside(here, t.PositionWorld, side * m), posture)) return true;
-        return false;
+            if (Fight.SeenAt(a, new List<Agent> { t }, Aside(here, t.PositionWorld, side * m), posture)) return Aside(here, t.PositionWorld, side * m);
+        return null;
     }
 
     private static Vector3 Aside(Vector3 here, Vector3 toward, double m)
@@ -227,6 +231,7 @@ internal static class Peek
         {
             if (a.Attack != null && a.Attack.IsAttacking && !a.Attack.IsFinished) a.Attack.AbortAttack();
             if (a.Combat.DesiredPosture == up.Posture && up.Posture != up.Down) a.Combat.DesiredPosture = up.Down;
+            if (up.Lean && SeekCover.IsInCover(a)) a.MoveTo(up.Home);
         }
         catch { /* he is down as far as we are concerned */ }
         if (early == null) return;

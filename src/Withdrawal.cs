@@ -147,7 +147,7 @@ internal static class Withdrawal
 
     private static bool Out(Agent a) =>
         a == null || !a.IsSpawned || a.IsDeadOrDowned || a.Combat == null || Wounded.HoldsBack(a) || a.ActiveTask is TaskFlee
-        || IsColonist(a) && !a.Combat.IsDrafted;
+        || Surrender.Out(a) || IsColonist(a) && !a.Combat.IsDrafted;
 
     private static bool Broke(Agent e) => e == null || !e.IsSpawned || e.IsDeadOrDowned || Wounded.HoldsBack(e) || e.ActiveTask is TaskFlee;
 
@@ -208,7 +208,7 @@ internal static class Withdrawal
     private static string Begin(Kind kind, List<Agent> who, Vector3? point, AgentGroup g, string why, bool ordered)
     {
         who = who.Where(a => !Out(a)).Distinct().ToList();
-        if (who.Count == 0) return "nobody able (dead, down, held back wounded, routing, fleeing, or a colonist not drafted)";
+        if (who.Count == 0) return "nobody able (dead, down, held back wounded, routing, fleeing, surrendered, or a colonist not drafted)";
         double now = Game.Now() / 100.0;
         Vector3 mid = who.Aggregate(Vector3.Zero, (s, a) => s + a.PositionWorld) / who.Count;
         var threats = who.SelectMany(a => Fight.ThreatsNear(a, 3, ContactM)).Distinct()
@@ -225,7 +225,8 @@ internal static class Withdrawal
                 {
                     var away = WithdrawalRules.AwayFrom(P(mid), P(enemy.PositionWorld));
                     if (double.IsNaN(away.X)) return "standing on the enemy: no way to tell back from forward";
-                    goal = Fight.Vec(away);
+                    var edge = who[0].Map.Data.Bounds; // off the map's edge: brought back onto it
+                    goal = Fight.Vec(new Pos(Math.Clamp(away.X, 0, edge.X - 1), away.Y, Math.Clamp(away.Z, 0, edge.Z - 1)));
                 }
                 break;
             case Kind.Advance:

@@ -229,7 +229,7 @@ internal static class Wounded
     {
         // A mind state runs him; the watch only waits for it to end, or for a rally.
         if (h.Adopted) return null;
-        if (!npc && CoreTasks.PlayersOrder(a) && !Ours(a, h)) { End(a, h, "the player's order", false); return null; }
+        if (!npc && (a.Combat.AttackTarget != null || CoreTasks.PlayersOrder(a) && !Ours(a, h))) { End(a, h, "the player's order", false); return null; }
         if (h.Move != null && a.ActiveTask == h.Move && now - h.MoveAt < 30 && now >= h.MoveAt) return h.Move;
         if (h.Move != null && a.ActiveTask != h.Move)
         {
@@ -391,6 +391,7 @@ internal static class Wounded
         var hp = HealthOf(a);
         if (!double.IsNaN(hp) && hp > WoundedRules.RecoverAbove) { End(a, h, $"recovered ({hp:P0})", true); return; }
         if (a.Group == null && !a.Combat.IsDrafted) { End(a, h, "undrafted", false); return; }
+        if (a.Group == null && (a.Combat.AttackTarget != null || CoreTasks.PlayersOrder(a) && !Ours(a, h))) { End(a, h, "the player's order", true); return; }
         if (Fight.ThreatsNear(a, 1, OverM).Count == 0 && !Fight.RecentlyUnderFire(a)) End(a, h, "the fight is over", true);
     }
 

@@ -29,6 +29,33 @@ public class BehaviourTests1
         Assert.Contains(ModGame.Call("CoreJobOf", ann), new object[] { "wounded", "rout" });
     }
 
+    // 9: the player's order (a move, which the game runs without asking the tree, or an attack) ends a fall back.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void The_players_order_ends_a_wounded_fall_back(bool attack)
+    {
+        ModGame.NewWorld();
+        var ann = ModGame.Spawn("Ann", FactionDecOf.Player, 15, 15);
+        var rex = ModGame.Spawn("Rex", FactionDecOf.Raiders, 30, 15);
+        ModGame.Call("AddTrainingSource", "test.wounded.steady", (Func<object, Dictionary<string, object>>)(p =>
+            p == ann ? new() { ["discipline"] = 1.0 } : null)); // her nerve holds: a fall back, not a rout
+        ann.Combat.IsDrafted = true;
+        ModGame.Frames(30);
+        void Hit(float amount, string part) => ann.Health.Damage(new DamageData { Amount = amount, Type = Dec.Database<DamageTypeDec>.Get("Ballistic"), HitPart = part });
+        foreach (var part in new[] { "LeftLeg", "RightLeg", "LeftArm" }) Hit(25, part);
+        foreach (var old in ann.Health.AllInjuries) old.Treat(0f);
+        Hit(15, "RightArm");
+        for (int i = 0; i < 240 && !Wounded.HoldsBack(ann); i++) ModGame.Frames(1);
+        Assert.Equal("wounded", ModGame.Call("CoreJobOf", ann));
+        if (attack) ann.Combat.AttackTarget = rex;
+        else ann.Tasks.Add(new TaskMove(ann, new Vector3I(14, 0, 15).ToWorldSpace(), moveExactTile: true));
+        ann.RefreshActiveTask();
+        if (attack) Assert.IsType<TaskFight>(ann.ActiveTask);
+        ModGame.Seconds(3);
+        Assert.Null(ModGame.Call("CoreJobOf", ann));
+    }
+
     // 10: surrender through Mental States (surrenderdev: the morale roll is not seeded), then release.
     [Fact]
     public void A_surrendered_raider_is_freed_when_its_side_stands_by_it_out_of_danger()
@@ -49,6 +76,31 @@ public class BehaviourTests1
             ModGame.Seconds(12);
             Assert.Contains("Surrender: Rex (Hostile) is freed — Max 2 m away", ModGame.Log(mark));
             Assert.Null(ModGame.Call("CoreJobOf", rex));
+        }
+        finally { ModGame.DevFile("surrenderdev", null); }
+    }
+
+    // 10: a withdrawal of his raid leaves the surrendered man out.
+    [Fact]
+    public void A_withdrawal_leaves_out_a_surrendered_raider()
+    {
+        MentalStates.MentalStatesMod.Install();
+        var map = ModGame.NewWorld(80);
+        ModGame.Spawn("Ann", FactionDecOf.Player, 5, 15);
+        var rex = ModGame.Spawn("Rex", FactionDecOf.Raiders, 32, 15);
+        var max = ModGame.Spawn("Max", FactionDecOf.Raiders, 34, 15);
+        var g = map.AgentGroupManager.MakeGroup(FactionDecOf.Raiders, new Objective_GuardArea(new AabbI(new Vector3I(30, 0, 13), new Vector3I(6, 1, 5))));
+        g.Add(rex);
+        g.Add(max);
+        try
+        {
+            ModGame.DevFile("surrenderdev", "Rex");
+            Thread.Sleep(600); // the mod looks again for a missing trigger after half a second of wall clock
+            ModGame.Frames(10);
+            Assert.Equal("surrendered", ModGame.Call("CoreJobOf", rex));
+            Assert.Null(ModGame.Call("Withdraw", new List<Agent> { rex, max }, null));
+            Assert.False((bool)ModGame.Call("Withdrawing", rex));
+            Assert.True((bool)ModGame.Call("Withdrawing", max));
         }
         finally { ModGame.DevFile("surrenderdev", null); }
     }
@@ -82,6 +134,7 @@ public class BehaviourTests1
         ann.Combat.IsDrafted = bob.Combat.IsDrafted = true;
         ModGame.Frames(30);
         Assert.Equal("no point to advance on", ModGame.Call("Advance", ann, null));
+        Assert.Null(ModGame.Call("Withdraw", ann, null)); // straight back 25 m lies off the map: brought back onto it
         Assert.Null(ModGame.Call("Withdraw", new List<Agent> { ann, bob }, new double[] { 3, 0, 11 }));
         Assert.True((bool)ModGame.Call("Withdrawing", bob));
         ModGame.Seconds(12);

@@ -38,6 +38,29 @@ public class BehaviourTests2
         Assert.True(Peek.Rises > rises, "rose from the cover to fire");
     }
 
+    // 15: behind the end of a wooden wall rising gives no line: he leans out to the side, fires, and is back.
+    [Fact]
+    public void Hidden_at_a_wall_end_a_colonist_leans_out_to_fire()
+    {
+        var map = ModGame.NewWorld(40, 24);
+        for (int z = 2; z <= 4; z++) map.SetWall(20, z, Direction.East);
+        var cal = Drafted("Cal", 18, 7, skill: 8);
+        ModGame.Spawn("Rex", FactionDecOf.Raiders, 30, 6);
+        long leans = Peek.Leans, shots = Peek.ShotsFired;
+        var home = new Vector3(18.5f, 0, 4.5f);
+        float aside = 0;
+        for (int i = 0; i < 480 && Peek.ShotsFired == shots; i++)
+        {
+            ModGame.Frames(1);
+            if (Peek.IsUp(cal)) aside = Math.Max(aside, cal.PositionWorld.DistanceTo(home));
+        }
+        Assert.True(Peek.Leans > leans && Peek.ShotsFired > shots, $"leans {Peek.Leans - leans}, shots {Peek.ShotsFired - shots}");
+        Assert.InRange(aside, 0.4f, 0.6f);
+        ModGame.Frames(5);
+        Assert.False(Peek.IsUp(cal));
+        Assert.Equal(home, cal.PositionWorld);
+    }
+
     [Fact]
     public void Badly_bleeding_colonist_kneels_then_walks_to_a_medic()
     {

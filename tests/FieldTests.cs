@@ -28,6 +28,21 @@ public class FieldTests
         Assert.Contains("Suppress: Ann (Trained, Colony) fires at Rex's position", ModGame.Log(mark));
     }
 
+    // 40: while it lays down the fire it was ordered to, a colonist is not walked closer to a target beyond its gun's good band.
+    [Fact]
+    public void A_colonist_laying_down_suppressive_fire_is_not_walked_closer()
+    {
+        var map = ModGame.NewWorld(60, 30);
+        for (int z = 10; z <= 20; z++) map.SetWall(40, z, Direction.West, "SandbagWall");
+        var ann = ModGame.Spawn("Ann", FactionDecOf.Player, 10, 15, "AssaultRifle", reserve: 60, skill: 8);
+        var rex = ModGame.Spawn("Rex", FactionDecOf.Raiders, 40, 15, weapon: null);
+        ann.Combat.IsDrafted = true;
+        Assert.Null(ModGame.Call("Suppress", ann, rex, 8.0));
+        ModGame.Seconds(4);
+        Assert.True((bool)ModGame.Call("Suppressing", ann));
+        Assert.True(ann.PositionWorld.X < 11, $"{ann.PositionWorld}");
+    }
+
     // 41: an assault rifle's spread at 30 m sends rounds past the target; the surface reads and sets the result.
     [Fact]
     public void A_round_past_an_enemy_is_a_near_miss_that_suppresses_him()
