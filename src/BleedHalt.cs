@@ -277,8 +277,8 @@ namespace AshCombatCore
         }
 
         /// <summary>
-        /// The previous posture is stored before it changes. Only Standing becomes Crouching; other
-        /// postures stay as they are.
+        /// The previous posture is stored before it changes. Only Standing (or none asked yet) becomes
+        /// Crouching; other postures stay as they are.
         /// </summary>
         private static void Kneel(Agent a, Halt h, double clock, bool drop)
         {
@@ -286,7 +286,7 @@ namespace AshCombatCore
             try
             {
                 h.Was = a.Combat.DesiredPosture;
-                if (a.Combat.DesiredPosture == PostureTypeOf.Standing)
+                if (a.Combat.DesiredPosture == null || a.Combat.DesiredPosture == PostureTypeOf.Standing)
                     a.Combat.DesiredPosture = PostureTypeOf.Crouching;
                 // When drop is true his whole task queue is cleared, not only the current task.
                 if (drop) { Dropped++; a.Tasks.Clear(); }
@@ -299,7 +299,7 @@ namespace AshCombatCore
         {
             // The posture is undone only if it is still the Crouching that Kneel set, so a change
             // the player made in between is kept.
-            try { if (h.Was == PostureTypeOf.Standing && a.Combat.DesiredPosture == PostureTypeOf.Crouching) a.Combat.DesiredPosture = PostureTypeOf.Standing; } catch { }
+            try { if ((h.Was == null || h.Was == PostureTypeOf.Standing) && a.Combat.DesiredPosture == PostureTypeOf.Crouching) a.Combat.DesiredPosture = PostureTypeOf.Standing; } catch { }
         }
 
         /// <summary>

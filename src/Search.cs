@@ -522,7 +522,7 @@ namespace AshCombatCore
         {
             if (Off || a == null || !Of.TryGetValue(a, out var op) || !op.Spot.TryGetValue(a, out var spot)) return;
             p.Slot = new Pos(spot.X, a.PositionWorld.Y, spot.Z);
-            p.MaxFromSlot = 1;
+            p.MaxFromSlot = op.Phase == Phase.Stack ? 1 : 0.5;
         }
 
         private static void Hand(Agent a)

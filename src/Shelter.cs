@@ -370,7 +370,7 @@ namespace AshCombatCore
 						CombatCoreMod.Log($"Take shelter: {Who(a)} — enemy {behind} — {act}");
 					}
 				}
-				if (st.Spot.HasValue && a.PositionWorld.DistanceSquaredTo(st.Spot.Value) > 1.44f)
+				if (st.Spot.HasValue && a.PositionWorld.ToMapSpace() != st.Spot.Value.ToMapSpace())
 				{
 					if (st.Move != null && a.ActiveTask == st.Move)
 						return st.Move;

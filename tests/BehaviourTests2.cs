@@ -48,11 +48,15 @@ public class BehaviourTests2
         Hurt(ann, 20);
         ModGame.Seconds(1);
         Assert.Contains("Bleed halt: Ann stops and takes a knee", ModGame.Log(mark));
+        Assert.Equal(PostureTypeOf.Crouching, ann.Combat.DesiredPosture);   // no posture asked of her yet: taken as standing
         Assert.Equal(5.5f, ann.PositionWorld.X);
         ModGame.Seconds(7);
         Assert.Contains("Bleed halt: Ann has no medic coming: walks to Ben", ModGame.Log(mark));
         Assert.IsType<TaskMove>(ann.ActiveTask);
         Assert.True(ann.PositionWorld.X > 6.5f, "on her way east to Ben");
+        ann.Combat.IsDrafted = false;                                      // let go: she stands again
+        ModGame.Seconds(1);
+        Assert.Equal(PostureTypeOf.Standing, ann.Combat.DesiredPosture);
     }
 
     [Fact]
@@ -96,12 +100,14 @@ public class BehaviourTests2
         for (int z = 8; z <= 13; z++) { map.SetWall(20, z, Direction.West); map.SetWall(25, z, Direction.East); }
         map.AddDoor(20, 10, Direction.West);
         var team = new List<Agent> { Drafted("Ann", 10, 9), Drafted("Ben", 10, 11) };
+        var rex = ModGame.Spawn("Rex", FactionDecOf.Raiders, 24, 12, "Knife");   // in the room: seek cover must not pull the men entering back out
         var mark = ModGame.Mark();
         Assert.Equal("no building given", ModGame.Call("Clear", team, null));
         Assert.Null(ModGame.Call("Clear", team, new double[] { 22.5, 0, 10.5 }));
         Assert.True((bool)ModGame.Call("Clearing", team[0]));
         ModGame.Seconds(25);
         Assert.Contains("Search: the clear ends — the building is clear", ModGame.Log(mark));
+        Assert.True(rex.IsDeadOrDowned);
         Assert.All(team, a => Assert.InRange(a.PositionWorld.X, 20f, 26f));
     }
 
@@ -157,5 +163,19 @@ public class BehaviourTests2
         SaveData.Load(save);
         ModGame.NewWorld();
         Assert.Matches("Treat wounded: \\d+ medic\\(s\\) from the save: .*Ben", ModGame.Log(mark));
+    }
+
+    [Fact]
+    public void A_medic_at_work_kneels_with_a_bandage_beside_the_patient()
+    {
+        ModGame.NewWorld(40, 24);
+        var ben = Drafted("Ben", 9, 10, medicine: 5, skill: 3);
+        var dan = Drafted("Dan", 14, 10, skill: 2);
+        Plumb.Hurt(Plumb.Hurt(dan, 20, "Torso", "Ballistic"), 20, "LeftArm", "Ballistic");
+        ModGame.Seconds(8);
+        var rig = (RigNode)typeof(RigRenderer).GetField("RenderNode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ben.Renderer);
+        Assert.Equal("AshMed_Medic_Wrap_Kneel", rig.AnimationTree.Clip);
+        Assert.Equal("AshMed_ToolBandage", rig.Attachments.DisplayTool?.DecName);
+        Assert.True(ben.PositionWorld.DistanceTo(dan.PositionWorld) < 0.9f, "Ben stepped in beside Dan: " + ben.PositionWorld);
     }
 }

@@ -95,7 +95,7 @@ public class PassTests
     public void Job35_a_colonist_who_is_no_fighter_takes_shelter_from_a_known_enemy_behind_cover()
     {
         var map = ModGame.NewWorld(50, 30);
-        for (int z = 11; z <= 19; z++) map.SetWall(8, z, Direction.West);   // a wooden wall west of Ann
+        for (int z = 11; z <= 19; z++) map.SetWall(10, z, Direction.West);  // a wooden wall on Ann's west edge: cover 1 m off
         var ann = ModGame.Spawn("Ann", Plumb.Player, 10, 15, weapon: null);
         var rex = ModGame.Spawn("Rex", Plumb.Raiders, 35, 15);
         var alert = Dec.Database<AlertDec>.Get("AshCombatCoreTakingShelter");
@@ -107,7 +107,7 @@ public class PassTests
 
         Assert.True(Plumb.Until(() => !(bool)ModGame.Call("SeenByKnownEnemy", ann) && ann.ActiveTask is TaskWatch, 10),
             "Ann never got out of sight: " + ann.PositionWorld);
-        Assert.True(ann.PositionWorld.X < 8, "behind the wall: " + ann.PositionWorld);
+        Assert.True(ann.PositionWorld.X < 10, "behind the wall: " + ann.PositionWorld);
         Assert.True(Shelter.Hidden > 0);
         ModGame.Frames(2);
         Assert.True(alert.Displayed);
@@ -226,6 +226,7 @@ public class PassTests
 
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 15, weapon: "WLLauncher");
         var rex = ModGame.Spawn("Rex", Plumb.Raiders, 10, 15, weapon: null);   // 5 m
+        var mark = ModGame.Mark();
         ann.Combat.IsDrafted = true;
         var launcher = ann.Inventory.PrimaryWeapon;
         long held = EmptyGun.Held;
@@ -236,6 +237,9 @@ public class PassTests
         rex.Tasks.Add(new TaskMove(rex, new Vector3(25.5f, 0, 15.5f)));    // he walks off
         Assert.True(Plumb.Until(() => launcher.CurrentAmmo == 0, 20), "the rocket never went");
         Assert.True(Dist(ann, rex) >= LauncherRules.MinM, "fired at " + Dist(ann, rex) + " m");
+        Thread.Sleep(TimeSpan.FromSeconds(5.1));                             // the hooks line comes at most every 5 s of real time
+        ModGame.Seconds(1);
+        Assert.Matches("hooks: .*, answer fire: alarms .*, empty gun: dry pawns cleared to swing", ModGame.Log(mark));
     }
 
     [Fact]
