@@ -385,7 +385,7 @@ static class Program
         if (bar != null) Collect(bar);
         if (print)
             foreach (Button b in list)
-                Console.WriteLine($"  button {b.Text}: {(b.ButtonPressed ? "on" : "off")}{(b.IsVisibleInTree() ? "" : " (hidden)")}");
+                Console.WriteLine($"  button {b.Text}: {(b.ButtonPressed ? "on" : "off")}{(b.Icon == null ? ", no icon" : "")}{(b.IsVisibleInTree() ? "" : " (hidden)")}");
         return list;
     }
 

@@ -46,9 +46,12 @@ public class BehaviourTests1
             ModGame.Frames(10);
             Assert.Equal("surrendered", ModGame.Call("CoreJobOf", rex));
             Assert.Contains("Surrender: Rex (Hostile) gives up to Ann (dev)", ModGame.Log(mark));
-            ModGame.Seconds(12);
+            var at = rex.PositionWorld;
+            Assert.False(Plumb.Until(() => rex.ActiveTask != null || rex.Attack.IsAttacking || rex.PositionWorld != at, 4), "Rex fought on: " + rex.ActiveTask);
+            ModGame.Seconds(8);
             Assert.Contains("Surrender: Rex (Hostile) is freed — Max 2 m away", ModGame.Log(mark));
             Assert.Null(ModGame.Call("CoreJobOf", rex));
+            Assert.NotNull(rex.ActiveTask);                 // back to its tree
         }
         finally { ModGame.DevFile("surrenderdev", null); }
     }

@@ -157,5 +157,9 @@ public class BehaviourTests2
         SaveData.Load(save);
         ModGame.NewWorld();
         Assert.Matches("Treat wounded: \\d+ medic\\(s\\) from the save: .*Ben", ModGame.Log(mark));
+        Selection.Select(Drafted("Cid", 5, 10));          // a new world: the toggle keeps its icon
+        ModGame.Frames(2);
+        bar = GameRoot.MainNode.GetChildren().Last(n => n.Name == "ActionBar" && !n.IsQueuedForDeletion());
+        Assert.NotNull(bar.GetChildren().OfType<Button>().Single(b => b.Name == "TreatWounded").Icon);
     }
 }

@@ -245,8 +245,9 @@ public class PassTests
         var bob = ModGame.Spawn("Bob", Plumb.Player, 5, 25, rounds: 0, reserve: 0);
         var ray = ModGame.Spawn("Ray", Plumb.Raiders, 6, 26, weapon: null);
         bob.Combat.IsDrafted = true;
-        long swung = EmptyGun.Swung;
+        long found = EmptyGun.Found, swung = EmptyGun.Swung;
         Assert.True(Plumb.Until(() => Targeting.AttackOf(bob) is MeleeAttack, 2), "Bob never swung");
+        Assert.True(EmptyGun.Found > found, "the game let the dry gun swing by itself");
         Assert.True(EmptyGun.Swung > swung);
         Assert.True(Plumb.Until(() => ray.Health.HealthRatio < 1, 3), "the blow never landed");
         Assert.Equal(0, bob.Inventory.PrimaryWeapon.CurrentAmmo);

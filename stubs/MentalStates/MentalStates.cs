@@ -8,10 +8,11 @@
 //   Exit           Func<object, string, bool>: pawn, why; false when it was in no state
 // Its states are its own MentalStateDecs AshMind_<State> (Surrendered, Panicked), read through the dec
 // loader as a mod's Decs are; a game state (Fleeing) is taken by its own name. A pawn in a state keeps
-// it until the state runs out or Exit; another state is refused meanwhile. A panicked pawn spreads the
-// panic to those the near source names. The game's handler has no call that ends a state early, so
-// Exit starts a state of no length (AshMind_Calm), which ends at once. Stand-in-only entry point:
-// MentalStatesMod.Install(), as the game would load the mod.
+// it until the state runs out or Exit; another state is refused meanwhile. A surrendered pawn stands
+// still and makes no attack meanwhile (its dec's StandStill, which the game's agent obeys). A panicked
+// pawn spreads the panic to those the near source names. The game's handler has no call that ends a
+// state early, so Exit starts a state of no length (AshMind_Calm), which ends at once. Stand-in-only
+// entry point: MentalStatesMod.Install(), as the game would load the mod.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,7 +34,7 @@ namespace MentalStates
         {
             if (surface != null) return;
             global::Dec.DecLoader.LoadXml("<Decs>"
-                + "<MentalStateDec decName=\"AshMind_Surrendered\"><DurationSeconds>100000</DurationSeconds></MentalStateDec>"
+                + "<MentalStateDec decName=\"AshMind_Surrendered\"><DurationSeconds>100000</DurationSeconds><StandStill>true</StandStill></MentalStateDec>"
                 + "<MentalStateDec decName=\"AshMind_Panicked\"><DurationSeconds>3000</DurationSeconds></MentalStateDec>"
                 + "<MentalStateDec decName=\"AshMind_Calm\"><DurationSeconds>0</DurationSeconds></MentalStateDec>"
                 + "</Decs>", typeof(MentalStateDec).Assembly);

@@ -1,6 +1,7 @@
 // Stand-in for the game: an agent's mind. Tasks ordered by the player wait in Tasks and go first;
 // otherwise the agent's behaviour tree is asked, node by node, whenever the agent has no task, its
-// task ends, or RefreshActiveTask is called. The frame (GameRoot) runs the decision and the task.
+// task ends, or RefreshActiveTask is called. An agent down, or in a mental state that stands it still,
+// has no task and makes no attack. The frame (GameRoot) runs the decision and the task.
 using System.Collections.Generic;
 using Ascent.AI;
 
@@ -46,7 +47,7 @@ namespace Ascent.Entities
         /// <summary>One frame of the agent's mind: decide when needed, then work at the task.</summary>
         internal void ThinkAndAct(float dt)
         {
-            if (IsDeadOrDowned)
+            if (IsDeadOrDowned || Mental.State?.StandStill == true)
             {
                 if (activeTask != null) SetTask(null, false);
                 if (Attack.IsAttacking) Attack.AbortAttack();

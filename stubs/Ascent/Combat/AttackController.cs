@@ -1,7 +1,7 @@
 // Stand-in for the game: an agent's attacks. It tells whether a target can be attacked from where the
-// agent stands (a shot needs range, rounds and a line of sight; a blow needs the target next to it),
-// starts a ranged or melee attack, finds a target for an agent holding its ground, and runs the
-// attack under way each frame.
+// agent stands (a shot needs range, rounds and a line of sight; a blow needs the target next to it;
+// with ranged attacks allowed, a ranged weapon only shoots), starts a ranged or melee attack, finds a
+// target for an agent holding its ground, and runs the attack under way each frame.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Ascent.Engine;
@@ -30,15 +30,16 @@ namespace Ascent.Entities
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanAttackTarget(Entity target, ref Vector3 aimPoint, Weapon weapon, bool allowRanged)
-            => allowRanged && CanShoot(target, weapon, ref aimPoint) || CanStrike(target, ref aimPoint);
+            => Shoots(weapon, allowRanged) ? CanShoot(target, weapon, ref aimPoint) : CanStrike(target, ref aimPoint);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryStartAttack(Entity target, Weapon weapon, bool allowRanged)
         {
             if (target == null || owner.IsDeadOrDowned || IsAttacking && !IsFinished) return false;
             Vector3 aim = default;
-            if (allowRanged && CanShoot(target, weapon, ref aim)) activeAttack = new RangedAttack(owner, target, weapon, aim);
-            else if (CanStrike(target, ref aim)) activeAttack = new MeleeAttack(owner, target, weapon, aim);
+            bool shot = Shoots(weapon, allowRanged);
+            if (shot && CanShoot(target, weapon, ref aim)) activeAttack = new RangedAttack(owner, target, weapon, aim);
+            else if (!shot && CanStrike(target, ref aim)) activeAttack = new MeleeAttack(owner, target, weapon, aim);
             else return false;
             stalled = 0f;
             return true;
@@ -72,6 +73,9 @@ namespace Ascent.Entities
             stalled = activeAttack.Steps != steps ? 0f : stalled + dt;
             if (stalled > StallS) activeAttack = null;
         }
+
+        // With ranged attacks allowed, a ranged weapon only shoots: no blow when a shot is impossible.
+        private static bool Shoots(Weapon weapon, bool allowRanged) => allowRanged && weapon != null && weapon.WeaponDec.IsRanged;
 
         private bool CanShoot(Entity target, Weapon weapon, ref Vector3 aimPoint)
         {

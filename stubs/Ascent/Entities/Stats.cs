@@ -95,6 +95,9 @@ namespace Ascent.Entities
     {
         /// <summary>How long the state lasts, in game seconds.</summary>
         public float DurationSeconds = 6000f;
+
+        /// <summary>An agent in the state stands still and makes no attack; its tree takes it back when the state ends.</summary>
+        public bool StandStill;
     }
 
     public static class MentalStateDecOf
