@@ -338,9 +338,18 @@ static class Program
         if (t == typeof(bool)) return bool.Parse(s);
         if (t == typeof(double[])) return s.Split(',').Select(x => double.Parse(x, Inv)).ToArray();
         if (t.IsPrimitive) return Convert.ChangeType(s, t, Inv);
-        if (t == typeof(object)) return s.Contains('+') ? s.Split('+').Select(Pawn).Cast<object>().ToList() : Pawn(s);
+        if (t == typeof(object)) return s.Contains('+') ? s.Split('+').Select(Pawn).Cast<object>().ToList()
+            : (object)agents.GetValueOrDefault(s) ?? (object)groups.GetValueOrDefault(s) ?? Pawn(s);
         if (typeof(Delegate).IsAssignableFrom(t) && s == "print")
             return Make(t, a => { Console.WriteLine($"  {Clock()} {member} heard: {string.Join(", ", a.Select(Show))}"); return null; });
+        if (typeof(Delegate).IsAssignableFrom(t))
+        {
+            // NAME=ANSWER;...: a source answering those pawns, each in the delegate's return type (a spec as k:v,k:v).
+            Type r = t.GetMethod("Invoke").ReturnType;
+            var answers = s.Split(';').Select(x => x.Split('=', 2)).ToDictionary(x => x[0],
+                x => x.Length < 2 ? null : Arg(x[1].Replace(',', ';').Replace(':', '='), r, member), StringComparer.OrdinalIgnoreCase);
+            return Make(t, a => a[0] is Agent p ? answers.GetValueOrDefault(p.ShortNameOrLabel) : null);
+        }
         if (t == typeof(Dictionary<string, object>))
             return s.Split(';').Select(x => x.Split('=', 2)).ToDictionary(x => x[0], x => (object)(x.Length > 1 ? x[1] : ""));
         throw new Exception("cannot read '" + s + "' as " + t.Name);
