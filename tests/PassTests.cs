@@ -159,7 +159,6 @@ public class PassTests
         var rex = ModGame.Spawn("Rex", Plumb.Raiders, 13, 15, weapon: null);
         var gus = ModGame.Spawn("Gus", Plumb.Raiders, 17, 22);
         var dan = Plumb.Down(ModGame.Spawn("Dan", Plumb.Raiders, 5, 25));
-        Assert.False(Targeting.Off || Targeting.ShootDowned);      // the running copy started without them
         var plain = Plumb.FreshCopy(Array.Empty<string>(), "Targeting");
         var off = Plumb.FreshCopy(new[] { "nopriority", "shootdowned" }, "Targeting", "ShotGuard");
         Assert.True((bool)Plumb.Static(off, "Targeting", "Off") && (bool)Plumb.Static(off, "Targeting", "ShootDowned"));

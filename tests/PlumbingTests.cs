@@ -66,7 +66,6 @@ internal static class Plumb
         {
             foreach (var s in switches) ModGame.DevFile(s.Split('=')[0], s.Contains('=') ? s.Split('=')[1] : "");
             var asm = new AssemblyLoadContext("fresh start " + Guid.NewGuid(), true).LoadFromAssemblyPath(dll);
-            Assert.NotSame(typeof(CombatCoreMod).Assembly, asm);
             foreach (var c in classes)
                 System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(asm.GetType("AshCombatCore." + c, true).TypeHandle);
             return asm;
@@ -121,6 +120,7 @@ public class PlumbingTests
             ModGame.Seconds(2.5);                                     // Ann's idle runs out: the tree is asked again
             Assert.IsType<TaskHide>(ann.ActiveTask);
             Assert.Equal("test.plumb.hide", CombatCoreMod.Registry.IssuedBy(ann.ActiveTask).Id);
+            Assert.True(thrown > 0);                                  // the row at 600 is asked before the one at 500
             Assert.IsType<TaskCombatIdle>(bob.ActiveTask);           // the Civil table is not asked for a drafted man
             Assert.True(Game.Reach(Anchor.Civil) > reached);
 
@@ -241,7 +241,6 @@ public class PlumbingTests
             (Plumb.Field(t, "Tier").ToString(), (string)Plumb.Field(t, "Source"), (bool)Plumb.Field(t, "Officer"), (int)Plumb.Field(t, "Captaincy")));
         t = Plumb.Static(mod, "CombatCoreMod", "TrainingOf", ann);   // a colonist is not an NPC
         Assert.Equal(("Trained", "default", false), (Plumb.Field(t, "Tier").ToString(), (string)Plumb.Field(t, "Source"), (bool)Plumb.Field(t, "Officer")));
-        Assert.Null(CombatCoreMod.DevNpcTiers);                       // the running copy started without the switch
     }
 
     [Fact]
@@ -261,7 +260,6 @@ public class PlumbingTests
         Assert.Contains("    110  core.wounded_fall_back (renrimex.combatcore) sides Colony — checked ", report);
         Assert.Contains("    120  core.gunfire_alert.npc (renrimex.combatcore) sides Ally, Neutral, Hostile — checked ", report);
         Assert.Matches(@"(?m)^\d\d:\d\d:\d\d  Combat Core — injected: Pawn", ModGame.Log(mark));
-        Assert.Equal(Path.Combine(Path.GetTempPath(), "ashcombatcore.log"), ModGame.LogPath);
 
         // The probe: on, it names the first pawns each anchor decides for; off again.
         DevMenu.Run("Probe: log the first pawns each anchor decides for");

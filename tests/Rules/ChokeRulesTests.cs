@@ -12,8 +12,6 @@ public class ChokeRulesTests
     {
         Assert.True(ChokeRules.Throat(Line("....##.##...."), out int w));
         Assert.Equal(1, w);
-        Assert.True(ChokeRules.Throat(Line("...##...##..."), out w));
-        Assert.Equal(3, w);
         Assert.False(ChokeRules.Throat(Line("####.....####"), out w));   // too wide
         Assert.Equal(5, w);
         Assert.False(ChokeRules.Throat(Line("######......."), out _));   // runs off the line

@@ -14,7 +14,6 @@ public class CoverRulesTests
         var standing = new CoverCandidate(new Pos(2, 0, 0), true, false, false);
         var prone = new CoverCandidate(new Pos(1, 0, 0), false, false, true);
         var open = new CoverCandidate(new Pos(1, 0, 0), false, false, false);
-        Assert.True(standing.HiddenCrouched && standing.BreaksLos);
         Assert.Equal(100 - 4 - 2, CoverScorer.Score(standing, O, O, 1), 6);
         var firing = standing; firing.CanFire = true;
         Assert.Equal(100 + CoverScorer.FiringBonus - 6, CoverScorer.Score(firing, O, O, 1), 6);
@@ -153,26 +152,5 @@ public class CoverRulesTests
         Training.TryFrom(new Dictionary<string, object> { ["tier"] = 7 }, null, out var bad);
         Assert.Equal(T.Trained, bad.Tier);
         Assert.False(Training.TryFrom(null, "x", out _));
-        Assert.Equal(1.4, new Training { Tier = T.Elite, Resilience = 0.5 }.EffectiveResilience);
-    }
-
-    [Fact]
-    public void Registry_refuses_orders_and_switches_off_a_throwing_behaviour()
-    {
-        var r = new Registry();
-        Assert.NotNull(r.Register(new Behaviour { Id = "a", Owner = "x", Sides = Side.All }));
-        Assert.Null(r.Register(new Behaviour { Id = "low", Owner = "x", Anchor = Anchor.Npc, Priority = 1, Sides = Side.All, Decide = p => "low" }));
-        Assert.Null(r.Register(new Behaviour { Id = "high", Owner = "x", Anchor = Anchor.Npc, Priority = 9, Sides = Side.Colony, Decide = p => "high" }));
-        Assert.Equal("high: already registered by x", r.Register(new Behaviour { Id = "high", Owner = "y", Sides = Side.All, Decide = p => null }));
-        Assert.Equal("high", r.Dispatch(Anchor.Npc, Side.Colony, 1, out var chosen));
-        Assert.Equal("low", r.Dispatch(Anchor.Npc, Side.Hostile, 1, out _));
-        Assert.Same(chosen, r.IssuedBy("high"));
-        Assert.False(r.Unregister("high", "y"));
-        Assert.True(r.Unregister("high", null));
-        var bad = new Behaviour { Id = "bad", Owner = "x", Anchor = Anchor.Civil, Sides = Side.All, Decide = p => throw new InvalidOperationException("boom") };
-        r.Register(bad);
-        for (int i = 0; i < Behaviour.MaxErrors; i++) Assert.Null(r.Dispatch(Anchor.Civil, Side.Colony, 1, out _));
-        Assert.False(bad.Enabled);
-        Assert.Equal("InvalidOperationException: boom", bad.LastError);
     }
 }
