@@ -71,7 +71,7 @@ public class BehaviourTests3
         var mark = ModGame.Mark();
         ModGame.Seconds(6);
         // Ann cannot see Rex through the wall; Bob's shots put him on the side's board, and she steps to see him
-        Assert.Matches(@"Sightings: Ann steps [\d.]+ tiles to see where Rex was seen \d+s ago \(reported by Bob\)", ModGame.Log(mark));
+        Assert.Matches(@"Sightings: Ann steps [\d.]+ tiles to see where Rex was (last )?seen \d+s ago \(reported by Bob\)", ModGame.Log(mark));
     }
 
     [Fact]
