@@ -99,13 +99,10 @@ internal static class LoaderHarmony
     }
 
     /// <summary>
-    /// The same for a postfix, through <c>LoaderCopy</c>; a missing target or postfix is not
-    /// patched and the answer names which one is missing.
+    /// The same for a postfix, through <c>LoaderCopy</c>.
     /// </summary>
     internal static string Postfix(MethodBase target, MethodInfo postfix, Harmony ours, string id)
     {
-        if (target == null || postfix == null)
-            return "nothing: " + (postfix == null ? "the postfix method" : "the game method for " + postfix.DeclaringType?.Name + "." + postfix.Name) + " was not found";
         var loader = RenriMex.NativeKit.LoaderCopy.TryCreate(id);
         if (loader == null)
         {

@@ -4,12 +4,10 @@
 // by name once everything is read, then runs PostLoad on each dec in load order.
 //
 // Format: root element <Decs>; each child element names the dec's class (short name, or full name
-// with namespace) and carries decName="..."; its child elements set the dec's fields or properties
-// (case-insensitive): numbers (invariant culture), strings, booleans, enums, references to other decs
-// by decName, System.Type from a class name, lists and arrays as <li> children, and nested objects as
-// child elements (class="..." picks a subclass).
+// with namespace) and carries decName="..."; its child elements set the dec's fields
+// (case-insensitive): numbers (invariant culture), strings, references to other decs by decName, and
+// System.Type from a class name.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -56,12 +54,12 @@ namespace Dec
             return this;
         }
 
-        public DecLoader AddXml(string xml, string sourceName = "xml")
+        public DecLoader AddXml(string xml)
         {
             XDocument doc;
             try { doc = XDocument.Parse(xml); }
-            catch (Exception ex) { reporter(sourceName + ": " + ex.Message); return this; }
-            Read(doc, sourceName);
+            catch (Exception ex) { reporter("xml: " + ex.Message); return this; }
+            Read(doc, "xml");
             return this;
         }
 
@@ -111,114 +109,32 @@ namespace Dec
             }
         }
 
-        // each child element sets the field or property of that name
-        void Fill(object obj, XElement e, string where)
+        // each child element sets the field of that name
+        void Fill(Dec dec, XElement e, string where)
         {
             foreach (XElement child in e.Elements())
             {
                 string field = child.Name.LocalName;
-                MemberInfo m = FindMember(obj.GetType(), field);
-                if (m == null) { reporter($"{where}: no field '{field}' on {obj.GetType().Name}"); continue; }
-                Type type = m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
-                Action<object> set = v =>
-                {
-                    if (m is FieldInfo fi) fi.SetValue(obj, v);
-                    else ((PropertyInfo)m).SetValue(obj, v);
-                };
-                try { Parse(child, type, set, $"{where}.{field}"); }
+                FieldInfo f = dec.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.IgnoreCase);
+                if (f == null) { reporter($"{where}: no field '{field}' on {dec.GetType().Name}"); continue; }
+                try { Parse(child.Value.Trim(), f.FieldType, v => f.SetValue(dec, v), $"{where}.{field}"); }
                 catch (Exception ex) { reporter($"{where}.{field}: {ex.Message}"); }
             }
         }
 
-        // reads the element as a value of the type and hands it to set (references: once resolved)
-        void Parse(XElement e, Type type, Action<object> set, string where)
+        // reads the text as a value of the type and hands it to set (references: once resolved)
+        void Parse(string text, Type type, Action<object> set, string where)
         {
-            string text = e.HasElements ? null : e.Value.Trim();
-            Type under = Nullable.GetUnderlyingType(type);
-            if (under != null) { if (text == "") set(null); else Parse(e, under, set, where); return; }
-
-            if (type == typeof(string)) set(text ?? "");
-            else if (type == typeof(bool)) set(bool.Parse(text));
-            else if (type.IsEnum) set(Enum.Parse(type, text, true));
-            else if (type.IsPrimitive || type == typeof(decimal)) set(Convert.ChangeType(text, type, CultureInfo.InvariantCulture));
-            else if (type == typeof(Type))
-            {
-                if (text == "") { set(null); return; }
-                Type t = FindType(text);
-                if (t == null) throw new Exception("no class named " + text);
-                set(t);
-            }
-            else if (typeof(Dec).IsAssignableFrom(type))
-            {
-                if (string.IsNullOrEmpty(text)) set(null);
-                else refs.Add((type, text, set, where));
-            }
-            else if (type.IsArray || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)))
-            {
-                Type item = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
-                XElement[] lis = e.Elements("li").ToArray();
-                IList list = type.IsArray ? Array.CreateInstance(item, lis.Length) : (IList)Activator.CreateInstance(type);
-                for (int i = 0; i < lis.Length; i++)
-                {
-                    int at = i;
-                    if (!type.IsArray) list.Add(item.IsValueType ? Activator.CreateInstance(item) : null);
-                    Parse(lis[i], item, v => list[at] = v, $"{where}[{i}]");
-                }
-                set(list);
-            }
-            else if (!type.IsPrimitive)
-            {
-                // a nested object: class="..." picks a subclass, child elements set its fields
-                Type made = type;
-                string cls = (string)e.Attribute("class");
-                if (cls != null && (made = FindType(cls)) == null) throw new Exception("no class named " + cls);
-                if (!type.IsAssignableFrom(made)) throw new Exception($"{cls} is not a {type.Name}");
-                if (!e.HasElements && text != "") throw new Exception($"cannot read '{text}' as {type.Name}");
-                object o = Activator.CreateInstance(made, true);
-                Fill(o, e, where);
-                set(o);
-            }
+            if (type == typeof(string)) set(text);
+            else if (type.IsPrimitive) set(Convert.ChangeType(text, type, CultureInfo.InvariantCulture));
+            else if (type == typeof(Type)) set(FindType(text) ?? throw new Exception("no class named " + text));
+            else if (typeof(Dec).IsAssignableFrom(type)) refs.Add((type, text, set, where));
+            else throw new Exception("cannot read a " + type.Name);
         }
 
-        static MemberInfo FindMember(Type type, string name)
-        {
-            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            for (Type t = type; t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetFields(all).FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
-                if (f != null) return f;
-                PropertyInfo p = t.GetProperties(all).FirstOrDefault(x => x.CanWrite && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
-                if (p != null) return p;
-            }
-            return null;
-        }
-
-        // a class by full name, or by short name when one class has it; the given assemblies first
-        Type FindType(string name)
-        {
-            if (typeCache.TryGetValue(name, out Type cached)) return cached;
-            Type found = null;
-            index ??= new[] { Index(assemblies), Index(AppDomain.CurrentDomain.GetAssemblies()) };
-            foreach (ILookup<string, Type> tier in index)
-            {
-                Type[] hits = tier[name].Distinct().ToArray();
-                if (hits.Length == 0) continue;
-                Type exact = hits.FirstOrDefault(t => t.FullName == name || t.FullName.Replace('+', '.') == name);
-                if (exact == null && hits.Length > 1)
-                    reporter($"class name '{name}' is ambiguous: {string.Join(", ", hits.Select(t => t.FullName))}; taking the first");
-                found = exact ?? hits[0];
-                break;
-            }
-            return typeCache[name] = found;
-        }
-
-        ILookup<string, Type>[] index;
-
-        // each class under its short name and its full name (nested classes with '.' too)
-        static ILookup<string, Type> Index(IEnumerable<Assembly> from) =>
-            from.SelectMany(TypesOf).Where(t => t.FullName != null)
-                .SelectMany(t => new[] { (t.Name, t), (t.FullName, t), (t.FullName.Replace('+', '.'), t) })
-                .ToLookup(x => x.Item1, x => x.t);
+        // a class by full name or short name; the given assemblies first
+        Type FindType(string name) => typeCache.TryGetValue(name, out Type t) ? t : typeCache[name] =
+            assemblies.Concat(AppDomain.CurrentDomain.GetAssemblies()).SelectMany(TypesOf).FirstOrDefault(x => x.FullName == name || x.Name == name);
 
         static IEnumerable<Type> TypesOf(Assembly a)
         {

@@ -54,6 +54,5 @@ namespace Godot
     public class Button : BaseButton
     {
         public string Text { get; set; } = "";
-        public Texture2D Icon { get; set; }
     }
 }

@@ -53,9 +53,7 @@ namespace Godot
         public Vector3 To { get; set; }
         public uint CollisionMask { get; set; } = uint.MaxValue;
         public Collections.Array<Rid> Exclude { get; set; } = new Collections.Array<Rid>();
-        public bool CollideWithBodies { get; set; } = true;
         public bool CollideWithAreas { get; set; }
-        public bool HitFromInside { get; set; }
 
         public static PhysicsRayQueryParameters3D Create(Vector3 from, Vector3 to, uint collisionMask = uint.MaxValue,
             Collections.Array<Rid> exclude = null) =>
@@ -71,38 +69,32 @@ namespace Godot
 
         /// <summary>
         /// The nearest registered box the segment From..To enters, skipping excluded Rids and boxes
-        /// off the mask: "position", "normal", "collider", "collider_id" and "rid"; empty when
-        /// nothing is hit. A segment starting inside a box hits it only with HitFromInside.
+        /// off the mask: "position" and "collider"; empty when nothing is hit. A segment starting
+        /// inside a box does not hit it.
         /// </summary>
         public Collections.Dictionary IntersectRay(PhysicsRayQueryParameters3D query)
         {
             var result = new Collections.Dictionary();
-            if (!query.CollideWithBodies) return result;   // the registered boxes are bodies
             World3D.Box best = null;
             float bestT = float.MaxValue;
-            Vector3 bestNormal = Vector3.Zero;
             foreach (World3D.Box b in world.boxes)
             {
                 if ((b.Layer & query.CollisionMask) == 0 || query.Exclude.Contains(b.Rid)) continue;
-                float? t = Entry(b.Aabb, query.From, query.To, out Vector3 normal);
-                if (t == null || (t == 0f && !query.HitFromInside) || t >= bestT) continue;
-                best = b; bestT = t.Value; bestNormal = normal;
+                float? t = Entry(b.Aabb, query.From, query.To);
+                if (t == null || t == 0f || t >= bestT) continue;
+                best = b; bestT = t.Value;
             }
             if (best == null) return result;
             result["position"] = query.From.Lerp(query.To, bestT);
-            result["normal"] = bestNormal;
             result["collider"] = best.Collider;
-            result["collider_id"] = (long)best.Rid.Id;
-            result["rid"] = best.Rid;
             return result;
         }
 
         // slab test: the fraction (0..1) of the way where the segment enters the box, 0 when it
-        // starts inside, null when it misses; normal is the face entered
-        static float? Entry(Aabb box, Vector3 from, Vector3 to, out Vector3 normal)
+        // starts inside, null when it misses
+        static float? Entry(Aabb box, Vector3 from, Vector3 to)
         {
             float tmin = 0f, tmax = 1f;
-            normal = Vector3.Zero;
             Vector3 d = to - from, lo = box.Position, hi = box.End;
             for (int i = 0; i < 3; i++)
             {
@@ -112,9 +104,8 @@ namespace Godot
                     continue;
                 }
                 float t1 = (lo[i] - from[i]) / d[i], t2 = (hi[i] - from[i]) / d[i];
-                float side = -1f;
-                if (t1 > t2) { (t1, t2) = (t2, t1); side = 1f; }
-                if (t1 > tmin) { tmin = t1; normal = Vector3.Zero; normal[i] = side; }
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > tmin) tmin = t1;
                 if (t2 < tmax) tmax = t2;
                 if (tmin > tmax) return null;
             }

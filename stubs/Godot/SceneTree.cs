@@ -1,5 +1,5 @@
 // Stand-in for Godot's object and scene tree core (GodotSharp GodotObject, Node, Node3D, MainLoop,
-// SceneTree, Viewport, Window, SubViewport, Engine, Time, GD, ProjectSettings, Error). No engine runs
+// SceneTree, Viewport, Window, Engine, Time, GD, ProjectSettings, Error). No engine runs
 // here: the SceneTree is the main loop, and one RunFrame() call is one frame of fixed length, so the
 // frame count and the tick clock advance by the frame, never by the wall clock (runs repeat exactly).
 using System;
@@ -30,14 +30,11 @@ namespace Godot
         Node parent;
         readonly List<Node> children = new List<Node>();
         SceneTree tree;
-        bool readied, queued;
+        bool queued;
 
         public Node() { Name = GetType().Name; }
 
-        public virtual void _EnterTree() { }
-        public virtual void _Ready() { }
         public virtual void _Process(double delta) { }
-        public virtual void _ExitTree() { }
 
         public void AddChild(Node node)
         {
@@ -46,13 +43,13 @@ namespace Godot
             if (!IsInstanceValid(node)) throw new ObjectDisposedException(node.Name);
             node.parent = this;
             children.Add(node);
-            if (tree != null) { node.Enter(tree); node.Ready(); }
+            if (tree != null) node.SetTree(tree);
         }
 
         public void RemoveChild(Node node)
         {
             if (node == null || node.parent != this) throw new InvalidOperationException("not a child of " + Name);
-            if (tree != null) node.Exit();
+            if (tree != null) node.SetTree(null);
             children.Remove(node);
             node.parent = null;
         }
@@ -89,25 +86,11 @@ namespace Godot
             base.Free();
         }
 
-        void Enter(SceneTree t)
+        // the node and all under it enter the tree (or leave it, with null)
+        internal void SetTree(SceneTree t)
         {
             tree = t;
-            _EnterTree();
-            foreach (Node c in children.ToArray()) c.Enter(t);
-        }
-
-        // children are ready before their parent, and each node only once
-        void Ready()
-        {
-            foreach (Node c in children.ToArray()) c.Ready();
-            if (!readied) { readied = true; _Ready(); }
-        }
-
-        void Exit()
-        {
-            for (int i = children.Count - 1; i >= 0; i--) children[i].Exit();
-            _ExitTree();
-            tree = null;
+            foreach (Node c in children) c.SetTree(t);
         }
 
         internal void Collect(List<Node> into)
@@ -115,8 +98,6 @@ namespace Godot
             into.Add(this);
             foreach (Node c in children) c.Collect(into);
         }
-
-        internal void EnterAsRoot(SceneTree t) { Enter(t); Ready(); }
     }
 
     public class Node3D : Node
@@ -138,14 +119,10 @@ namespace Godot
             set => Transform = ParentGlobal.AffineInverse() * value;
         }
 
-        public Vector3 GlobalPosition
-        {
-            get => GlobalTransform.Origin;
-            set => GlobalTransform = new Transform3D(GlobalTransform.Basis, value);
-        }
+        public Vector3 GlobalPosition => GlobalTransform.Origin;
 
         /// <summary>The 3D world of this node's viewport; null outside the tree, as in Godot.</summary>
-        public World3D GetWorld3D() => GetViewport()?.FindWorld3D();
+        public World3D GetWorld3D() => GetViewport()?.World3D;
     }
 
     public class MainLoop : GodotObject { }
@@ -166,7 +143,7 @@ namespace Godot
         public SceneTree()
         {
             Root = new Window { Name = "root", World3D = new World3D() };
-            Root.EnterAsRoot(this);
+            Root.SetTree(this);
         }
 
         /// <summary>
@@ -201,10 +178,8 @@ namespace Godot
 
     public abstract class Viewport : Node
     {
-        /// <summary>This viewport's own 3D world; when null, the world of the viewport above it.</summary>
+        /// <summary>This viewport's 3D world.</summary>
         public World3D World3D { get; set; }
-
-        public World3D FindWorld3D() => World3D ?? GetParent()?.GetViewport()?.FindWorld3D();
 
         internal abstract Vector2I PixelSize { get; }
 
@@ -214,13 +189,7 @@ namespace Godot
 
     public class Window : Viewport
     {
-        public Vector2I Size { get; set; } = new Vector2I(1152, 648);
-        internal override Vector2I PixelSize => Size;
-    }
-
-    public class SubViewport : Viewport
-    {
-        public Vector2I Size { get; set; } = new Vector2I(512, 512);
+        public Vector2I Size { get; } = new Vector2I(1152, 648);
         internal override Vector2I PixelSize => Size;
     }
 
@@ -243,11 +212,11 @@ namespace Godot
 
     public static class ProjectSettings
     {
-        /// <summary>Stand-in only: the folder that res:// names (the game's own files); the program's folder unless set.</summary>
-        public static string ResourceRoot { get; set; } = AppContext.BaseDirectory;
+        /// <summary>Stand-in only: the folder that res:// names (the game's own files); the program's folder.</summary>
+        public static string ResourceRoot { get; } = AppContext.BaseDirectory;
 
-        /// <summary>Stand-in only: the folder that user:// names; a folder in the temp folder unless set.</summary>
-        public static string UserRoot { get; set; } = Path.Combine(Path.GetTempPath(), "godot-user");
+        /// <summary>Stand-in only: the folder that user:// names; a folder in the temp folder.</summary>
+        public static string UserRoot { get; } = Path.Combine(Path.GetTempPath(), "godot-user");
 
         /// <summary>res:// and user:// paths to file-system paths; other paths as given.</summary>
         public static string GlobalizePath(string path)

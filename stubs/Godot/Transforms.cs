@@ -5,7 +5,7 @@ using System;
 
 namespace Godot
 {
-    public enum EulerOrder { Xyz, Xzy, Yxz, Yzx, Zxy }
+    public enum EulerOrder { Yxz = 2 }
 
     public struct Quaternion : IEquatable<Quaternion>
     {
@@ -96,13 +96,12 @@ namespace Godot
 
         public static Basis Identity => new Basis(1, 0, 0, 0, 1, 0, 0, 0, 1);
 
-        public Vector3 X { readonly get => Column(0); set => SetColumn(0, value); }
-        public Vector3 Y { readonly get => Column(1); set => SetColumn(1, value); }
-        public Vector3 Z { readonly get => Column(2); set => SetColumn(2, value); }
+        public readonly Vector3 X => Column(0);
+        public readonly Vector3 Y => Column(1);
+        public readonly Vector3 Z => Column(2);
 
         readonly float M(int r, int c) => r == 0 ? Row0[c] : r == 1 ? Row1[c] : Row2[c];
         readonly Vector3 Column(int c) => new Vector3(Row0[c], Row1[c], Row2[c]);
-        void SetColumn(int c, Vector3 v) { Row0[c] = v.X; Row1[c] = v.Y; Row2[c] = v.Z; }
 
         public readonly Vector3 Scale
         {
@@ -114,7 +113,7 @@ namespace Godot
             }
         }
 
-        /// <summary>Rotation from Euler angles (radians); the order names the matrix product left to right, YXZ by default.</summary>
+        /// <summary>Rotation from Euler angles (radians), in the order YXZ (the matrix product left to right).</summary>
         public static Basis FromEuler(Vector3 euler, EulerOrder order = EulerOrder.Yxz)
         {
             float c = MathF.Cos(euler.X), s = MathF.Sin(euler.X);
@@ -123,15 +122,7 @@ namespace Godot
             var y = new Basis(c, 0, s, 0, 1, 0, -s, 0, c);
             c = MathF.Cos(euler.Z); s = MathF.Sin(euler.Z);
             var z = new Basis(c, -s, 0, s, c, 0, 0, 0, 1);
-            switch (order)
-            {
-                case EulerOrder.Xyz: return x * (y * z);
-                case EulerOrder.Xzy: return x * (z * y);
-                case EulerOrder.Yxz: return y * (x * z);
-                case EulerOrder.Yzx: return y * (z * x);
-                case EulerOrder.Zxy: return z * (x * y);
-                default: return z * (y * x);
-            }
+            return y * (x * z);
         }
 
         public static Basis FromScale(Vector3 scale) => new Basis(scale.X, 0, 0, 0, scale.Y, 0, 0, 0, scale.Z);
@@ -251,7 +242,7 @@ namespace Godot
 
         public Aabb(Vector3 position, Vector3 size) { Position = position; Size = size; }
 
-        public Vector3 End { readonly get => Position + Size; set => Size = value - Position; }
+        public readonly Vector3 End => Position + Size;
 
         public static bool operator ==(Aabb a, Aabb b) => a.Position == b.Position && a.Size == b.Size;
         public static bool operator !=(Aabb a, Aabb b) => !(a == b);

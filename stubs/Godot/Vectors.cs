@@ -16,11 +16,7 @@ namespace Godot
         public static Vector3 Up => new Vector3(0, 1, 0);
         public static Vector3 Back => new Vector3(0, 0, 1);
 
-        public float this[int i]
-        {
-            readonly get => i == 0 ? X : i == 1 ? Y : i == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(i));
-            set { if (i == 0) X = value; else if (i == 1) Y = value; else if (i == 2) Z = value; else throw new ArgumentOutOfRangeException(nameof(i)); }
-        }
+        public readonly float this[int i] => i == 0 ? X : i == 1 ? Y : i == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(i));
 
         public readonly float LengthSquared() => X * X + Y * Y + Z * Z;
         public readonly float Length() => MathF.Sqrt(LengthSquared());

@@ -11,7 +11,6 @@ namespace Ascent.Entities
         private Task activeTask;
         private bool activeIsOrder;
         private AttackController attack;
-        private BehaviorTreeDec behaviorTree;
 
         /// <summary>The task the agent works at now.</summary>
         public Task ActiveTask => activeTask;
@@ -20,12 +19,8 @@ namespace Ascent.Entities
         /// the behaviour tree offers, and clearing the list drops the order being worked at.</summary>
         public List<Task> Tasks { get; } = new List<Task>();
 
-        /// <summary>How the agent decides what to do: the game's pawn tree unless set otherwise.</summary>
-        public BehaviorTreeDec BehaviorTree
-        {
-            get => behaviorTree ?? global::Dec.Database<BehaviorTreeDec>.Get("Pawn");
-            set => behaviorTree = value;
-        }
+        /// <summary>How the agent decides what to do: the game's pawn tree.</summary>
+        public BehaviorTreeDec BehaviorTree => global::Dec.Database<BehaviorTreeDec>.Get("Pawn");
 
         public AttackController Attack => attack ??= new AttackController(this);
 

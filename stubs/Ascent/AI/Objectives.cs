@@ -74,16 +74,13 @@ namespace Ascent.AI
 
     public class Objective_VisitBase : Objective
     {
-        /// <summary>When the visit began.</summary>
-        public readonly System.TimeSpan Arrived;
-
         /// <summary>Where the group leaves the map, once leaving.</summary>
         public Vector3I LeavePoint;
 
         /// <summary>Whether the group walks off (true) or runs.</summary>
         public bool Walk = true;
 
-        public Objective_VisitBase(AabbI bounds, System.TimeSpan arrived) : base(bounds) { Arrived = arrived; }
+        public Objective_VisitBase(AabbI bounds, System.TimeSpan arrived) : base(bounds) { }
 
         internal override Task TaskFor(Agent a, AgentGroup g)
         {

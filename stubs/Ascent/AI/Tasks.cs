@@ -54,24 +54,16 @@ namespace Ascent.AI
         protected override IEnumerable<Toil> MakeToils()
         {
             yield return new ToilMoveToContact(target, AllowRangedAttacks);
-            yield return new ToilFight(target, AllowRangedAttacks, false);
+            yield return new ToilFight(target, AllowRangedAttacks);
         }
 
         public override string InfoReadoutString => "fighting " + (target as Agent)?.ShortNameOrLabel;
     }
 
-    /// <summary>Goes up to a downed agent and kills it.</summary>
-    public class TaskExecute : Task
+    /// <summary>Goes up to a downed agent and kills it; the stand-in never gives it (the mod only tests a task's type against it).</summary>
+    public abstract class TaskExecute : Task
     {
-        private readonly Agent target;
-
-        public TaskExecute(Agent agent, Agent target) : base(agent) { this.target = target; }
-
-        protected override IEnumerable<Toil> MakeToils()
-        {
-            yield return new ToilMoveToContact(target, true);
-            yield return new ToilFight(target, true, true);
-        }
+        private TaskExecute() : base(null) { }
     }
 
     /// <summary>A drafted agent holding its spot, fighting what comes into reach.</summary>
@@ -123,15 +115,10 @@ namespace Ascent.AI
         }
     }
 
-    /// <summary>Lies down and sleeps where it is until given something else.</summary>
-    public class TaskSleep : Task
+    /// <summary>Lies down and sleeps where it is; the stand-in never gives it (the mod only tests a task's type against it).</summary>
+    public abstract class TaskSleep : Task
     {
-        public TaskSleep(Agent agent) : base(agent) { }
-
-        protected override IEnumerable<Toil> MakeToils()
-        {
-            yield return new ToilWait(float.MaxValue, null, false) { RequiredPosture = PostureTypeOf.Prone };
-        }
+        private TaskSleep() : base(null) { }
     }
 
     /// <summary>Runs from a threat to a reachable spot some distance away from it.</summary>

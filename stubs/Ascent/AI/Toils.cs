@@ -94,19 +94,18 @@ namespace Ascent.AI
         protected internal override string Describe() => "closing in on " + (AttackTarget as Agent)?.ShortNameOrLabel;
     }
 
-    /// <summary>Attacks its target until the target falls (or dies, when executing), or cannot be
-    /// attacked from here for a while.</summary>
+    /// <summary>Attacks its target until the target falls, or cannot be attacked from here for a while.</summary>
     public class ToilFight : Toil
     {
-        private readonly bool allowRanged, untilDead;
+        private readonly bool allowRanged;
         private float outOfReach;
 
-        public ToilFight(Entity target, bool allowRanged, bool untilDead) { AttackTarget = target; this.allowRanged = allowRanged; this.untilDead = untilDead; }
+        public ToilFight(Entity target, bool allowRanged) { AttackTarget = target; this.allowRanged = allowRanged; }
 
         protected internal override bool Tick(float dt)
         {
             Agent foe = AttackTarget as Agent;
-            if (AttackTarget == null || !AttackTarget.IsSpawned || foe != null && (untilDead ? foe.Health.IsDead : foe.IsDeadOrDowned)) return true;
+            if (AttackTarget == null || !AttackTarget.IsSpawned || foe != null && foe.IsDeadOrDowned) return true;
             Moves.Face(agent, AttackTarget.PositionWorld);
             AttackController c = agent.Attack;
             if (c.IsAttacking && !c.IsFinished) { outOfReach = 0f; return false; }

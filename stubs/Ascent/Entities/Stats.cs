@@ -59,7 +59,7 @@ namespace Ascent.Entities
     /// <summary>How content the agent is, 0 (miserable) to 1 (happy); a happy worker works faster.</summary>
     public class Mood
     {
-        public float Level { get; set; } = 0.5f;
+        public float Level { get; } = 0.5f;
 
         public float WorkSpeedModifier => 0.75f + 0.5f * Level;
     }
@@ -71,20 +71,14 @@ namespace Ascent.Entities
     }
 
     /// <summary>A need, 1 (met) to 0, falling by a share a game day; low under a quarter. Nothing eats here,
-    /// so it only falls, from where a set-up puts it.</summary>
+    /// so it only falls, from full at the game clock's start.</summary>
     public class Need
     {
         private readonly float fallPerDay;
-        private float level = 1f;
-        private double setAt;
 
         public Need(float fallPerDay) { this.fallPerDay = fallPerDay; }
 
-        public float Level
-        {
-            get => Math.Max(0f, level - fallPerDay * (float)((Now() - setAt) / 86400.0));
-            set { level = Math.Clamp(value, 0f, 1f); setAt = Now(); }
-        }
+        public float Level => Math.Max(0f, 1f - fallPerDay * (float)(Now() / 86400.0));
 
         public bool IsLow => Level < 0.25f;
 

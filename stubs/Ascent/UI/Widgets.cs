@@ -16,7 +16,7 @@ namespace Ascent.UI
         public static Button MakeToggleActionButton(string name, Texture2D icon, Node parent, Action<bool> onToggle,
             string label, Key hotkey, Func<bool> isOn)
         {
-            var b = new Button { Name = name, Text = label ?? name, Icon = icon, ToggleMode = true };
+            var b = new Button { Name = name, Text = label ?? name, ToggleMode = true };
             Action<bool> pressed = on => onToggle(on);
             // The state shown follows isOn without calling back, as a pressed state set without its signal.
             void Show()

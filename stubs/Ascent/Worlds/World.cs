@@ -67,7 +67,7 @@ namespace Ascent.Worlds
         public TimeSpan CurrentTime => TimeSpan.FromSeconds(seconds);
 
         /// <summary>The player's game speed (1 = normal, 0 = paused); the frame scales its step by it.</summary>
-        public float TimeScale { get; set; } = 1f;
+        public float TimeScale { get; } = 1f;
 
         public void Advance(double gameSeconds) => seconds += gameSeconds;
 
@@ -77,16 +77,16 @@ namespace Ascent.Worlds
     /// <summary>Expeditions away from the home map; the one under way, if any.</summary>
     public class ExpeditionManager
     {
-        public Expedition Current { get; set; }
+        public Expedition Current { get; }
     }
 
     public class Expedition
     {
-        public ExpeditionDestination Destination { get; set; }
+        public ExpeditionDestination Destination { get; }
     }
 
     public class ExpeditionDestination
     {
-        public Map ExpeditionMap { get; set; }
+        public Map ExpeditionMap { get; }
     }
 }
