@@ -166,7 +166,7 @@ internal static class Peek
     {
         var here = a.PositionWorld;
         foreach (var side in new[] { -1.0, 1.0 })
-            if (Fight.SeenAt(a, new List<Agent> { t }, Aside(here, t.PositionWorld, side * m), posture)) return Aside(here, t.PositionWorld, side * m);
+            if (Aside(here, t.PositionWorld, side * m) is var at && Fight.SeenAt(a, new List<Agent> { t }, at, posture)) return at;
         return null;
     }
 
