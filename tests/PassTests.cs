@@ -238,7 +238,7 @@ public class PassTests
         Assert.True(Dist(ann, rex) >= LauncherRules.MinM, "fired at " + Dist(ann, rex) + " m");
         Thread.Sleep(TimeSpan.FromSeconds(5.1));                             // the hooks line comes at most every 5 s of real time
         ModGame.Seconds(1);
-        Assert.Matches("hooks: .*, answer fire: alarms .*, empty gun: dry pawns cleared to swing", ModGame.Log(mark));
+        Assert.Matches("hooks: .*, answer fire: alarms .*, empty gun: dry pawns cleared to swing .*, bleed halt: knelt .*, stance: colony ", ModGame.Log(mark));
     }
 
     [Fact]
