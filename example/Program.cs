@@ -159,6 +159,7 @@ static class Program
             {
                 Agent a = Pawn(w[1]);
                 a.Combat.IsDrafted = w.Length < 3 || w[2] != "off";
+                if (!a.Combat.IsDrafted) a.Combat.AttackTarget = null;
                 a.RefreshActiveTask();
                 break;
             }
@@ -173,6 +174,7 @@ static class Program
             case "move":
             {
                 Agent a = Pawn(w[1]);
+                a.Combat.AttackTarget = null;
                 a.Tasks.Clear();
                 a.Tasks.Add(new TaskMove(a, new Vector3I(Int(w, 2), 0, Int(w, 3)).ToWorldSpace(), moveExactTile: true));
                 a.RefreshActiveTask();

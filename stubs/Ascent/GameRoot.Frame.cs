@@ -1,8 +1,8 @@
 // Stand-in for the game: the world's frame, run by the game's root node once per frame of the engine.
 // In order: the clock (100 game seconds to a second of frames), what each group's members see, each
-// agent's posture, decision and task, its attack, the rounds in flight, health (bleeding, falling,
-// dying), the drawing pass (rig renderers and animation trees), the spatial controls, the selected
-// human's action buttons, and the alerts.
+// agent's attack order (dropped once its target is dead or gone), posture, decision and task, its
+// attack, the rounds in flight, health (bleeding, falling, dying), the drawing pass (rig renderers and
+// animation trees), the spatial controls, the selected human's action buttons, and the alerts.
 using System.Linq;
 using Ascent.Entities;
 using Ascent.Maps;
@@ -46,6 +46,7 @@ namespace Ascent.Engine
             var agents = map.GetSpawnedEntities<Agent>().ToList();
             foreach (Agent a in agents)
             {
+                if (a.Combat.AttackTarget is Entity t && (!t.IsSpawned || t is Agent { Health.IsDead: true })) a.Combat.AttackTarget = null;
                 a.Posture.Tick(dt, a.ActiveTask?.CurrentToil?.RequiredPosture ?? a.Combat.DesiredPosture);
                 a.ThinkAndAct(dt);
                 a.Attack.Tick(dt);

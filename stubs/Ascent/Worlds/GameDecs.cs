@@ -34,7 +34,7 @@ namespace Ascent.Worlds
             var medical = Add(new SkillDec { DecName = "Medical" });
             var shooting = Add(new SkillDec { DecName = "Shooting" });
             Add(new StatDec { DecName = "MoveSpeed", BaseValue = 1f, ScalesWithHealth = true });
-            Add(new StatDec { DecName = "RotationSpeed", BaseValue = 2f });
+            Add(new StatDec { DecName = "RotationSpeed", BaseValue = 30f });
             Add(new StatDec { DecName = "GlobalWorkSpeed", BaseValue = 1f, ScalesWithHealth = true });
             Add(new StatDec { DecName = "TreatmentQuality", BaseValue = 0.3f, Skill = medical, PerSkillLevel = 0.05f, ScalesWithHealth = true });
             Add(new StatDec { DecName = "RecoilControl", BaseValue = 1f, Skill = shooting, PerSkillLevel = 0.1f });
