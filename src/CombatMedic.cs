@@ -897,8 +897,8 @@ internal static class CombatMedic
             if (a.Group is not null && t is not null)
             {
                 NpcHandoff.Set(a, t);
-                a.RefreshActiveTask();
-                NpcHandoff.Clear(a);
+                try { a.RefreshActiveTask(); }
+                finally { NpcHandoff.Clear(a); }
             }
             // A colonist idle, on a repositioning core's task, or on the task we replaced
             // gets his task refreshed.

@@ -212,6 +212,7 @@ namespace AshCombatCore
                 // Runs once per process frame per pair, on whichever of the two renderers updates
                 // first.
                 Advance(pair);
+                if (!By.ContainsKey(a)) return;    // Advance let the pair go: Finish put the game's transform back
                 if (!(SkeletonF.GetValue(__instance) is Skeleton3D skel) || !(RenderNodeF.GetValue(__instance) is Node3D rn)) return;
                 bool thisIsDragger = (a == pair.Dragger);
                 // SmoothStep eases the linear weight: W 0.25 gives about 0.156, W 0.5 gives 0.5, W

@@ -60,10 +60,10 @@ namespace AshCombatCore {
         /// </summary>
         private static bool _warned;
         /// <summary>
-        /// Time of the previous Drawn call in microseconds, shared by all renderers; it starts at
-        /// 0, so the first dt hits the cap.
+        /// Time of each posed medic's previous Drawn call in microseconds; a medic without one
+        /// counts from 0, so his first dt hits the cap.
         /// </summary>
-        private static ulong _usec;
+        private static readonly Dictionary<Agent, ulong> Usec = new Dictionary<Agent, ulong>();
 
         internal static void Install() {
             try {
@@ -184,6 +184,7 @@ namespace AshCombatCore {
                 // agent's own rotation and position happens once.
                 if (patient == null || Type(d) == null) {          // done or broken off
                     if (Facing.Remove(d)) {
+                        Usec.Remove(d);
                         rig.GlobalTransform = new Transform3D(
                             Basis.FromEuler(d.Rotation, EulerOrder.Yxz), d.PositionWorld);
                     }
@@ -194,11 +195,11 @@ namespace AshCombatCore {
 
                 // turn toward the patient's body, and step toward the spot beside it
                 ulong now = Time.GetTicksUsec();
-                // dt is capped at 0.1 s: the first call, with _usec 0, blends 1-exp(-0.1/0.22) ≈
+                // dt is capped at 0.1 s: a medic's first call, from 0, blends 1-exp(-0.1/0.22) ≈
                 // 0.37 of the way, while at 60 fps each frame covers about 7% of the remaining
                 // angle.
-                float dt = Mathf.Min(0.1f, (float) (now - _usec) / 1e6f);
-                _usec = now;
+                float dt = Mathf.Min(0.1f, (float) (now - Usec.GetValueOrDefault(d)) / 1e6f);
+                Usec[d] = now;
                 // A medic without an entry starts from the agent's own yaw, so the turn begins
                 // where the game left them.
                 float wasF = Facing.TryGetValue(d, out float f) ? f : d.Rotation.Y;

@@ -205,4 +205,20 @@ public class BehaviourTests2
         Assert.Equal("AshMed_ToolBandage", rig.Attachments.DisplayTool?.DecName);
         Assert.True(ben.PositionWorld.DistanceTo(dan.PositionWorld) < 0.9f, "Ben stepped in beside Dan: " + ben.PositionWorld);
     }
+
+    [Fact]
+    public void Two_medics_at_work_at_once_both_turn_to_their_patients()
+    {
+        ModGame.NewWorld(40, 24);
+        var medics = new[] { Drafted("Ben", 9, 6, medicine: 5, skill: 3), Drafted("Cid", 9, 16, medicine: 5, skill: 3) };
+        foreach (var m in medics) ModGame.Call("SetTreatWounded", m, true);
+        foreach (var patient in new[] { Drafted("Dan", 10, 6, skill: 2), Drafted("Eve", 10, 16, skill: 2) })   // a tile east; the medics face north
+            Plumb.Hurt(Plumb.Hurt(patient, 20, "Torso", "Ballistic"), 20, "LeftArm", "Ballistic");
+        ModGame.Seconds(3);
+        foreach (var m in medics)
+        {
+            var rig = (RigNode)typeof(RigRenderer).GetField("RenderNode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m.Renderer);
+            Assert.True(rig.GlobalTransform.Basis.Z.DistanceTo(new Basis(Vector3.Up, -Mathf.Pi / 2).Z) < 0.1f, m.ShortNameOrLabel + " faces east: " + rig.GlobalTransform.Basis);
+        }
+    }
 }
