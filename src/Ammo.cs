@@ -173,7 +173,7 @@ namespace AshCombatCore
                     var lastShot = LastAttacking.TryGetValue(a, out var la) ? clock - la : double.PositiveInfinity;
                     bool reloadingNow = false;
                     try { reloadingNow = a.Posture != null && a.Posture.IsManualReloading; } catch { }
-                    if (!reloadingNow && !Peek.IsUp(a)
+                    if (!reloadingNow && a.Posture != null && !Peek.IsUp(a)
                         && AmmoRules.ReloadsEarly(tier, g.Rounds, g.Magazine, g.Reserve, lastShot,
                             Fight.RecentlyUnderFire(a)))
                     {
@@ -478,7 +478,7 @@ namespace AshCombatCore
                             i.ItemDec == dec
                             && (!npc || i.IsSpawned)
                             && !ReservationManager.IsReservedBySomeoneElse(i, a) && !ClaimedByOther(i, a, clock)
-                            && Safe(i.PositionWorld)),
+                            && i.PositionWorld.DistanceTo(a.PositionWorld) <= reach && Safe(i.PositionWorld)),
                         a.PositionWorld, reach,
                         i => a.PathFinder.IsPathReachable(i.PositionWorld, Pathfinder.PathEndBehavior.Enter));
             }

@@ -188,7 +188,7 @@ internal static class Choke {
             CoverDowned.Has(a) || Drag.Has(a) || Escort.Has(a) || Search.Has(a))
             return "on another job";
         var weapon = a.Inventory?.PrimaryWeapon;
-        if (weapon != null && !weapon.WeaponDec.IsRanged)
+        if (weapon == null || !weapon.WeaponDec.IsRanged)
             return "no gun (a blade holds the door from beside it, not v1)";
         return null;
     }

@@ -188,9 +188,10 @@ internal static class CoverDowned
             double dHit = PlanarM(a.PositionWorld, g.Friend.PositionWorld);
             // With no move of his own, a guard that has the friend in an enemy's line shifts to
             // their side, at most every three seconds; one that has drifted from the friend goes back.
+            // A pinned guard makes no move.
             bool hit = g.Move == null && now - g.LastShift > 3 && FriendInLine(a, g.Friend);
             if (hit) g.LastShift = now;
-            if (hit || CoverDownedRules.Drifted(dHit))
+            if ((hit || CoverDownedRules.Drifted(dHit)) && NotReady(a, out _) == null)
             {
                 var mv = MoveTo(a, g);
                 if (mv != null) return mv;
@@ -344,9 +345,9 @@ internal static class CoverDowned
         if (walking) return;   // Still walking to the stand.
         if (g.Move != null && g.Move.HasStarted) g.Move = null;
         // Move when the guard has drifted from the friend, or when the friend is in an enemy's
-        // line (at most every three seconds).
+        // line (at most every three seconds), unless he is pinned.
         bool goIn = clock - g.LastShift > 3 && FriendInLine(a, d);
-        if (!CoverDownedRules.Drifted(dFriend) && !goIn) return;
+        if (why != null || (!CoverDownedRules.Drifted(dFriend) && !goIn)) return;
         // Only a man idle, holding, or fighting is moved.
         if (IsColonist(a) ? cur == null || cur is AI.TaskCombatIdle
                           : cur == null || NpcPosture.IsHeld(a) || cur is AI.TaskFight || cur is AI.TaskCombatIdle)
@@ -369,8 +370,8 @@ internal static class CoverDowned
             if (w == null || !w.WeaponDec.IsRanged || w.RequiresReload || Ammo.Reloading(a)) return;
             if (Menace(a, w) is not Agent e || Targeting.TargetOf(e) != g.Friend) return;
             if (a.Attack.IsAttacking && !a.Attack.IsFinished && Targeting.TargetOf(a) == e) return;  // already on it
-            if (a.Attack.IsAttacking && !a.Attack.IsFinished) a.Attack.AbortAttack();
             if (a.ActiveTask != null && !a.ActiveTask.AllowRangedAttacks) return;  // a task that refuses ranged fire
+            if (a.Attack.IsAttacking && !a.Attack.IsFinished) a.Attack.AbortAttack();
             a.Attack.TryStartAttack(e, w, true);
             Targeting.MarkOurs(a, e);
             SwappedTo(a, e);

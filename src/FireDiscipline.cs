@@ -37,7 +37,7 @@ internal static class FireDiscipline
         var who = PawnsOf(pawns).Where(a => a != null && a.IsSpawned && !a.IsDeadOrDowned).Distinct().ToList();
         if (who.Count == 0) return "nobody able to hold fire";
         if (!(killZoneM > 0)) return "no kill zone";
-        foreach (var a in who) Of.Remove(a);
+        foreach (var a in who) if (Of.Remove(a, out var old)) old.Members.Remove(a);
         var u = new Unit { Members = who, KillZoneM = killZoneM, Since = Game.Now() / 100.0,
             Name = string.Join(", ", who.Take(4).Select(a => a.ShortNameOrLabel))
                    + (who.Count > 4 ? $" +{who.Count - 4}" : "") };

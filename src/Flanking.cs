@@ -247,6 +247,11 @@ internal static class Flanking
         Ops.Add(op);
         foreach (Agent w in who)
         {
+            if (Of.TryGetValue(w, out Op old))
+            {
+                old.Members.Remove(w);
+                old.Team.Remove(w);
+            }
             Of[w] = op;
         }
         Started++;

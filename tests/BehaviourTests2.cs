@@ -113,6 +113,12 @@ public class BehaviourTests2
         Assert.True((bool)ModGame.Call("Flanking", ann));
         Assert.IsType<TaskMove>(cal.ActiveTask);
         Assert.True(cal.PositionWorld.Z < 16f && cal.PositionWorld.X > 20f, "Cal round the wall, south of the pin line");
+        // A new flank takes them from the old one: the old one's end no longer drops them.
+        var vic = ModGame.Spawn("Vic", FactionDecOf.Raiders, 30, 22);
+        Assert.Null(ModGame.Call("Flank", new List<Agent> { ann, ben, cal }, vic));
+        rex.MoveTo(new Vector3(45.5f, 0, 35.5f));
+        ModGame.Seconds(1);
+        Assert.True((bool)ModGame.Call("Flanking", ann));
     }
 
     [Fact]
@@ -163,6 +169,13 @@ public class BehaviourTests2
         Assert.Contains("Cover the downed: Ben (Trained, Colony) goes to cover Ann", ModGame.Log(mark));
         Assert.True(ben.PositionWorld.DistanceTo(ann.PositionWorld) <= 4f, "Ben over Ann");
         Assert.Equal("cover downed", ModGame.Call("CoreJobOf", ben));
+        // Pinned, he keeps his guard but makes no move for it, though he has drifted.
+        long moves = CoverDowned.Moves + CoverDowned.Returns;
+        ModGame.Call("AddSuppression", ben, 10.0);
+        ben.MoveTo(new Vector3I(4, 0, 14).ToWorldSpace());
+        ModGame.Seconds(0.5);
+        Assert.True(CoverDowned.Has(ben));
+        Assert.Equal(moves, CoverDowned.Moves + CoverDowned.Returns);
     }
 
     [Fact]

@@ -307,5 +307,11 @@ public class PassTests
         Assert.Contains(": released by the mod; all 2 open fire together", ModGame.Log(mark));
         Assert.False((bool)ModGame.Call("HoldingFire", ann));
         Assert.True(Plumb.Until(() => ann.Inventory.PrimaryWeapon.CurrentAmmo < 5, 3), "Ann never opened fire " + ann.ActiveTask + ann.PositionWorld + " " + bob.ActiveTask + bob.PositionWorld + bob.Inventory.PrimaryWeapon.CurrentAmmo + ModGame.Log(mark));
+
+        // Bob held again on his own leaves the unit he shared with Ann: its spring leaves him held.
+        Assert.Null(ModGame.Call("HoldFire", new[] { ann, bob }, 20.0));
+        Assert.Null(ModGame.Call("HoldFire", bob, 20.0));
+        ModGame.Call("ReleaseFire", ann);
+        Assert.True((bool)ModGame.Call("HoldingFire", bob));
     }
 }
