@@ -670,7 +670,7 @@ namespace AshCombatCore
                 // An earlier source from the same owner is removed first and the new one is added
                 // at the end. Re-adding a source therefore also moves it to the back of the order
                 // TrainingOf asks in.
-                TrainingSources.RemoveAll(kv => kv.Key == owner);
+                TrainingSources.RemoveAll(kv => kv.Key == (owner ?? "unknown"));
                 TrainingSources.Add(new KeyValuePair<string, Func<object, Dictionary<string, object>>>(owner ?? "unknown", source));
             }
             Log("training source added: " + owner);
@@ -685,7 +685,7 @@ namespace AshCombatCore
             if (source == null) return;
             lock (Fight.PlacementSources)
             {
-                Fight.PlacementSources.RemoveAll(kv => kv.Key == owner);
+                Fight.PlacementSources.RemoveAll(kv => kv.Key == (owner ?? "unknown"));
                 Fight.PlacementSources.Add(new KeyValuePair<string, Func<object, Dictionary<string, object>>>(owner ?? "unknown", source));
             }
             Log("placement source added: " + owner);

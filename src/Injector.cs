@@ -49,10 +49,11 @@ internal static class Injector
             // The after-Drafted insert goes first so drafted still points at the Drafted node for
             // the next insert. Example with Group at 1 and Drafted at 3: Civil lands at 4. The
             // core Drafted node at 3 then pushes Drafted to 4 and Civil to 5. Finally the NPC node
-            // at 1 moves Group to 2 and shifts the later nodes by one more.
+            // at 1 moves Group to 2 and shifts the later nodes by one more. A Group after Drafted has
+            // been moved down two by the first two inserts.
             nodes.Insert(drafted + 1, new CoreNode_Civil());         // after Drafted
             nodes.Insert(drafted, new CoreNode_Drafted());           // ahead of Drafted
-            nodes.Insert(group,   new CoreNode_Npc());               // ahead of Group
+            nodes.Insert(group < drafted ? group : group + 2, new CoreNode_Npc());   // ahead of Group
             Note(tree, "core nodes in at Group (" + group + ") and Drafted (" + drafted + ")");
             injected++;
         }

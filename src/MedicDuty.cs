@@ -84,7 +84,7 @@ namespace AshCombatCore {
         internal static void AddSource(string owner, System.Func<object, Dictionary<string, object>> source) {
             if (source == null) return;
             lock (Sources) {
-                Sources.RemoveAll(kv => kv.Key == owner);
+                Sources.RemoveAll(kv => kv.Key == (owner ?? "unknown"));
                 Sources.Add(new KeyValuePair<string, System.Func<object, Dictionary<string, object>>>(owner ?? "unknown", source));
             }
             CombatCoreMod.Log("medic source added: " + owner);

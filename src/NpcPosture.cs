@@ -2,6 +2,7 @@ namespace AshCombatCore;
 
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Ascent.AI;
 using Ascent.Entities;
 using Ascent.Worlds;
@@ -14,8 +15,8 @@ internal static class NpcPosture
 {
     internal static readonly FieldInfo CurrentToil = typeof(Task)
         .GetField("currentToil", BindingFlags.Instance | BindingFlags.NonPublic);
-    private static readonly Dictionary<Toil, PostureType> Original = new();
-    private static readonly HashSet<Task> Held = new();
+    private static readonly ConditionalWeakTable<Toil, PostureType> Original = new();
+    private static readonly ConditionalWeakTable<Task, object> Held = new();
     internal static long Applied, Restored;
     private static bool _warned;
     internal static long Released;
@@ -25,12 +26,11 @@ internal static class NpcPosture
     internal static Task HoldTask(Agent a)
     {
         var hold = new TaskWatch(a, new());
-        if (Held.Count > 300) Held.Clear();
-        Held.Add(hold);
+        Held.Add(hold, null);
         return hold;
     }
 
-    internal static bool IsHeld(Agent a) => a?.ActiveTask != null && Held.Contains(a.ActiveTask);
+    internal static bool IsHeld(Agent a) => a?.ActiveTask != null && Held.TryGetValue(a.ActiveTask, out _);
 
     internal static string Describe(Agent a)
     {
@@ -56,7 +56,6 @@ internal static class NpcPosture
         {
             var map = World.Active?.ActiveMap;
             if (map == null) return;
-            if (Original.Count > 500) Original.Clear();
             foreach (var a in map.GetSpawnedEntities<Agent>())
             {
                 if (a.IsDeadOrDowned || a.Group == null || a.Combat == null || a.Combat.IsDrafted
@@ -75,7 +74,7 @@ internal static class NpcPosture
                 {
                     if (toil.RequiredPosture != want)
                     {
-                        if (!Original.ContainsKey(toil)) Original[toil] = toil.RequiredPosture;
+                        if (!Original.TryGetValue(toil, out _)) Original.Add(toil, toil.RequiredPosture);
                         toil.RequiredPosture = want;
                         Applied++;
                     }

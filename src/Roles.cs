@@ -26,7 +26,7 @@ namespace AshCombatCore
             {
                 // Removing before adding moves a re-registered owner to the end of the query
                 // order.
-                Sources.RemoveAll(kv => kv.Key == owner);
+                Sources.RemoveAll(kv => kv.Key == (owner ?? "unknown"));
                 Sources.Add(new KeyValuePair<string, Func<object, string>>(owner ?? "unknown", source));
             }
             CombatCoreMod.Log("fight roles answered by " + (owner ?? "unknown"));
