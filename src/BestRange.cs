@@ -348,8 +348,8 @@ internal static class BestRange
             if (a.Group != null && t != null)
             {
                 NpcHandoff.Set(a, t);
-                a.RefreshActiveTask();
-                NpcHandoff.Clear(a);
+                try { a.RefreshActiveTask(); }
+                finally { NpcHandoff.Clear(a); }
             }
             else if (a.ActiveTask == null || a.ActiveTask is TaskCombatIdle || CoreTasks.Issued(a.ActiveTask))
                 a.RefreshActiveTask();

@@ -378,7 +378,7 @@ internal static class Choke {
             {
                 var t = Decide(a) as Task;
                 if (t == null || (a.ActiveTask != null && (ReferenceEquals(a.ActiveTask, t) || t.IsEquivalent(a.ActiveTask)))) return;
-                NpcHandoff.Set(a, t); a.RefreshActiveTask(); NpcHandoff.Clear(a);
+                NpcHandoff.Set(a, t); try { a.RefreshActiveTask(); } finally { NpcHandoff.Clear(a); }
             }
             else if (a.ActiveTask == null || a.ActiveTask is TaskCombatIdle || CoreTasks.Issued(a.ActiveTask))
                 a.RefreshActiveTask();

@@ -435,8 +435,8 @@ internal static class CoverDowned
             if (a.Group != null && t != null)
             {
                 NpcHandoff.Set(a, t);
-                a.RefreshActiveTask();
-                NpcHandoff.Clear(a);
+                try { a.RefreshActiveTask(); }
+                finally { NpcHandoff.Clear(a); }
             }
             else if (a.ActiveTask == null || a.ActiveTask is AI.TaskCombatIdle)
                 a.RefreshActiveTask();

@@ -737,7 +737,7 @@ internal static class Drag
         try
         {
             // An NPC gets the task through the handoff while his task is refreshed.
-            if (a.Group != null && t != null) { NpcHandoff.Set(a, t); a.RefreshActiveTask(); NpcHandoff.Clear(a); }
+            if (a.Group != null && t != null) { NpcHandoff.Set(a, t); try { a.RefreshActiveTask(); } finally { NpcHandoff.Clear(a); } }
             else if (force || a.ActiveTask == null || a.ActiveTask is TaskCombatIdle) a.RefreshActiveTask();
         }
         catch { }

@@ -348,8 +348,8 @@ namespace AshCombatCore
                     // not ReferenceEquals alone.
                     if (t == null || (a.ActiveTask != null && (ReferenceEquals(a.ActiveTask, t) || t.IsEquivalent(a.ActiveTask)))) return;
                     NpcHandoff.Set(a, t);
-                    a.RefreshActiveTask();
-                    NpcHandoff.Clear(a);
+                    try { a.RefreshActiveTask(); }
+                    finally { NpcHandoff.Clear(a); }
                     Handed++;
                 }
                 else if (a.ActiveTask == null || a.ActiveTask is TaskCombatIdle || CoreTasks.Issued(a.ActiveTask))

@@ -531,8 +531,8 @@ internal static class GuardPost
             if (a.Group != null && t != null)
             {
                 NpcHandoff.Set(a, t);
-                a.RefreshActiveTask();
-                NpcHandoff.Clear(a);
+                try { a.RefreshActiveTask(); }
+                finally { NpcHandoff.Clear(a); }
             }
             else if (a.ActiveTask == null || a.ActiveTask is Ascent.AI.TaskCombatIdle || CoreTasks.Issued(a.ActiveTask))
             {

@@ -177,8 +177,8 @@ internal static class Patrol
                 var leg = Leg(a, r);
                 if (leg == null) return;
                 NpcHandoff.Set(a, leg);
-                a.RefreshActiveTask();
-                NpcHandoff.Clear(a);
+                try { a.RefreshActiveTask(); }
+                finally { NpcHandoff.Clear(a); }
             }
             else if (a.ActiveTask == null || a.ActiveTask is Ascent.AI.TaskCombatIdle || CoreTasks.Issued(a.ActiveTask))
                 a.RefreshActiveTask();

@@ -398,8 +398,8 @@ namespace AshCombatCore
                 if (a.Group != null && t != null)
                 {
                     NpcHandoff.Set(a, t);
-                    a.RefreshActiveTask();
-                    NpcHandoff.Clear(a);
+                    try { a.RefreshActiveTask(); }
+                    finally { NpcHandoff.Clear(a); }
                 }
                 else if (a.ActiveTask == null || a.ActiveTask is TaskCombatIdle)
                     a.RefreshActiveTask();

@@ -535,8 +535,8 @@ namespace AshCombatCore
                     var task = Decide(a) as Task;
                     if (task == null || a.ActiveTask != null && (a.ActiveTask == task || task.IsEquivalent(a.ActiveTask))) return;
                     NpcHandoff.Set(a, task);
-                    a.RefreshActiveTask();
-                    NpcHandoff.Clear(a);
+                    try { a.RefreshActiveTask(); }
+                    finally { NpcHandoff.Clear(a); }
                 }
                 else
                 {

@@ -468,8 +468,8 @@ internal static class Withdrawal
             if (a.Group != null && t != null)
             {
                 NpcHandoff.Set(a, t);
-                a.RefreshActiveTask();
-                NpcHandoff.Clear(a);
+                try { a.RefreshActiveTask(); }
+                finally { NpcHandoff.Clear(a); }
             }
             else if (a.ActiveTask == null || a.ActiveTask is TaskCombatIdle || CoreTasks.Issued(a.ActiveTask))
             {
