@@ -123,7 +123,7 @@ namespace AshCombatCore
         public static int Want(TrainingTier tier, double firstShotSeconds, double nextShotSeconds, double upCap)
         {
             int want = (int)tier >= (int)TrainingTier.Veteran ? 3 : 1;
-            int have = Math.Min(want, 2);
+            int have = 1;
             if (nextShotSeconds > 0.0)
                 while (have < want && firstShotSeconds + have * nextShotSeconds <= upCap) have++;
             else

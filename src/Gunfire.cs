@@ -218,7 +218,7 @@ internal static class Gunfire
                 if (ReferenceEquals(h.Faction, FactionDecOf.Player))
                 {
                     ColonyHeardAt = Math.Max(ColonyHeardAt, a.Last);
-                    ColonyOrigin = a.Origin;
+                    if (a.Last == ColonyHeardAt) ColonyOrigin = a.Origin;
                 }
 
                 var held = InTheFight(h);

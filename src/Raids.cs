@@ -77,8 +77,12 @@ internal static class Raids
         if (Active.TryGetValue(g, out var r))
         {
             if (r.Phase == RaidRules.Phase.Leaving) return "already leaving";
+            var was = r.Plan;
             r.Plan = p;
             r.SetByMod = true;
+            // Off a siege the group goes back to the colony's ground; onto one it digs in out from it.
+            if (was == RaidRules.Plan.Siege && p != was && g.Objective is Ascent.AI.Objective_GuardArea post) post.Bounds = r.Area;
+            if (p == RaidRules.Plan.Siege && p != was) BeginSiege(g, r, Ascent.Worlds.World.Active?.ActiveMap, null);
             Enter(g, r, StartPhase(p), "plan set by a mod");
         }
         else Requested[g] = p;

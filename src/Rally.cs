@@ -36,6 +36,7 @@ namespace AshCombatCore
             string what = "colony";
             try { what = File.ReadAllText(DevFile).Trim(); File.Delete(DevFile); } catch { }
             if (what.Length == 0) what = "colony";
+            long was = DevBroke;
             // "colony" and "men" are drafted player men ("men" leaves officers out); anything else is hostiles in a group.
             foreach (Agent a in System.Linq.Enumerable.Where(map.GetSpawnedEntities<Human>(), h =>
                          !h.IsDeadOrDowned && h.Mental != null && !h.Mental.InMentalState
@@ -46,7 +47,7 @@ namespace AshCombatCore
             {
                 try { a.Mental.StartMentalState(MentalStateDecOf.Fleeing); DevBroke++; } catch { }
             }
-            CombatCoreMod.Log($"Rally (dev): broke {DevBroke} ({what}) with the game's Fleeing");
+            CombatCoreMod.Log($"Rally (dev): broke {DevBroke - was} ({what}) with the game's Fleeing");
         }
 
         /// <summary>Files a broken man's training tier and whether he was drafted, or lately so, at the break.</summary>
@@ -193,7 +194,7 @@ namespace AshCombatCore
                 if (move <= 6) return still + "back beside " + toWhom.ShortNameOrLabel;
                 string ordered = Regroup.Order(a, new double[] { toWhom.PositionWorld.X, toWhom.PositionWorld.Y, toWhom.PositionWorld.Z });
                 string move2 = ordered != null
-                    ? $"rejoins ({ordered})"
+                    ? $"{still}rejoins ({ordered})"
                     : $"{still}goes back to {toWhom.ShortNameOrLabel}{(toWhom == officer ? " (its officer)" : "")}, {move:0} m";
                 return move2;
             }

@@ -19,7 +19,7 @@ namespace AshCombatCore {
 ///  way a shot of the weapon would be, at an aim point that drops onto the enemy's cover.
 /// 
 ///  Recruits keep firing at what they see. As soon as the defender has the shot, the job ends and
-///  aimed fire takes over; after its rounds it rests a few seconds. Off:
+///  aimed fire takes over (an order fires on); after its rounds it rests a few seconds. Off:
 ///  ashcombatcore.nosuppress.
 /// </summary>
 internal static class Suppressive {
@@ -176,7 +176,7 @@ internal static class Suppressive {
         foreach (var a in list.Where(x => x != null && !x.IsDeadOrDowned && Gun(x) != null
                                           && SuppressRules.Uses(CombatCoreMod.TrainingOf(x).Tier))) {
             Start(a, e, "ordered by a mod", clock, clock + (seconds > 0 ? seconds : 10),
-                  forced: false);
+                  forced: true);
             took++;
         }
         Ordered++;
@@ -285,6 +285,9 @@ internal static class Suppressive {
         if (a.Group != null && cur != null && cur.RequiredWeapon == null && SetRequiredWeapon != null
             && j.WeaponTask != cur) {
             try {
+                if (j.WeaponTask != null) {
+                    SetRequiredWeapon.Invoke(j.WeaponTask, new object[] { (Weapon)null });
+                }
                 SetRequiredWeapon.Invoke(cur, new object[] { w });
                 j.WeaponTask = cur;
             } catch { }

@@ -278,10 +278,10 @@ internal static class Targeting
         bool surrendered = Surrender.Out(t);
         bool bystander = !surrendered && !IsDowned(t) && Bystander(a, t);
         if (!surrendered && !bystander && !IsDowned(t)) return false;
-        if (bystander) BystanderSpared++;
         // An ordered target or an execution task is the rules' call.
         if (DownedTargetRules.Fires(a.Combat.AttackTarget == t || a.ActiveTask is TaskExecute))
             return false;
+        if (bystander) BystanderSpared++;
         if (surrendered) Surrender.NoteSpared();
         SpareDowned(a, a.ActiveTask, t, clock);
         return true;

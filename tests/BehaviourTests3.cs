@@ -177,4 +177,22 @@ public class BehaviourTests3
         Assert.Contains("(LootAndRun) pulls out — got 1 haul(s) and met resistance — runs with it", ModGame.Log(mark));
         Assert.False(rex.IsSpawned);
     }
+
+    [Fact]
+    public void A_mod_turning_a_running_raid_to_a_siege_and_off_it_moves_its_ground()
+    {
+        var map = ModGame.NewWorld();
+        ModGame.Spawn("Ann", FactionDecOf.Player, 3, 3);
+        var rex = ModGame.Spawn("Rex", FactionDecOf.Raiders, 30, 15, "Knife");
+        var area = new Ascent.Engine.AabbI(new Vector3I(0, 0, 0), new Vector3I(20, 1, 20));
+        var raid = map.AgentGroupManager.MakeGroup(FactionDecOf.Raiders, new Objective_GuardArea(area));
+        raid.Add(rex);
+        Assert.Null(ModGame.Call("SetRaidPlan", raid, "Assault"));
+        ModGame.Seconds(1);
+        Assert.Null(ModGame.Call("SetRaidPlan", raid, "Siege"));
+        Assert.Equal("Siege/Siege", ModGame.Call("RaidPlanOf", raid));
+        Assert.NotEqual(area, raid.Objective.Bounds);   // dug in out from the colony
+        Assert.Null(ModGame.Call("SetRaidPlan", raid, "Assault"));
+        Assert.Equal(area, raid.Objective.Bounds);      // back on the colony's ground
+    }
 }
