@@ -464,8 +464,8 @@ internal static class Suppressive {
         foreach (var shooter in shooters) {
             try {
                 NpcHandoff.Set(shooter, NpcPosture.HoldTask(shooter));
-                shooter.RefreshActiveTask();
-                NpcHandoff.Clear(shooter);
+                try { shooter.RefreshActiveTask(); }
+                finally { NpcHandoff.Clear(shooter); }
             } catch { }
             Start(shooter, target, "dev " + mode, clock, clock + 15, forced: true);
         }
