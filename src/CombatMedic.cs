@@ -162,8 +162,8 @@ internal static class CombatMedic
         // Zero is also the answer whenever the method returns null.
         seconds = 0;
         if (a is null || !Of.TryGetValue(a, out var j) || !j.Hands) return null;
-        // The elapsed time wraps modulo 1000. For example, Since 10 and clock 1250 give 240.
-        seconds = (float)((Game.Now() / 100.0 - j.Since) % 1000.0);
+        // The time since the job began: Since 10 and clock 1250 give 1240.
+        seconds = (float)(Game.Now() / 100.0 - j.Since);
         return j.Patient;
     }
 
