@@ -6,10 +6,10 @@ using Godot;
 
 namespace AshCombatCore.Tests;
 
-// Jobs 9-14: wounded fall back, surrender, melee break-off, withdrawal and advance, drag, ammunition sense.
+// Wounded fall back, surrender, melee break-off, withdrawal and advance, drag, ammunition sense.
 public class BehaviourTests1
 {
-    // 9: badly hurt in a fight, a colonist falls back (or, its nerve gone, routs) away from the enemy.
+    // Badly hurt in a fight, a colonist falls back (or, its nerve gone, routs) away from the enemy.
     [Fact]
     public void A_badly_hurt_colonist_falls_back_from_the_enemy()
     {
@@ -29,7 +29,7 @@ public class BehaviourTests1
         Assert.Contains(ModGame.Call("CoreJobOf", ann), new object[] { "wounded", "rout" });
     }
 
-    // 9: the player's order (a move, which the game runs without asking the tree, or an attack) ends a fall back.
+    // The player's order (a move, which the game runs without asking the tree, or an attack) ends a fall back.
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -56,7 +56,7 @@ public class BehaviourTests1
         Assert.Null(ModGame.Call("CoreJobOf", ann));
     }
 
-    // 10: surrender through Mental States (surrenderdev: the morale roll is not seeded), then release.
+    // Surrender through Mental States (surrenderdev: the morale roll is not seeded), then release.
     [Fact]
     public void A_surrendered_raider_is_freed_when_its_side_stands_by_it_out_of_danger()
     {
@@ -83,7 +83,7 @@ public class BehaviourTests1
         finally { ModGame.DevFile("surrenderdev", null); }
     }
 
-    // 10: a withdrawal of his raid leaves the surrendered man out.
+    // A withdrawal of his raid leaves the surrendered man out.
     [Fact]
     public void A_withdrawal_leaves_out_a_surrendered_raider()
     {
@@ -108,7 +108,7 @@ public class BehaviourTests1
         finally { ModGame.DevFile("surrenderdev", null); }
     }
 
-    // 11: two knives on one colonist: it breaks off (or, its nerve gone, routs).
+    // Two knives on one colonist: it breaks off (or, its nerve gone, routs).
     [Fact]
     public void A_colonist_outnumbered_in_a_melee_breaks_it_off()
     {
@@ -126,7 +126,7 @@ public class BehaviourTests1
         Assert.Contains(ModGame.Call("CoreJobOf", ann), new object[] { "break off", "rout" });
     }
 
-    // 12: Withdraw by bounds through the surface (each of the two bounds in turn), then Advance.
+    // Withdraw by bounds through the surface (each of the two bounds in turn), then Advance.
     [Fact]
     public void Withdraw_and_Advance_move_drafted_colonists_by_bounds()
     {
@@ -148,7 +148,7 @@ public class BehaviourTests1
         Assert.True(ann.PositionWorld.X > 14, $"{ann.PositionWorld}");
     }
 
-    // 13: a friend downed in the enemy's sight is dragged to a tile behind the wall.
+    // A friend downed in the enemy's sight is dragged to a tile behind the wall.
     [Fact]
     public void A_downed_friend_in_sight_is_dragged_behind_cover()
     {
@@ -174,7 +174,7 @@ public class BehaviourTests1
         Assert.True(bob.IsDeadOrDowned && !Ascent.Maps.LineOfSight.IsVisibleTo(rex, bob, map, ref eye), ModGame.Log(mark));
     }
 
-    // 14: out of rounds, a colonist fetches the pile and has rounds again.
+    // Out of rounds, a colonist fetches the pile and has rounds again.
     [Fact]
     public void A_colonist_out_of_rounds_fetches_a_pile()
     {

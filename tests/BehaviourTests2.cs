@@ -7,7 +7,7 @@ using Godot;
 
 namespace AshCombatCore.Tests;
 
-// Jobs 15-22: seek cover and peek, bleed halt, fire lanes, flanking, search and clear, escort,
+// Seek cover and peek, bleed halt, fire lanes, flanking, search and clear, escort,
 // cover a downed friend, combat medic with its Treat-wounded duty.
 public class BehaviourTests2
 {
@@ -38,7 +38,7 @@ public class BehaviourTests2
         Assert.True(Peek.Rises > rises, "rose from the cover to fire");
     }
 
-    // 15: behind the end of a wooden wall rising gives no line: he leans out to the side, fires, and is back.
+    // Behind the end of a wooden wall rising gives no line: he leans out to the side, fires, and is back.
     [Fact]
     public void Hidden_at_a_wall_end_a_colonist_leans_out_to_fire()
     {

@@ -5,7 +5,7 @@ using Godot;
 
 namespace AshCombatCore.Tests;
 
-// Jobs 23-32: guard, regroup, chokepoint, reacquire, answer fire, overwatch, best range, pursuit, patrol, raid plans.
+// Guard, regroup, chokepoint, reacquire, answer fire, overwatch, best range, pursuit, patrol, raid plans.
 public class BehaviourTests3
 {
     [Fact]

@@ -6,11 +6,11 @@ using Godot;
 
 namespace AshCombatCore.Tests;
 
-// Jobs 40-45: suppressive fire, near misses and the suppression surface, pace, NPC posture, flank awareness,
-// the dev house. (Job 46, an Off switch, needs the switch on disk before the run's one start: left to the harness.)
+// Suppressive fire, near misses and the suppression surface, pace, NPC posture, flank awareness,
+// the dev house. (An Off switch needs the switch on disk before the run's one start: left to the harness.)
 public class FieldTests
 {
-    // 40: a trained colonist with no shot at the enemy puts rounds on its position.
+    // A trained colonist with no shot at the enemy puts rounds on its position.
     [Fact]
     public void Suppress_puts_rounds_on_an_enemy_behind_a_wall()
     {
@@ -28,7 +28,7 @@ public class FieldTests
         Assert.Contains("Suppress: Ann (Trained, Colony) fires at Rex's position", ModGame.Log(mark));
     }
 
-    // 40: while it lays down the fire it was ordered to, a colonist is not walked closer to a target beyond its gun's good band.
+    // While it lays down the fire it was ordered to, a colonist is not walked closer to a target beyond its gun's good band.
     [Fact]
     public void A_colonist_laying_down_suppressive_fire_is_not_walked_closer()
     {
@@ -43,7 +43,7 @@ public class FieldTests
         Assert.True(ann.PositionWorld.X < 11, $"{ann.PositionWorld}");
     }
 
-    // 41: an assault rifle's spread at 30 m sends rounds past the target; the surface reads and sets the result.
+    // An assault rifle's spread at 30 m sends rounds past the target; the surface reads and sets the result.
     [Fact]
     public void A_round_past_an_enemy_is_a_near_miss_that_suppresses_him()
     {
@@ -63,7 +63,7 @@ public class FieldTests
         Assert.Equal(0.0, ModGame.Call("SuppressionOf", rex));
     }
 
-    // 42: an ordered walk with a known enemy near is run (walking covers 2.4 m in 1.5 s).
+    // An ordered walk with a known enemy near is run (walking covers 2.4 m in 1.5 s).
     [Fact]
     public void A_colonist_walking_with_an_enemy_near_runs()
     {
@@ -80,7 +80,7 @@ public class FieldTests
         Assert.True(Pace.Ran > ran);
     }
 
-    // 43: a raider gone to ground behind sandbags has its toil ask for the crouch it wants.
+    // A raider gone to ground behind sandbags has its toil ask for the crouch it wants.
     [Fact]
     public void A_raider_holding_cover_takes_its_low_posture_on_its_toil()
     {
@@ -99,7 +99,7 @@ public class FieldTests
         Assert.True(low, NpcPosture.Describe(rex));
     }
 
-    // 44: seen by an enemy off its facing, a colonist (a knife: no shot to turn it) turns to face it.
+    // Seen by an enemy off its facing, a colonist (a knife: no shot to turn it) turns to face it.
     [Fact]
     public void A_colonist_seen_from_the_flank_turns_to_face_it()
     {
@@ -113,7 +113,7 @@ public class FieldTests
         Assert.True(Math.Abs(Mathf.AngleDifference(ann.Rotation.Y, MathUtility.CalculateFacingTo(ann.PositionWorld, rex.PositionWorld))) < 0.05);
     }
 
-    // 45: the builddev trigger stamps the two-room house.
+    // The builddev trigger stamps the two-room house.
     [Fact]
     public void Builddev_stamps_a_two_room_house()
     {

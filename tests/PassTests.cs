@@ -8,7 +8,7 @@ using HarmonyLib;
 
 namespace AshCombatCore.Tests;
 
-// Jobs 33-39: the gunfire alert, the colony stance, taking shelter, target priority, the shot guard, the empty gun and
+// The gunfire alert, the colony stance, taking shelter, target priority, the shot guard, the empty gun and
 // the close launcher, fire discipline. Log lines the modules cap (the first N in a run) are not relied on: the
 // counters and what the pawns do are.
 public class PassTests
@@ -16,7 +16,7 @@ public class PassTests
     static float Dist(Agent a, Agent b) => a.PositionWorld.DistanceTo(b.PositionWorld);
 
     [Fact]
-    public void Job33_gunfire_near_the_colony_raises_the_alert_and_its_click_moves_the_camera_to_the_round()
+    public void Gunfire_near_the_colony_raises_the_alert_and_its_click_moves_the_camera_to_the_round()
     {
         ModGame.NewWorld(50, 30);
         var ann = ModGame.Spawn("Ann", Plumb.Player, 10, 15, weapon: null);
@@ -41,7 +41,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job33_an_armed_colonist_who_hears_it_holds_and_faces_the_shot()
+    public void An_armed_colonist_who_hears_it_holds_and_faces_the_shot()
     {
         ModGame.NewWorld(60, 30);
         var bob = ModGame.Spawn("Bob", Plumb.Player, 5, 15);
@@ -57,7 +57,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job34_the_colony_stance_and_a_pawns_own_stance_decide_whether_it_goes_for_a_known_enemy()
+    public void The_colony_stance_and_a_pawns_own_stance_decide_whether_it_goes_for_a_known_enemy()
     {
         ModGame.NewWorld(50, 30);
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 15);
@@ -92,7 +92,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job35_a_colonist_who_is_no_fighter_takes_shelter_from_a_known_enemy_behind_cover()
+    public void A_colonist_who_is_no_fighter_takes_shelter_from_a_known_enemy_behind_cover()
     {
         var map = ModGame.NewWorld(50, 30);
         for (int z = 11; z <= 19; z++) map.SetWall(10, z, Direction.West);  // a wooden wall on Ann's west edge: cover 1 m off
@@ -121,7 +121,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job36_a_trained_shooter_takes_the_armed_man_over_the_nearest()
+    public void A_trained_shooter_takes_the_armed_man_over_the_nearest()
     {
         ModGame.NewWorld(50, 30);
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 15);
@@ -135,7 +135,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job36_the_downed_are_spared_nobody_standing_means_holding_fire()
+    public void The_downed_are_spared_nobody_standing_means_holding_fire()
     {
         ModGame.NewWorld(50, 30);
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 15);
@@ -152,7 +152,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job36_the_nopriority_and_shootdowned_switches_read_at_start()
+    public void The_nopriority_and_shootdowned_switches_read_at_start()
     {
         ModGame.NewWorld(50, 30);
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 15);
@@ -181,7 +181,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job37_the_shot_guard_holds_a_round_meant_for_a_downed_man_unless_ordered()
+    public void The_shot_guard_holds_a_round_meant_for_a_downed_man_unless_ordered()
     {
         ModGame.NewWorld(50, 30);
         Assert.Contains("shot guard on RangedAttack.ProgressAttack, through the core's Harmony", ModGame.Log());
@@ -214,7 +214,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job38_a_launcher_is_held_while_the_target_is_close_and_fired_once_it_is_not()
+    public void A_launcher_is_held_while_the_target_is_close_and_fired_once_it_is_not()
     {
         ModGame.NewWorld(50, 30);
         Assert.Contains("empty gun on AttackController.CanAttackTarget + TryStartAttack, through the core's Harmony", ModGame.Log());
@@ -242,7 +242,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job38_a_dry_gun_swings_at_the_man_next_to_it()
+    public void A_dry_gun_swings_at_the_man_next_to_it()
     {
         ModGame.NewWorld(50, 30);
         var bob = ModGame.Spawn("Bob", Plumb.Player, 5, 25, rounds: 0, reserve: 0);
@@ -265,7 +265,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job39_a_unit_holding_fire_springs_the_ambush_when_the_enemy_is_in_effective_range()
+    public void A_unit_holding_fire_springs_the_ambush_when_the_enemy_is_in_effective_range()
     {
         ModGame.NewWorld(60, 30);
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 15);
@@ -288,7 +288,7 @@ public class PassTests
     }
 
     [Fact]
-    public void Job39_the_dev_trigger_holds_the_drafted_and_a_mod_releases_them()
+    public void The_dev_trigger_holds_the_drafted_and_a_mod_releases_them()
     {
         ModGame.NewWorld(60, 30);
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 15);

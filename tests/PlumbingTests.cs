@@ -84,7 +84,7 @@ internal static class Plumb
     public static object Field(object o, string name) => o.GetType().GetField(name).GetValue(o);
 }
 
-// Jobs 3-8: grafting into the pawn trees and dispatch, other mods' behaviours and sources, the dev commands
+// Grafting into the pawn trees and dispatch, other mods' behaviours and sources, the dev commands
 // and report, the mental-state link, and the world closing.
 public class PlumbingTests
 {
@@ -94,7 +94,7 @@ public class PlumbingTests
         => new() { ["id"] = id, ["owner"] = Owner, ["anchor"] = anchor, ["priority"] = priority, ["sides"] = sides, ["decide"] = decide };
 
     [Fact]
-    public void Job3_the_cadence_grafts_into_the_pawn_tree_and_each_node_dispatches_by_anchor_and_side()
+    public void The_cadence_grafts_into_the_pawn_tree_and_each_node_dispatches_by_anchor_and_side()
     {
         ModGame.NewWorld();
         var log = ModGame.Log();
@@ -145,7 +145,7 @@ public class PlumbingTests
     }
 
     [Fact]
-    public void Job4_other_mods_register_and_unregister_behaviours_and_refusals_name_the_reason()
+    public void Other_mods_register_and_unregister_behaviours_and_refusals_name_the_reason()
     {
         var map = ModGame.NewWorld(60, 30);                          // Rex and Tom out of each other's sight
         var rex = ModGame.Spawn("Rex", Plumb.Raiders, 2, 2, weapon: null);
@@ -180,7 +180,7 @@ public class PlumbingTests
     }
 
     [Fact]
-    public void Job5_training_placement_role_and_medic_sources_answer_for_the_pawns_they_know()
+    public void Training_placement_role_and_medic_sources_answer_for_the_pawns_they_know()
     {
         ModGame.NewWorld();
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 5);
@@ -228,7 +228,7 @@ public class PlumbingTests
     }
 
     [Fact]
-    public void Job5_the_npctier_switch_gives_the_pawns_nobody_describes_its_tiers_and_officers_from_Veteran_up()
+    public void The_npctier_switch_gives_the_pawns_nobody_describes_its_tiers_and_officers_from_Veteran_up()
     {
         ModGame.NewWorld();
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 5);
@@ -244,7 +244,7 @@ public class PlumbingTests
     }
 
     [Fact]
-    public void Job6_dev_commands_the_report_and_the_orders_strip()
+    public void Dev_commands_the_report_and_the_orders_strip()
     {
         ModGame.NewWorld();
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 5);
@@ -304,7 +304,7 @@ public class PlumbingTests
     static bool LetItRun() => true;
 
     [Fact]
-    public void Job7_the_cadence_links_Mental_States_which_then_asks_the_core_who_is_near()
+    public void The_cadence_links_Mental_States_which_then_asks_the_core_who_is_near()
     {
         var map = ModGame.NewWorld();
         MentalStates.MentalStatesMod.Install();                      // the other mod, loaded by the game
@@ -324,7 +324,7 @@ public class PlumbingTests
     }
 
     [Fact]
-    public void Job8_closing_the_world_releases_the_per_world_tables()
+    public void Closing_the_world_releases_the_per_world_tables()
     {
         ModGame.NewWorld();
         var ann = ModGame.Spawn("Ann", Plumb.Player, 5, 5);

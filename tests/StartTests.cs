@@ -6,7 +6,7 @@ using RenriMex.NativeKit;
 
 namespace AshCombatCore.Tests;
 
-// Jobs 1-2 and 46: the start through the game's mod loader and a start that fails, the loader route's host, a second route
+// The start through the game's mod loader and a start that fails, the loader route's host, a second route
 // standing down, an Off switch.
 public class StartTests
 {
