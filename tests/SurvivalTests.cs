@@ -7,7 +7,7 @@ using Godot;
 namespace AshCombatCore.Tests;
 
 // Wounded fall back, surrender, melee break-off, withdrawal and advance, drag, ammunition sense.
-public class BehaviourTests1
+public class SurvivalTests
 {
     // Badly hurt in a fight, a colonist falls back (or, its nerve gone, routs) away from the enemy.
     [Fact]

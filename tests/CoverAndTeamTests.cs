@@ -9,7 +9,7 @@ namespace AshCombatCore.Tests;
 
 // Seek cover and peek, bleed halt, fire lanes, flanking, search and clear, escort,
 // cover a downed friend, combat medic with its Treat-wounded duty.
-public class BehaviourTests2
+public class CoverAndTeamTests
 {
     static void Hurt(Agent a, float amount, string type = "Ballistic")
         => a.Health.Damage(new DamageData { Amount = amount, Type = Dec.Database<DamageTypeDec>.Get(type), HitPart = "LeftLeg" });

@@ -6,7 +6,7 @@ using Godot;
 namespace AshCombatCore.Tests;
 
 // Guard, regroup, chokepoint, reacquire, answer fire, overwatch, best range, pursuit, patrol, raid plans.
-public class BehaviourTests3
+public class PostAndTargetTests
 {
     [Fact]
     public void Guard_walks_a_drafted_colonist_to_its_post_and_stands_it_down()
