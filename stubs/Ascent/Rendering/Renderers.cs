@@ -202,7 +202,7 @@ namespace Ascent.Entities
             }
             ClipTime = 0f;
             Clip = state.IsDead ? "Dead" : state.IsDowned ? "Downed"
-                : ((state.Posture as global::Dec.Dec)?.DecName ?? "Standing") + (state.Moving ? "_Move" : "_Idle");
+                : (state.Posture?.DecName ?? "Standing") + (state.Moving ? "_Move" : "_Idle");
         }
     }
 

@@ -64,10 +64,9 @@ namespace Ascent.Entities
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void MakeActionButtons(Node parent)
         {
-            Human h = this;
             Button draft = Ascent.UI.WidgetMaker.MakeToggleActionButton("Draft", null, parent,
-                on => { h.Combat.IsDrafted = on; h.RefreshActiveTask(); }, "Draft", Key.R, () => h.Combat.IsDrafted);
-            Ascent.UI.WidgetMaker.AddVisibilityControl(draft, () => h.Faction == FactionDecOf.Player && h.CanAcceptOrders && !h.IsDeadOrDowned);
+                on => { Combat.IsDrafted = on; RefreshActiveTask(); }, "Draft", Key.R, () => Combat.IsDrafted);
+            Ascent.UI.WidgetMaker.AddVisibilityControl(draft, () => Faction == FactionDecOf.Player && CanAcceptOrders && !IsDeadOrDowned);
         }
     }
 }
