@@ -19,6 +19,7 @@ public class PassTests
     public void Gunfire_near_the_colony_raises_the_alert_and_its_click_moves_the_camera_to_the_round()
     {
         ModGame.NewWorld(50, 30);
+        Gunfire.ColonyHeardAt = double.NegativeInfinity;           // a shot heard in an earlier test's world outlives it
         var ann = ModGame.Spawn("Ann", Plumb.Player, 10, 15, weapon: null);
         var rex = ModGame.Spawn("Rex", Plumb.Raiders, 30, 15);
         var tom = ModGame.Spawn("Tom", Plumb.Traders, 40, 15, weapon: null);
