@@ -5,8 +5,8 @@ using Godot;
 
 namespace AshCombatCore.Tests;
 
-// Jobs 23-32: guard, regroup, chokepoint, reacquire, answer fire, overwatch, best range, pursuit, patrol, raid plans.
-public class BehaviourTests3
+// Guard, regroup, chokepoint, reacquire, answer fire, overwatch, best range, pursuit, patrol, raid plans.
+public class PostAndTargetTests
 {
     [Fact]
     public void Guard_walks_a_drafted_colonist_to_its_post_and_stands_it_down()
