@@ -636,7 +636,7 @@ internal static class Drag
         if (why != null && ends) { End(a, j, why == "down" ? "went down itself" : why, clock); return; }
 
         // True while he is still on the drag's own walk, not when he has arrived.
-        var arrived_at = OnMove(a, j);
+        var onWalk = OnMove(a, j);
         if (PlayersOrder(a, j)) { End(a, j, "the player's order", clock); return; }
 
         // Walking out to the body.
@@ -647,7 +647,7 @@ internal static class Drag
 
             // He must be within 1.1 m while still on the walk, and within 1.8 m once that walk has
             // ended or been replaced.
-            if (PlanarM(a.PositionWorld, body.PositionWorld) <= (arrived_at ? 1.1 : 1.8))
+            if (PlanarM(a.PositionWorld, body.PositionWorld) <= (onWalk ? 1.1 : 1.8))
             {
                 j.Hauling = true;
                 j.HaulSince = clock;
@@ -657,7 +657,7 @@ internal static class Drag
                 j.Tile = j.Trail = a.PositionWorld.ToMapSpace();
                 Hauls++;
                 // The old walk is cleared so that the haul walk replaces it.
-                if (arrived_at) { try { a.Tasks.Clear(); } catch { } }
+                if (onWalk) { try { a.Tasks.Clear(); } catch { } }
 
                 var t = HaulMove(a, j);
                 if (t == null) { End(a, j, "no way to the tile", clock); return; }
@@ -665,7 +665,7 @@ internal static class Drag
                 return;
             }
 
-            if (!arrived_at)
+            if (!onWalk)
             {
                 // The walk is rebuilt only once he is off it, and then from the body's current
                 // position.
@@ -681,8 +681,8 @@ internal static class Drag
         // his walk has started but is no longer active and he is within 1.6 m of its end.
         // Otherwise he is done within 0.9 m of the tile, or under the same condition at 1.6 m.
         var behind_the_body = walking_the_extra_stretch
-            ? PlanarM(body.PositionWorld, j.To) <= 0.5 || (!arrived_at && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.WalkTo.Value) <= 1.6)
-            : PlanarM(a.PositionWorld, j.To) <= 0.9 || (!arrived_at && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.To) <= 1.6);
+            ? PlanarM(body.PositionWorld, j.To) <= 0.5 || (!onWalk && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.WalkTo.Value) <= 1.6)
+            : PlanarM(a.PositionWorld, j.To) <= 0.9 || (!onWalk && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.To) <= 1.6);
         if (behind_the_body)
         {
             // Arrived: the body is put on the hidden tile.
@@ -707,7 +707,7 @@ internal static class Drag
             return;
         }
         // The haul walk is rebuilt only when he is off it.
-        if (!arrived_at) { var t = HaulMove(a, j); if (t != null) Hand(a, t); }
+        if (!onWalk) { var t = HaulMove(a, j); if (t != null) Hand(a, t); }
     }
 
     static void End(Agent a, Job j, string why, double clock, string detail = null)
