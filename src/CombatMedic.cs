@@ -75,8 +75,7 @@ internal static class CombatMedic
     /// </summary>
     private const double NoSideGiveUpS = 8.0;
     /// <summary>
-    /// Length of the NoSide skip window. Assign also uses this value as a 30 m straight-line limit
-    /// on candidates.
+    /// Length of the NoSide skip window.
     /// </summary>
     private const double NoSideRetryS = 30.0;
 
@@ -193,7 +192,7 @@ internal static class CombatMedic
 
     /// <summary>Hands on the patient — "stepping in" doesn't count.</summary>
     internal static bool Treating(Agent a) => !Off && a is not null && Of.TryGetValue(a, out var j)
-        && j.Patient is not null && !OnMove(a, j) && PlanarM(a.PositionWorld, j.Patient.PositionWorld) <= 1.8;
+        && j.Patient is not null && !OnMove(a, j) && PlanarM(a.PositionWorld, j.Patient.PositionWorld) <= CombatMedicRules.AtSideM;
 
     /// <summary>
     /// Only logs. A missing CompleteWork is reported here, and FrameTick then stays idle.
@@ -367,7 +366,7 @@ internal static class CombatMedic
             }
 
             // A null from MoveTo falls through to the hands-on answers below.
-            if (PlanarM(a.PositionWorld, j.Patient.PositionWorld) > 1.8)
+            if (PlanarM(a.PositionWorld, j.Patient.PositionWorld) > CombatMedicRules.AtSideM)
             {
                 var mv = MoveTo(a, j);
                 if (mv is not null) return mv;
@@ -398,8 +397,8 @@ internal static class CombatMedic
             threat is not null, P(a.PositionWorld));
         // Dividing by 2.5 keeps 40% of the offset. For example, a spot 2.5 m east of the patient
         // gives a target 1 m east.
-        var ux = (spot.X - patient.PositionWorld.X) * 1.0 / 2.5;
-        var uz = (spot.Z - patient.PositionWorld.Z) * 1.0 / 2.5;
+        var ux = (spot.X - patient.PositionWorld.X) * CombatMedicRules.SpotM / CoverDownedRules.SpotM;
+        var uz = (spot.Z - patient.PositionWorld.Z) * CombatMedicRules.SpotM / CoverDownedRules.SpotM;
         var target = Reachable(a, Snap(new Godot.Vector3(
             (float)(patient.PositionWorld.X + ux),
             patient.PositionWorld.Y,
@@ -460,7 +459,7 @@ internal static class CombatMedic
             var cand = Snap(new Godot.Vector3(w.X + off.Item1, w.Y, w.Z + off.Item2));
             // Cells closer than 0.5 m or farther than 1.8 m from the patient are dropped. 1.8 m is
             // the same reach Treating and Step use for hands-on.
-            if (PlanarM(cand, patient.PositionWorld) is > 1.8 or < 0.5) continue;
+            if (PlanarM(cand, patient.PositionWorld) is > CombatMedicRules.AtSideM or < 0.5) continue;
             try { if (!a.PathFinder.IsPathReachable(cand, Pathfinder.PathEndBehavior.Exact)) continue; }
             catch { continue; }
             cells.Add(cand);
@@ -582,7 +581,7 @@ internal static class CombatMedic
                 if (hadJob && !(IsColonist(a) && CombatMedicRules.Outranks(tier, TierOf(busy.Patient)))) continue;
                 // A straight-line cutoff checked before any pathfinding, so far candidates cost no
                 // walk query.
-                if (PlanarM(a.PositionWorld, d.PositionWorld) > NoSideRetryS) continue;
+                if (PlanarM(a.PositionWorld, d.PositionWorld) > CombatMedicRules.ReachM) continue;
                 // A medic who lately couldn't reach this patient's side waits out the window.
                 if (NoSide.TryGetValue(d, out var ns) && ReferenceEquals(ns.medic, a) && clock < ns.giveUpAt)
                 { Why("couldn't reach its side lately"); continue; }
@@ -646,7 +645,7 @@ internal static class CombatMedic
                 if (IsColonist(best)) DragAnim.Watch(best, select: true);
                 // Out of reach, the walk is started now. In reach, a colonist is only refreshed,
                 // and an NPC gets a hold task.
-                if (PlanarM(best.PositionWorld, d.PositionWorld) > 1.8)
+                if (PlanarM(best.PositionWorld, d.PositionWorld) > CombatMedicRules.AtSideM)
                 {
                     var mv = MoveTo(best, job);
                     if (mv is not null) Hand(best, mv);
@@ -677,7 +676,7 @@ internal static class CombatMedic
                     || IsColonist(a) && !a.Combat.IsDrafted)) continue;
             if (IsColonist(a) && !FreeForMedic(a)) continue;
             // A wider 60 m straight-line cutoff than Assign's 30 m.
-            if (PlanarM(a.PositionWorld, d.PositionWorld) > 60) continue;
+            if (PlanarM(a.PositionWorld, d.PositionWorld) > CombatMedicRules.LastResortM) continue;
             double m = WalkM(map, a, d, clock), score = CombatMedicRules.LastResortScore(m, Quality(a));
             // A NaN score rejects the candidate. On equal scores the first man found is kept.
             if (double.IsNaN(score) || score <= bestScore) continue;
@@ -693,7 +692,7 @@ internal static class CombatMedic
         // Order matters: end checks first, then the wound choice, then walking, and only then
         // hands-on treatment. Each early return leaves Hands false.
         var patient = j.Patient;
-        MedicTrail.Step(a, patient, clock, 1.8);
+        MedicTrail.Step(a, patient, clock, CombatMedicRules.AtSideM);
         double dt = clock - j.LastTick;
         j.LastTick = clock;
         j.Hands = false;
@@ -737,7 +736,7 @@ internal static class CombatMedic
         // Reached only when the walk is not his active task. A walk that has started and since
         // stopped is dropped, so OnMove no longer matches it.
         if (j.Move is not null && j.Move.HasStarted) j.Move = null;
-        if (dist > 1.8)
+        if (dist > CombatMedicRules.AtSideM)
         {
             // A new walk is issued only to an idle colonist, or to an NPC that is idle, holding or
             // fighting. Anyone else keeps his task and the job waits.
@@ -787,7 +786,7 @@ internal static class CombatMedic
         // The offset from the body is larger when pinned, and height is kept at the medic's own.
         // An unreachable spot, or a failed query, falls back to where he stands.
         var m = a.PositionWorld;
-        var s = MedicPose.BesideBody(d, m, pinned ? 0.82f : 0.6f);
+        var s = MedicPose.BesideBody(d, m, pinned ? CombatMedicRules.HandsProneM : CombatMedicRules.HandsM);
         s.Y = m.Y;
         try { return a.PathFinder.IsPathReachable(Snap(s), Pathfinder.PathEndBehavior.Exact) ? s : m; }
         catch { return m; }

@@ -84,7 +84,7 @@ public static class CombatMedicRules
     /// The assignment score for a medic covering a patient: NaN beyond ReachFor.
     /// </summary>
     public static double Score(TrainingTier t, double toPatientM, double treatmentQuality)
-        => toPatientM <= ReachFor(t) ? treatmentQuality * 5 - toPatientM : double.NaN;
+        => toPatientM <= ReachFor(t) ? treatmentQuality * QualityWorthM - toPatientM : double.NaN;
 
     /// <summary>
     /// Same as <see cref="Score(TrainingTier, double, double)"/>, plus OwnSquadM when the patient
@@ -106,5 +106,5 @@ public static class CombatMedicRules
     public static double Progress(double stepS, double workSpeed, bool atSide, bool pinned)
         => !atSide || pinned || !(stepS > 0)
             ? 0
-            : Math.Min(stepS, 1) * Math.Max(0, workSpeed);
+            : Math.Min(stepS, MaxStepS) * Math.Max(0, workSpeed);
 }
