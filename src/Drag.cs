@@ -418,10 +418,10 @@ internal static class Drag
         if (tile != j.Tile) { j.Trail = j.Tile; j.Tile = tile; j.Steps++; }
 
         // The body is kept 0.9 m behind him; closer than that it stays where it is.
-        if (dist <= 0.9) return;
+        if (dist <= DragRules.RopeM) return;
         // Example: him at (2,0,0) and the body at (0,0,0) give dist 2, so the body goes to
         // (1.1,0,0), 0.9 m behind him on the line between them, at his height.
-        var p = new Godot.Vector3((float)(from.X - dx / dist * 0.9), from.Y, (float)(from.Z - dz / dist * 0.9));
+        var p = new Godot.Vector3((float)(from.X - dx / dist * DragRules.RopeM), from.Y, (float)(from.Z - dz / dist * DragRules.RopeM));
 
         // Never through a wall: where that spot can't be walked, the body goes to the
         // last tile he stood on.
@@ -474,7 +474,7 @@ internal static class Drag
             if (only == null && CombatMedic.BeingTreated(d)) { Why("being treated — the bleeding first"); continue; }
             // A body tried less than 6 s ago is skipped; a clock behind the stored time does not
             // skip it.
-            if (only == null && TriedAt.TryGetValue(d, out var tried) && clock - tried < 6 && clock >= tried) continue;
+            if (only == null && TriedAt.TryGetValue(d, out var tried) && clock - tried < DragRules.RetryS && clock >= tried) continue;
 
             var threats = Threats(d);
             // No threat near the body means there is nothing to hide from.
@@ -516,7 +516,7 @@ internal static class Drag
                     var em = PlanarM(e.PositionWorld, d.PositionWorld);
                     // The best distance shrinks as men are taken, so the result is the nearest man
                     // who passes every check; on a tie the first one stays.
-                    if (em > 15 || em >= takenM) continue;
+                    if (em > DragRules.VeteranReachM || em >= takenM) continue;
                     if (NotReady(e, d, out var busy) is var bad && bad != null)
                     {
                         Why((IsColonist(e) ? "C " : "N ") + bad);
@@ -547,7 +547,7 @@ internal static class Drag
             if (taken == null) { TriedAt[d] = clock; continue; }
 
             // Tiles near the body that none of these enemies sees a crouching man on.
-            var candidates = Fight.CoverCandidatesNear(taken, threats, 6, d.PositionWorld);
+            var candidates = Fight.CoverCandidatesNear(taken, threats, DragRules.SearchTiles, d.PositionWorld);
             // Only tiles marked as hiding a crouching man are kept.
             var tiles = candidates.Where(c => c.HiddenCrouched).Select(c => c.At).ToList();
 
@@ -578,7 +578,7 @@ internal static class Drag
                 NoTile++;
                 TriedAt[d] = clock;
                 // Only the first 20 failures are logged, except in dev runs.
-                if (NoTile <= 20 || only != null) CombatCoreMod.Log($"Drag: {Who(d)} ({Game.SideOf(d)}) lies in {Who(fromThreat)}'s sight — no hidden tile within {8.0:0} m ({tiles.Count} tile(s) round it hide a crouching man, {candidates.Count} a man lying flat)");
+                if (NoTile <= 20 || only != null) CombatCoreMod.Log($"Drag: {Who(d)} ({Game.SideOf(d)}) lies in {Who(fromThreat)}'s sight — no hidden tile within {DragRules.MaxDragM:0} m ({tiles.Count} tile(s) round it hide a crouching man, {candidates.Count} a man lying flat)");
                 continue;
             }
             var best = Snap(new Godot.Vector3((float)tiles[pick].X, (float)tiles[pick].Y, (float)tiles[pick].Z));
@@ -643,7 +643,7 @@ internal static class Drag
         if (!j.Hauling)
         {
             // Gives up 25 sim seconds after he was picked.
-            if (clock - j.Since > 25) { End(a, j, "couldn't get to the body", clock); return; }
+            if (clock - j.Since > DragRules.ToBodyS) { End(a, j, "couldn't get to the body", clock); return; }
 
             // He must be within 1.1 m while still on the walk, and within 1.8 m once that walk has
             // ended or been replaced.

@@ -29,9 +29,9 @@ public static class DragRules
     public const double SlackS = 12;
     /// <summary>How fast a drag goes.</summary>
     public const double MetresPerS = 0.8;
-    /// <summary>The casualty is walked no closer to the enemy than this off the spot he is held, so he rests beside the cover rather than in it.</summary>
+    /// <summary>How far behind the dragger the body is kept while he hauls it.</summary>
     public const double RopeM = 0.9;
-    /// <summary>If a body has not reached the cover after this long, speed is given to him rather than another look.</summary>
+    /// <summary>How long a man may take to reach the body before the drag is given up.</summary>
     public const double ToBodyS = 25;
     /// <summary>Seconds before another attempt, after a body had to be left or nothing valid was nearest.</summary>
     public const double RetryS = 6;
