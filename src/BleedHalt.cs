@@ -212,7 +212,7 @@ namespace AshCombatCore
             {
                 Agent seekTo = h.SeekTo;
                 // Within 3 m he counts as arrived; SendTo only picks medics more than 4 m away.
-                if (seekTo == null || seekTo.IsDeadOrDowned || PlanarM(a.PositionWorld, seekTo.PositionWorld) <= 3)
+                if (seekTo == null || seekTo.IsDeadOrDowned || PlanarM(a.PositionWorld, seekTo.PositionWorld) <= BleedHaltRules.SeekStopM)
                 {
                     // he is at the medic, or the medic is gone: stop walking and kneel
                     h.Seek = null; h.SeekTo = null; h.KneltAt = clock; Refresh(a); return;
@@ -231,7 +231,7 @@ namespace AshCombatCore
             }
             // KneltAt is reset on each kneel, when a walk ends, when a medic is assigned and when
             // a search finds nobody.
-            if (clock - h.KneltAt < 6) return;                                  // no medic found him in 6 s: he looks for one himself
+            if (clock - h.KneltAt < BleedHaltRules.SeekAfterS) return;                                  // no medic found him in 6 s: he looks for one himself
             Agent m = NearestMedic(a);
             // With no medic found, he waits another six seconds before looking again.
             if (m == null) { h.KneltAt = clock; return; }

@@ -25,9 +25,9 @@ public static class BleedHaltRules
     /// A man with no more real seconds left than this halts his squad until he is patched.
     /// </summary>
     public const double HaltS = 180.0;
-    /// <summary>Seconds a threat must have been seen before a man will stop the squad for it.</summary>
+    /// <summary>Seconds a kneeling man waits for a medic before he walks to one himself.</summary>
     public const double SeekAfterS = 6.0;
-    /// <summary>The closest a man will stand off a threat just to address it.</summary>
+    /// <summary>How near the medic a man walking to one counts as arrived.</summary>
     public const double SeekStopM = 3.0;
 
     /// <summary>
