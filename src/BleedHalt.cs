@@ -154,13 +154,13 @@ namespace AshCombatCore
             string job = CombatCoreMod.JobOf(a);                // something he is doing that must not stop for the bleeding
             bool onJob = job != null && job != "bleeding";
             bool underFire = UnderFire(a);                      // he bleeds under fire: he keeps on
-            bool fightLine = a.ActiveTask is TaskFight;         // he's already in the player's attack
-            if (!BleedHaltRules.Halts(left, medic, underFire, onJob, fightLine))
+            bool attacking = a.ActiveTask is TaskFight;         // he's already in the player's attack
+            if (!BleedHaltRules.Halts(left, medic, underFire, onJob, attacking))
             {
                 // When several reasons hold, being under fire is reported first, then a job, then
                 // the attack.
                 if (h != null) GetUp(a, h, underFire ? "under fire" : onJob ? "on a job: " + job
-                    : fightLine ? "the player's attack" : "the bleeding is seen to", clock);
+                    : attacking ? "the player's attack" : "the bleeding is seen to", clock);
                 return;
             }
 
