@@ -106,7 +106,7 @@ namespace AshCombatCore
                     typeof(RigRenderer).GetMethod("OnUpdate"),
                     typeof(DragAnim).GetMethod("Postfix", BindingFlags.NonPublic | BindingFlags.Static),
                     new Harmony("renrimex.combatcore.draganim"), "renrimex.combatcore.draganim");
-                LoaderHarmony.Postfix(AccessTools_Attachments(),
+                LoaderHarmony.Postfix(AttachmentsMethod(),
                     typeof(DragAnim).GetMethod("Attachments", BindingFlags.NonPublic | BindingFlags.Static),
                     new Harmony("renrimex.combatcore.draganim.gun"), "renrimex.combatcore.draganim.gun");
                 CombatCoreMod.Log($"drag animation on ({on}): {_dragger.Frames} frames, {_dragger.Bones.Length} bones");
@@ -118,7 +118,7 @@ namespace AshCombatCore
         /// Public and non-public binding, so the method is found whatever its access; null if
         /// RigNode has no such method.
         /// </summary>
-        static System.Reflection.MethodBase AccessTools_Attachments()
+        static System.Reflection.MethodBase AttachmentsMethod()
         {
             // declared on RigNode itself
             return typeof(RigNode).GetMethod("GetCurrentAttachments", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
