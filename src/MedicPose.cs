@@ -118,7 +118,7 @@ namespace AshCombatCore {
         // else straight toward the medic, else where the medic already stands
         internal static Vector3 BesideBody(Agent d, Vector3 medic, float metres) {
             Vector3 body = BodyOf(d);
-            Vector3 rightSide = new Vector3(medic.X - body.X, 0, medic.Z - body.Z);
+            Vector3 toMedic = new Vector3(medic.X - body.X, 0, medic.Z - body.Z);
             Vector3? hips = Bone(d, "DEF-Hips");
             if (hips.HasValue) {
                 Vector3 across = new Vector3(body.X - hips.Value.X, 0f, body.Z - hips.Value.Z);
@@ -126,15 +126,15 @@ namespace AshCombatCore {
                 // shorter, the direct rule below applies.
                 if (across.Length() > 0.15f) {
                     // Worked case: hips (0,0,0) and chest (0,0,0.5) give across (0,0,0.5) and
-                    // right (-1,0,0); a medic at (2,0,0.5) gives rightSide (2,0,0) and a dot of
+                    // right (-1,0,0); a medic at (2,0,0.5) gives toMedic (2,0,0) and a dot of
                     // -2, so the spot is chest + (metres,0,0), on the medic's side.
                     Vector3 right = new Vector3(-across.Z, 0, across.X).Normalized();
-                    return body + (right.Dot(rightSide) >= 0 ? right : -right) * metres;
+                    return body + (right.Dot(toMedic) >= 0 ? right : -right) * metres;
                 }
             }
             // A medic within 0.01 m of the body horizontally gives no direction, so their own
             // position is returned.
-            return rightSide.Length() > 0.01f ? body + rightSide.Normalized() * metres : medic;
+            return toMedic.Length() > 0.01f ? body + toMedic.Normalized() * metres : medic;
         }
 
         private static Vector3? Bone(Agent d, string name) {
