@@ -261,8 +261,7 @@ internal static class CombatMedic
         // only enemy contact.
         try
         {
-            var t = HealthOf(d);
-            return t?.AllInjuries.Where(i => !i.IsTreated && CombatMedicRules.Treats(i.BleedRate > 0f, inContact))
+            return HealthOf(d)?.AllInjuries.Where(i => !i.IsTreated && CombatMedicRules.Treats(i.BleedRate > 0f, inContact))
                       .OrderByDescending(i => i.BleedRate).ThenByDescending(i => i.Amount).FirstOrDefault();
         }
         catch { return null; }
@@ -832,8 +831,7 @@ internal static class CombatMedic
         used = 0;
         try
         {
-            var inv = a.Inventory;
-            var item = inv?.StoredItems
+            var item = a.Inventory?.StoredItems
                 .Where(i => i.IsMedicine && i.StackCount > 0)
                 .OrderByDescending(i => i.ItemDec.TreatmentQuality).ThenByDescending(i => i.StackCount)
                 .FirstOrDefault();

@@ -435,7 +435,7 @@ namespace AshCombatCore
                     _lastShot = now;
                     var root = (Engine.GetMainLoop() as SceneTree)?.Root;
                     if (root == null) return;
-                    ((Texture2D)root.GetTexture()).GetImage().SaveJpg(
+                    root.GetTexture().GetImage().SaveJpg(
                         System.IO.Path.Combine(FrameDir, $"f{now:D12}.jpg"), 0.88f);
                 }
             }

@@ -211,7 +211,7 @@ namespace AshCombatCore {
             try {
                 Human h = __instance;
                 Button b = WidgetMaker.MakeToggleActionButton(
-                    "TreatWounded", _icon, parent, (System.Action<bool>) delegate(bool on) { Set(h, on); },
+                    "TreatWounded", _icon, parent, delegate(bool on) { Set(h, on); },
                     null, Key.None, () => On(h));
                 _lastButton = b;
                 // The predicate captures h, so it reflects the soldier's state at each evaluation:
@@ -377,7 +377,7 @@ namespace AshCombatCore {
                 CombatCoreMod.Log("Treat wounded (dev): button " + (b == null ? "none" : (shown ? "visible" : "hidden"))
                     + ", pressed " + (b?.ButtonPressed));
             } else if (a[0] == "shot" && a.Length > 1) {
-                ((Godot.Texture2D) ((SceneTree) Godot.Engine.GetMainLoop()).Root.GetTexture()).GetImage().SavePng(a[1]);
+                ((SceneTree) Godot.Engine.GetMainLoop()).Root.GetTexture().GetImage().SavePng(a[1]);
             } else {
                 // Any other command logs the marked medics, the chosen flag and each colonist's
                 // squad/role answers, with "-" for no answer.

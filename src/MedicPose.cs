@@ -198,7 +198,7 @@ namespace AshCombatCore {
                 // dt is capped at 0.1 s: a medic's first call, from 0, blends 1-exp(-0.1/0.22) ≈
                 // 0.37 of the way, while at 60 fps each frame covers about 7% of the remaining
                 // angle.
-                float dt = Mathf.Min(0.1f, (float) (now - Usec.GetValueOrDefault(d)) / 1e6f);
+                float dt = Mathf.Min(0.1f, (now - Usec.GetValueOrDefault(d)) / 1e6f);
                 Usec[d] = now;
                 // A medic without an entry starts from the agent's own yaw, so the turn begins
                 // where the game left them.
