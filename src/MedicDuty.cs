@@ -51,7 +51,7 @@ namespace AshCombatCore {
         /// Key under which the medic list is stored in the save's shared data; a save written under
         /// another key is not read back.
         /// </summary>
-        private const string Label = "renrimex.combatcore.medics";
+        private const string SaveKey = "renrimex.combatcore.medics";
         /// <summary>
         /// Guards Medics, _loaded and _chosen, and is held only around short reads and writes of
         /// them.
@@ -247,10 +247,10 @@ namespace AshCombatCore {
                         // soldiers on a map.
                         chosen = Medics.Where(h => h != null && !h.IsDestroyed && h.Map != null).ToList();
                     }
-                    recorder.Shared().Record(ref chosen, Label);
+                    recorder.Shared().Record(ref chosen, SaveKey);
                 } else {
                     List<Human> saved = null;
-                    recorder.Shared().Record(ref saved, Label);
+                    recorder.Shared().Record(ref saved, SaveKey);
                     // The list is only stashed here; FrameTick applies it when the loaded world
                     // becomes active.
                     lock (Gate) _loaded = saved;
