@@ -48,7 +48,7 @@ internal static class MedicTrail
 
     /// <summary>Over this between ticks counts as moving. The walking pose takes a few ticks to
     /// settle and broken ground slows it, so the pose alone cannot be trusted both ways.</summary>
-    private const double MovingMs = 0.3;
+    private const double MovingMetresPerS = 0.3;
 
     internal static void Step(Agent a, Agent patient, double clock, double atSideM)
     {
@@ -76,7 +76,7 @@ internal static class MedicTrail
             double v = step / dt;
             // For example, 0.15 m over 0.25 s is 0.6, which is over the threshold, so those 0.25 s
             // count as moving in the current pose.
-            if (v >= MovingMs) { t.MovingS += dt; t.Fastest = Math.Max(t.Fastest, v); t.MovingIn[pose] = t.MovingIn.GetValueOrDefault(pose) + dt; }
+            if (v >= MovingMetresPerS) { t.MovingS += dt; t.Fastest = Math.Max(t.Fastest, v); t.MovingIn[pose] = t.MovingIn.GetValueOrDefault(pose) + dt; }
             else
             {
                 t.StoppedS += dt;
