@@ -504,7 +504,7 @@ internal static class Drag
             Agent taken = by;
             // A dragger given by Dev is taken as he is, with none of the checks below.
             var takenM = by != null ? PlanarM(by.PositionWorld, d.PositionWorld) : double.MaxValue;
-            var taken_tier = by != null ? CombatCoreMod.TrainingOf(by).Tier : TrainingTier.Trained;
+            var takenTier = by != null ? CombatCoreMod.TrainingOf(by).Tier : TrainingTier.Trained;
 
             if (by == null)
             {
@@ -540,7 +540,7 @@ internal static class Drag
                     try { reaches = e.PathFinder.IsPathReachable(d.PositionWorld, Pathfinder.PathEndBehavior.GetNextToTargetDestroysWalls); }
                     catch { reaches = false; }
                     if (!reaches) { Why("no way to the body"); continue; }
-                    taken = e; takenM = em; taken_tier = tier;
+                    taken = e; takenM = em; takenTier = tier;
                 }
             }
             // When nobody is free, the body waits 6 s before the next try.
@@ -607,7 +607,7 @@ internal static class Drag
             DraggerOf[d] = taken;
             DragAnim.Watch(taken, false);
             Drags++;
-            CombatCoreMod.Log($"Drag: {Who(taken)} ({taken_tier}, {Game.SideOf(taken)}) goes to drag {Who(d)}, down {takenM:0} m away in {Who(fromThreat)}'s sight ({PlanarM(fromThreat.PositionWorld, d.PositionWorld):0} m), to a hidden tile {job.DragM:0.0} m off{(only != null ? " (dev)" : "")}");
+            CombatCoreMod.Log($"Drag: {Who(taken)} ({takenTier}, {Game.SideOf(taken)}) goes to drag {Who(d)}, down {takenM:0} m away in {Who(fromThreat)}'s sight ({PlanarM(fromThreat.PositionWorld, d.PositionWorld):0} m), to a hidden tile {job.DragM:0.0} m off{(only != null ? " (dev)" : "")}");
 
             var t = ToBody(taken, job);
             // Without a first walk the job ends at once, which also starts the body's retry delay.
@@ -676,14 +676,14 @@ internal static class Drag
         }
 
         // True when he walks to a point past the tile instead of to the tile itself.
-        var walking_the_extra_stretch = j.WalkTo is { } wt && wt != j.To;
+        var pastTheTile = j.WalkTo is { } wt && wt != j.To;
         // With the extra stretch, he is done when the body is within 0.5 m of the tile, or when
         // his walk has started but is no longer active and he is within 1.6 m of its end.
         // Otherwise he is done within 0.9 m of the tile, or under the same condition at 1.6 m.
-        var behind_the_body = walking_the_extra_stretch
+        var arrived = pastTheTile
             ? PlanarM(body.PositionWorld, j.To) <= 0.5 || (!onWalk && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.WalkTo.Value) <= 1.6)
             : PlanarM(a.PositionWorld, j.To) <= 0.9 || (!onWalk && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.To) <= 1.6);
-        if (behind_the_body)
+        if (arrived)
         {
             // Arrived: the body is put on the hidden tile.
             try { body.MoveTo(j.To); BodySteps++; } catch { }
