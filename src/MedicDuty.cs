@@ -334,24 +334,24 @@ namespace AshCombatCore {
             // Deleted right after reading, so each command runs once; a failed read leaves cmd
             // empty, and nothing happens.
             try { cmd = File.ReadAllText(DevFile).Trim(); File.Delete(DevFile); } catch {}
-            string[] a = cmd.Split(new char[] {' '}, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] words = cmd.Split(new char[] {' '}, System.StringSplitOptions.RemoveEmptyEntries);
             Map map = w.ActiveMap;
-            if (map == null || a.Length == 0) return;
+            if (map == null || words.Length == 0) return;
             // The second word names the target, matched case-insensitively against short names
             // with the first match winning; with no match, a targeted command falls through to the
             // state log at the end.
-            Human target = a.Length > 1
-                ? map.GetSpawnedEntities<Human>().FirstOrDefault(x => string.Equals(x.ShortNameOrLabel, a[1], System.StringComparison.OrdinalIgnoreCase))
+            Human target = words.Length > 1
+                ? map.GetSpawnedEntities<Human>().FirstOrDefault(x => string.Equals(x.ShortNameOrLabel, words[1], System.StringComparison.OrdinalIgnoreCase))
                 : null;
-            if (a[0] == "draft" && target != null) {
+            if (words[0] == "draft" && target != null) {
                 target.Combat.IsDrafted = true;
                 CombatCoreMod.Log("Treat wounded (dev): " + target.ShortNameOrLabel + " drafted");
-            } else if (a[0] == "on" && target != null) {
+            } else if (words[0] == "on" && target != null) {
                 Set(target, true);
-            } else if (a[0] == "pin") {
+            } else if (words[0] == "pin") {
                 DevPinned = true;
-            } else if (a[0] == "bloodloss" && target != null && a.Length > 2
-                       && float.TryParse(a[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float bl)) {
+            } else if (words[0] == "bloodloss" && target != null && words.Length > 2
+                       && float.TryParse(words[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float bl)) {
                 // dev stress: an artery needs a fight nobody reproduces on demand
                 FieldInfo bleed = typeof(ComplexHealthTracker).GetField("curBloodLoss", BindingFlags.Instance | BindingFlags.NonPublic);
                 // The private blood-loss field is set by reflection and clamped to 0–0.99, so
@@ -363,10 +363,10 @@ namespace AshCombatCore {
                     CombatCoreMod.Log("Treat wounded (dev): " + target.ShortNameOrLabel
                         + " blood lost " + ht.BloodLoss.ToString("P0") + ", bleeding " + ht.BleedRate.ToString("0.00"));
                 }
-            } else if (a[0] == "select" && target != null) {
+            } else if (words[0] == "select" && target != null) {
                 Selection.Clear();
                 Selection.Select(target);
-            } else if (a[0] == "press") {
+            } else if (words[0] == "press") {
                 // where the game (or another mod) has gone with the button: shown,
                 // and pressed for a logged round trip
                 Button b = GodotObject.IsInstanceValid(_lastButton) ? _lastButton : null;
@@ -376,8 +376,8 @@ namespace AshCombatCore {
                 if (shown) b.ButtonPressed = !b.ButtonPressed;
                 CombatCoreMod.Log("Treat wounded (dev): button " + (b == null ? "none" : (shown ? "visible" : "hidden"))
                     + ", pressed " + (b?.ButtonPressed));
-            } else if (a[0] == "shot" && a.Length > 1) {
-                ((SceneTree) Godot.Engine.GetMainLoop()).Root.GetTexture().GetImage().SavePng(a[1]);
+            } else if (words[0] == "shot" && words.Length > 1) {
+                ((SceneTree) Godot.Engine.GetMainLoop()).Root.GetTexture().GetImage().SavePng(words[1]);
             } else {
                 // Any other command logs the marked medics, the chosen flag and each colonist's
                 // squad/role answers, with "-" for no answer.
