@@ -164,7 +164,7 @@ namespace AshCombatCore
                 return;
             }
 
-            Task o = a.ActiveTask;
+            Task task = a.ActiveTask;
             // a player's order is one he was given that is not our own kneeling or walk
             bool ordered = CoreTasks.PlayersOrder(a) && (h == null || !Ours(a, h));
             bool first = h == null;
@@ -175,15 +175,15 @@ namespace AshCombatCore
                 Halted++;
                 // Excused only if he is still on the very order he was excused for before an
                 // earlier halt ended.
-                bool excused = ordered && Excused.TryGetValue(a, out Task was) && was == o;
-                string reason = o == null || o is TaskCombatIdle ? "standing"
-                    : ordered ? "on the player's order (" + o.GetType().Name + ")" : "on " + o.GetType().Name;
+                bool excused = ordered && Excused.TryGetValue(a, out Task was) && was == task;
+                string reason = task == null || task is TaskCombatIdle ? "standing"
+                    : ordered ? "on the player's order (" + task.GetType().Name + ")" : "on " + task.GetType().Name;
                 // Here he is tracked but not kneeling; once the order is over, the kneel-again
                 // branch below makes him kneel.
                 if (!BleedHaltRules.Drops(ordered, excused)) { h.Kneeling = false; Log(a, "bleeds badly but goes on with the player's order, given while it knelt", left); return; }
                 // The task queue is cleared only when he was really doing something besides combat
                 // idling.
-                Kneel(a, h, clock, o != null && !(o is TaskCombatIdle));
+                Kneel(a, h, clock, task != null && !(task is TaskCombatIdle));
                 Log(a, "stops and takes a knee, " + reason, left);
                 return;
             }
@@ -195,9 +195,9 @@ namespace AshCombatCore
                     // nothing.
                     h.Kneeling = false;                         // no re-task here: the player's order stands, and his posture comes back
                     Ordered++;
-                    Excused[a] = o;                             // so this order is not dropped again until another one is given
+                    Excused[a] = task;                             // so this order is not dropped again until another one is given
                     Restore(a, h);
-                    Log(a, "goes on the player's order (" + o.GetType().Name + ")", left);
+                    Log(a, "goes on the player's order (" + task.GetType().Name + ")", left);
                 }
                 return;
             }
