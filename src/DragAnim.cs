@@ -219,12 +219,12 @@ namespace AshCombatCore
                 // 1 gives 1.
                 float t = Mathf.SmoothStep(0f, 1f, pair.W);
                 Pose(skel, thisIsDragger ? _dragger : _body, pair.Phase, t);
-                var loose = new Basis(Vector3.Up, pair.Yaw);
+                var facing = new Basis(Vector3.Up, pair.Yaw);
                 if (thisIsDragger)
                 {
                     // The dragger keeps his own position and takes the pair's yaw at full
                     // strength, whatever the blend weight.
-                    rn.GlobalTransform = new Transform3D(loose, rn.GlobalPosition);
+                    rn.GlobalTransform = new Transform3D(facing, rn.GlobalPosition);
                     DragPos[pair] = rn.GlobalPosition;
                 }
                 else
@@ -232,11 +232,11 @@ namespace AshCombatCore
                     // Before the dragger's renderer has run for this pair, his world position is
                     // used instead.
                     Vector3 behind = DragPos.TryGetValue(pair, out Vector3 d) ? d : pair.Dragger.PositionWorld;
-                    var held = new Transform3D(Basis.FromEuler(a.Rotation), a.PositionWorld);
+                    var own = new Transform3D(Basis.FromEuler(a.Rotation), a.PositionWorld);
                     // Blends from the game's own transform toward the dragger's node position and
                     // the pair's yaw by the eased weight, so the body slides onto the dragger as
                     // the clip blends in and back as it fades.
-                    rn.GlobalTransform = held.InterpolateWith(new Transform3D(loose, behind), t);
+                    rn.GlobalTransform = own.InterpolateWith(new Transform3D(facing, behind), t);
                 }
             }
             catch (System.Exception ex) { if (!_warned) { _warned = true; CombatCoreMod.Log("drag animation: " + ex.GetType().Name + ": " + ex.Message); } }
