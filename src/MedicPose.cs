@@ -22,7 +22,7 @@ namespace AshCombatCore {
     /// </summary>
     internal static class MedicPose {
         /// <summary>
-        /// Names looked up in Dec databases; a missing entry makes Type or Attachments do nothing
+        /// Names looked up in Dec databases; a missing entry makes WrapClip or Attachments do nothing
         /// rather than fail.
         /// </summary>
         private const string Kneeling = "AshMed_Medic_Wrap_Kneel";
@@ -99,7 +99,7 @@ namespace AshCombatCore {
 
         // the clip a medic kneels or lies to, or null where the humanoid tree has no
         // such clip — the caller falls back to the game's own pose
-        private static ActionAnimType Type(Agent a) {
+        private static ActionAnimType WrapClip(Agent a) {
             // Posture picks the prone or kneeling clip, which is returned only if the Humanoid
             // tree lists it among its actions.
             ActionAnimType t = Database<ActionAnimType>.Get(a.Posture.GetCurrentPosture() == PostureTypeOf.Prone ? Lying : Kneeling);
@@ -165,7 +165,7 @@ namespace AshCombatCore {
                 // Nothing changes while the medic is switching posture, so the game's own
                 // transition plays.
                 if (!Trees.TryGetValue(__instance, out Agent d) || CombatMedic.HandsOn(d, out float time) == null || d.Posture.IsChangingPosture) return;
-                ActionAnimType t = Type(d);
+                ActionAnimType t = WrapClip(d);
                 if (t == null) return;
                 state.ActionType = t;
                 // The time from HandsOn holds the clip at the point the treatment has reached.
@@ -182,7 +182,7 @@ namespace AshCombatCore {
                 Agent patient = CombatMedic.HandsOn(d, out _);
                 // Facing.Remove is true only for a medic whose rig was turned, so the reset to the
                 // agent's own rotation and position happens once.
-                if (patient == null || Type(d) == null) {          // done or broken off
+                if (patient == null || WrapClip(d) == null) {          // done or broken off
                     if (Facing.Remove(d)) {
                         Usec.Remove(d);
                         rig.GlobalTransform = new Transform3D(
@@ -223,7 +223,7 @@ namespace AshCombatCore {
                 Agent d = __instance.TrackedAgent;
                 // Attachments change only when the agent is treating and a wrap clip exists, the
                 // same conditions under which Params poses.
-                if (d == null || CombatMedic.HandsOn(d, out _) == null || Type(d) == null) return;
+                if (d == null || CombatMedic.HandsOn(d, out _) == null || WrapClip(d) == null) return;
                 Weapon w = __result.HeldWeapon;                    // the gun he was carrying
                 if (w != null) {                                   // goes to its holster
                     __result.HeldWeapon = null;
