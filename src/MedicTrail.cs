@@ -101,8 +101,8 @@ internal static class MedicTrail
     private static void Report(Agent a, Trail t, double clock, string how)
     {
         // Shows the four largest entries by seconds, or "none" if there are none.
-        string Top(Dictionary<string, double> kv) => kv.Count == 0 ? "none"
-            : string.Join(", ", kv.OrderByDescending(kv => kv.Value).Take(4).Select(kv => kv.Key + " " + kv.Value.ToString("0.0") + "s"));
+        string Top(Dictionary<string, double> seconds) => seconds.Count == 0 ? "none"
+            : string.Join(", ", seconds.OrderByDescending(kv => kv.Value).Take(4).Select(kv => kv.Key + " " + kv.Value.ToString("0.0") + "s"));
         float mood = (a as Human)?.Mood.WorkSpeedModifier ?? 1f;
         CombatCoreMod.Log($"Medic trail: {a.ShortNameOrLabel} ({Game.SideOf(a)}) to {t.Patient.ShortNameOrLabel} {how} after {clock - t.Since:0.0}s — " +
             $"straight {t.Straight:0.0} m, walked {t.Walked:0.0} m, " +
