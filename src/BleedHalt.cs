@@ -154,17 +154,17 @@ namespace AshCombatCore
             string job = CombatCoreMod.JobOf(a);                // something he is doing that must not stop for the bleeding
             bool onJob = job != null && job != "bleeding";
             bool underFire = UnderFire(a);                      // he bleeds under fire: he keeps on
-            bool fightLine = a.ActiveTask is TaskFight;         // he's already in the player's attack
-            if (!BleedHaltRules.Halts(left, medic, underFire, onJob, fightLine))
+            bool attacking = a.ActiveTask is TaskFight;         // he's already in the player's attack
+            if (!BleedHaltRules.Halts(left, medic, underFire, onJob, attacking))
             {
                 // When several reasons hold, being under fire is reported first, then a job, then
                 // the attack.
                 if (h != null) GetUp(a, h, underFire ? "under fire" : onJob ? "on a job: " + job
-                    : fightLine ? "the player's attack" : "the bleeding is seen to", clock);
+                    : attacking ? "the player's attack" : "the bleeding is seen to", clock);
                 return;
             }
 
-            Task o = a.ActiveTask;
+            Task task = a.ActiveTask;
             // a player's order is one he was given that is not our own kneeling or walk
             bool ordered = CoreTasks.PlayersOrder(a) && (h == null || !Ours(a, h));
             bool first = h == null;
@@ -175,15 +175,15 @@ namespace AshCombatCore
                 Halted++;
                 // Excused only if he is still on the very order he was excused for before an
                 // earlier halt ended.
-                bool excused = ordered && Excused.TryGetValue(a, out Task was) && was == o;
-                string reason = o == null || o is TaskCombatIdle ? "standing"
-                    : ordered ? "on the player's order (" + o.GetType().Name + ")" : "on " + o.GetType().Name;
+                bool excused = ordered && Excused.TryGetValue(a, out Task was) && was == task;
+                string reason = task == null || task is TaskCombatIdle ? "standing"
+                    : ordered ? "on the player's order (" + task.GetType().Name + ")" : "on " + task.GetType().Name;
                 // Here he is tracked but not kneeling; once the order is over, the kneel-again
                 // branch below makes him kneel.
                 if (!BleedHaltRules.Drops(ordered, excused)) { h.Kneeling = false; Log(a, "bleeds badly but goes on with the player's order, given while it knelt", left); return; }
                 // The task queue is cleared only when he was really doing something besides combat
                 // idling.
-                Kneel(a, h, clock, o != null && !(o is TaskCombatIdle));
+                Kneel(a, h, clock, task != null && !(task is TaskCombatIdle));
                 Log(a, "stops and takes a knee, " + reason, left);
                 return;
             }
@@ -195,9 +195,9 @@ namespace AshCombatCore
                     // nothing.
                     h.Kneeling = false;                         // no re-task here: the player's order stands, and his posture comes back
                     Ordered++;
-                    Excused[a] = o;                             // so this order is not dropped again until another one is given
+                    Excused[a] = task;                             // so this order is not dropped again until another one is given
                     Restore(a, h);
-                    Log(a, "goes on the player's order (" + o.GetType().Name + ")", left);
+                    Log(a, "goes on the player's order (" + task.GetType().Name + ")", left);
                 }
                 return;
             }
@@ -212,7 +212,7 @@ namespace AshCombatCore
             {
                 Agent seekTo = h.SeekTo;
                 // Within 3 m he counts as arrived; SendTo only picks medics more than 4 m away.
-                if (seekTo == null || seekTo.IsDeadOrDowned || PlanarM(a.PositionWorld, seekTo.PositionWorld) <= 3)
+                if (seekTo == null || seekTo.IsDeadOrDowned || PlanarM(a.PositionWorld, seekTo.PositionWorld) <= BleedHaltRules.SeekStopM)
                 {
                     // he is at the medic, or the medic is gone: stop walking and kneel
                     h.Seek = null; h.SeekTo = null; h.KneltAt = clock; Refresh(a); return;
@@ -231,7 +231,7 @@ namespace AshCombatCore
             }
             // KneltAt is reset on each kneel, when a walk ends, when a medic is assigned and when
             // a search finds nobody.
-            if (clock - h.KneltAt < 6) return;                                  // no medic found him in 6 s: he looks for one himself
+            if (clock - h.KneltAt < BleedHaltRules.SeekAfterS) return;                                  // no medic found him in 6 s: he looks for one himself
             Agent m = NearestMedic(a);
             // With no medic found, he waits another six seconds before looking again.
             if (m == null) { h.KneltAt = clock; return; }

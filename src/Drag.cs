@@ -418,10 +418,10 @@ internal static class Drag
         if (tile != j.Tile) { j.Trail = j.Tile; j.Tile = tile; j.Steps++; }
 
         // The body is kept 0.9 m behind him; closer than that it stays where it is.
-        if (dist <= 0.9) return;
+        if (dist <= DragRules.RopeM) return;
         // Example: him at (2,0,0) and the body at (0,0,0) give dist 2, so the body goes to
         // (1.1,0,0), 0.9 m behind him on the line between them, at his height.
-        var p = new Godot.Vector3((float)(from.X - dx / dist * 0.9), from.Y, (float)(from.Z - dz / dist * 0.9));
+        var p = new Godot.Vector3((float)(from.X - dx / dist * DragRules.RopeM), from.Y, (float)(from.Z - dz / dist * DragRules.RopeM));
 
         // Never through a wall: where that spot can't be walked, the body goes to the
         // last tile he stood on.
@@ -474,7 +474,7 @@ internal static class Drag
             if (only == null && CombatMedic.BeingTreated(d)) { Why("being treated — the bleeding first"); continue; }
             // A body tried less than 6 s ago is skipped; a clock behind the stored time does not
             // skip it.
-            if (only == null && TriedAt.TryGetValue(d, out var tried) && clock - tried < 6 && clock >= tried) continue;
+            if (only == null && TriedAt.TryGetValue(d, out var tried) && clock - tried < DragRules.RetryS && clock >= tried) continue;
 
             var threats = Threats(d);
             // No threat near the body means there is nothing to hide from.
@@ -504,7 +504,7 @@ internal static class Drag
             Agent taken = by;
             // A dragger given by Dev is taken as he is, with none of the checks below.
             var takenM = by != null ? PlanarM(by.PositionWorld, d.PositionWorld) : double.MaxValue;
-            var taken_tier = by != null ? CombatCoreMod.TrainingOf(by).Tier : TrainingTier.Trained;
+            var takenTier = by != null ? CombatCoreMod.TrainingOf(by).Tier : TrainingTier.Trained;
 
             if (by == null)
             {
@@ -516,7 +516,7 @@ internal static class Drag
                     var em = PlanarM(e.PositionWorld, d.PositionWorld);
                     // The best distance shrinks as men are taken, so the result is the nearest man
                     // who passes every check; on a tie the first one stays.
-                    if (em > 15 || em >= takenM) continue;
+                    if (em > DragRules.VeteranReachM || em >= takenM) continue;
                     if (NotReady(e, d, out var busy) is var bad && bad != null)
                     {
                         Why((IsColonist(e) ? "C " : "N ") + bad);
@@ -540,14 +540,14 @@ internal static class Drag
                     try { reaches = e.PathFinder.IsPathReachable(d.PositionWorld, Pathfinder.PathEndBehavior.GetNextToTargetDestroysWalls); }
                     catch { reaches = false; }
                     if (!reaches) { Why("no way to the body"); continue; }
-                    taken = e; takenM = em; taken_tier = tier;
+                    taken = e; takenM = em; takenTier = tier;
                 }
             }
             // When nobody is free, the body waits 6 s before the next try.
             if (taken == null) { TriedAt[d] = clock; continue; }
 
             // Tiles near the body that none of these enemies sees a crouching man on.
-            var candidates = Fight.CoverCandidatesNear(taken, threats, 6, d.PositionWorld);
+            var candidates = Fight.CoverCandidatesNear(taken, threats, DragRules.SearchTiles, d.PositionWorld);
             // Only tiles marked as hiding a crouching man are kept.
             var tiles = candidates.Where(c => c.HiddenCrouched).Select(c => c.At).ToList();
 
@@ -578,7 +578,7 @@ internal static class Drag
                 NoTile++;
                 TriedAt[d] = clock;
                 // Only the first 20 failures are logged, except in dev runs.
-                if (NoTile <= 20 || only != null) CombatCoreMod.Log($"Drag: {Who(d)} ({Game.SideOf(d)}) lies in {Who(fromThreat)}'s sight — no hidden tile within {8.0:0} m ({tiles.Count} tile(s) round it hide a crouching man, {candidates.Count} a man lying flat)");
+                if (NoTile <= 20 || only != null) CombatCoreMod.Log($"Drag: {Who(d)} ({Game.SideOf(d)}) lies in {Who(fromThreat)}'s sight — no hidden tile within {DragRules.MaxDragM:0} m ({tiles.Count} tile(s) round it hide a crouching man, {candidates.Count} a man lying flat)");
                 continue;
             }
             var best = Snap(new Godot.Vector3((float)tiles[pick].X, (float)tiles[pick].Y, (float)tiles[pick].Z));
@@ -607,7 +607,7 @@ internal static class Drag
             DraggerOf[d] = taken;
             DragAnim.Watch(taken, false);
             Drags++;
-            CombatCoreMod.Log($"Drag: {Who(taken)} ({taken_tier}, {Game.SideOf(taken)}) goes to drag {Who(d)}, down {takenM:0} m away in {Who(fromThreat)}'s sight ({PlanarM(fromThreat.PositionWorld, d.PositionWorld):0} m), to a hidden tile {job.DragM:0.0} m off{(only != null ? " (dev)" : "")}");
+            CombatCoreMod.Log($"Drag: {Who(taken)} ({takenTier}, {Game.SideOf(taken)}) goes to drag {Who(d)}, down {takenM:0} m away in {Who(fromThreat)}'s sight ({PlanarM(fromThreat.PositionWorld, d.PositionWorld):0} m), to a hidden tile {job.DragM:0.0} m off{(only != null ? " (dev)" : "")}");
 
             var t = ToBody(taken, job);
             // Without a first walk the job ends at once, which also starts the body's retry delay.
@@ -636,18 +636,18 @@ internal static class Drag
         if (why != null && ends) { End(a, j, why == "down" ? "went down itself" : why, clock); return; }
 
         // True while he is still on the drag's own walk, not when he has arrived.
-        var arrived_at = OnMove(a, j);
+        var onWalk = OnMove(a, j);
         if (PlayersOrder(a, j)) { End(a, j, "the player's order", clock); return; }
 
         // Walking out to the body.
         if (!j.Hauling)
         {
             // Gives up 25 sim seconds after he was picked.
-            if (clock - j.Since > 25) { End(a, j, "couldn't get to the body", clock); return; }
+            if (clock - j.Since > DragRules.ToBodyS) { End(a, j, "couldn't get to the body", clock); return; }
 
             // He must be within 1.1 m while still on the walk, and within 1.8 m once that walk has
             // ended or been replaced.
-            if (PlanarM(a.PositionWorld, body.PositionWorld) <= (arrived_at ? 1.1 : 1.8))
+            if (PlanarM(a.PositionWorld, body.PositionWorld) <= (onWalk ? 1.1 : 1.8))
             {
                 j.Hauling = true;
                 j.HaulSince = clock;
@@ -657,7 +657,7 @@ internal static class Drag
                 j.Tile = j.Trail = a.PositionWorld.ToMapSpace();
                 Hauls++;
                 // The old walk is cleared so that the haul walk replaces it.
-                if (arrived_at) { try { a.Tasks.Clear(); } catch { } }
+                if (onWalk) { try { a.Tasks.Clear(); } catch { } }
 
                 var t = HaulMove(a, j);
                 if (t == null) { End(a, j, "no way to the tile", clock); return; }
@@ -665,7 +665,7 @@ internal static class Drag
                 return;
             }
 
-            if (!arrived_at)
+            if (!onWalk)
             {
                 // The walk is rebuilt only once he is off it, and then from the body's current
                 // position.
@@ -676,14 +676,14 @@ internal static class Drag
         }
 
         // True when he walks to a point past the tile instead of to the tile itself.
-        var walking_the_extra_stretch = j.WalkTo is { } wt && wt != j.To;
+        var pastTheTile = j.WalkTo is { } wt && wt != j.To;
         // With the extra stretch, he is done when the body is within 0.5 m of the tile, or when
         // his walk has started but is no longer active and he is within 1.6 m of its end.
         // Otherwise he is done within 0.9 m of the tile, or under the same condition at 1.6 m.
-        var behind_the_body = walking_the_extra_stretch
-            ? PlanarM(body.PositionWorld, j.To) <= 0.5 || (!arrived_at && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.WalkTo.Value) <= 1.6)
-            : PlanarM(a.PositionWorld, j.To) <= 0.9 || (!arrived_at && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.To) <= 1.6);
-        if (behind_the_body)
+        var arrived = pastTheTile
+            ? PlanarM(body.PositionWorld, j.To) <= 0.5 || (!onWalk && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.WalkTo.Value) <= 1.6)
+            : PlanarM(a.PositionWorld, j.To) <= 0.9 || (!onWalk && j.Move is { HasStarted: true } && PlanarM(a.PositionWorld, j.To) <= 1.6);
+        if (arrived)
         {
             // Arrived: the body is put on the hidden tile.
             try { body.MoveTo(j.To); BodySteps++; } catch { }
@@ -707,7 +707,7 @@ internal static class Drag
             return;
         }
         // The haul walk is rebuilt only when he is off it.
-        if (!arrived_at) { var t = HaulMove(a, j); if (t != null) Hand(a, t); }
+        if (!onWalk) { var t = HaulMove(a, j); if (t != null) Hand(a, t); }
     }
 
     static void End(Agent a, Job j, string why, double clock, string detail = null)

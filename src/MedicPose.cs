@@ -22,7 +22,7 @@ namespace AshCombatCore {
     /// </summary>
     internal static class MedicPose {
         /// <summary>
-        /// Names looked up in Dec databases; a missing entry makes Type or Attachments do nothing
+        /// Names looked up in Dec databases; a missing entry makes WrapClip or Attachments do nothing
         /// rather than fail.
         /// </summary>
         private const string Kneeling = "AshMed_Medic_Wrap_Kneel";
@@ -99,7 +99,7 @@ namespace AshCombatCore {
 
         // the clip a medic kneels or lies to, or null where the humanoid tree has no
         // such clip — the caller falls back to the game's own pose
-        private static ActionAnimType Type(Agent a) {
+        private static ActionAnimType WrapClip(Agent a) {
             // Posture picks the prone or kneeling clip, which is returned only if the Humanoid
             // tree lists it among its actions.
             ActionAnimType t = Database<ActionAnimType>.Get(a.Posture.GetCurrentPosture() == PostureTypeOf.Prone ? Lying : Kneeling);
@@ -118,7 +118,7 @@ namespace AshCombatCore {
         // else straight toward the medic, else where the medic already stands
         internal static Vector3 BesideBody(Agent d, Vector3 medic, float metres) {
             Vector3 body = BodyOf(d);
-            Vector3 rightSide = new Vector3(medic.X - body.X, 0, medic.Z - body.Z);
+            Vector3 toMedic = new Vector3(medic.X - body.X, 0, medic.Z - body.Z);
             Vector3? hips = Bone(d, "DEF-Hips");
             if (hips.HasValue) {
                 Vector3 across = new Vector3(body.X - hips.Value.X, 0f, body.Z - hips.Value.Z);
@@ -126,15 +126,15 @@ namespace AshCombatCore {
                 // shorter, the direct rule below applies.
                 if (across.Length() > 0.15f) {
                     // Worked case: hips (0,0,0) and chest (0,0,0.5) give across (0,0,0.5) and
-                    // right (-1,0,0); a medic at (2,0,0.5) gives rightSide (2,0,0) and a dot of
+                    // right (-1,0,0); a medic at (2,0,0.5) gives toMedic (2,0,0) and a dot of
                     // -2, so the spot is chest + (metres,0,0), on the medic's side.
                     Vector3 right = new Vector3(-across.Z, 0, across.X).Normalized();
-                    return body + (right.Dot(rightSide) >= 0 ? right : -right) * metres;
+                    return body + (right.Dot(toMedic) >= 0 ? right : -right) * metres;
                 }
             }
             // A medic within 0.01 m of the body horizontally gives no direction, so their own
             // position is returned.
-            return rightSide.Length() > 0.01f ? body + rightSide.Normalized() * metres : medic;
+            return toMedic.Length() > 0.01f ? body + toMedic.Normalized() * metres : medic;
         }
 
         private static Vector3? Bone(Agent d, string name) {
@@ -165,7 +165,7 @@ namespace AshCombatCore {
                 // Nothing changes while the medic is switching posture, so the game's own
                 // transition plays.
                 if (!Trees.TryGetValue(__instance, out Agent d) || CombatMedic.HandsOn(d, out float time) == null || d.Posture.IsChangingPosture) return;
-                ActionAnimType t = Type(d);
+                ActionAnimType t = WrapClip(d);
                 if (t == null) return;
                 state.ActionType = t;
                 // The time from HandsOn holds the clip at the point the treatment has reached.
@@ -182,7 +182,7 @@ namespace AshCombatCore {
                 Agent patient = CombatMedic.HandsOn(d, out _);
                 // Facing.Remove is true only for a medic whose rig was turned, so the reset to the
                 // agent's own rotation and position happens once.
-                if (patient == null || Type(d) == null) {          // done or broken off
+                if (patient == null || WrapClip(d) == null) {          // done or broken off
                     if (Facing.Remove(d)) {
                         Usec.Remove(d);
                         rig.GlobalTransform = new Transform3D(
@@ -198,7 +198,7 @@ namespace AshCombatCore {
                 // dt is capped at 0.1 s: a medic's first call, from 0, blends 1-exp(-0.1/0.22) ≈
                 // 0.37 of the way, while at 60 fps each frame covers about 7% of the remaining
                 // angle.
-                float dt = Mathf.Min(0.1f, (float) (now - Usec.GetValueOrDefault(d)) / 1e6f);
+                float dt = Mathf.Min(0.1f, (now - Usec.GetValueOrDefault(d)) / 1e6f);
                 Usec[d] = now;
                 // A medic without an entry starts from the agent's own yaw, so the turn begins
                 // where the game left them.
@@ -223,7 +223,7 @@ namespace AshCombatCore {
                 Agent d = __instance.TrackedAgent;
                 // Attachments change only when the agent is treating and a wrap clip exists, the
                 // same conditions under which Params poses.
-                if (d == null || CombatMedic.HandsOn(d, out _) == null || Type(d) == null) return;
+                if (d == null || CombatMedic.HandsOn(d, out _) == null || WrapClip(d) == null) return;
                 Weapon w = __result.HeldWeapon;                    // the gun he was carrying
                 if (w != null) {                                   // goes to its holster
                     __result.HeldWeapon = null;

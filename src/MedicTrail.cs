@@ -48,7 +48,7 @@ internal static class MedicTrail
 
     /// <summary>Over this between ticks counts as moving. The walking pose takes a few ticks to
     /// settle and broken ground slows it, so the pose alone cannot be trusted both ways.</summary>
-    private const double MovingMs = 0.3;
+    private const double MovingMetresPerS = 0.3;
 
     internal static void Step(Agent a, Agent patient, double clock, double atSideM)
     {
@@ -76,7 +76,7 @@ internal static class MedicTrail
             double v = step / dt;
             // For example, 0.15 m over 0.25 s is 0.6, which is over the threshold, so those 0.25 s
             // count as moving in the current pose.
-            if (v >= MovingMs) { t.MovingS += dt; t.Fastest = Math.Max(t.Fastest, v); t.MovingIn[pose] = t.MovingIn.GetValueOrDefault(pose) + dt; }
+            if (v >= MovingMetresPerS) { t.MovingS += dt; t.Fastest = Math.Max(t.Fastest, v); t.MovingIn[pose] = t.MovingIn.GetValueOrDefault(pose) + dt; }
             else
             {
                 t.StoppedS += dt;
@@ -101,8 +101,8 @@ internal static class MedicTrail
     private static void Report(Agent a, Trail t, double clock, string how)
     {
         // Shows the four largest entries by seconds, or "none" if there are none.
-        string Top(Dictionary<string, double> kv) => kv.Count == 0 ? "none"
-            : string.Join(", ", kv.OrderByDescending(kv => kv.Value).Take(4).Select(kv => kv.Key + " " + kv.Value.ToString("0.0") + "s"));
+        string Top(Dictionary<string, double> seconds) => seconds.Count == 0 ? "none"
+            : string.Join(", ", seconds.OrderByDescending(kv => kv.Value).Take(4).Select(kv => kv.Key + " " + kv.Value.ToString("0.0") + "s"));
         float mood = (a as Human)?.Mood.WorkSpeedModifier ?? 1f;
         CombatCoreMod.Log($"Medic trail: {a.ShortNameOrLabel} ({Game.SideOf(a)}) to {t.Patient.ShortNameOrLabel} {how} after {clock - t.Since:0.0}s — " +
             $"straight {t.Straight:0.0} m, walked {t.Walked:0.0} m, " +
