@@ -137,20 +137,20 @@ namespace AshCombatCore
 			var drafted = a.Faction == FactionDecOf.Player && a.Combat.IsDrafted;
 			// A group on anything but a visit is in its own fight.
 			var fighting = false;
-			var coming = false;
+			var leaving = false;
 			if (a.Group != null)
 				try
 				{
 					fighting = !(a.Group.Objective is Objective_VisitBase);
-					coming = a.Group.Objective != null && a.Group.Objective.IsLeaving;
+					leaving = a.Group.Objective != null && a.Group.Objective.IsLeaving;
 				}
 				catch
 				{
 				}
-			if (!ShelterRules.Shelters(drafted, ranged, armed, fighting, coming))
+			if (!ShelterRules.Shelters(drafted, ranged, armed, fighting, leaving))
 			{
 				if (drafted) return "drafted";
-				if (!ranged) return coming ? "leaving the map" : "a fighter in its group's fight";
+				if (!ranged) return leaving ? "leaving the map" : "a fighter in its group's fight";
 				return "has a gun (a fighter)";
 			}
 			try
@@ -377,22 +377,22 @@ namespace AshCombatCore
 					// How to get there depends on training, on being seen on the way and on being shot at
 					var sight = SeenAt(a, st.Threats, st.Spot.Value);
 					var fired = UnderFire(a);
-					var level = CombatCoreMod.TrainingOf(a).Tier;
+					var tier = CombatCoreMod.TrainingOf(a).Tier;
 					string broke = null;
 					var rout = sight && fired && Morale.Breaks(a, 0.5, "shot at in the open", out broke);
-					var mode = ShelterRules.HowToMove(level, sight, fired, rout);
+					var mode = ShelterRules.HowToMove(tier, sight, fired, rout);
 					if (mode == ShelterRules.Move.Rout)
 					{
 						// Broke under fire: runs away from the nearest threat instead.
-						var fled = st.Threats.Where(t => t.enemy != null).OrderBy(t => t.at.DistanceSquaredTo(a.PositionWorld)).Select(t => t.enemy).FirstOrDefault();
-						if (fled != null)
+						var nearest = st.Threats.Where(t => t.enemy != null).OrderBy(t => t.at.DistanceSquaredTo(a.PositionWorld)).Select(t => t.enemy).FirstOrDefault();
+						if (nearest != null)
 						{
-							var flee = new TaskFlee(a, fled, 15);
+							var flee = new TaskFlee(a, nearest, 15);
 							if (flee.CanComplete())
 							{
 								Routs++;
 								st.Picked = false;
-								if (Routs <= 50) CombatCoreMod.Log($"Take shelter: {Who(a)} ({level}) shot at in the open — {broke}: panics and runs from {fled.ShortNameOrLabel}");
+								if (Routs <= 50) CombatCoreMod.Log($"Take shelter: {Who(a)} ({tier}) shot at in the open — {broke}: panics and runs from {nearest.ShortNameOrLabel}");
 								return st.Move = flee;
 							}
 						}
@@ -405,7 +405,7 @@ namespace AshCombatCore
 						if (mode == ShelterRules.Move.Crawl)
 						{
 							Crawls++;
-							if (Crawls <= 50) CombatCoreMod.Log($"Take shelter: {Who(a)} ({level}) shot at, its spot in sight — {broke}: crawls there");
+							if (Crawls <= 50) CombatCoreMod.Log($"Take shelter: {Who(a)} ({tier}) shot at, its spot in sight — {broke}: crawls there");
 						}
 						else if (sight && fired)
 						{
