@@ -190,7 +190,7 @@ namespace AshCombatCore
             return _colony.HasValue ? StanceRules.Name(_colony.Value) : null;
         }
 
-        internal static bool mf(Agent e) => e != null && !e.IsDeadOrDowned && !Surrender.Out(e);
+        internal static bool IsStanding(Agent e) => e != null && !e.IsDeadOrDowned && !Surrender.Out(e);
 
         /// <summary>Whether a standing hostile is within 1.6 of the pawn.</summary>
         private static bool InContact(Agent a)
@@ -289,11 +289,11 @@ namespace AshCombatCore
                 {
                     // Downed but not dead colonists of the pawn's faction, excluding the pawn
                     // itself.
-                    var held = ((Agent)pawn).Map.GetSpawnedEntities<Human>()
+                    var downed = ((Agent)pawn).Map.GetSpawnedEntities<Human>()
                         .Where(h => ((Agent)h).Faction == ((Agent)pawn).Faction && h != pawn
                                  && ((Entity)h).Health != null && ((Entity)h).Health.IsDowned && !((Entity)h).Health.IsDead)
                         .ToList();
-                    if (held.Count > 0)
+                    if (downed.Count > 0)
                         foreach (var (e, p) in contacts)
                         {
                             if (e.IsDeadOrDowned || Surrender.Out(e)) continue;
@@ -305,7 +305,7 @@ namespace AshCombatCore
                             // line-of-sight checks for it.
                             if (d >= watchingDist) continue;
                             var seen = false;
-                            foreach (var h in held)
+                            foreach (var h in downed)
                             {
                                 // A failing visibility check counts as not seen for that colonist
                                 // only.
