@@ -370,7 +370,7 @@ namespace AshCombatCore
                 // only the one at 5 it gets no target and stands in combat idle.
                 if (!armed)
                 {
-                    target = within.Where(e => ((Entity)e).PositionWorld.DistanceTo(((Agent)pawn).PositionWorld) <= 1.6)
+                    target = within.Where(e => ((Entity)e).PositionWorld.DistanceTo(((Agent)pawn).PositionWorld) <= StanceRules.ContactM)
                                    .OrderBy(e => ((Entity)e).PositionWorld.DistanceSquaredTo(((Agent)pawn).PositionWorld))
                                    .FirstOrDefault();
                 }
@@ -378,7 +378,7 @@ namespace AshCombatCore
                 {
                     // An aggressive armed pawn takes the nearest candidate within 40 even when it
                     // cannot shoot it yet, which makes it close in.
-                    target = within.Where(e => ((Entity)e).PositionWorld.DistanceTo(((Agent)pawn).PositionWorld) <= 40)
+                    target = within.Where(e => ((Entity)e).PositionWorld.DistanceTo(((Agent)pawn).PositionWorld) <= StanceRules.AggroM)
                                    .OrderBy(e => ((Entity)e).PositionWorld.DistanceSquaredTo(((Agent)pawn).PositionWorld))
                                    .FirstOrDefault();
                 }
@@ -418,7 +418,7 @@ namespace AshCombatCore
                         CombatCoreMod.Log("Stance: " + ((Entity)pawn).ShortNameOrLabel + " (" + StanceRules.Name(mine) + (armed ? "" : ", unarmed") + ") fights "
                             + ((Entity)target).ShortNameOrLabel + ", " + ((Entity)pawn).PositionWorld.DistanceTo(((Entity)target).PositionWorld).ToString("0") + " m — " +
                             (engagesWatcher && target == watching ? "it watches a downed colonist, " + watchingDist.ToString("0") + " m"
-                             : hit ? "shot at" : cornered ? "a mate attacked" : nearest <= 1.6 ? "an enemy at contact"
+                             : hit ? "shot at" : cornered ? "a mate attacked" : nearest <= StanceRules.ContactM ? "an enemy at contact"
                              : "known enemy " + nearest.ToString("0") + " m") + (CanShoot(target) ? "" : " (closing)"));
                     return t;
                 }
