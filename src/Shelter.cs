@@ -279,7 +279,7 @@ namespace AshCombatCore
 					.Where(r => !r.IsOutdoors)
 					.SelectMany(r => r.Tiles())
 					.Select(t => t.ToWorldSpace())
-					.Where(w => w.DistanceSquaredTo(me) <= 40 * 40 && ShelterRules.NotToward(Nearest(threats, w), nowNearest))
+					.Where(w => w.DistanceSquaredTo(me) <= ShelterRules.SearchM * ShelterRules.SearchM && ShelterRules.NotToward(Nearest(threats, w), nowNearest))
 					.OrderBy(w => w.DistanceSquaredTo(me)).Take(24);
 				var queried = 0;
 				foreach (var w in spots)
@@ -557,7 +557,7 @@ namespace AshCombatCore
 									if (posture == PostureTypeOf.Prone) LayFlat++;
 								}
 								// Still seen a while after picking: the rules may send him to pick again.
-								if (st.Picked && seen && now - st.PickedAt >= 5
+								if (st.Picked && seen && now - st.PickedAt >= ShelterRules.RepickS
 									&& ShelterRules.Repicks(st.Kind == ShelterRules.Kind.Away || st.Kind == ShelterRules.Kind.Nowhere,
 										UnderFire(a)))
 								{
