@@ -186,7 +186,7 @@ namespace AshCombatCore
                 if (scan != null) return scan;
 
                 // one check each, redone when a spotter calls out a new spot
-                if (!Checks.TryGetValue(a, out Check c) || (al.Called && (!c.Called || c.Heard.DistanceTo(al.Spot) > 8)))
+                if (!Checks.TryGetValue(a, out Check c) || (al.Called && (!c.Called || c.Heard.DistanceTo(al.Spot) > AnswerFireRules.RespotM)))
                     Checks[a] = c = al.Called ? ToCalledSpot(a, al, tier) : NewCheck(a, al, tier);
                 // The check is rebuilt once the alarm is Called and either the old check was a
                 // guess or the called spot has moved more than 8 m from the one heard: heard at
@@ -198,7 +198,7 @@ namespace AshCombatCore
 
                 // Within 2 m counts as arrived; Done then keeps the agent still until a newer call
                 // replaces the check or the alarm ends.
-                if (a.PositionWorld.DistanceTo(c.Spot) <= 2)
+                if (a.PositionWorld.DistanceTo(c.Spot) <= AnswerFireRules.ArriveM)
                 {
                     c.Done = true; Arrived++;
                     if (Arrived <= 40) CombatCoreMod.Log($"Answer fire: {a.ShortNameOrLabel} ({tier}, {Game.SideOf(a)}) reached where it thought the shots came from: stops and watches");
@@ -227,7 +227,7 @@ namespace AshCombatCore
 
             // The first call opens a window of 5 clock units; Scans counts agents that began
             // scanning.
-            if (!Scanning.TryGetValue(a, out Scan s)) { Scanning[a] = s = new Scan { Until = clock + 5.0 }; Scans++;
+            if (!Scanning.TryGetValue(a, out Scan s)) { Scanning[a] = s = new Scan { Until = clock + AnswerFireRules.ScanS }; Scans++;
                 if (Scans <= 40) CombatCoreMod.Log($"Answer fire: {a.ShortNameOrLabel} ({tier}, {Game.SideOf(a)}) raises its {gun.WeaponDec.Range:0} m gun and scans for the shooter"); }
             if (clock >= s.Until) return null;                                                  // time is up
 
@@ -248,7 +248,7 @@ namespace AshCombatCore
             double deg = Math.Atan2(al.Spot.X - me.X, al.Spot.Z - me.Z) * 180.0 / Math.PI;
             // Walks at most 50 m toward the spot; with no reachable ground it gets a finished
             // check at its own position and just watches.
-            Check c = Walk(a, deg, Math.Min(me.DistanceTo(al.Spot), 50)) ?? new Check { Spot = me, Done = true };
+            Check c = Walk(a, deg, Math.Min(me.DistanceTo(al.Spot), AnswerFireRules.RelayM)) ?? new Check { Spot = me, Done = true };
             c.Called = true; c.Heard = al.Spot;
             // Sent is only incremented for checks that actually move, and the post-increment lets
             // the first forty be logged.
@@ -357,7 +357,7 @@ namespace AshCombatCore
             double clock = Game.Now() / 100.0;
             // Runs when at least 0.5 has passed since the last run, or when the clock has gone
             // backwards, which resets the mark.
-            if (clock >= _lastTick && clock - _lastTick < 0.5) return;
+            if (clock >= _lastTick && clock - _lastTick < AnswerFireRules.TickS) return;
             _lastTick = clock;
 
             // CallOut changes Alarm objects but not the dictionary, so it is enumerated directly;
