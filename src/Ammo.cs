@@ -375,7 +375,7 @@ namespace AshCombatCore
                 var place = Fight.PlacementOf(a);
                 bool awayFromSlot(Pos p) => !double.IsNaN(place.MaxFromSlot)
                     && p.PlanarDistanceSq(place.Slot) > place.MaxFromSlot * place.MaxFromSlot;
-                int maxTiles = (int)Math.Min(4, Math.Floor(place.MaxRunTiles));
+                int maxTiles = (int)Math.Min(AmmoRules.CoverTiles, Math.Floor(place.MaxRunTiles));
                 var candidates = maxTiles >= 1
                     ? Fight.CoverCandidatesNear(a, threats, maxTiles)
                     : new List<CoverCandidate>();
@@ -407,7 +407,7 @@ namespace AshCombatCore
                 CrouchedInPlace++;
                 SetFollowup(a, g, Game.Now() / 100.0, "crouched in the open", g.Rounds, g.Reserve);
                 if (CrouchedInPlace <= 100)
-                    CombatCoreMod.Log($"Ammo: {who} ({tier}) {(g.Rounds == 0 ? "is empty" : $"is low ({g.Rounds}/{g.Magazine})")} in the open — no cover within {maxTiles} tiles{(maxTiles < 4 ? " (its drill or formation keeps it close)" : "")}: crouches to reload");
+                    CombatCoreMod.Log($"Ammo: {who} ({tier}) {(g.Rounds == 0 ? "is empty" : $"is low ({g.Rounds}/{g.Magazine})")} in the open — no cover within {maxTiles} tiles{(maxTiles < AmmoRules.CoverTiles ? " (its drill or formation keeps it close)" : "")}: crouches to reload");
                 return npc ? HoldToReload(a) : null;
             }
             catch (Exception x)
@@ -467,7 +467,7 @@ namespace AshCombatCore
             var dec = g.W.WeaponDec.Ammo;
             int room = human.Inventory.GetStorableQuantity(dec);
             if (room <= 0) { Why("out: no room in the pack"); return null; }
-            const float reach = 40f;
+            const float reach = (float)AmmoRules.FetchM;
             // Piles first; an NPC takes only what lies on the ground, the player's
             // soldiers also what is stored.
             Item pile = null;
