@@ -107,7 +107,7 @@ internal static class FireLanes
 						{
 							shooter.Attack.AbortAttack();
 							HeldFrames++;
-							if (!Holding.TryGetValue(shooter, out var hold) || now - hold.Last > 1.0)
+							if (!Holding.TryGetValue(shooter, out var hold) || now - hold.Last > EpisodeGapSeconds)
 							{
 								hold = new Hold
 								{
@@ -214,7 +214,7 @@ internal static class FireLanes
 
 	internal static double HeldFor(Agent a, double clock)
 	{
-		if (!Holding.TryGetValue(a, out var hold) || !(clock - hold.Last <= 1.0))
+		if (!Holding.TryGetValue(a, out var hold) || !(clock - hold.Last <= EpisodeGapSeconds))
 		{
 			return 0.0;
 		}
@@ -225,7 +225,7 @@ internal static class FireLanes
 	{
 		if (Holding.TryGetValue(a, out var hold))
 		{
-			return clock - hold.Last <= 1.0;
+			return clock - hold.Last <= EpisodeGapSeconds;
 		}
 		return false;
 	}
@@ -238,7 +238,7 @@ internal static class FireLanes
 			return null;
 		}
 		double now = Game.Now() / 100.0;
-		if (!Holding.TryGetValue(agent, out var hold) || now - hold.Last > 1.0)
+		if (!Holding.TryGetValue(agent, out var hold) || now - hold.Last > EpisodeGapSeconds)
 		{
 			return null;
 		}
@@ -286,7 +286,7 @@ internal static class FireLanes
 			{
 				continue;
 			}
-			if (mates.Any((Agent m) => Fight.PosOf(m).PlanarDistanceSq(pos) < 0.6400000000000001))
+			if (mates.Any((Agent m) => Fight.PosOf(m).PlanarDistanceSq(pos) < 0.8 * 0.8))
 			{
 				continue;
 			}
