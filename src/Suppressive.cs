@@ -128,14 +128,14 @@ internal static class Suppressive {
         }
         double clock = Game.Now() / 100.0;
         if (Of.TryGetValue(a, out var j) && j.Enemy == enemy) {
-            j.Until = Math.Max(j.Until, clock + 2.5);
+            j.Until = Math.Max(j.Until, clock + SuppressRules.RequestS);
             return true;
         }
-        if (RestUntil.TryGetValue(a, out var rest) && clock < rest && clock >= rest - 5 - 1) {
+        if (RestUntil.TryGetValue(a, out var rest) && clock < rest && clock >= rest - SuppressRules.RestS - 1) {
             Why("resting after its rounds");
             return false;
         }
-        Start(a, enemy, reason, clock, clock + 2.5, forced: false);
+        Start(a, enemy, reason, clock, clock + SuppressRules.RequestS, forced: false);
         return true;
     }
 
@@ -265,15 +265,15 @@ internal static class Suppressive {
         if (!SuppressRules.Fires(j.Forced ? TrainingTier.Trained : tier,
                                  Fight.LevelOf(a) == SuppressionLevel.Pinned,
                                  hit && !j.Forced, RoundsInAll(a, w), j.Fired)) {
-            if (j.Fired >= 12) {
+            if (j.Fired >= SuppressRules.MaxRounds) {
                 if (RestUntil.Count > 300) {
                     RestUntil.Clear();
                 }
-                RestUntil[a] = clock + 5;
+                RestUntil[a] = clock + SuppressRules.RestS;
                 End(a, j, "fired its 12 rounds (rests 5s)");
                 return;
             }
-            if (RoundsInAll(a, w) <= 6) {
+            if (RoundsInAll(a, w) <= SuppressRules.KeepRounds) {
                 End(a, j, "low on rounds: keeps the rest for aimed fire");
                 return;
             }
@@ -293,7 +293,7 @@ internal static class Suppressive {
             } catch { }
         }
         float facing = MathUtility.CalculateFacingTo(a.PositionWorld, tgt3);
-        if (Math.Abs(Mathf.AngleDifference(a.Rotation.Y, facing)) > 0.35) {
+        if (Math.Abs(Mathf.AngleDifference(a.Rotation.Y, facing)) > SuppressRules.FacingRad) {
             Flank.TurnToward(a, tgt3, 2.0);
             NotFacing++;
             j.NextAt = clock + 0.3;
