@@ -134,9 +134,9 @@ internal static class Peek
         if (target == null) return blocked ? "a friend in the line" : "no line to a threat";
 
         var tier = CombatCoreMod.TrainingOf(a).Tier;
-        var q = w.WeaponDec.RangedAttack;
-        double first = q != null ? q.CycleTime : 1.0;
-        double next = q == null ? 1.0 : q.BurstCount > 1 ? q.DelayBetweenShots : q.CycleTime;
+        var ranged = w.WeaponDec.RangedAttack;
+        double first = ranged != null ? ranged.CycleTime : 1.0;
+        double next = ranged == null ? 1.0 : ranged.BurstCount > 1 ? ranged.DelayBetweenShots : ranged.CycleTime;
         var up = new Up
         {
             Target = target, Down = from, Posture = posture, Since = now, Lean = lean, Home = a.PositionWorld,

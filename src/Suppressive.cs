@@ -281,7 +281,7 @@ internal static class Suppressive {
             Why("pinned itself: head down");
             return;
         }
-        var tgt3 = e.PositionWorld;
+        var enemyAt = e.PositionWorld;
         if (a.Group != null && cur != null && cur.RequiredWeapon == null && SetRequiredWeapon != null
             && j.WeaponTask != cur) {
             try {
@@ -292,9 +292,9 @@ internal static class Suppressive {
                 j.WeaponTask = cur;
             } catch { }
         }
-        float facing = MathUtility.CalculateFacingTo(a.PositionWorld, tgt3);
+        float facing = MathUtility.CalculateFacingTo(a.PositionWorld, enemyAt);
         if (Math.Abs(Mathf.AngleDifference(a.Rotation.Y, facing)) > SuppressRules.FacingRad) {
-            Flank.TurnToward(a, tgt3, 2.0);
+            Flank.TurnToward(a, enemyAt, 2.0);
             NotFacing++;
             j.NextAt = clock + 0.3;
             return;
@@ -312,7 +312,7 @@ internal static class Suppressive {
         } catch { }
         int covered = posture == PostureTypeOf.Prone ? 2
                     : posture == PostureTypeOf.Crouching ? 1 : 0;
-        Pos at = SuppressRules.AimPoint(P(muzzle.Origin), P(tgt3), j.Fired, covered);
+        Pos at = SuppressRules.AimPoint(P(muzzle.Origin), P(enemyAt), j.Fired, covered);
         var aim = Fight.Vec(at);
         Pos from = P(muzzle.Origin);
         // Never through a friend: anyone of its side or an ally near the line holds the round.
@@ -334,9 +334,9 @@ internal static class Suppressive {
         }
         j.Fired++;
         Rounds++;
-        var q = w.WeaponDec.RangedAttack;
-        j.NextAt = clock + SuppressRules.IntervalS(q != null ? q.CycleTime : 1f,
-            q != null ? q.DelayBetweenShots : 0f, q != null ? q.BurstCount : 1);
+        var ranged = w.WeaponDec.RangedAttack;
+        j.NextAt = clock + SuppressRules.IntervalS(ranged != null ? ranged.CycleTime : 1f,
+            ranged != null ? ranged.DelayBetweenShots : 0f, ranged != null ? ranged.BurstCount : 1);
     }
 
     /// <summary>Spawn the round from the muzzle along the aim, the weapon's projectiles each with
