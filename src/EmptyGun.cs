@@ -139,7 +139,7 @@ namespace AshCombatCore
             if (b == null || b.Health == null || b.Health.IsDead) return false;
             // Passes whether the target is still up, whether Surrender.Out holds for it, and
             // whether it is the pawn's ordered attack target.
-            return EmptyGunRules.At(!b.Health.IsDowned, Surrender.Out(b), a.Combat?.AttackTarget == b);
+            return EmptyGunRules.Applies(!b.Health.IsDowned, Surrender.Out(b), a.Combat?.AttackTarget == b);
         }
 
         /// <summary>

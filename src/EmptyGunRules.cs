@@ -15,5 +15,5 @@ public static class EmptyGunRules
     /// <summary>
     /// Whether it applies: a player order, or a man standing who has not surrendered.
     /// </summary>
-    public static bool At(bool standing, bool surrendered, bool playerOrdered) => playerOrdered || standing && !surrendered;
+    public static bool Applies(bool standing, bool surrendered, bool playerOrdered) => playerOrdered || standing && !surrendered;
 }

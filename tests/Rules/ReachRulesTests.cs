@@ -105,8 +105,8 @@ public class ReachRulesTests
         Assert.True(EmptyGunRules.Swings(true, 0, 0));
         Assert.False(EmptyGunRules.Swings(true, 0, 5));
         Assert.False(EmptyGunRules.Swings(false, 0, 0));
-        Assert.True(EmptyGunRules.At(false, true, true));
-        Assert.False(EmptyGunRules.At(true, true, false));
+        Assert.True(EmptyGunRules.Applies(false, true, true));
+        Assert.False(EmptyGunRules.Applies(true, true, false));
         Assert.False(DownedTargetRules.Fires(false));
     }
 }
