@@ -134,15 +134,15 @@ internal static class NearMiss
                 Vector3 pos = t.PositionWorld;
                 if (pos.X < minX || pos.X > maxX || pos.Z < minZ || pos.Z > maxZ) continue;
                 if (t.Faction is null) continue; // no faction → no hostility test
-                double half = 1.1;
-                try { if (t.Posture?.GetCurrentPosture() is { } ps) half = 0.7 + 0.4 * ps.BlendValue; }
+                double chest = NearMissPolicy.ChestHeight;
+                try { if (t.Posture?.GetCurrentPosture() is { } ps) chest = 0.7 + 0.4 * ps.BlendValue; }
                 catch { /* posture read optional */ }
                 if (t.Faction == shooter.Faction)
                 {
                     // Same side: one row per (round,target), as a hit or a close call.
-                    var (fd, ftt) = NearMissPolicy.Closest(a.X, a.Y, a.Z, b.X, b.Y, b.Z, pos.X, pos.Y + half, pos.Z);
+                    var (fd, ftt) = NearMissPolicy.Closest(a.X, a.Y, a.Z, b.X, b.Y, b.Z, pos.X, pos.Y + chest, pos.Z);
                     if (ftt <= 0 || ftt >= 1 || fd > 1.0) continue;
-                    bool contact = impact && fd < 0.45;
+                    bool contact = impact && fd < NearMissPolicy.BodyRadius;
                     if (!FriendlyCredited.Add((round, contact ? ~H(t) : H(t)))) continue;
                     if (FriendlyCredited.Count > 4000) FriendlyCredited.Clear();
                     if (contact)
@@ -155,7 +155,7 @@ internal static class NearMiss
                     continue;
                 }
                 if (fm.GetRelationship(shooter.Faction, t.Faction) != FactionRelationship.Enemy) continue; // only enemies are suppressed
-                var (d, tt) = NearMissPolicy.Closest(a.X, a.Y, a.Z, b.X, b.Y, b.Z, pos.X, pos.Y + half, pos.Z);
+                var (d, tt) = NearMissPolicy.Closest(a.X, a.Y, a.Z, b.X, b.Y, b.Z, pos.X, pos.Y + chest, pos.Z);
                 if (!NearMissPolicy.IsNearMiss(d, tt)) continue;
                 if (HitFrame.TryGetValue(H(t), out var hf) && frame - hf.Item1 <= 2 && hf.Item2 == sh) continue; // a real hit from this shooter just landed on this body
                 if (!Credited.Add((round, H(t)))) continue;
