@@ -125,11 +125,11 @@ internal static class Gunfire
 
                 Shelter.Heard(h, shooter, origin);
 
-                if (Alerts.TryGetValue(h, out var a))
+                if (Alerts.TryGetValue(h, out var alert))
                 {
-                    a.Last = now;
-                    a.Origin = origin;       // where THE LAST round landed
-                    a.Shooter = shooter;
+                    alert.Last = now;
+                    alert.Origin = origin;       // where THE LAST round landed
+                    alert.Shooter = shooter;
                     continue;
                 }
 
@@ -145,12 +145,12 @@ internal static class Gunfire
 
                 var tr = CombatCoreMod.TrainingOf(h);
                 var freeze = GunfireRules.FreezeS(tr.Tier, Roll.NextDouble());
-                a = new Alert
+                alert = new Alert
                 {
                     Since = now, Last = now, ReactAt = now + freeze, Origin = origin, Shooter = shooter,
                     Reaction = GunfireRules.For(HasGun(h)),
                 };
-                Alerts[h] = a;
+                Alerts[h] = alert;
                 Heard++;
                 if (freeze > 0) Froze++;
 
@@ -162,7 +162,7 @@ internal static class Gunfire
                 }
                 if (Heard <= 100)
                     CombatCoreMod.Log($"Gunfire: {Who(h)} ({tr.Tier}) hears {(only != null ? "a round land close" : "a shot")} {Math.Sqrt(h.PositionWorld.DistanceSquaredTo(origin)):0} m away " +
-                        $"({shooter.ShortNameOrLabel}{(target != null ? " at " + target.ShortNameOrLabel : "")}) while {h.ActiveTask?.InfoReadoutString ?? "idle"} — {(freeze > 0 ? $"freezes {freeze:0.0}s, then " : "")}{(a.Reaction == GunfireRules.Reaction.Face ? "faces it" : "takes shelter")}");
+                        $"({shooter.ShortNameOrLabel}{(target != null ? " at " + target.ShortNameOrLabel : "")}) while {h.ActiveTask?.InfoReadoutString ?? "idle"} — {(freeze > 0 ? $"freezes {freeze:0.0}s, then " : "")}{(alert.Reaction == GunfireRules.Reaction.Face ? "faces it" : "takes shelter")}");
             }
         }
         catch (Exception ex) { CombatCoreMod.Log("gunfire hear failed: " + ex.Message); }
@@ -173,19 +173,19 @@ internal static class Gunfire
     /// is to hold where it is.
     internal static object Decide(object pawn)
     {
-        if (Off || pawn is not Agent a || !Alerts.TryGetValue(a, out var x)) return null;
+        if (Off || pawn is not Agent a || !Alerts.TryGetValue(a, out var alert)) return null;
         try
         {
             var now = Game.Now() / 100.0;
             // The listening window lapsed, or the fight found them after all.
-            if (GunfireRules.Over(now - x.Last) || InTheFight(a) != null) return null;
+            if (GunfireRules.Over(now - alert.Last) || InTheFight(a) != null) return null;
 
             // The freeze.
-            if (now < x.ReactAt) return x.Hold = NpcPosture.HoldTask(a);
+            if (now < alert.ReactAt) return alert.Hold = NpcPosture.HoldTask(a);
 
-            if (!x.Reacted) { x.Reacted = true; if (x.Reaction == GunfireRules.Reaction.Face) Faced++; else ToShelter++; }
-            if (x.Reaction == GunfireRules.Reaction.Shelter) return null;
-            return x.Hold = NpcPosture.HoldTask(a);
+            if (!alert.Reacted) { alert.Reacted = true; if (alert.Reaction == GunfireRules.Reaction.Face) Faced++; else ToShelter++; }
+            if (alert.Reaction == GunfireRules.Reaction.Shelter) return null;
+            return alert.Hold = NpcPosture.HoldTask(a);
         }
         catch (Exception ex)
         {
@@ -208,7 +208,7 @@ internal static class Gunfire
             foreach (var kv in Alerts.ToList())
             {
                 var h = kv.Key;
-                var a = kv.Value;
+                var alert = kv.Value;
                 if (h == null || h.IsDeadOrDowned || !h.IsSpawned)
                 {
                     Alerts.Remove(h!);
@@ -217,39 +217,39 @@ internal static class Gunfire
 
                 if (ReferenceEquals(h.Faction, FactionDecOf.Player))
                 {
-                    ColonyHeardAt = Math.Max(ColonyHeardAt, a.Last);
-                    if (a.Last == ColonyHeardAt) ColonyOrigin = a.Origin;
+                    ColonyHeardAt = Math.Max(ColonyHeardAt, alert.Last);
+                    if (alert.Last == ColonyHeardAt) ColonyOrigin = alert.Origin;
                 }
 
                 var held = InTheFight(h);
-                if (GunfireRules.Over(now - a.Last) || held != null)
+                if (GunfireRules.Over(now - alert.Last) || held != null)
                 {
                     Alerts.Remove(h);
                     if (held != null) Joined++; else Ended++;
 
                     // Only if it still HAS the hold: re-planning somebody still
                     // working says nothing.
-                    if (a.Hold is not null && ReferenceEquals(h.ActiveTask, a.Hold))
+                    if (alert.Hold is not null && ReferenceEquals(h.ActiveTask, alert.Hold))
                         try { h.RefreshActiveTask(); } catch { }
                     if (Ended + Joined <= 100)
                     {
                         var outcome = held == null
-                            ? $"Gunfire: {Who(h)}: quiet for {15d:0}s — back to {(h.Group != null ? "its group's plan" : "work")} after {(now - a.Since):0}s"
+                            ? $"Gunfire: {Who(h)}: quiet for {15d:0}s — back to {(h.Group != null ? "its group's plan" : "work")} after {(now - alert.Since):0}s"
                             : $"Gunfire: {Who(h)} joins the fight ({held}) — the alert is over for it";
                         CombatCoreMod.Log(outcome);
                     }
                     continue;
                 }
 
-                if (!a.Asked || (!a.Reacted && now >= a.ReactAt))
+                if (!alert.Asked || (!alert.Reacted && now >= alert.ReactAt))
                 {
-                    a.Asked = true;
+                    alert.Asked = true;
                     try { h.RefreshActiveTask(); }
                     catch (Exception ex) { CombatCoreMod.Log("gunfire re-think of " + h.ShortNameOrLabel + " failed: " + ex.Message); }
                 }
 
-                if (a.Reacted && a.Reaction == GunfireRules.Reaction.Face && a.Hold != null && ReferenceEquals(h.ActiveTask, a.Hold))
-                    Flank.TurnToward(h, a.Origin, 1.0);
+                if (alert.Reacted && alert.Reaction == GunfireRules.Reaction.Face && alert.Hold != null && ReferenceEquals(h.ActiveTask, alert.Hold))
+                    Flank.TurnToward(h, alert.Origin, 1.0);
             }
         }
         catch (Exception ex) { CombatCoreMod.Log("gunfire tick failed: " + ex.Message); }
