@@ -234,7 +234,7 @@ internal static class Gunfire
                     if (Ended + Joined <= 100)
                     {
                         var outcome = held == null
-                            ? $"Gunfire: {Who(h)}: quiet for {15d:0}s — back to {(h.Group != null ? "its group's plan" : "work")} after {(now - alert.Since):0}s"
+                            ? $"Gunfire: {Who(h)}: quiet for {GunfireRules.AlertS:0}s — back to {(h.Group != null ? "its group's plan" : "work")} after {(now - alert.Since):0}s"
                             : $"Gunfire: {Who(h)} joins the fight ({held}) — the alert is over for it";
                         CombatCoreMod.Log(outcome);
                     }
