@@ -44,7 +44,7 @@ namespace AshCombatCore
                 double nowGame = Game.Now() / 100.0;
                 if (nowGame - _last < 0.25 && nowGame >= _last) return;
                 _last = nowGame;
-                List<ValueTuple<Agent, Vector3>> lk = null;
+                List<ValueTuple<Agent, Vector3>> lastKnown = null;
                 foreach (Agent a in map.GetSpawnedEntities<Agent>())
                     if (!a.IsDeadOrDowned && a.ActiveTask != null
                         && !Surrender.Out(a)
@@ -61,8 +61,8 @@ namespace AshCombatCore
                                 } catch { }
                                 if (why == null && a.Faction == FactionDecOf.Player)
                                 {
-                                    if (lk == null) lk = Shelter.LastKnownOf(FactionDecOf.Player);
-                                    if (lk.Any(k => k.Item2.DistanceSquaredTo(a.PositionWorld) <= 3600.0)) why = "the colony knows an enemy near";
+                                    if (lastKnown == null) lastKnown = Shelter.LastKnownOf(FactionDecOf.Player);
+                                    if (lastKnown.Any(k => k.Item2.DistanceSquaredTo(a.PositionWorld) <= 3600.0)) why = "the colony knows an enemy near";
                                 }
                                 if (why != null)
                                 {
