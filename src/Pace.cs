@@ -62,7 +62,7 @@ namespace AshCombatCore
                                 if (why == null && a.Faction == FactionDecOf.Player)
                                 {
                                     if (lastKnown == null) lastKnown = Shelter.LastKnownOf(FactionDecOf.Player);
-                                    if (lastKnown.Any(k => k.Item2.DistanceSquaredTo(a.PositionWorld) <= 3600.0)) why = "the colony knows an enemy near";
+                                    if (lastKnown.Any(k => k.Item2.DistanceSquaredTo(a.PositionWorld) <= FightM * FightM)) why = "the colony knows an enemy near";
                                 }
                                 if (why != null)
                                 {
