@@ -562,13 +562,13 @@ internal static class Choke {
         {
             var walk = map.MapDataCache.GetTraversableTileTypeLayer();
             var edges = map.MapDataCache.GetTraversableWallLayer();
-            int floor = 0, frame = 0, open = 0, shut = 0, either = 0;
+            int floor = 0, notFloor = 0, open = 0, shut = 0, walls = 0;
             var runs = new int[8];
             for (int dx = -r; dx <= r; dx++)
                 for (int dz = -r; dz <= r; dz++)
                 {
                     var v = new Vector3I(here.X + dx, here.Y, here.Z + dz);
-                    if (Floor(map, walk, v)) floor++; else frame++;
+                    if (Floor(map, walk, v)) floor++; else notFloor++;
                     if (CanCross(map, walk, edges, v, Direction.North))
                     {
                         open++;
@@ -577,9 +577,9 @@ internal static class Choke {
                         runs[Math.Min(7, run)]++;
                     }
                     else shut++;
-                    if (map.TryGetWallAt(v, Direction.North, ref w)) either++;
+                    if (map.TryGetWallAt(v, Direction.North, ref w)) walls++;
                 }
-            lines.Add($"tiles: floor {floor} not {frame}; north steps open {open} blocked {shut}; walls on north edges {either}; open-run lengths eastward 1..7+: {string.Join(" ", runs.Skip(1))}");
+            lines.Add($"tiles: floor {floor} not {notFloor}; north steps open {open} blocked {shut}; walls on north edges {walls}; open-run lengths eastward 1..7+: {string.Join(" ", runs.Skip(1))}");
         }
         catch (Exception e) { lines.Add("grid: " + e.Message); }
         if (Debug) Ascii(map, here, 9);
