@@ -118,7 +118,6 @@ internal static class Choke {
         {
             var walk = map.MapDataCache.GetTraversableTileTypeLayer();
             var edges = map.MapDataCache.GetTraversableWallLayer();
-            _ = map.GetSpawnedEntities<Door>().Select(d => d.PositionWorld).ToList();
             _doors = DoorEdges(map);
             var cands = new List<Point>();
             foreach (var d in new[] { Direction.North, Direction.West })
