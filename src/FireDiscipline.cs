@@ -170,14 +170,14 @@ internal static class FireDiscipline
             }
             var tier = CombatCoreMod.TrainingOf(a).Tier;
             if (!FireDisciplineRules.Springs(tier, u.KillZoneM, range, seen)) continue;
-            double dN = seen.Min();
+            double nearest = seen.Min();
             Spring(u, tier switch
             {
                 TrainingTier.Trained =>
-                    $"the enemy in effective range, {dN:0} m",
-                TrainingTier.Recruit => $"a Recruit fired early, the enemy {dN:0} m off",
+                    $"the enemy in effective range, {nearest:0} m",
+                TrainingTier.Recruit => $"a Recruit fired early, the enemy {nearest:0} m off",
                 _ => $"the kill zone filled ({seen.Count(d => d <= u.KillZoneM)} of {seen.Count} seen"
-                     + $" inside {u.KillZoneM:0} m, nearest {dN:0} m)"
+                     + $" inside {u.KillZoneM:0} m, nearest {nearest:0} m)"
             }, a);
             return;
         }
