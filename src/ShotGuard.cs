@@ -174,16 +174,15 @@ internal static class Sightings
             var map = World.Active?.ActiveMap;
             if (map == null) return;
             // The feed runs every FeedEverySeconds, not every frame.
-            var clock0 = Game.Now() / 100.0;
-            if (clock0 - _lastFeed < FeedEverySeconds && clock0 >= _lastFeed) return;
-            _lastFeed = clock0;
+            var clock = Game.Now() / 100.0;
+            if (clock - _lastFeed < FeedEverySeconds && clock >= _lastFeed) return;
+            _lastFeed = clock;
 
             // Past a generous bound the tables are simply cleared.
             if (LastTarget.Count > 600) { LastTarget.Clear(); IdleSince.Clear(); ArrivedFromMove.Clear(); }
             if (SteppedAt.Count > 600) SteppedAt.Clear();
             if (LostLogged.Count > 600) LostLogged.Clear();
 
-            var clock = clock0;
             // Each board: nothing dead, downed or on another map, and old reports forgotten.
             foreach (var board in Flank.AllBoards)
             {
