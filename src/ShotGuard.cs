@@ -191,7 +191,7 @@ internal static class Sightings
                     if (known.Enemy is not Agent a || a.IsDeadOrDowned || a.Map != map)
                     { board.Drop(known.Enemy); Dropped++; }
                 }
-                board.Forget(clock, 25);
+                board.Forget(clock, SightRules.ExpireS);
             }
 
             foreach (var a in map.GetSpawnedEntities<Agent>())
@@ -335,7 +335,7 @@ internal static class Sightings
                 ? clock - prior : double.PositiveInfinity;
             // How long she has been idle, and since the last step for this enemy.
             if (!SightRules.Steps(clock - since, unseen, ArrivedFromMove.Contains(a)))
-            { Why(unseen < 15 ? "stepped for it already"
+            { Why(unseen < SightRules.RetryS ? "stepped for it already"
                   : ArrivedFromMove.Contains(a) ? "put there by a move: watching longer"
                   : "waiting for it to show"); return null; }
             SteppedAt[(a, pick.Enemy)] = clock;
@@ -439,8 +439,8 @@ internal static class Sightings
 
     private static System.Collections.Generic.IEnumerable<Godot.Vector3I> Ring(Godot.Vector3I c)
     {
-        for (int dx = -2; dx <= 2; dx++)
-            for (int dz = -2; dz <= 2; dz++)
+        for (int dx = -SightRules.StepTiles; dx <= SightRules.StepTiles; dx++)
+            for (int dz = -SightRules.StepTiles; dz <= SightRules.StepTiles; dz++)
                 if (dx != 0 || dz != 0) yield return new Godot.Vector3I(c.X + dx, c.Y, c.Z + dz);
     }
 
