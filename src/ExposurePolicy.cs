@@ -49,11 +49,11 @@ namespace AshCombatCore
     /// the larger value plus a share of the smaller, bounded by the cap.</summary>
     public sealed class MoraleShockTracker
     {
-        readonly Dictionary<object, double> _v = new Dictionary<object, double>(ReferenceEqualityComparer.Instance);
+        readonly Dictionary<object, double> _shock = new Dictionary<object, double>(ReferenceEqualityComparer.Instance);
         public const double DecayPerSecond = 0.01;
         public const double Cap = 0.5;
 
-        public double Value(object pawn) => pawn != null && _v.TryGetValue(pawn, out var v) ? v : 0.0;
+        public double Value(object pawn) => pawn != null && _shock.TryGetValue(pawn, out var v) ? v : 0.0;
         public double Add(object pawn, double shock)
         {
             if (pawn == null || shock <= 0.0) return Value(pawn);
@@ -61,18 +61,18 @@ namespace AshCombatCore
             // Take the larger; a second round while still shocked adds a quarter of the
             // smaller rather than doubling, still bounded by the cap.
             double next = Math.Min(Cap, Math.Max(cur, shock) + (cur > 0.0 ? 0.25 * Math.Min(cur, shock) : 0.0));
-            _v[pawn] = next;
+            _shock[pawn] = next;
             return next;
         }
         public void DecayAll(double seconds)
         {
             if (seconds <= 0.0) return;
-            foreach (var p in new List<object>(_v.Keys))
+            foreach (var p in new List<object>(_shock.Keys))
             {
-                var v = _v[p] - DecayPerSecond * seconds;
-                if (v <= 0.0) _v.Remove(p); else _v[p] = v;
+                var v = _shock[p] - DecayPerSecond * seconds;
+                if (v <= 0.0) _shock.Remove(p); else _shock[p] = v;
             }
         }
-        public void Clear() => _v.Clear();
+        public void Clear() => _shock.Clear();
     }
 }
