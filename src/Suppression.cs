@@ -51,16 +51,16 @@ namespace AshCombatCore
     /// record alone is enough.</summary>
     public sealed class SuppressionTracker
     {
-        readonly Dictionary<object, double> _v = new Dictionary<object, double>(ReferenceEqualityComparer.Instance);
+        readonly Dictionary<object, double> _suppression = new Dictionary<object, double>(ReferenceEqualityComparer.Instance);
 
-        public double ValueOf(object pawn) => pawn != null && _v.TryGetValue(pawn, out var v) ? v : 0.0;
-        public int Count => _v.Count;
+        public double ValueOf(object pawn) => pawn != null && _suppression.TryGetValue(pawn, out var v) ? v : 0.0;
+        public int Count => _suppression.Count;
 
         /// Take the value off the pawn and hand it back.
         public double Clear(object pawn)
         {
-            if (pawn == null || !_v.TryGetValue(pawn, out var v)) return 0.0;
-            _v.Remove(pawn);
+            if (pawn == null || !_suppression.TryGetValue(pawn, out var v)) return 0.0;
+            _suppression.Remove(pawn);
             return v;
         }
 
@@ -68,15 +68,15 @@ namespace AshCombatCore
         {
             if (pawn == null) return 0.0;
             var v = SuppressionPolicy.Accrue(ValueOf(pawn), intensity);
-            _v[pawn] = v;
+            _suppression[pawn] = v;
             return v;
         }
 
         /// Pawns that decay to zero are dropped so a busy map does not leak a key per casualty.
         public void DecayAll(double seconds, Func<object, double> rateMult = null)
         {
-            if (seconds <= 0.0 || _v.Count == 0) return;
-            foreach (var p in new List<object>(_v.Keys))
+            if (seconds <= 0.0 || _suppression.Count == 0) return;
+            foreach (var p in new List<object>(_suppression.Keys))
             {
                 double mult = 1.0;
                 if (rateMult != null)
@@ -84,10 +84,10 @@ namespace AshCombatCore
                     try { mult = rateMult(p); } catch { mult = 1.0; }
                     if (!(mult > 0.0)) mult = 1.0;   // a useless provider never freezes decay
                 }
-                var v = SuppressionPolicy.Decay(_v[p], seconds * mult);
-                if (v <= 0.0) _v.Remove(p); else _v[p] = v;
+                var v = SuppressionPolicy.Decay(_suppression[p], seconds * mult);
+                if (v <= 0.0) _suppression.Remove(p); else _suppression[p] = v;
             }
         }
-        public void Clear() => _v.Clear();
+        public void Clear() => _suppression.Clear();
     }
 }
