@@ -60,7 +60,7 @@ namespace AshCombatCore
                 if (can == null || attack == null)
                 { CombatCoreMod.Log("⚠ empty gun: AttackController.CanAttackTarget/TryStartAttack not found on this build — off"); return; }
                 string onC = LoaderHarmony.Postfix(can, typeof(EmptyGun).GetMethod("CanPostfix", BindingFlags.NonPublic | BindingFlags.Static), new Harmony("renrimex.combatcore.emptygun"), "renrimex.combatcore.emptygun");
-                string onA = LoaderHarmony.Prefix(attack, typeof(EmptyGun).GetMethod("StartPrefix", BindingFlags.NonPublic | BindingFlags.Static), new Harmony("renrimex.combatcore.emptygun"), "renrimex.combatcore.emptygun");
+                LoaderHarmony.Prefix(attack, typeof(EmptyGun).GetMethod("StartPrefix", BindingFlags.NonPublic | BindingFlags.Static), new Harmony("renrimex.combatcore.emptygun"), "renrimex.combatcore.emptygun");
                 CombatCoreMod.Log("empty gun on AttackController.CanAttackTarget + TryStartAttack, through " + onC);
             }
             catch (Exception e) { CombatCoreMod.Log("⚠ empty gun not installed: " + e.Message); }
