@@ -406,7 +406,7 @@ namespace AshCombatCore
                     // shootable was left.
                     if (engagesWatcher && target == watching && !CanShoot(target)) WatchersEngaged++;
 
-                    var t = (Task)new TaskFight((Agent)pawn, target);
+                    var t = new TaskFight((Agent)pawn, target);
 
                     // A target out of shot means the new fight has to close the distance first.
                     if (!CanShoot(target)) Closing++;
@@ -425,7 +425,7 @@ namespace AshCombatCore
 
                 // Without a target the pawn stands ready. A running combat idle is reused and
                 // given the weapon only when it has none yet.
-                var resting = (Task)((Agent)pawn).ActiveTask as TaskCombatIdle;
+                var resting = ((Agent)pawn).ActiveTask as TaskCombatIdle;
                 if (resting != null) { if (resting.RequiredWeapon == null) Armed(resting, w); return resting; }
                 // A fresh idle task gets the current weapon; for an unarmed pawn w is null and the
                 // task is returned as built.
