@@ -276,7 +276,7 @@ namespace AshCombatCore
                 if (!hit)
                     foreach (var h in Game.Near((Agent)pawn, 10f).OfType<Human>())
                     {
-                        if (h == pawn || ((Agent)h).Faction != ((Agent)pawn).Faction || ((Agent)h).IsDeadOrDowned) continue;
+                        if (h == pawn || h.Faction != ((Agent)pawn).Faction || h.IsDeadOrDowned) continue;
                         if (Shelter.UnderFire(h) || InContact(h)) { cornered = true; break; }
                     }
 
@@ -290,14 +290,14 @@ namespace AshCombatCore
                     // Downed but not dead colonists of the pawn's faction, excluding the pawn
                     // itself.
                     var downed = ((Agent)pawn).Map.GetSpawnedEntities<Human>()
-                        .Where(h => ((Agent)h).Faction == ((Agent)pawn).Faction && h != pawn
-                                 && ((Entity)h).Health != null && ((Entity)h).Health.IsDowned && !((Entity)h).Health.IsDead)
+                        .Where(h => h.Faction == ((Agent)pawn).Faction && h != pawn
+                                 && h.Health != null && h.Health.IsDowned && !h.Health.IsDead)
                         .ToList();
                     if (downed.Count > 0)
                         foreach (var (e, p) in contacts)
                         {
                             if (e.IsDeadOrDowned || Surrender.Out(e)) continue;
-                            var pos = ((Entity)e).PositionWorld;
+                            var pos = e.PositionWorld;
                             // This uses the enemy's current position, not its remembered one, so
                             // it may differ from the distances used for nearest.
                             var d = pos.DistanceTo(((Agent)pawn).PositionWorld);
@@ -370,16 +370,16 @@ namespace AshCombatCore
                 // only the one at 5 it gets no target and stands in combat idle.
                 if (!armed)
                 {
-                    target = within.Where(e => ((Entity)e).PositionWorld.DistanceTo(((Agent)pawn).PositionWorld) <= StanceRules.ContactM)
-                                   .OrderBy(e => ((Entity)e).PositionWorld.DistanceSquaredTo(((Agent)pawn).PositionWorld))
+                    target = within.Where(e => e.PositionWorld.DistanceTo(((Agent)pawn).PositionWorld) <= StanceRules.ContactM)
+                                   .OrderBy(e => e.PositionWorld.DistanceSquaredTo(((Agent)pawn).PositionWorld))
                                    .FirstOrDefault();
                 }
                 else if (mine == StanceRules.Stance.Aggressive)
                 {
                     // An aggressive armed pawn takes the nearest candidate within 40 even when it
                     // cannot shoot it yet, which makes it close in.
-                    target = within.Where(e => ((Entity)e).PositionWorld.DistanceTo(((Agent)pawn).PositionWorld) <= StanceRules.AggroM)
-                                   .OrderBy(e => ((Entity)e).PositionWorld.DistanceSquaredTo(((Agent)pawn).PositionWorld))
+                    target = within.Where(e => e.PositionWorld.DistanceTo(((Agent)pawn).PositionWorld) <= StanceRules.AggroM)
+                                   .OrderBy(e => e.PositionWorld.DistanceSquaredTo(((Agent)pawn).PositionWorld))
                                    .FirstOrDefault();
                 }
                 else
@@ -387,7 +387,7 @@ namespace AshCombatCore
                     // Defensive and other armed stances only take a target they can shoot; the
                     // watcher, when EngagesWatcher allowed it, is used even if out of shot.
                     target = within.Where(e => CanShoot(e))
-                                   .OrderBy(e => ((Entity)e).PositionWorld.DistanceSquaredTo(((Agent)pawn).PositionWorld))
+                                   .OrderBy(e => e.PositionWorld.DistanceSquaredTo(((Agent)pawn).PositionWorld))
                                    .FirstOrDefault()
                           ?? (engagesWatcher ? watching : null);
                 }
@@ -416,7 +416,7 @@ namespace AshCombatCore
                     // do not flood the log.
                     if (Engaged <= 60)
                         CombatCoreMod.Log("Stance: " + ((Entity)pawn).ShortNameOrLabel + " (" + StanceRules.Name(mine) + (armed ? "" : ", unarmed") + ") fights "
-                            + ((Entity)target).ShortNameOrLabel + ", " + ((Entity)pawn).PositionWorld.DistanceTo(((Entity)target).PositionWorld).ToString("0") + " m — " +
+                            + target.ShortNameOrLabel + ", " + ((Entity)pawn).PositionWorld.DistanceTo(target.PositionWorld).ToString("0") + " m — " +
                             (engagesWatcher && target == watching ? "it watches a downed colonist, " + watchingDist.ToString("0") + " m"
                              : hit ? "shot at" : cornered ? "a mate attacked" : nearest <= StanceRules.ContactM ? "an enemy at contact"
                              : "known enemy " + nearest.ToString("0") + " m") + (CanShoot(target) ? "" : " (closing)"));
