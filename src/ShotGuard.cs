@@ -154,7 +154,7 @@ internal static class Sightings
             // A sighting of the shooter fresher than 1.5 s already covers this miss.
             bool seenBefore = board.TryLastKnown(s, out var known);
             if (seenBefore && clock - known.SeenAt <= 1.5) return;
-            var p = ((Entity)s).PositionWorld;
+            var p = s.PositionWorld;
             board.See(s, p.X, p.Y, p.Z, clock, v, seenBefore && known.Flank);
             Reveals++;
         });
@@ -206,7 +206,7 @@ internal static class Sightings
                         var board = Flank.BoardOf(a);
                         bool seenBefore = board.TryLastKnown(e, out var prior);
                         if (!seenBefore || clock - prior.SeenAt > 1.5) Reports++;
-                        var p = ((Entity)e).PositionWorld;
+                        var p = e.PositionWorld;
                         board.See(e, p.X, p.Y, p.Z, clock, a, seenBefore && prior.Flank);
                         LastTarget[a] = e; IdleSince.Remove(a);
                         LostLogged.Remove((a, e));
@@ -340,9 +340,9 @@ internal static class Sightings
                   : "waiting for it to show"); return null; }
             SteppedAt[(a, pick.Enemy)] = clock;
             var p = Fight.PlacementOf(a);
-            var squad = ((Entity)a).Map.GetSpawnedEntities<Agent>()
+            var squad = a.Map.GetSpawnedEntities<Agent>()
                 .Where(x => x != a && !x.IsDeadOrDowned && x.Faction == a.Faction).ToList();
-            var tile = ((Vector3)a.PositionWorld).ToMapSpace();
+            var tile = a.PositionWorld.ToMapSpace();
             var posture = a.Posture?.GetCurrentPosture() ?? PostureTypeOf.Standing;
             var enemyPos = new Pos(pick.Spot.X, pick.Spot.Y, pick.Spot.Z);
             float range = RangeOf(a);
@@ -414,8 +414,8 @@ internal static class Sightings
         var toPos = spot;
         toPos.Y += LineOfSight.GetLoSHeightFor(a, PostureTypeOf.Crouching);
         var exclude = new Godot.Collections.Array<Rid>();
-        exclude.AddRange(((Entity)a).Renderer.ColliderRids);
-        exclude.AddRange(((Entity)enemy).Renderer.ColliderRids);
+        exclude.AddRange(a.Renderer.ColliderRids);
+        exclude.AddRange(enemy.Renderer.ColliderRids);
         var query = PhysicsRayQueryParameters3D.Create(fromPos, toPos, 5, exclude);
         query.CollideWithAreas = true;
         return !GameRoot.MainNode.GetWorld3D().DirectSpaceState.IntersectRay(query).ContainsKey("collider");
