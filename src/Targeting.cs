@@ -346,9 +346,9 @@ internal static class Targeting
         try
         {
             // A current toil aimed at the spared man follows the new pick.
-            if (task != null && NpcPosture.CurrentToil?.GetValue(task) is Toil pin
-                && ReferenceEquals(pin.AttackTarget, cur))
-                pin.AttackTarget = pick;
+            if (task != null && NpcPosture.CurrentToil?.GetValue(task) is Toil toil
+                && ReferenceEquals(toil.AttackTarget, cur))
+                toil.AttackTarget = pick;
         }
         catch { }
         a.Attack.TryStartAttack(pick, w, allowRangedAttacks: task == null || task.AllowRangedAttacks);
