@@ -60,7 +60,7 @@ namespace AshCombatCore
                 if (can == null || attack == null)
                 { CombatCoreMod.Log("⚠ empty gun: AttackController.CanAttackTarget/TryStartAttack not found on this build — off"); return; }
                 string onC = LoaderHarmony.Postfix(can, typeof(EmptyGun).GetMethod("CanPostfix", BindingFlags.NonPublic | BindingFlags.Static), new Harmony("renrimex.combatcore.emptygun"), "renrimex.combatcore.emptygun");
-                string onA = LoaderHarmony.Prefix(attack, typeof(EmptyGun).GetMethod("StartPrefix", BindingFlags.NonPublic | BindingFlags.Static), new Harmony("renrimex.combatcore.emptygun"), "renrimex.combatcore.emptygun");
+                LoaderHarmony.Prefix(attack, typeof(EmptyGun).GetMethod("StartPrefix", BindingFlags.NonPublic | BindingFlags.Static), new Harmony("renrimex.combatcore.emptygun"), "renrimex.combatcore.emptygun");
                 CombatCoreMod.Log("empty gun on AttackController.CanAttackTarget + TryStartAttack, through " + onC);
             }
             catch (Exception e) { CombatCoreMod.Log("⚠ empty gun not installed: " + e.Message); }
@@ -139,7 +139,7 @@ namespace AshCombatCore
             if (b == null || b.Health == null || b.Health.IsDead) return false;
             // Passes whether the target is still up, whether Surrender.Out holds for it, and
             // whether it is the pawn's ordered attack target.
-            return EmptyGunRules.At(!b.Health.IsDowned, Surrender.Out(b), a.Combat?.AttackTarget == b);
+            return EmptyGunRules.Applies(!b.Health.IsDowned, Surrender.Out(b), a.Combat?.AttackTarget == b);
         }
 
         /// <summary>

@@ -128,14 +128,14 @@ internal static class Suppressive {
         }
         double clock = Game.Now() / 100.0;
         if (Of.TryGetValue(a, out var j) && j.Enemy == enemy) {
-            j.Until = Math.Max(j.Until, clock + 2.5);
+            j.Until = Math.Max(j.Until, clock + SuppressRules.RequestS);
             return true;
         }
-        if (RestUntil.TryGetValue(a, out var rest) && clock < rest && clock >= rest - 5 - 1) {
+        if (RestUntil.TryGetValue(a, out var rest) && clock < rest && clock >= rest - SuppressRules.RestS - 1) {
             Why("resting after its rounds");
             return false;
         }
-        Start(a, enemy, reason, clock, clock + 2.5, forced: false);
+        Start(a, enemy, reason, clock, clock + SuppressRules.RequestS, forced: false);
         return true;
     }
 
@@ -265,15 +265,15 @@ internal static class Suppressive {
         if (!SuppressRules.Fires(j.Forced ? TrainingTier.Trained : tier,
                                  Fight.LevelOf(a) == SuppressionLevel.Pinned,
                                  hit && !j.Forced, RoundsInAll(a, w), j.Fired)) {
-            if (j.Fired >= 12) {
+            if (j.Fired >= SuppressRules.MaxRounds) {
                 if (RestUntil.Count > 300) {
                     RestUntil.Clear();
                 }
-                RestUntil[a] = clock + 5;
+                RestUntil[a] = clock + SuppressRules.RestS;
                 End(a, j, "fired its 12 rounds (rests 5s)");
                 return;
             }
-            if (RoundsInAll(a, w) <= 6) {
+            if (RoundsInAll(a, w) <= SuppressRules.KeepRounds) {
                 End(a, j, "low on rounds: keeps the rest for aimed fire");
                 return;
             }
@@ -281,7 +281,7 @@ internal static class Suppressive {
             Why("pinned itself: head down");
             return;
         }
-        var tgt3 = e.PositionWorld;
+        var enemyAt = e.PositionWorld;
         if (a.Group != null && cur != null && cur.RequiredWeapon == null && SetRequiredWeapon != null
             && j.WeaponTask != cur) {
             try {
@@ -292,9 +292,9 @@ internal static class Suppressive {
                 j.WeaponTask = cur;
             } catch { }
         }
-        float facing = MathUtility.CalculateFacingTo(a.PositionWorld, tgt3);
-        if (Math.Abs(Mathf.AngleDifference(a.Rotation.Y, facing)) > 0.35) {
-            Flank.TurnToward(a, tgt3, 2.0);
+        float facing = MathUtility.CalculateFacingTo(a.PositionWorld, enemyAt);
+        if (Math.Abs(Mathf.AngleDifference(a.Rotation.Y, facing)) > SuppressRules.FacingRad) {
+            Flank.TurnToward(a, enemyAt, 2.0);
             NotFacing++;
             j.NextAt = clock + 0.3;
             return;
@@ -312,7 +312,7 @@ internal static class Suppressive {
         } catch { }
         int covered = posture == PostureTypeOf.Prone ? 2
                     : posture == PostureTypeOf.Crouching ? 1 : 0;
-        Pos at = SuppressRules.AimPoint(P(muzzle.Origin), P(tgt3), j.Fired, covered);
+        Pos at = SuppressRules.AimPoint(P(muzzle.Origin), P(enemyAt), j.Fired, covered);
         var aim = Fight.Vec(at);
         Pos from = P(muzzle.Origin);
         // Never through a friend: anyone of its side or an ally near the line holds the round.
@@ -334,9 +334,9 @@ internal static class Suppressive {
         }
         j.Fired++;
         Rounds++;
-        var q = w.WeaponDec.RangedAttack;
-        j.NextAt = clock + SuppressRules.IntervalS(q != null ? q.CycleTime : 1f,
-            q != null ? q.DelayBetweenShots : 0f, q != null ? q.BurstCount : 1);
+        var ranged = w.WeaponDec.RangedAttack;
+        j.NextAt = clock + SuppressRules.IntervalS(ranged != null ? ranged.CycleTime : 1f,
+            ranged != null ? ranged.DelayBetweenShots : 0f, ranged != null ? ranged.BurstCount : 1);
     }
 
     /// <summary>Spawn the round from the muzzle along the aim, the weapon's projectiles each with

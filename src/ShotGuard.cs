@@ -154,7 +154,7 @@ internal static class Sightings
             // A sighting of the shooter fresher than 1.5 s already covers this miss.
             bool seenBefore = board.TryLastKnown(s, out var known);
             if (seenBefore && clock - known.SeenAt <= 1.5) return;
-            var p = ((Entity)s).PositionWorld;
+            var p = s.PositionWorld;
             board.See(s, p.X, p.Y, p.Z, clock, v, seenBefore && known.Flank);
             Reveals++;
         });
@@ -174,16 +174,15 @@ internal static class Sightings
             var map = World.Active?.ActiveMap;
             if (map == null) return;
             // The feed runs every FeedEverySeconds, not every frame.
-            var clock0 = Game.Now() / 100.0;
-            if (clock0 - _lastFeed < FeedEverySeconds && clock0 >= _lastFeed) return;
-            _lastFeed = clock0;
+            var clock = Game.Now() / 100.0;
+            if (clock - _lastFeed < FeedEverySeconds && clock >= _lastFeed) return;
+            _lastFeed = clock;
 
             // Past a generous bound the tables are simply cleared.
             if (LastTarget.Count > 600) { LastTarget.Clear(); IdleSince.Clear(); ArrivedFromMove.Clear(); }
             if (SteppedAt.Count > 600) SteppedAt.Clear();
             if (LostLogged.Count > 600) LostLogged.Clear();
 
-            var clock = clock0;
             // Each board: nothing dead, downed or on another map, and old reports forgotten.
             foreach (var board in Flank.AllBoards)
             {
@@ -192,7 +191,7 @@ internal static class Sightings
                     if (known.Enemy is not Agent a || a.IsDeadOrDowned || a.Map != map)
                     { board.Drop(known.Enemy); Dropped++; }
                 }
-                board.Forget(clock, 25);
+                board.Forget(clock, SightRules.ExpireS);
             }
 
             foreach (var a in map.GetSpawnedEntities<Agent>())
@@ -207,7 +206,7 @@ internal static class Sightings
                         var board = Flank.BoardOf(a);
                         bool seenBefore = board.TryLastKnown(e, out var prior);
                         if (!seenBefore || clock - prior.SeenAt > 1.5) Reports++;
-                        var p = ((Entity)e).PositionWorld;
+                        var p = e.PositionWorld;
                         board.See(e, p.X, p.Y, p.Z, clock, a, seenBefore && prior.Flank);
                         LastTarget[a] = e; IdleSince.Remove(a);
                         LostLogged.Remove((a, e));
@@ -336,14 +335,14 @@ internal static class Sightings
                 ? clock - prior : double.PositiveInfinity;
             // How long she has been idle, and since the last step for this enemy.
             if (!SightRules.Steps(clock - since, unseen, ArrivedFromMove.Contains(a)))
-            { Why(unseen < 15 ? "stepped for it already"
+            { Why(unseen < SightRules.RetryS ? "stepped for it already"
                   : ArrivedFromMove.Contains(a) ? "put there by a move: watching longer"
                   : "waiting for it to show"); return null; }
             SteppedAt[(a, pick.Enemy)] = clock;
             var p = Fight.PlacementOf(a);
-            var squad = ((Entity)a).Map.GetSpawnedEntities<Agent>()
+            var squad = a.Map.GetSpawnedEntities<Agent>()
                 .Where(x => x != a && !x.IsDeadOrDowned && x.Faction == a.Faction).ToList();
-            var tile = ((Vector3)a.PositionWorld).ToMapSpace();
+            var tile = a.PositionWorld.ToMapSpace();
             var posture = a.Posture?.GetCurrentPosture() ?? PostureTypeOf.Standing;
             var enemyPos = new Pos(pick.Spot.X, pick.Spot.Y, pick.Spot.Z);
             float range = RangeOf(a);
@@ -415,8 +414,8 @@ internal static class Sightings
         var toPos = spot;
         toPos.Y += LineOfSight.GetLoSHeightFor(a, PostureTypeOf.Crouching);
         var exclude = new Godot.Collections.Array<Rid>();
-        exclude.AddRange(((Entity)a).Renderer.ColliderRids);
-        exclude.AddRange(((Entity)enemy).Renderer.ColliderRids);
+        exclude.AddRange(a.Renderer.ColliderRids);
+        exclude.AddRange(enemy.Renderer.ColliderRids);
         var query = PhysicsRayQueryParameters3D.Create(fromPos, toPos, 5, exclude);
         query.CollideWithAreas = true;
         return !GameRoot.MainNode.GetWorld3D().DirectSpaceState.IntersectRay(query).ContainsKey("collider");
@@ -440,8 +439,8 @@ internal static class Sightings
 
     private static System.Collections.Generic.IEnumerable<Godot.Vector3I> Ring(Godot.Vector3I c)
     {
-        for (int dx = -2; dx <= 2; dx++)
-            for (int dz = -2; dz <= 2; dz++)
+        for (int dx = -SightRules.StepTiles; dx <= SightRules.StepTiles; dx++)
+            for (int dz = -SightRules.StepTiles; dz <= SightRules.StepTiles; dz++)
                 if (dx != 0 || dz != 0) yield return new Godot.Vector3I(c.X + dx, c.Y, c.Z + dz);
     }
 
