@@ -146,7 +146,7 @@ internal static class GuardPost
     private static bool Quiet(Ascent.Entities.Agent a, double clock)
     {
         double last = Fight.LastUnderFire.TryGetValue(a, out var l) ? clock - l : double.MaxValue;
-        return last >= 4 && !Fight.SeenNow(a, Fight.ThreatsNear(a, 4, 60));
+        return last >= GuardRules.QuietS && !Fight.SeenNow(a, Fight.ThreatsNear(a, 4, 60));
     }
 
     // ---- the colony's posts, set by another mod ---------------------------------
@@ -180,7 +180,7 @@ internal static class GuardPost
                    + (notPosted.Count > 0 ? ": " + string.Join(", ", notPosted) : "");
         }
 
-        double radius = radiusM > 0 ? radiusM : 4;
+        double radius = radiusM > 0 ? radiusM : GuardRules.DefaultRadiusM;
         Godot.Vector3? spot = null;
         if (at != null && at.Length >= 3)
         {

@@ -35,7 +35,7 @@ public static class GuardRules
     public static double Ground(double radiusM) => radiusM + GroundM;
 
     /// <summary>On the post once in the footprint and two metres beyond it.</summary>
-    public static bool OnPost(double fromCentreM, double radiusM) => fromCentreM <= radiusM + 2;
+    public static bool OnPost(double fromCentreM, double radiusM) => fromCentreM <= radiusM + OnPostM;
 
     /// <summary>
     /// Whether a spot counts as the post for spotting: in the footprint itself, without the

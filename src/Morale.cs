@@ -48,7 +48,7 @@ namespace AshCombatCore
         /// <summary>
         /// How long after a check the same unit under the same pressure is not checked again.
         /// </summary>
-        private const double RepeatCooldownSeconds = 15;
+        private const double RepeatCooldownSeconds = MoraleRules.RecheckS;
         private const int PruneAfter = 400;
         private static readonly Dictionary<(Agent, string), double> CheckedAt = new();
         private static readonly Random Roll = new();
