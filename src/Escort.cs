@@ -269,12 +269,12 @@ namespace AshCombatCore
                 bool clear = target != null && CanHit(a, target, w);
 
                 var act = EscortRules.Decide(charging != null, clear, gap, atStation);
-                if (act == EscortRules.Act.Station && gap > 14 && threats.Count > 0) Leashed++;
+                if (act == EscortRules.Act.Station && gap > EscortRules.LeashM && threats.Count > 0) Leashed++;
                 switch (act)
                 {
                     case EscortRules.Act.Fight:
                         if (IsColonist(a))
-                            return CanHit(a, charging, w) || !station.HasValue || atStation <= 2 ? null
+                            return CanHit(a, charging, w) || !station.HasValue || atStation <= EscortRules.StationM ? null
                                 : MoveTo(a, d, station.Value, "steps between " + Who(p) + " and " + Who(charging));
                         if (fight != null && ReferenceEquals(GuardPost.FightTarget(fight), charging)) return fight;
                         Fights++;
@@ -290,7 +290,7 @@ namespace AshCombatCore
 
                     case EscortRules.Act.Station:
                         if (!station.HasValue) { Why("no station it can reach"); return IsColonist(a) ? null : NpcPosture.HoldTask(a); }
-                        return MoveTo(a, d, station.Value, gap > 14
+                        return MoveTo(a, d, station.Value, gap > EscortRules.LeashM
                             ? $"past its leash ({gap:0} m from {Who(p)}): back to it" : null);
 
                     default:
@@ -431,7 +431,7 @@ namespace AshCombatCore
                     && !Details.ContainsKey(x)
                     && x.Inventory?.PrimaryWeapon is Weapon w && w.WeaponDec.IsRanged && w.HasAmmoAvailable).ToList();
                 if (guns.Count == 0) { Why("a visiting group: no gunman with ammunition free"); continue; }
-                var needy = shelterless.Where(x => !Details.TryGetValue(x, out var gs) || gs.Count < 2).ToList();
+                var needy = shelterless.Where(x => !Details.TryGetValue(x, out var gs) || gs.Count < EscortRules.MaxPerPrincipal).ToList();
                 if (needy.Count == 0) continue;
                 int[] plan = EscortRules.Assign(needy.Count, guns.Count);
                 for (int i = 0; i < needy.Count; i++)

@@ -73,7 +73,7 @@ internal static class Flank
 			return;
 		}
 		double now = Game.Now() / 100.0;
-		if (NoticedAt.TryGetValue((h, seen), out var last) && now - last < 5.0)
+		if (NoticedAt.TryGetValue((h, seen), out var last) && now - last < RenoticeSeconds)
 		{
 			return;
 		}
@@ -100,7 +100,7 @@ internal static class Flank
 			Reported++;
 		}
 		SightTurns.Remove(h);
-		Turn[h] = (MathUtility.CalculateFacingTo(h.PositionWorld, seen.PositionWorld), Time.GetTicksMsec() + 4000);
+		Turn[h] = (MathUtility.CalculateFacingTo(h.PositionWorld, seen.PositionWorld), Time.GetTicksMsec() + (ulong)(TurnForSeconds * 1000.0));
 		CombatCoreMod.Log($"Flank: {who} ({training.Tier}) flanked by {seen.ShortNameOrLabel}, {Math.Sqrt(h.PositionWorld.DistanceSquaredTo(seen.PositionWorld)):0} m — turns{(reports ? ", reports it to the unit" : "")}");
 		if (NoticedAt.Count > 512)
 		{

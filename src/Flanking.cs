@@ -614,7 +614,7 @@ internal static class Flanking
     private static double StillFor(Agent e, double clock, out double movedM)
     {
         movedM = 0d;
-        if (!Still.TryGetValue(e, out var seen) || PlanarM(seen.at, e.PositionWorld) > 1.5)
+        if (!Still.TryGetValue(e, out var seen) || PlanarM(seen.at, e.PositionWorld) > FlankRules.FixedM)
         {
             Still[e] = (e.PositionWorld, clock);
             return 0d;
@@ -766,7 +766,7 @@ internal static class Flanking
         double fired = double.IsNaN(op.ArrivedAt) ? 0d : clock - op.ArrivedAt;
         if (FlankRules.Over(fired, clock - op.Since))
         {
-            string why = fired >= 20d
+            string why = fired >= FlankRules.FireS
                 ? $"fired from the flank {fired:0}s"
                 : $"ran out its 60s{(op.Arrived.Count == 0 ? " short of the spot" : "")}";
             End(op, why, clock);
