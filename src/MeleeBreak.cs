@@ -125,12 +125,12 @@ static class MeleeBreak
                 if (a.ActiveTask == mv.t && now - mv.at < 15 && now >= mv.at)
                     return mv.t;
                 Moves.Remove(a);
-                if (npc) HeldUntil[a] = now + 10;
+                if (npc) HeldUntil[a] = now + MeleeRules.HoldS;
             }
             var foes = Foes(a, now);
             if (npc && HeldUntil.TryGetValue(a, out var hu))
             {
-                if (now < hu && now >= hu - 10 && foes.Count == 0) { Held++; return NpcPosture.HoldTask(a); }
+                if (now < hu && now >= hu - MeleeRules.HoldS && foes.Count == 0) { Held++; return NpcPosture.HoldTask(a); }
                 HeldUntil.Remove(a);
             }
             if (foes.Count == 0) { Why("not in a melee"); return null; }
@@ -152,7 +152,7 @@ static class MeleeBreak
             LastAt[a] = now;
             var arc = $"{foes.Count} on it{(alone > 0 ? $", {alone} friend(s) with it" : ", alone")}, " +
                 $"lost {mine:P0} to their {theirs:P0} in 8s, at {me:P0} health";
-            var broke = Morale.Breaks(a, 0.6, "losing a melee", out var why);
+            var broke = Morale.Breaks(a, MeleeRules.LosingMelee, "losing a melee", out var why);
             if (DevRout) { broke = true; why = "DEV: morale check forced to fail"; }
             if (broke)
             {

@@ -137,7 +137,7 @@ internal static class Patrol
     {
         double clock = Game.Now() / 100.0;
         var pt = r.Points[r.Next];
-        if (PlanarM(a.PositionWorld, pt) <= 2.0)
+        if (PlanarM(a.PositionWorld, pt) <= PatrolRules.ReachedM)
         {
             if (r.Look == null || a.ActiveTask != r.Look)
             {
@@ -147,7 +147,7 @@ internal static class Patrol
                 }
                 Reached++;
                 r.Look = new Ascent.AI.TaskWatch(a, new List<Direction> { Direction.South, Direction.East, Direction.North, Direction.West });
-                r.LookUntil = clock + 3.0;
+                r.LookUntil = clock + PatrolRules.PauseS;
                 return r.Look;
             }
             if (clock < r.LookUntil) return r.Look;                 // still watching the point out
@@ -216,9 +216,9 @@ internal static class Patrol
             var head = live[0];
             double radius = PatrolRules.RouteRadius(campArea);
             var pts = new List<Vector3>();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < PatrolRules.Points; i++)
             {
-                double ang = i * 2 * Math.PI / 6;
+                double ang = i * 2 * Math.PI / PatrolRules.Points;
                 var wx = ReachableNear(head, Snap(new Vector3(campPos.X + (float)(radius * Math.Cos(ang)), head.PositionWorld.Y, campPos.Z + (float)(radius * Math.Sin(ang)))), 2);
                 if (wx != null) pts.Add(wx.Value);
             }
@@ -275,7 +275,7 @@ internal static class Patrol
         }
         if (r.InContact)
         {
-            if (clock - r.LastContact < 6.0) return;
+            if (clock - r.LastContact < PatrolRules.ResumeQuietS) return;
             r.InContact = false;
             // Back to the round at the nearest point.
             int nearest = 0;
@@ -289,7 +289,7 @@ internal static class Patrol
             r.Move = null;
             r.Look = null;
             Resumed++;
-            CombatCoreMod.Log($"Patrol: {Who(a)} — quiet {6.0:0}s: back on its round at the nearest point, {best:0} m");
+            CombatCoreMod.Log($"Patrol: {Who(a)} — quiet {PatrolRules.ResumeQuietS:0}s: back on its round at the nearest point, {best:0} m");
             Hand(a, r);
             return;
         }

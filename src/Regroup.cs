@@ -98,7 +98,7 @@ namespace AshCombatCore
         static bool Quiet(Agent a, double clock)
         {
             double since = Fight.LastUnderFire.TryGetValue(a, out double at) ? clock - at : double.MaxValue;
-            if (since < 4) return false;
+            if (since < RegroupRules.QuietS) return false;
             return RegroupRules.Quiet(since, Fight.SeenNow(a, Fight.ThreatsNear(a, 4, 60)));
         }
 
@@ -290,7 +290,7 @@ namespace AshCombatCore
                 bool sees = false;
                 try { sees = g.KnownEnemies != null && g.KnownEnemies.Count > 0; } catch { }
                 if (sees || members.Any(Fight.RecentlyUnderFire)) LastFight[g] = clock;
-                if (!LastFight.TryGetValue(g, out double seen) || clock - seen > 60) continue;
+                if (!LastFight.TryGetValue(g, out double seen) || clock - seen > RegroupRules.FightMemoryS) continue;
 
                 foreach (var a in members)
                 {
@@ -310,7 +310,7 @@ namespace AshCombatCore
                     if (!RegroupRules.Gathers(joinTier, knight != null, gap))
                     {
                         Skip(a, clock, knight == null ? $"a Recruit strayed {gap:0} m with no officer in its unit: stays where it is"
-                            : $"a Recruit strayed {gap:0} m, its officer too far ({30:0} m): stays where it is");
+                            : $"a Recruit strayed {gap:0} m, its officer too far ({RegroupRules.RecruitOfficerM:0} m): stays where it is");
                         continue;
                     }
                     var job = new Job { Since = clock, FromM = gap, Rally = what };
@@ -358,7 +358,7 @@ namespace AshCombatCore
             if (RegroupRules.Over(RegroupRules.Arrived(gap), hot, j.IsOrdered, clock - j.Since))
             {
                 End(a, j, RegroupRules.Arrived(gap) ? $"back with its unit on {what}"
-                    : hot ? "in contact on the way: fights from there" : $"ran out its {60:0}s", clock);
+                    : hot ? "in contact on the way: fights from there" : $"ran out its {RegroupRules.MaxS:0}s", clock);
                 return;
             }
             // a colonist that has taken up another task once its move had started
@@ -370,7 +370,7 @@ namespace AshCombatCore
                 End(a, j, "the player's order", clock); return;
             }
             // re-aim only when the rally has moved far enough
-            if (isOurs && PlanarM(j.Heading, rally.Value) < 5) return;
+            if (isOurs && PlanarM(j.Heading, rally.Value) < RegroupRules.RetargetM) return;
             // held for now (pinned): keep the job, hand no new move
             if (why != null) return;
             var next = MoveTo(a, j, rally.Value);
