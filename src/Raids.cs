@@ -301,9 +301,9 @@ internal static class Raids
         {
             case RaidRules.Plan.Probe:
                 // Leave a fixed time after first contact, or after a while without any.
-                if (!double.IsNaN(r.FirstContact) && clock - r.FirstContact >= 30)
+                if (!double.IsNaN(r.FirstContact) && clock - r.FirstContact >= RaidRules.ProbeContactS)
                 { Leave(g, r, map, "probed the defence for 30s"); return; }
-                if (double.IsNaN(r.FirstContact) && clock - r.Since >= 150)
+                if (double.IsNaN(r.FirstContact) && clock - r.Since >= RaidRules.ApproachS)
                 { Leave(g, r, map, "probed and found nobody"); return; }
                 if (engaging) Enter(g, r, RaidRules.Phase.Fight, "contact");
                 break;
@@ -317,7 +317,7 @@ internal static class Raids
             case RaidRules.Plan.Siege:
                 if (r.Phase == RaidRules.Phase.Siege)
                 {
-                    if (settled < 240) break;
+                    if (settled < RaidRules.SiegeS) break;
                     // After the siege: storm the colony, or leave.
                     var siegePeople = map.GetSpawnedEntities<Ascent.Entities.Human>()
                         .Count(h => h.Faction == Ascent.Worlds.FactionDecOf.Player && h.IsDeadOrDowned)
@@ -337,9 +337,9 @@ internal static class Raids
                 if (engaging) { Enter(g, r, RaidRules.Phase.Fight, "contact"); break; }
                 var inColony = Living(g).Any(a => InArea(r.Area, a.PositionWorld));
                 if ((r.Phase == RaidRules.Phase.Fight || r.Phase == RaidRules.Phase.Approach) && inColony &&
-                    quiet >= 15 && settled >= 15)
+                    quiet >= RaidRules.QuietS && settled >= 15)
                 { Enter(g, r, RaidRules.Phase.Search, double.IsInfinity(quiet) ? "in the colony, nobody in sight" : "quiet for 15s"); break; }
-                if (r.Phase == RaidRules.Phase.Search && settled >= 60)
+                if (r.Phase == RaidRules.Phase.Search && settled >= RaidRules.SearchS)
                 { Enter(g, r, RaidRules.Phase.Loot, "searched 60s, found nobody"); break; }
                 if (r.Phase == RaidRules.Phase.Loot && LootDone(g, r, clock))
                 { Leave(g, r, map, r.Hauls > 0 ? $"looted {r.Hauls} haul(s)" : "nothing left to take"); break; }
@@ -349,11 +349,11 @@ internal static class Raids
 
     private static bool LootDone(Ascent.Maps.AgentGroup g, Raid r, double clock)
     {
-        if (clock - r.PhaseSince >= 60) return true;
+        if (clock - r.PhaseSince >= RaidRules.LootS) return true;
         // Also done once nobody standing has a loot trip left: two trips each, or given up on.
         var standing = Living(g).Where(a => !Routing(a)).ToList();
         return standing.Count > 0 &&
-            standing.All(a => r.Trips.GetValueOrDefault(a) >= 2 || r.Trips.GetValueOrDefault(a) < 0);
+            standing.All(a => r.Trips.GetValueOrDefault(a) >= RaidRules.LootTrips || r.Trips.GetValueOrDefault(a) < 0);
     }
 
     // Hold a small area out from the colony, on the side the group came from.
@@ -509,7 +509,7 @@ internal static class Raids
             if (Carried(human) > had.Item2) { r.Trips[a] = r.Trips.GetValueOrDefault(a) + 1; r.Hauls++; HaulsTotal++; }
             else if ((r.Fails[a] = r.Fails.GetValueOrDefault(a) + 1) >= 3) r.Trips[a] = -1;
         }
-        if (r.Trips.GetValueOrDefault(a) >= 2 || r.Trips.GetValueOrDefault(a) < 0) return null;
+        if (r.Trips.GetValueOrDefault(a) >= RaidRules.LootTrips || r.Trips.GetValueOrDefault(a) < 0) return null;
         var clock = Game.Now() / 100.0;
         if (Claimed.Count > 300) Claimed.Clear();
         bool Unclaimed(object o) { return !Claimed.TryGetValue(o, out var c) || c.Item1 == a || clock - c.Item2 > 30 || c.Item1.IsDeadOrDowned; }
