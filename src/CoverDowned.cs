@@ -332,7 +332,7 @@ internal static class CoverDowned
         if (!d.Health.IsDowned) { End(a, g, "the friend is back up", clock); return; }
         if (Fight.ThreatsNear(d, 1).Count > 0) g.LastEnemy = clock;
         if (CoverDownedRules.Over(false, clock - g.LastEnemy))
-        { End(a, g, $"no enemy near for {15:0}s", clock); return; }
+        { End(a, g, $"no enemy near for {CoverDownedRules.CalmS:0}s", clock); return; }
 
         double dFriend = PlanarM(a.PositionWorld, d.PositionWorld);
         var cur = a.ActiveTask;

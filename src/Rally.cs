@@ -135,7 +135,7 @@ namespace AshCombatCore
         internal static bool ComesRoundAlone(Agent a, double clock, double panicS, out string why)
         {
             why = null;
-            bool clear = Fight.ThreatsNear(a, 1, 25).Count == 0 && !Fight.RecentlyUnderFire(a);
+            bool clear = Fight.ThreatsNear(a, 1, RallyRules.DangerM).Count == 0 && !Fight.RecentlyUnderFire(a);
             if (!clear || !OutOfDangerSince.ContainsKey(a))
             {
                 if (!clear) OutOfDangerSince.Remove(a);
@@ -147,7 +147,7 @@ namespace AshCombatCore
             if (!RallyRules.RecoversAlone(t, panicS, settled)) return false;
             OutOfDangerSince.Remove(a);
             Alone++;
-            why = $"comes round alone ({t}: {panicS:0}s of panic, out of danger {settled:0}s — no enemy within {25d:0} m, not shot at)";
+            why = $"comes round alone ({t}: {panicS:0}s of panic, out of danger {settled:0}s — no enemy within {RallyRules.DangerM:0} m, not shot at)";
             return true;
         }
 

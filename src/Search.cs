@@ -395,7 +395,7 @@ namespace AshCombatCore
                         op.Entered = 0;
                         op.Went.Clear();
                         op.EntryOrder = op.Team.OrderBy(a => op.Spot.TryGetValue(a, out var s) ? PlanarM(s, W(op.Door.Outer)) : 99).ToList();
-                        CombatCoreMod.Log($"Search: {stacked} stacked{(stacked < Math.Min(2, op.Team.Count) ? " (waited 15s)" : "")} — going in, one at a time");
+                        CombatCoreMod.Log($"Search: {stacked} stacked{(stacked < Math.Min(SearchRules.StackNeed, op.Team.Count) ? " (waited 15s)" : "")} — going in, one at a time");
                     }
                     break;
                 case Phase.Entry:

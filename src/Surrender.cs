@@ -119,7 +119,7 @@ internal static class Surrender
             foreach (var a in map.GetSpawnedEntities<Agent>())
             {
                 if (a.IsDeadOrDowned || a.Faction is null || a.Faction == FactionDecOf.Player || a.Combat is null || Out(a)) continue;
-                if (CheckedAt.TryGetValue(a, out var at) && clock - at < 1.0 && clock >= at) continue;
+                if (CheckedAt.TryGetValue(a, out var at) && clock - at < SurrenderRules.CheckS && clock >= at) continue;
                 CheckedAt[a] = clock;
                 var foes = Fight.ThreatsNear(a, 30, 20);
                 if (foes.Count == 0) continue;
@@ -207,7 +207,7 @@ internal static class Surrender
                 continue;
             }
             LastHealth[a] = Wounded.HealthOf(a);
-            var foe = Fight.ThreatsNear(a, 1, 25).FirstOrDefault();
+            var foe = Fight.ThreatsNear(a, 1, SurrenderRules.FreedClearM).FirstOrDefault();
             var pheidaAlive = a.Map is { } m
                 ? m.GetSpawnedEntities<Agent>().Where(x => x != a && !x.IsDeadOrDowned && x.Faction == a.Faction && !Out(x)).OrderBy(x => x.PositionWorld.DistanceSquaredTo(a.PositionWorld)).FirstOrDefault()
                 : null;
@@ -223,7 +223,7 @@ internal static class Surrender
                 if (Exit(a, freed ? "freed" : "slipped away"))
                 {
                     if (freed) Freed++; else Slipped++;
-                    var why = freed ? $"{pheidaAlive!.ShortNameOrLabel} {nearest:0} m away, no enemy within {25:0} m for {clock - safe:0}s" : $"nobody guarding (no enemy within {25:0} m for {clock - safe:0}s)";
+                    var why = freed ? $"{pheidaAlive!.ShortNameOrLabel} {nearest:0} m away, no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s" : $"nobody guarding (no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s)";
                     CombatCoreMod.Log($"Surrender: {Who(a)} " + (freed ? "is freed — " : "slips away — ") + why + (freed ? " — after" : ", after") + $" {clock - tid.Since:0}s" + (freed ? "; fights on" : ""));
                 }
                 try { a.RefreshActiveTask(); }
