@@ -208,10 +208,10 @@ internal static class Surrender
             }
             LastHealth[a] = Wounded.HealthOf(a);
             var foe = Fight.ThreatsNear(a, 1, SurrenderRules.FreedClearM).FirstOrDefault();
-            var pheidaAlive = a.Map is { } m
+            var friend = a.Map is { } m
                 ? m.GetSpawnedEntities<Agent>().Where(x => x != a && !x.IsDeadOrDowned && x.Faction == a.Faction && !Out(x)).OrderBy(x => x.PositionWorld.DistanceSquaredTo(a.PositionWorld)).FirstOrDefault()
                 : null;
-            var nearest = pheidaAlive is null ? double.PositiveInfinity : Dist(a, pheidaAlive);
+            var nearest = friend is null ? double.PositiveInfinity : Dist(a, friend);
             var safe = foe is null ? (double.IsNaN(tid.SafeSince) ? clock : tid.SafeSince) : double.NaN;
             Ours[a] = (tid.Since, safe);
             var verdict = SurrenderRules.Free(nearest, double.IsNaN(safe) ? double.NaN : clock - safe);
@@ -223,7 +223,7 @@ internal static class Surrender
                 if (Exit(a, freed ? "freed" : "slipped away"))
                 {
                     if (freed) Freed++; else Slipped++;
-                    var why = freed ? $"{pheidaAlive!.ShortNameOrLabel} {nearest:0} m away, no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s" : $"nobody guarding (no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s)";
+                    var why = freed ? $"{friend!.ShortNameOrLabel} {nearest:0} m away, no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s" : $"nobody guarding (no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s)";
                     CombatCoreMod.Log($"Surrender: {Who(a)} " + (freed ? "is freed — " : "slips away — ") + why + (freed ? " — after" : ", after") + $" {clock - tid.Since:0}s" + (freed ? "; fights on" : ""));
                 }
                 try { a.RefreshActiveTask(); }
