@@ -191,7 +191,7 @@ internal static class Surrender
         }
         foreach (var a in Ours.Keys.ToList())
         {
-            var tid = Ours[a];
+            var held = Ours[a];
             if (a is null || a.Health is null || a.Health.IsDead || !Out(a) || !a.IsSpawned)
             {
                 Ours.Remove(a!);
@@ -201,7 +201,7 @@ internal static class Surrender
                 {
                     var lastH = LastHealth.TryGetValue(a, out var h) ? h.ToString("P0") : "?";
                     var noticed = died && HitsSince.GetValueOrDefault(a) == 0 ? ": died of wounds already taken" : "";
-                    CombatCoreMod.Log($"Surrender: {Who(a)}'s surrender ended after {clock - tid.Since:0}s — {(died ? "dead" : "captured, its timer, or another mod")} (health last read {lastH}, hits taken while surrendered {HitsSince.GetValueOrDefault(a)}{noticed})");
+                    CombatCoreMod.Log($"Surrender: {Who(a)}'s surrender ended after {clock - held.Since:0}s — {(died ? "dead" : "captured, its timer, or another mod")} (health last read {lastH}, hits taken while surrendered {HitsSince.GetValueOrDefault(a)}{noticed})");
                 }
                 LastHealth.Remove(a!); HitsSince.Remove(a!);
                 continue;
@@ -212,8 +212,8 @@ internal static class Surrender
                 ? m.GetSpawnedEntities<Agent>().Where(x => x != a && !x.IsDeadOrDowned && x.Faction == a.Faction && !Out(x)).OrderBy(x => x.PositionWorld.DistanceSquaredTo(a.PositionWorld)).FirstOrDefault()
                 : null;
             var nearest = friend is null ? double.PositiveInfinity : Dist(a, friend);
-            var safe = foe is null ? (double.IsNaN(tid.SafeSince) ? clock : tid.SafeSince) : double.NaN;
-            Ours[a] = (tid.Since, safe);
+            var safe = foe is null ? (double.IsNaN(held.SafeSince) ? clock : held.SafeSince) : double.NaN;
+            Ours[a] = (held.Since, safe);
             var verdict = SurrenderRules.Free(nearest, double.IsNaN(safe) ? double.NaN : clock - safe);
             if (verdict != SurrenderRules.Release.None)
             {
@@ -224,7 +224,7 @@ internal static class Surrender
                 {
                     if (freed) Freed++; else Slipped++;
                     var why = freed ? $"{friend!.ShortNameOrLabel} {nearest:0} m away, no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s" : $"nobody guarding (no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s)";
-                    CombatCoreMod.Log($"Surrender: {Who(a)} " + (freed ? "is freed — " : "slips away — ") + why + (freed ? " — after" : ", after") + $" {clock - tid.Since:0}s" + (freed ? "; fights on" : ""));
+                    CombatCoreMod.Log($"Surrender: {Who(a)} " + (freed ? "is freed — " : "slips away — ") + why + (freed ? " — after" : ", after") + $" {clock - held.Since:0}s" + (freed ? "; fights on" : ""));
                 }
                 try { a.RefreshActiveTask(); }
                 catch { /* a work assignment is not this mod's to break */ }
