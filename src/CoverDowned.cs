@@ -213,10 +213,10 @@ internal static class CoverDowned
         var fp = P(g.Friend.PositionWorld);
         var spot = CoverDownedRules.SpotFor(fp, threat != null ? P(threat.PositionWorld) : default,
             threat != null, P(a.PositionWorld));
-        var enemy = Reachable(a, Snap(new Vector3((float)spot.X, g.Friend.PositionWorld.Y,
+        var stand = Reachable(a, Snap(new Vector3((float)spot.X, g.Friend.PositionWorld.Y,
             (float)spot.Z)), g.Friend);
-        if (enemy == null) { Why("no way to the friend"); return null; }
-        var move = new AI.TaskMove(a, enemy.Value, false, false);
+        if (stand == null) { Why("no way to the friend"); return null; }
+        var move = new AI.TaskMove(a, stand.Value, false, false);
         if (!move.CanComplete()) { Why("no way to the friend"); return null; }
         // The guard crouches at his stand.
         a.Combat.DesiredPosture = PostureTypeOf.Crouching;
