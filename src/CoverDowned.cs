@@ -386,14 +386,14 @@ internal static class CoverDowned
         foreach (var n in Fight.ThreatsNear(a, 4))
         {
             if (!CoverDownedRules.InLine(P(n.PositionWorld), P(a.PositionWorld), P(f.PositionWorld))) continue;
-            bool none = false; var hit = default(Vector3);
+            bool sees = false; var hit = default(Vector3);
             try
             {
-                none = LineOfSight.IsVisibleTo(n, a, a.Map, n.PositionWorld,
+                sees = LineOfSight.IsVisibleTo(n, a, a.Map, n.PositionWorld,
                     n.Posture?.GetCurrentPosture() ?? PostureTypeOf.Standing, ref hit, false);
             }
-            catch { none = true; }
-            if (none) return true;
+            catch { sees = true; }
+            if (sees) return true;
         }
         return false;
     }
