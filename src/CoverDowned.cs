@@ -185,13 +185,13 @@ internal static class CoverDowned
             { Why("C busy: " + cur.GetType().Name); return null; }
 
             double now = Game.Now() / 100.0;
-            double dHit = PlanarM(a.PositionWorld, g.Friend.PositionWorld);
+            double dFriend = PlanarM(a.PositionWorld, g.Friend.PositionWorld);
             // With no move of his own, a guard that has the friend in an enemy's line shifts to
             // their side, at most every three seconds; one that has drifted from the friend goes back.
             // A pinned guard makes no move.
             bool hit = g.Move == null && now - g.LastShift > 3 && FriendInLine(a, g.Friend);
             if (hit) g.LastShift = now;
-            if ((hit || CoverDownedRules.Drifted(dHit)) && NotReady(a, out _) == null)
+            if ((hit || CoverDownedRules.Drifted(dFriend)) && NotReady(a, out _) == null)
             {
                 var mv = MoveTo(a, g);
                 if (mv != null) return mv;
