@@ -419,19 +419,19 @@ namespace AshCombatCore
             {
                 Side side = Game.SideOf(grp.First());
                 if (side != Side.Ally && side != Side.Neutral) continue;
-                var shelterless = grp.Where(x => Shelter.Sheltering(x) && !Of.ContainsKey(x)).ToList();
+                var sheltering = grp.Where(x => Shelter.Sheltering(x) && !Of.ContainsKey(x)).ToList();
                 if (dbg)
-                    CombatCoreMod.Log($"Escort trace: {side} group of {grp.Count()} — sheltering {shelterless.Count}; "
+                    CombatCoreMod.Log($"Escort trace: {side} group of {grp.Count()} — sheltering {sheltering.Count}; "
                         + string.Join(", ", grp.Select(x => x.ShortNameOrLabel + " "
                             + (x.Inventory?.PrimaryWeapon?.WeaponDec?.DecName ?? "unarmed")
                             + (x.Inventory?.PrimaryWeapon is Weapon ww && ww.WeaponDec.IsRanged ? (ww.HasAmmoAvailable ? " (ammo)" : " (NO ammo)") : "")
                             + (NotReady(x) is string nr ? " [" + nr + "]" : ""))));
-                if (shelterless.Count == 0) continue;
+                if (sheltering.Count == 0) continue;
                 var guns = grp.Where(x => !Of.ContainsKey(x) && !Shelter.Sheltering(x) && NotReady(x) == null
                     && !Details.ContainsKey(x)
                     && x.Inventory?.PrimaryWeapon is Weapon w && w.WeaponDec.IsRanged && w.HasAmmoAvailable).ToList();
                 if (guns.Count == 0) { Why("a visiting group: no gunman with ammunition free"); continue; }
-                var needy = shelterless.Where(x => !Details.TryGetValue(x, out var gs) || gs.Count < EscortRules.MaxPerPrincipal).ToList();
+                var needy = sheltering.Where(x => !Details.TryGetValue(x, out var gs) || gs.Count < EscortRules.MaxPerPrincipal).ToList();
                 if (needy.Count == 0) continue;
                 int[] plan = EscortRules.Assign(needy.Count, guns.Count);
                 for (int i = 0; i < needy.Count; i++)
