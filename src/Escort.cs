@@ -98,10 +98,10 @@ namespace AshCombatCore
             if (p == null || Gone(p, null) != null) return "no one to escort";
             var list = pawns is Agent one ? new List<Agent> { one }
                 : (pawns as System.Collections.IEnumerable)?.OfType<Agent>().ToList() ?? new List<Agent>();
-            var ids = list.Where(a => a != null && !ReferenceEquals(a, p)).Distinct().ToList();
+            var candidates = list.Where(a => a != null && !ReferenceEquals(a, p)).Distinct().ToList();
             var why = new List<string>();
             var able = new List<Agent>();
-            foreach (var a in ids)
+            foreach (var a in candidates)
             {
                 string r = Game.SideOf(a) == Side.Hostile ? "a hostile (Rank and File's Screen the Captain guards their officers)"
                     : Of.TryGetValue(p, out Detail dt) && ReferenceEquals(dt.Principal, a) ? "it is escorting this one"
