@@ -143,14 +143,14 @@ static class MeleeBreak
             var me = Wounded.HealthOf(a);
             var mine = Loss(a, now);
             var theirs = foes.Max(e => Loss(e, now));
-            var alone = ((Entity)a).Map.GetSpawnedEntities<Agent>().Count(x => x != a && !x.IsDeadOrDowned
+            var friends = ((Entity)a).Map.GetSpawnedEntities<Agent>().Count(x => x != a && !x.IsDeadOrDowned
                 && x.Faction == a.Faction && foes.Any(e => InMelee(x, e, now)));
-            if (!MeleeRules.Losing(tier.Tier, foes.Count, alone, me, mine, theirs))
+            if (!MeleeRules.Losing(tier.Tier, foes.Count, friends, me, mine, theirs))
             { Why("holding its own"); return null; }
 
             Losing++;
             LastAt[a] = now;
-            var arc = $"{foes.Count} on it{(alone > 0 ? $", {alone} friend(s) with it" : ", alone")}, " +
+            var arc = $"{foes.Count} on it{(friends > 0 ? $", {friends} friend(s) with it" : ", alone")}, " +
                 $"lost {mine:P0} to their {theirs:P0} in 8s, at {me:P0} health";
             var broke = Morale.Breaks(a, MeleeRules.LosingMelee, "losing a melee", out var why);
             if (DevRout) { broke = true; why = "DEV: morale check forced to fail"; }
