@@ -224,7 +224,7 @@ static class MeleeBreak
         foreach (var off in offsets)
         {
             var dest = (anchor + d * off).ToMapSpace().ToWorldSpace();
-            if (foes.Any(e => Adjacent2(dest, e.PositionWorld))) continue;
+            if (foes.Any(e => SameOrAdjacent(dest, e.PositionWorld))) continue;
             var step = new TaskMove(a, dest, false, false);
             if (step.CanComplete())
             {
@@ -237,7 +237,7 @@ static class MeleeBreak
         return null;
     }
 
-    static bool Adjacent2(Vector3 p, Vector3 q)
+    static bool SameOrAdjacent(Vector3 p, Vector3 q)
     {
         var a = p.ToMapSpace(); var b = q.ToMapSpace();
         a.Y = b.Y = 0;
