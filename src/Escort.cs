@@ -185,8 +185,8 @@ namespace AshCombatCore
         internal static void Clamp(Agent a, ref Fight.Placement p)
         {
             if (Off || a == null || !Of.TryGetValue(a, out Detail d) || d.Principal == null) return;
-            Vector3 at = ((Entity)d.Principal).PositionWorld;
-            p.Slot = new Pos(at.X, ((Entity)a).PositionWorld.Y, at.Z);
+            Vector3 at = d.Principal.PositionWorld;
+            p.Slot = new Pos(at.X, a.PositionWorld.Y, at.Z);
             p.MaxFromSlot = 7.0;
         }
 

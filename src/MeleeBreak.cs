@@ -143,7 +143,7 @@ static class MeleeBreak
             var me = Wounded.HealthOf(a);
             var mine = Loss(a, now);
             var theirs = foes.Max(e => Loss(e, now));
-            var friends = ((Entity)a).Map.GetSpawnedEntities<Agent>().Count(x => x != a && !x.IsDeadOrDowned
+            var friends = a.Map.GetSpawnedEntities<Agent>().Count(x => x != a && !x.IsDeadOrDowned
                 && x.Faction == a.Faction && foes.Any(e => InMelee(x, e, now)));
             if (!MeleeRules.Losing(tier.Tier, foes.Count, friends, me, mine, theirs))
             { Why("holding its own"); return null; }
@@ -199,13 +199,13 @@ static class MeleeBreak
     static Agent Cover(Agent a, List<Agent> foes, double now)
     {
         var range2 = 625.0;
-        return ((Entity)a).Map.GetSpawnedEntities<Agent>()
+        return a.Map.GetSpawnedEntities<Agent>()
             .Where(x => x != a && !x.IsDeadOrDowned && x.Faction == a.Faction
-                && ((Entity)x).PositionWorld.DistanceSquaredTo(((Entity)a).PositionWorld) <= range2
+                && x.PositionWorld.DistanceSquaredTo(a.PositionWorld) <= range2
                 && !Wounded.HoldsBack(x) && !(x.ActiveTask is TaskFlee))
             .Where(x => { var w = x.Inventory?.PrimaryWeapon; return w != null && w.WeaponDec.IsRanged && w.HasAmmoAvailable; })
             .Where(x => Fight.ThreatsNear(x, 8, 3.0).All(e => !InMelee(x, e, now)))
-            .OrderBy(x => ((Entity)x).PositionWorld.DistanceSquaredTo(((Entity)a).PositionWorld))
+            .OrderBy(x => x.PositionWorld.DistanceSquaredTo(a.PositionWorld))
             .FirstOrDefault();
     }
 
