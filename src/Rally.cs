@@ -121,12 +121,12 @@ namespace AshCombatCore
             {
                 if (a.IsDeadOrDowned || a.Combat == null || !(a is Human) || tracked(a)) continue;
                 if (!Broken(a, mindStateOf)) continue;
-                Agent left = Fight.ThreatsNear(a, 1, 40).FirstOrDefault();
-                if (left == null) continue; // broken with no one near: nothing to adopt him for
+                Agent threat = Fight.ThreatsNear(a, 1, 40).FirstOrDefault();
+                if (threat == null) continue; // broken with no one near: nothing to adopt him for
                 string mind = mindStateOf != null ? mindStateOf(a) : null;
                 bool bystander = mind != null && mind.IndexOf("Panic", StringComparison.OrdinalIgnoreCase) >= 0;
                 Adopted++;
-                adopt(a, left, bystander, bystander ? $"Mental States: {mind}" : "the game's Fleeing");
+                adopt(a, threat, bystander, bystander ? $"Mental States: {mind}" : "the game's Fleeing");
             }
         }
 

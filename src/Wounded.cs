@@ -361,15 +361,15 @@ internal static class Wounded
     }
 
     /// <summary>A man broken by a mind state, with a threat near: the rally watch takes him.</summary>
-    private static void Adopt(Agent a, Agent left, bool panic, string why)
+    private static void Adopt(Agent a, Agent threat, bool panic, string why)
     {
         var now = Clock;
-        Held[a] = new Hold { Rout = true, Adopted = true, From = left, Since = now, Why = why, Posture = PostureTypeOf.Prone };
+        Held[a] = new Hold { Rout = true, Adopted = true, From = threat, Since = now, Why = why, Posture = PostureTypeOf.Prone };
         Adopted++;
         var tier = CombatCoreMod.TrainingOf(a).Tier;
         Rally.NoteBreak(a, tier);
         if (Adopted <= 60)
-            CombatCoreMod.Log($"Rout: {Who(a)} ({tier}) is broken — {why}{(panic ? " (a panic)" : "")}; {Who(left)} {PlanarM(a.PositionWorld, left.PositionWorld):0} m off. The rally watch has it");
+            CombatCoreMod.Log($"Rout: {Who(a)} ({tier}) is broken — {why}{(panic ? " (a panic)" : "")}; {Who(threat)} {PlanarM(a.PositionWorld, threat.PositionWorld):0} m off. The rally watch has it");
     }
 
     private static void Watch(Agent a, Hold h, double now)
