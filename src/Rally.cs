@@ -124,9 +124,9 @@ namespace AshCombatCore
                 Agent threat = Fight.ThreatsNear(a, 1, 40).FirstOrDefault();
                 if (threat == null) continue; // broken with no one near: nothing to adopt him for
                 string mind = mindStateOf != null ? mindStateOf(a) : null;
-                bool bystander = mind != null && mind.IndexOf("Panic", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool panic = mind != null && mind.IndexOf("Panic", StringComparison.OrdinalIgnoreCase) >= 0;
                 Adopted++;
-                adopt(a, threat, bystander, bystander ? $"Mental States: {mind}" : "the game's Fleeing");
+                adopt(a, threat, panic, panic ? $"Mental States: {mind}" : "the game's Fleeing");
             }
         }
 
