@@ -193,10 +193,9 @@ namespace AshCombatCore
                 double move = PlanarM(a.PositionWorld, toWhom.PositionWorld);
                 if (move <= 6) return still + "back beside " + toWhom.ShortNameOrLabel;
                 string ordered = Regroup.Order(a, new double[] { toWhom.PositionWorld.X, toWhom.PositionWorld.Y, toWhom.PositionWorld.Z });
-                string move2 = ordered != null
+                return ordered != null
                     ? $"{still}rejoins ({ordered})"
                     : $"{still}goes back to {toWhom.ShortNameOrLabel}{(toWhom == officer ? " (its officer)" : "")}, {move:0} m";
-                return move2;
             }
             catch (Exception e) { return "rejoins (" + e.Message + ")"; }
         }
