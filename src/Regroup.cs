@@ -211,8 +211,7 @@ namespace AshCombatCore
                 if (RegroupRules.Arrived(gap)) continue;
                 job.FromM = gap; job.Rally = what;
                 Of[a] = job; moving++;
-                var move2 = MoveTo(a, job, rally.Value);
-                Hand(a, move2);
+                Hand(a, MoveTo(a, job, rally.Value));
             }
             Ordered++;
             if (point != null) OnPoint++;
