@@ -238,10 +238,10 @@ internal static class Raids
         Raids_++;
         switch (plan)
         {
-            case RaidRules.Plan.Probe: PlanCount0++; break;
-            case RaidRules.Plan.Assault: PlanCount1++; break;
-            case RaidRules.Plan.LootAndRun: PlanCount2++; break;
-            default: PlanCount3++; break;
+            case RaidRules.Plan.Probe: ProbePlans++; break;
+            case RaidRules.Plan.Assault: AssaultPlans++; break;
+            case RaidRules.Plan.LootAndRun: LootAndRunPlans++; break;
+            default: SiegePlans++; break;
         }
         CombatCoreMod.Log($"Raid: {Name(g)} on the colony — plan {plan}{(requested ? " (set by a mod)" : DevPlan != null ? " (dev file)" : "")}: {ar} gun(s) {am} blade(s) {au} unarmed vs the colony's {cr}/{cm}/{cu} (strength ratio {ratio:0.00})");
         Enter(g, r, StartPhase(plan), "start");
@@ -623,10 +623,10 @@ internal static class Raids
         catch { return false; }
     }
 
-    internal static long Gone, Raids_, PlanCount0, PlanCount1, PlanCount2, PlanCount3, Searches, Looted, PickedUp, Left, PulledOut, Sieges, SiegeAssaults;
+    internal static long Gone, Raids_, ProbePlans, AssaultPlans, LootAndRunPlans, SiegePlans, Searches, Looted, PickedUp, Left, PulledOut, Sieges, SiegeAssaults;
 
     internal static string Report() =>
-        $"raids{(Off ? " (OFF)" : "")}: {Raids_} (probe {PlanCount0}, assault {PlanCount1}, loot and run {PlanCount2}, siege {PlanCount3}) " +
+        $"raids{(Off ? " (OFF)" : "")}: {Raids_} (probe {ProbePlans}, assault {AssaultPlans}, loot and run {LootAndRunPlans}, siege {SiegePlans}) " +
         $"searches {Searches} loot trips {PickedUp} (off bodies {Looted}) hauls carried {HaulsTotal} sieges {Sieges} (then stormed {SiegeAssaults}) left {Left} (pulled out on losses {PulledOut}; off the map {Gone}) " +
         $"[{string.Join(", ", LeaveWhy.Select(kv => $"{kv.Key} {kv.Value}"))}] active now {Active.Count(kv => kv.Value.Phase != RaidRules.Phase.Leaving)}";
 }
