@@ -235,7 +235,7 @@ internal static class Raids
             SetByMod = requested,
         };
         Active[g] = r;
-        Raids_++;
+        Begun++;
         switch (plan)
         {
             case RaidRules.Plan.Probe: ProbePlans++; break;
@@ -623,10 +623,10 @@ internal static class Raids
         catch { return false; }
     }
 
-    internal static long Gone, Raids_, ProbePlans, AssaultPlans, LootAndRunPlans, SiegePlans, Searches, Looted, PickedUp, Left, PulledOut, Sieges, SiegeAssaults;
+    internal static long Gone, Begun, ProbePlans, AssaultPlans, LootAndRunPlans, SiegePlans, Searches, Looted, PickedUp, Left, PulledOut, Sieges, SiegeAssaults;
 
     internal static string Report() =>
-        $"raids{(Off ? " (OFF)" : "")}: {Raids_} (probe {ProbePlans}, assault {AssaultPlans}, loot and run {LootAndRunPlans}, siege {SiegePlans}) " +
+        $"raids{(Off ? " (OFF)" : "")}: {Begun} (probe {ProbePlans}, assault {AssaultPlans}, loot and run {LootAndRunPlans}, siege {SiegePlans}) " +
         $"searches {Searches} loot trips {PickedUp} (off bodies {Looted}) hauls carried {HaulsTotal} sieges {Sieges} (then stormed {SiegeAssaults}) left {Left} (pulled out on losses {PulledOut}; off the map {Gone}) " +
         $"[{string.Join(", ", LeaveWhy.Select(kv => $"{kv.Key} {kv.Value}"))}] active now {Active.Count(kv => kv.Value.Phase != RaidRules.Phase.Leaving)}";
 }
