@@ -273,10 +273,10 @@ internal static class Raids
         {
             PulledOut++;
             // Who is missing, and whether down, gone or running.
-            var short_ = string.Join(", ", r.Roster.Where(a => a != null &&
+            var missing = string.Join(", ", r.Roster.Where(a => a != null &&
                 (!a.IsSpawned || a.IsDeadOrDowned || Routing(a)))
                 .Select(a => a.ShortNameOrLabel + (a.IsDeadOrDowned ? " down" : !a.IsSpawned ? " gone" : " running")));
-            Leave(g, r, map, $"losses mount: {lost} of {r.Size} lost ({short_})");
+            Leave(g, r, map, $"losses mount: {lost} of {r.Size} lost ({missing})");
             return;
         }
         if (alive == 0) return;
