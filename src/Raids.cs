@@ -319,15 +319,15 @@ internal static class Raids
                 {
                     if (settled < RaidRules.SiegeS) break;
                     // After the siege: storm the colony, or leave.
-                    var siegePeople = map.GetSpawnedEntities<Ascent.Entities.Human>()
+                    var colonyDown = map.GetSpawnedEntities<Ascent.Entities.Human>()
                         .Count(h => h.Faction == Ascent.Worlds.FactionDecOf.Player && h.IsDeadOrDowned)
                         + map.GetSpawnedEntities<Ascent.Entities.Corpse>().Count(c => c.Owner?.Faction == Ascent.Worlds.FactionDecOf.Player);
-                    if (RaidRules.AfterSiege(siegePeople, lost) == RaidRules.After.Assault)
+                    if (RaidRules.AfterSiege(colonyDown, lost) == RaidRules.After.Assault)
                     {
                         SiegeAssaults++;
                         if (g.Objective is Ascent.AI.Objective_GuardArea sg) sg.Bounds = r.Area;
                         r.Plan = RaidRules.Plan.Assault;
-                        Enter(g, r, RaidRules.Phase.Approach, $"siege over, {siegePeople} of the colony down — storms it");
+                        Enter(g, r, RaidRules.Phase.Approach, $"siege over, {colonyDown} of the colony down — storms it");
                         break;
                     }
                     Leave(g, r, map, "siege over, the colony held"); break;
