@@ -709,13 +709,13 @@ internal static class GuardPost
         try { kind = File.ReadAllText(DevFile).Trim(); File.Delete(DevFile); } catch { }
         if (kind.Length == 0) kind = "camp";
 
-        var am = map.GetSpawnedEntities<Ascent.Entities.Human>()
+        var drafted = map.GetSpawnedEntities<Ascent.Entities.Human>()
             .Where(h => h.Faction == Ascent.Worlds.FactionDecOf.Player && h.Combat != null
                     && h.Combat.IsDrafted && !h.IsDeadOrDowned)
             .Cast<Ascent.Entities.Agent>().ToList();
         if (kind == "colony")
         {
-            string err = Order(am, null, 0); // the whole drafted group holds its own ground
+            string err = Order(drafted, null, 0); // the whole drafted group holds its own ground
             CombatCoreMod.Log("Guard (dev): colony posted — " + (err ?? "done"));
             return;
         }
@@ -726,13 +726,13 @@ internal static class GuardPost
                         && g.Agents.Count(m => !m.IsDeadOrDowned) >= 2
                         && g.Agents.Any(m => !m.IsDeadOrDowned && Game.SideOf(m) == Side.Hostile))
             .ToList();
-        if (hostile.Count == 0 || am.Count == 0)
+        if (hostile.Count == 0 || drafted.Count == 0)
         {
-            CombatCoreMod.Log($"Guard (dev): no hostile group on a guard plan ({hostile.Count}) or no drafted colonist ({am.Count})");
+            CombatCoreMod.Log($"Guard (dev): no hostile group on a guard plan ({hostile.Count}) or no drafted colonist ({drafted.Count})");
             return;
         }
 
-        Godot.Vector3 col = am.Aggregate(Godot.Vector3.Zero, (s, x) => s + x.PositionWorld) / am.Count;
+        Godot.Vector3 col = drafted.Aggregate(Godot.Vector3.Zero, (s, x) => s + x.PositionWorld) / drafted.Count;
         Ascent.Maps.AgentGroup g0 = hostile.OrderBy(g => g.Agents.Count(m => !m.IsDeadOrDowned))
             .ThenBy(g => PlanarM(CentreOf(g), col)).Last();
         Godot.Vector3 dir = CentreOf(g0) - col; dir.Y = 0;
