@@ -224,10 +224,10 @@ internal static class Patrol
             }
             if (pts.Count < 3) continue;
             var chosen = live.Where(m => !Of.ContainsKey(m)).OrderByDescending(m => (int)CombatCoreMod.TrainingOf(m).Tier).Take(want - current.Count).ToList();
-            int i2 = current.Count;
+            int slot = current.Count;
             foreach (var a in chosen)
             {
-                int start = PatrolRules.StartIndex(i2++, want, pts.Count);
+                int start = PatrolRules.StartIndex(slot++, want, pts.Count);
                 Of[a] = new Round { Points = pts, Next = start, Since = clock, Camp = g };
                 Sentries++;
                 CombatCoreMod.Log($"Patrol: {Who(a)} ({CombatCoreMod.TrainingOf(a).Tier}, {Game.SideOf(a)}) goes out as a sentry for its camp of {live.Count} — a {pts.Count}-point loop {radius:0} m round it (the rest hold the post)");
