@@ -360,7 +360,7 @@ namespace AshCombatCore
                 Registry.Register(new Behaviour { Id = "core.flanking.npc", Owner = ModId, Anchor = Anchor.Npc, Priority = 88, Sides = Side.Ally | Side.Neutral | Side.Hostile,
                     Decide = Flanking.Decide });
                 host.OnGameTick(Perf.Timed("Flanking.FrameTick", Flanking.FrameTick));
-                Flanking.Started_();
+                Flanking.Started();
                 // No decision of its own: its shoot override reads the
                 // bearing the game aims with, so it rides the same pass.
                 host.OnGameTick(Perf.Timed("Suppressive.FrameTick", Suppressive.FrameTick));

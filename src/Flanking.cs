@@ -29,7 +29,7 @@ internal static class Flanking
 {
     internal const string Id = "core.flanking";
 
-    internal static long Started;
+    internal static long Begun;
     internal static long Ordered;
     internal static long ByVeterans;
     internal static long Arrivals;
@@ -254,7 +254,7 @@ internal static class Flanking
             }
             Of[w] = op;
         }
-        Started++;
+        Begun++;
         if (ordered)
         {
             Ordered++;
@@ -854,7 +854,7 @@ internal static class Flanking
         }
     }
 
-    internal static void Started_()
+    internal static void Started()
     {
         CombatCoreMod.Log(Off ? "flanking OFF (ashcombatcore.noflank present)" : "flanking: on");
     }
@@ -863,7 +863,7 @@ internal static class Flanking
     {
         string ends = string.Join(", ", EndWhy.Select(kv => kv.Key + " " + kv.Value));
         string nots = string.Join(", ", WhyNot.Select(kv => kv.Key + " " + kv.Value));
-        return $"flanking{(Off ? " (OFF)" : "")}: {Started} (ordered {Ordered}, Veteran-picked side {ByVeterans}) no spot {NoSpot} round the side {Arrivals} (could hit it from there {HitFromFlank}) "
+        return $"flanking{(Off ? " (OFF)" : "")}: {Begun} (ordered {Ordered}, Veteran-picked side {ByVeterans}) no spot {NoSpot} round the side {Arrivals} (could hit it from there {HitFromFlank}) "
             + $"rounds from the flank {FlankRounds} from the pin {PinRounds} ended {Ended} [{ends}] active {Ops.Count} "
             + $"[not: {nots}]";
     }
