@@ -342,7 +342,7 @@ namespace AshCombatCore
                 Registry.Register(new Behaviour { Id = "core.regroup.npc", Owner = ModId, Anchor = Anchor.Npc, Priority = 82, Sides = Side.Ally | Side.Neutral | Side.Hostile,
                     Decide = Regroup.Decide });
                 host.OnGameTick(Perf.Timed("Regroup.FrameTick", Regroup.FrameTick));
-                Regroup.Started_();
+                Regroup.Started();
                 // Standing orders: above "keep the ground" (their own rows),
                 // below everything the engagement itself demands.
                 Registry.Register(new Behaviour { Id = "core.guard_post", Owner = ModId, Anchor = Anchor.Drafted, Priority = 83, Sides = Side.Colony,

@@ -28,7 +28,7 @@ namespace AshCombatCore
         internal static readonly bool Off = File.Exists(Path.Combine(Path.GetTempPath(), "ashcombatcore.noregroup"));
         static readonly string DevFile = Path.Combine(Path.GetTempPath(), "ashcombatcore.regroupdev");
 
-        internal static long Started;
+        internal static long Begun;
         internal static long Ordered;
         internal static long Moves;
         internal static long Retargets;
@@ -315,7 +315,7 @@ namespace AshCombatCore
                     var job = new Job { Since = clock, FromM = gap, Rally = what };
                     var move = MoveTo(a, job, rally.Value);
                     if (move == null) { EndedAt[a] = clock; continue; }
-                    Of[a] = job; Started++;
+                    Of[a] = job; Begun++;
                     if (knight != null) OnOfficer++; else OnBody++;
                     CombatCoreMod.Log($"Regroup: {Who(a)} ({joinTier}, {Game.SideOf(a)}) strayed {gap:0} m from {what} — goes back before it fights on" +
                         $" (its group {(sees ? "sees the enemy" : $"in a fight {clock - seen:0}s ago")}; {Who(a)} quiet: not shot at, nobody in sight)" +
@@ -455,14 +455,14 @@ namespace AshCombatCore
             CombatCoreMod.Log($"Regroup (dev): {Who(a)} ({Game.SideOf(a)}) sent {PlanarM(best, from):0} m off from its group, to stray");
         }
 
-        internal static void Started_()
+        internal static void Started()
         {
             CombatCoreMod.Log(Off ? "regroup OFF (ashcombatcore.noregroup present)" : "regroup: on");
         }
 
         internal static string Report()
         {
-            return $"regroup{(Off ? " (OFF)" : "")}: strayed and went back {Started} (on an officer {OnOfficer}, the main body {OnBody}) ordered {Ordered} (to a point {OnPoint}) moves {Moves} re-aimed {Retargets} " +
+            return $"regroup{(Off ? " (OFF)" : "")}: strayed and went back {Begun} (on an officer {OnOfficer}, the main body {OnBody}) ordered {Ordered} (to a point {OnPoint}) moves {Moves} re-aimed {Retargets} " +
                 $"back with the unit {Gathered} ended [{string.Join(", ", EndWhy.Select(kv => kv.Key + " " + kv.Value))}] active {Of.Count} dev sent off {DevSent} " +
                 $"[not: {string.Join(", ", WhyNot.Select(kv => kv.Key + " " + kv.Value))}]";
         }
