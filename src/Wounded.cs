@@ -190,7 +190,7 @@ internal static class Wounded
     private static object DecideFor(object pawn, bool npc)
     {
         if (Off || !(pawn is Agent a) || a.Combat == null || a.IsDeadOrDowned) return null;
-        if (npc ? (object)a.Group == null : !a.Combat.IsDrafted || a.Group != null) return null;
+        if (npc ? a.Group == null : !a.Combat.IsDrafted || a.Group != null) return null;
         try
         {
             var now = Clock;
