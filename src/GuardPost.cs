@@ -64,7 +64,7 @@ internal static class GuardPost
         }
 
         foreach (var g in Colony.Where(kv => kv.Key != null && kv.Key.IsSpawned && !kv.Key.IsDeadOrDowned)
-                     .GroupBy(kv => (System.Math.Round((double)(kv.Value.Centre.X / 6f)), System.Math.Round((double)(kv.Value.Centre.Z / 6f)))))
+                     .GroupBy(kv => (System.Math.Round(kv.Value.Centre.X / 6f), System.Math.Round(kv.Value.Centre.Z / 6f))))
         {
             posts.Add((g.First().Value.Centre, g.Max(kv => kv.Value.R),
                        g.Select(kv => kv.Key).ToList()));
@@ -445,7 +445,7 @@ internal static class GuardPost
         }
 
         var move = new Ascent.AI.TaskMove(a, spot.Value, false, false);
-        if (!((Ascent.AI.Task)move).CanComplete())
+        if (!move.CanComplete())
         {
             return null;
         }

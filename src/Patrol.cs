@@ -330,7 +330,7 @@ internal static class Patrol
         foreach (var (dx, dz) in new[] { (10, 10), (10, -10), (-10, -10), (-10, 10) })
         {
             pts.Add(c.X + dx);
-            pts.Add((double)c.Y);
+            pts.Add(c.Y);
             pts.Add(c.Z + dz);
         }
         CombatCoreMod.Log("Patrol (dev): colony — " + (Order(all, pts.ToArray()) ?? "started"));
