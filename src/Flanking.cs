@@ -173,7 +173,7 @@ internal static class Flanking
         who = who.Where(a => !Out(a) && !Withdrawal.Has(a)).Distinct().ToList();
         if (who.Count < 3)
         {
-            return $"fewer than {3} able to flank";
+            return "fewer than 3 able to flank";
         }
         List<Training> training = who.Select(a => CombatCoreMod.TrainingOf(a)).ToList();
         if (!FlankRules.UnitFlanks(
