@@ -139,13 +139,13 @@ static class MeleeBreak
             if (!MeleeRules.Again(now, LastAt.GetValueOrDefault(a, double.NaN)))
             { Why("broke off lately"); return null; }
 
-            var tier = CombatCoreMod.TrainingOf(a);
+            var training = CombatCoreMod.TrainingOf(a);
             var me = Wounded.HealthOf(a);
             var mine = Loss(a, now);
             var theirs = foes.Max(e => Loss(e, now));
             var friends = a.Map.GetSpawnedEntities<Agent>().Count(x => x != a && !x.IsDeadOrDowned
                 && x.Faction == a.Faction && foes.Any(e => InMelee(x, e, now)));
-            if (!MeleeRules.Losing(tier.Tier, foes.Count, friends, me, mine, theirs))
+            if (!MeleeRules.Losing(training.Tier, foes.Count, friends, me, mine, theirs))
             { Why("holding its own"); return null; }
 
             Losing++;
@@ -160,7 +160,7 @@ static class MeleeBreak
                 if (rout != null)
                 {
                     Routed++;
-                    CombatCoreMod.Log($"Melee: {Who(a)} ({tier.Tier}) is losing a melee to {string.Join(", ", foes.Select(Who))} ({arc}) — {why}: it routs");
+                    CombatCoreMod.Log($"Melee: {Who(a)} ({training.Tier}) is losing a melee to {string.Join(", ", foes.Select(Who))} ({arc}) — {why}: it routs");
                     return rout;
                 }
             }
@@ -172,7 +172,7 @@ static class MeleeBreak
             {
                 FoughtOn++;
                 Why("nowhere to break to: fights on");
-                CombatCoreMod.Log($"Melee: {Who(a)} ({tier.Tier}) is losing a melee ({arc}) — {why ?? "held"}; no armed friend within 25 m and no gun: it fights on");
+                CombatCoreMod.Log($"Melee: {Who(a)} ({training.Tier}) is losing a melee ({arc}) — {why ?? "held"}; no armed friend within 25 m and no gun: it fights on");
                 return null;
             }
             var move = MoveFor(a, foes, friend, to, out var where);
@@ -180,7 +180,7 @@ static class MeleeBreak
             {
                 FoughtOn++;
                 Why("no way out of contact: fights on");
-                CombatCoreMod.Log($"Melee: {Who(a)} ({tier.Tier}) is losing a melee ({arc}) — {why ?? "held"}; no way out of contact: it fights on");
+                CombatCoreMod.Log($"Melee: {Who(a)} ({training.Tier}) is losing a melee ({arc}) — {why ?? "held"}; no way out of contact: it fights on");
                 return null;
             }
             BrokeOff++;
@@ -188,7 +188,7 @@ static class MeleeBreak
             Moves[a] = (move, now);
             a.Combat.DesiredPosture = PostureTypeOf.Standing;
             try { a.Attack?.AbortAttack(); } catch { }
-            CombatCoreMod.Log($"Melee: {Who(a)} ({tier.Tier}) breaks off a losing melee with {string.Join(", ", foes.Select(Who))} ({arc}) — {why ?? "held"}; {where}");
+            CombatCoreMod.Log($"Melee: {Who(a)} ({training.Tier}) breaks off a losing melee with {string.Join(", ", foes.Select(Who))} ({arc}) — {why ?? "held"}; {where}");
             return move;
         }
         catch (Exception e) { CombatCoreMod.Log("melee break-off decide failed: " + e.Message); return null; }
