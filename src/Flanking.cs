@@ -342,11 +342,11 @@ internal static class Flanking
             why = "left " + Seen[-1] + "; right " + Seen[1];
             return false;
         }
-        var pickd = best[chosen];
-        spot = pickd.at;
-        angle = pickd.angle;
-        via = pickd.via;
-        why = $"the {(chosen < 0 ? "left" : "right")}, {pickd.angle:0}° off the pin line, {PlanarM(pickd.at, targetAt):0} m from it, {pickd.metres:0} m {(pickd.via.HasValue ? "by a waypoint" : "straight")}, {pickd.hidden:P0} of it out of sight — "
+        var picked = best[chosen];
+        spot = picked.at;
+        angle = picked.angle;
+        via = picked.via;
+        why = $"the {(chosen < 0 ? "left" : "right")}, {picked.angle:0}° off the pin line, {PlanarM(picked.at, targetAt):0} m from it, {picked.metres:0} m {(picked.via.HasValue ? "by a waypoint" : "straight")}, {picked.hidden:P0} of it out of sight — "
             + (veteran ? "Veteran: the route it sees least" : "Trained: the shorter way")
             + $" [left {Describe(-1)}; right {Describe(1)}]";
         return true;
