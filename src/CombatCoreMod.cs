@@ -373,9 +373,9 @@ namespace AshCombatCore
                 Patrol.Started();
                 if (Pursuit.Off)
                     Log("pursuit OFF (ashcombatcore.nopursuit present)");
-                // LogDev is left to Pursuit itself, unlike the other modules, whose Off flags are
+                // LogSettings is left to Pursuit itself, unlike the other modules, whose Off flags are
                 // reported here.
-                Pursuit.LogDev();
+                Pursuit.LogSettings();
                 host.OnGameTick(Perf.Timed("Pace.FrameTick", Pace.FrameTick));
                 if (Pace.Off)
                     Log("pace OFF (ashcombatcore.nopace present)");

@@ -64,7 +64,7 @@ internal static class Pursuit
     }
 
     /// <summary>The chase's settings, once, in the log at start.</summary>
-    internal static void LogDev()
+    internal static void LogSettings()
     {
         if (Off) return;
         CombatCoreMod.Log($"pursuit: on — an enemy seen breaking within {PursuitRules.SpotM:0} m is chased by up to {PursuitRules.MaxPerTarget}, " +
