@@ -854,22 +854,22 @@ internal static class GuardPost
         if (clock - _lastSnap < 10 && clock >= _lastSnap) { return; } // the ticker's age
         _lastSnap = clock; // day rollover: a negative age re-reads once, never stopped
 
-        var post = new List<string>();
+        var parts = new List<string>();
         foreach (var kv in Groups)
         {
             var ds = kv.Key.Agents.Where(m => m != null && m.IsSpawned && !m.IsDeadOrDowned)
                 .Select(m => PlanarM(m.PositionWorld, kv.Value.Centre))
                 .OrderBy(d => d).ToList();
             if (ds.Count == 0) continue;
-            post.Add($"{kv.Value.What} r{kv.Value.R:0}/ground {GuardRules.Ground(kv.Value.R):0}: {string.Join(" ", ds.Select(d => d.ToString("0")))} m");
+            parts.Add($"{kv.Value.What} r{kv.Value.R:0}/ground {GuardRules.Ground(kv.Value.R):0}: {string.Join(" ", ds.Select(d => d.ToString("0")))} m");
         }
         if (Colony.Count > 0)
         {
-            post.Add("colonists: " + string.Join(" ", Colony.Select(kv =>
+            parts.Add("colonists: " + string.Join(" ", Colony.Select(kv =>
                 $"{Who(kv.Key)} {PlanarM(kv.Key.PositionWorld, kv.Value.Centre):0}")) + " m");
         }
 
-        CombatCoreMod.Log($"Guard{(Off ? " (OFF, measured only)" : "")}: from their posts — " + string.Join("; ", post));
+        CombatCoreMod.Log($"Guard{(Off ? " (OFF, measured only)" : "")}: from their posts — " + string.Join("; ", parts));
     }
 
     // Find the posts on this map: every non-player group on a guard plan with a
