@@ -342,7 +342,7 @@ namespace AshCombatCore
                 Registry.Register(new Behaviour { Id = "core.regroup.npc", Owner = ModId, Anchor = Anchor.Npc, Priority = 82, Sides = Side.Ally | Side.Neutral | Side.Hostile,
                     Decide = Regroup.Decide });
                 host.OnGameTick(Perf.Timed("Regroup.FrameTick", Regroup.FrameTick));
-                Regroup.Started_();
+                Regroup.Started();
                 // Standing orders: above "keep the ground" (their own rows),
                 // below everything the engagement itself demands.
                 Registry.Register(new Behaviour { Id = "core.guard_post", Owner = ModId, Anchor = Anchor.Drafted, Priority = 83, Sides = Side.Colony,
@@ -360,7 +360,7 @@ namespace AshCombatCore
                 Registry.Register(new Behaviour { Id = "core.flanking.npc", Owner = ModId, Anchor = Anchor.Npc, Priority = 88, Sides = Side.Ally | Side.Neutral | Side.Hostile,
                     Decide = Flanking.Decide });
                 host.OnGameTick(Perf.Timed("Flanking.FrameTick", Flanking.FrameTick));
-                Flanking.Started_();
+                Flanking.Started();
                 // No decision of its own: its shoot override reads the
                 // bearing the game aims with, so it rides the same pass.
                 host.OnGameTick(Perf.Timed("Suppressive.FrameTick", Suppressive.FrameTick));
@@ -373,9 +373,9 @@ namespace AshCombatCore
                 Patrol.Started();
                 if (Pursuit.Off)
                     Log("pursuit OFF (ashcombatcore.nopursuit present)");
-                // LogDev is left to Pursuit itself, unlike the other modules, whose Off flags are
+                // LogSettings is left to Pursuit itself, unlike the other modules, whose Off flags are
                 // reported here.
-                Pursuit.LogDev();
+                Pursuit.LogSettings();
                 host.OnGameTick(Perf.Timed("Pace.FrameTick", Pace.FrameTick));
                 if (Pace.Off)
                     Log("pace OFF (ashcombatcore.nopace present)");

@@ -185,13 +185,13 @@ internal static class CoverDowned
             { Why("C busy: " + cur.GetType().Name); return null; }
 
             double now = Game.Now() / 100.0;
-            double dHit = PlanarM(a.PositionWorld, g.Friend.PositionWorld);
+            double dFriend = PlanarM(a.PositionWorld, g.Friend.PositionWorld);
             // With no move of his own, a guard that has the friend in an enemy's line shifts to
             // their side, at most every three seconds; one that has drifted from the friend goes back.
             // A pinned guard makes no move.
             bool hit = g.Move == null && now - g.LastShift > 3 && FriendInLine(a, g.Friend);
             if (hit) g.LastShift = now;
-            if ((hit || CoverDownedRules.Drifted(dHit)) && NotReady(a, out _) == null)
+            if ((hit || CoverDownedRules.Drifted(dFriend)) && NotReady(a, out _) == null)
             {
                 var mv = MoveTo(a, g);
                 if (mv != null) return mv;
@@ -213,10 +213,10 @@ internal static class CoverDowned
         var fp = P(g.Friend.PositionWorld);
         var spot = CoverDownedRules.SpotFor(fp, threat != null ? P(threat.PositionWorld) : default,
             threat != null, P(a.PositionWorld));
-        var enemy = Reachable(a, Snap(new Vector3((float)spot.X, g.Friend.PositionWorld.Y,
+        var stand = Reachable(a, Snap(new Vector3((float)spot.X, g.Friend.PositionWorld.Y,
             (float)spot.Z)), g.Friend);
-        if (enemy == null) { Why("no way to the friend"); return null; }
-        var move = new AI.TaskMove(a, enemy.Value, false, false);
+        if (stand == null) { Why("no way to the friend"); return null; }
+        var move = new AI.TaskMove(a, stand.Value, false, false);
         if (!move.CanComplete()) { Why("no way to the friend"); return null; }
         // The guard crouches at his stand.
         a.Combat.DesiredPosture = PostureTypeOf.Crouching;
@@ -332,7 +332,7 @@ internal static class CoverDowned
         if (!d.Health.IsDowned) { End(a, g, "the friend is back up", clock); return; }
         if (Fight.ThreatsNear(d, 1).Count > 0) g.LastEnemy = clock;
         if (CoverDownedRules.Over(false, clock - g.LastEnemy))
-        { End(a, g, $"no enemy near for {15:0}s", clock); return; }
+        { End(a, g, $"no enemy near for {CoverDownedRules.CalmS:0}s", clock); return; }
 
         double dFriend = PlanarM(a.PositionWorld, d.PositionWorld);
         var cur = a.ActiveTask;
@@ -386,14 +386,14 @@ internal static class CoverDowned
         foreach (var n in Fight.ThreatsNear(a, 4))
         {
             if (!CoverDownedRules.InLine(P(n.PositionWorld), P(a.PositionWorld), P(f.PositionWorld))) continue;
-            bool none = false; var hit = default(Vector3);
+            bool sees = false; var hit = default(Vector3);
             try
             {
-                none = LineOfSight.IsVisibleTo(n, a, a.Map, n.PositionWorld,
+                sees = LineOfSight.IsVisibleTo(n, a, a.Map, n.PositionWorld,
                     n.Posture?.GetCurrentPosture() ?? PostureTypeOf.Standing, ref hit, false);
             }
-            catch { none = true; }
-            if (none) return true;
+            catch { sees = true; }
+            if (sees) return true;
         }
         return false;
     }

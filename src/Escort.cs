@@ -98,10 +98,10 @@ namespace AshCombatCore
             if (p == null || Gone(p, null) != null) return "no one to escort";
             var list = pawns is Agent one ? new List<Agent> { one }
                 : (pawns as System.Collections.IEnumerable)?.OfType<Agent>().ToList() ?? new List<Agent>();
-            var ids = list.Where(a => a != null && !ReferenceEquals(a, p)).Distinct().ToList();
+            var candidates = list.Where(a => a != null && !ReferenceEquals(a, p)).Distinct().ToList();
             var why = new List<string>();
             var able = new List<Agent>();
-            foreach (var a in ids)
+            foreach (var a in candidates)
             {
                 string r = Game.SideOf(a) == Side.Hostile ? "a hostile (Rank and File's Screen the Captain guards their officers)"
                     : Of.TryGetValue(p, out Detail dt) && ReferenceEquals(dt.Principal, a) ? "it is escorting this one"
@@ -185,8 +185,8 @@ namespace AshCombatCore
         internal static void Clamp(Agent a, ref Fight.Placement p)
         {
             if (Off || a == null || !Of.TryGetValue(a, out Detail d) || d.Principal == null) return;
-            Vector3 at = ((Entity)d.Principal).PositionWorld;
-            p.Slot = new Pos(at.X, ((Entity)a).PositionWorld.Y, at.Z);
+            Vector3 at = d.Principal.PositionWorld;
+            p.Slot = new Pos(at.X, a.PositionWorld.Y, at.Z);
             p.MaxFromSlot = 7.0;
         }
 
@@ -269,12 +269,12 @@ namespace AshCombatCore
                 bool clear = target != null && CanHit(a, target, w);
 
                 var act = EscortRules.Decide(charging != null, clear, gap, atStation);
-                if (act == EscortRules.Act.Station && gap > 14 && threats.Count > 0) Leashed++;
+                if (act == EscortRules.Act.Station && gap > EscortRules.LeashM && threats.Count > 0) Leashed++;
                 switch (act)
                 {
                     case EscortRules.Act.Fight:
                         if (IsColonist(a))
-                            return CanHit(a, charging, w) || !station.HasValue || atStation <= 2 ? null
+                            return CanHit(a, charging, w) || !station.HasValue || atStation <= EscortRules.StationM ? null
                                 : MoveTo(a, d, station.Value, "steps between " + Who(p) + " and " + Who(charging));
                         if (fight != null && ReferenceEquals(GuardPost.FightTarget(fight), charging)) return fight;
                         Fights++;
@@ -290,7 +290,7 @@ namespace AshCombatCore
 
                     case EscortRules.Act.Station:
                         if (!station.HasValue) { Why("no station it can reach"); return IsColonist(a) ? null : NpcPosture.HoldTask(a); }
-                        return MoveTo(a, d, station.Value, gap > 14
+                        return MoveTo(a, d, station.Value, gap > EscortRules.LeashM
                             ? $"past its leash ({gap:0} m from {Who(p)}): back to it" : null);
 
                     default:
@@ -419,19 +419,19 @@ namespace AshCombatCore
             {
                 Side side = Game.SideOf(grp.First());
                 if (side != Side.Ally && side != Side.Neutral) continue;
-                var shelterless = grp.Where(x => Shelter.Sheltering(x) && !Of.ContainsKey(x)).ToList();
+                var sheltering = grp.Where(x => Shelter.Sheltering(x) && !Of.ContainsKey(x)).ToList();
                 if (dbg)
-                    CombatCoreMod.Log($"Escort trace: {side} group of {grp.Count()} — sheltering {shelterless.Count}; "
+                    CombatCoreMod.Log($"Escort trace: {side} group of {grp.Count()} — sheltering {sheltering.Count}; "
                         + string.Join(", ", grp.Select(x => x.ShortNameOrLabel + " "
                             + (x.Inventory?.PrimaryWeapon?.WeaponDec?.DecName ?? "unarmed")
                             + (x.Inventory?.PrimaryWeapon is Weapon ww && ww.WeaponDec.IsRanged ? (ww.HasAmmoAvailable ? " (ammo)" : " (NO ammo)") : "")
                             + (NotReady(x) is string nr ? " [" + nr + "]" : ""))));
-                if (shelterless.Count == 0) continue;
+                if (sheltering.Count == 0) continue;
                 var guns = grp.Where(x => !Of.ContainsKey(x) && !Shelter.Sheltering(x) && NotReady(x) == null
                     && !Details.ContainsKey(x)
                     && x.Inventory?.PrimaryWeapon is Weapon w && w.WeaponDec.IsRanged && w.HasAmmoAvailable).ToList();
                 if (guns.Count == 0) { Why("a visiting group: no gunman with ammunition free"); continue; }
-                var needy = shelterless.Where(x => !Details.TryGetValue(x, out var gs) || gs.Count < 2).ToList();
+                var needy = sheltering.Where(x => !Details.TryGetValue(x, out var gs) || gs.Count < EscortRules.MaxPerPrincipal).ToList();
                 if (needy.Count == 0) continue;
                 int[] plan = EscortRules.Assign(needy.Count, guns.Count);
                 for (int i = 0; i < needy.Count; i++)

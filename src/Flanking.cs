@@ -29,7 +29,7 @@ internal static class Flanking
 {
     internal const string Id = "core.flanking";
 
-    internal static long Started;
+    internal static long Begun;
     internal static long Ordered;
     internal static long ByVeterans;
     internal static long Arrivals;
@@ -173,7 +173,7 @@ internal static class Flanking
         who = who.Where(a => !Out(a) && !Withdrawal.Has(a)).Distinct().ToList();
         if (who.Count < 3)
         {
-            return $"fewer than {3} able to flank";
+            return "fewer than 3 able to flank";
         }
         List<Training> training = who.Select(a => CombatCoreMod.TrainingOf(a)).ToList();
         if (!FlankRules.UnitFlanks(
@@ -254,7 +254,7 @@ internal static class Flanking
             }
             Of[w] = op;
         }
-        Started++;
+        Begun++;
         if (ordered)
         {
             Ordered++;
@@ -342,11 +342,11 @@ internal static class Flanking
             why = "left " + Seen[-1] + "; right " + Seen[1];
             return false;
         }
-        var pickd = best[chosen];
-        spot = pickd.at;
-        angle = pickd.angle;
-        via = pickd.via;
-        why = $"the {(chosen < 0 ? "left" : "right")}, {pickd.angle:0}° off the pin line, {PlanarM(pickd.at, targetAt):0} m from it, {pickd.metres:0} m {(pickd.via.HasValue ? "by a waypoint" : "straight")}, {pickd.hidden:P0} of it out of sight — "
+        var picked = best[chosen];
+        spot = picked.at;
+        angle = picked.angle;
+        via = picked.via;
+        why = $"the {(chosen < 0 ? "left" : "right")}, {picked.angle:0}° off the pin line, {PlanarM(picked.at, targetAt):0} m from it, {picked.metres:0} m {(picked.via.HasValue ? "by a waypoint" : "straight")}, {picked.hidden:P0} of it out of sight — "
             + (veteran ? "Veteran: the route it sees least" : "Trained: the shorter way")
             + $" [left {Describe(-1)}; right {Describe(1)}]";
         return true;
@@ -614,7 +614,7 @@ internal static class Flanking
     private static double StillFor(Agent e, double clock, out double movedM)
     {
         movedM = 0d;
-        if (!Still.TryGetValue(e, out var seen) || PlanarM(seen.at, e.PositionWorld) > 1.5)
+        if (!Still.TryGetValue(e, out var seen) || PlanarM(seen.at, e.PositionWorld) > FlankRules.FixedM)
         {
             Still[e] = (e.PositionWorld, clock);
             return 0d;
@@ -766,7 +766,7 @@ internal static class Flanking
         double fired = double.IsNaN(op.ArrivedAt) ? 0d : clock - op.ArrivedAt;
         if (FlankRules.Over(fired, clock - op.Since))
         {
-            string why = fired >= 20d
+            string why = fired >= FlankRules.FireS
                 ? $"fired from the flank {fired:0}s"
                 : $"ran out its 60s{(op.Arrived.Count == 0 ? " short of the spot" : "")}";
             End(op, why, clock);
@@ -854,7 +854,7 @@ internal static class Flanking
         }
     }
 
-    internal static void Started_()
+    internal static void Started()
     {
         CombatCoreMod.Log(Off ? "flanking OFF (ashcombatcore.noflank present)" : "flanking: on");
     }
@@ -863,7 +863,7 @@ internal static class Flanking
     {
         string ends = string.Join(", ", EndWhy.Select(kv => kv.Key + " " + kv.Value));
         string nots = string.Join(", ", WhyNot.Select(kv => kv.Key + " " + kv.Value));
-        return $"flanking{(Off ? " (OFF)" : "")}: {Started} (ordered {Ordered}, Veteran-picked side {ByVeterans}) no spot {NoSpot} round the side {Arrivals} (could hit it from there {HitFromFlank}) "
+        return $"flanking{(Off ? " (OFF)" : "")}: {Begun} (ordered {Ordered}, Veteran-picked side {ByVeterans}) no spot {NoSpot} round the side {Arrivals} (could hit it from there {HitFromFlank}) "
             + $"rounds from the flank {FlankRounds} from the pin {PinRounds} ended {Ended} [{ends}] active {Ops.Count} "
             + $"[not: {nots}]";
     }

@@ -64,7 +64,7 @@ internal static class GuardPost
         }
 
         foreach (var g in Colony.Where(kv => kv.Key != null && kv.Key.IsSpawned && !kv.Key.IsDeadOrDowned)
-                     .GroupBy(kv => (System.Math.Round((double)(kv.Value.Centre.X / 6f)), System.Math.Round((double)(kv.Value.Centre.Z / 6f)))))
+                     .GroupBy(kv => (System.Math.Round(kv.Value.Centre.X / 6f), System.Math.Round(kv.Value.Centre.Z / 6f))))
         {
             posts.Add((g.First().Value.Centre, g.Max(kv => kv.Value.R),
                        g.Select(kv => kv.Key).ToList()));
@@ -146,7 +146,7 @@ internal static class GuardPost
     private static bool Quiet(Ascent.Entities.Agent a, double clock)
     {
         double last = Fight.LastUnderFire.TryGetValue(a, out var l) ? clock - l : double.MaxValue;
-        return last >= 4 && !Fight.SeenNow(a, Fight.ThreatsNear(a, 4, 60));
+        return last >= GuardRules.QuietS && !Fight.SeenNow(a, Fight.ThreatsNear(a, 4, 60));
     }
 
     // ---- the colony's posts, set by another mod ---------------------------------
@@ -180,7 +180,7 @@ internal static class GuardPost
                    + (notPosted.Count > 0 ? ": " + string.Join(", ", notPosted) : "");
         }
 
-        double radius = radiusM > 0 ? radiusM : 4;
+        double radius = radiusM > 0 ? radiusM : GuardRules.DefaultRadiusM;
         Godot.Vector3? spot = null;
         if (at != null && at.Length >= 3)
         {
@@ -445,7 +445,7 @@ internal static class GuardPost
         }
 
         var move = new Ascent.AI.TaskMove(a, spot.Value, false, false);
-        if (!((Ascent.AI.Task)move).CanComplete())
+        if (!move.CanComplete())
         {
             return null;
         }
@@ -709,13 +709,13 @@ internal static class GuardPost
         try { kind = File.ReadAllText(DevFile).Trim(); File.Delete(DevFile); } catch { }
         if (kind.Length == 0) kind = "camp";
 
-        var am = map.GetSpawnedEntities<Ascent.Entities.Human>()
+        var drafted = map.GetSpawnedEntities<Ascent.Entities.Human>()
             .Where(h => h.Faction == Ascent.Worlds.FactionDecOf.Player && h.Combat != null
                     && h.Combat.IsDrafted && !h.IsDeadOrDowned)
             .Cast<Ascent.Entities.Agent>().ToList();
         if (kind == "colony")
         {
-            string err = Order(am, null, 0); // the whole drafted group holds its own ground
+            string err = Order(drafted, null, 0); // the whole drafted group holds its own ground
             CombatCoreMod.Log("Guard (dev): colony posted — " + (err ?? "done"));
             return;
         }
@@ -726,13 +726,13 @@ internal static class GuardPost
                         && g.Agents.Count(m => !m.IsDeadOrDowned) >= 2
                         && g.Agents.Any(m => !m.IsDeadOrDowned && Game.SideOf(m) == Side.Hostile))
             .ToList();
-        if (hostile.Count == 0 || am.Count == 0)
+        if (hostile.Count == 0 || drafted.Count == 0)
         {
-            CombatCoreMod.Log($"Guard (dev): no hostile group on a guard plan ({hostile.Count}) or no drafted colonist ({am.Count})");
+            CombatCoreMod.Log($"Guard (dev): no hostile group on a guard plan ({hostile.Count}) or no drafted colonist ({drafted.Count})");
             return;
         }
 
-        Godot.Vector3 col = am.Aggregate(Godot.Vector3.Zero, (s, x) => s + x.PositionWorld) / am.Count;
+        Godot.Vector3 col = drafted.Aggregate(Godot.Vector3.Zero, (s, x) => s + x.PositionWorld) / drafted.Count;
         Ascent.Maps.AgentGroup g0 = hostile.OrderBy(g => g.Agents.Count(m => !m.IsDeadOrDowned))
             .ThenBy(g => PlanarM(CentreOf(g), col)).Last();
         Godot.Vector3 dir = CentreOf(g0) - col; dir.Y = 0;
@@ -854,22 +854,22 @@ internal static class GuardPost
         if (clock - _lastSnap < 10 && clock >= _lastSnap) { return; } // the ticker's age
         _lastSnap = clock; // day rollover: a negative age re-reads once, never stopped
 
-        var post = new List<string>();
+        var parts = new List<string>();
         foreach (var kv in Groups)
         {
             var ds = kv.Key.Agents.Where(m => m != null && m.IsSpawned && !m.IsDeadOrDowned)
                 .Select(m => PlanarM(m.PositionWorld, kv.Value.Centre))
                 .OrderBy(d => d).ToList();
             if (ds.Count == 0) continue;
-            post.Add($"{kv.Value.What} r{kv.Value.R:0}/ground {GuardRules.Ground(kv.Value.R):0}: {string.Join(" ", ds.Select(d => d.ToString("0")))} m");
+            parts.Add($"{kv.Value.What} r{kv.Value.R:0}/ground {GuardRules.Ground(kv.Value.R):0}: {string.Join(" ", ds.Select(d => d.ToString("0")))} m");
         }
         if (Colony.Count > 0)
         {
-            post.Add("colonists: " + string.Join(" ", Colony.Select(kv =>
+            parts.Add("colonists: " + string.Join(" ", Colony.Select(kv =>
                 $"{Who(kv.Key)} {PlanarM(kv.Key.PositionWorld, kv.Value.Centre):0}")) + " m");
         }
 
-        CombatCoreMod.Log($"Guard{(Off ? " (OFF, measured only)" : "")}: from their posts — " + string.Join("; ", post));
+        CombatCoreMod.Log($"Guard{(Off ? " (OFF, measured only)" : "")}: from their posts — " + string.Join("; ", parts));
     }
 
     // Find the posts on this map: every non-player group on a guard plan with a

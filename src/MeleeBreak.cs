@@ -116,7 +116,7 @@ static class MeleeBreak
     static object DecideFor(object pawn, bool npc)
     {
         if (Off || !(pawn is Agent a) || a.Combat == null || a.IsDeadOrDowned) return null;
-        if (npc ? (object)a.Group == null : !a.Combat.IsDrafted || a.Group != null) return null;
+        if (npc ? a.Group == null : !a.Combat.IsDrafted || a.Group != null) return null;
         try
         {
             var now = Clock;
@@ -125,12 +125,12 @@ static class MeleeBreak
                 if (a.ActiveTask == mv.t && now - mv.at < 15 && now >= mv.at)
                     return mv.t;
                 Moves.Remove(a);
-                if (npc) HeldUntil[a] = now + 10;
+                if (npc) HeldUntil[a] = now + MeleeRules.HoldS;
             }
             var foes = Foes(a, now);
             if (npc && HeldUntil.TryGetValue(a, out var hu))
             {
-                if (now < hu && now >= hu - 10 && foes.Count == 0) { Held++; return NpcPosture.HoldTask(a); }
+                if (now < hu && now >= hu - MeleeRules.HoldS && foes.Count == 0) { Held++; return NpcPosture.HoldTask(a); }
                 HeldUntil.Remove(a);
             }
             if (foes.Count == 0) { Why("not in a melee"); return null; }
@@ -139,20 +139,20 @@ static class MeleeBreak
             if (!MeleeRules.Again(now, LastAt.GetValueOrDefault(a, double.NaN)))
             { Why("broke off lately"); return null; }
 
-            var tier = CombatCoreMod.TrainingOf(a);
+            var training = CombatCoreMod.TrainingOf(a);
             var me = Wounded.HealthOf(a);
             var mine = Loss(a, now);
             var theirs = foes.Max(e => Loss(e, now));
-            var alone = ((Entity)a).Map.GetSpawnedEntities<Agent>().Count(x => x != a && !x.IsDeadOrDowned
+            var friends = a.Map.GetSpawnedEntities<Agent>().Count(x => x != a && !x.IsDeadOrDowned
                 && x.Faction == a.Faction && foes.Any(e => InMelee(x, e, now)));
-            if (!MeleeRules.Losing(tier.Tier, foes.Count, alone, me, mine, theirs))
+            if (!MeleeRules.Losing(training.Tier, foes.Count, friends, me, mine, theirs))
             { Why("holding its own"); return null; }
 
             Losing++;
             LastAt[a] = now;
-            var arc = $"{foes.Count} on it{(alone > 0 ? $", {alone} friend(s) with it" : ", alone")}, " +
+            var arc = $"{foes.Count} on it{(friends > 0 ? $", {friends} friend(s) with it" : ", alone")}, " +
                 $"lost {mine:P0} to their {theirs:P0} in 8s, at {me:P0} health";
-            var broke = Morale.Breaks(a, 0.6, "losing a melee", out var why);
+            var broke = Morale.Breaks(a, MeleeRules.LosingMelee, "losing a melee", out var why);
             if (DevRout) { broke = true; why = "DEV: morale check forced to fail"; }
             if (broke)
             {
@@ -160,7 +160,7 @@ static class MeleeBreak
                 if (rout != null)
                 {
                     Routed++;
-                    CombatCoreMod.Log($"Melee: {Who(a)} ({tier.Tier}) is losing a melee to {string.Join(", ", foes.Select(Who))} ({arc}) — {why}: it routs");
+                    CombatCoreMod.Log($"Melee: {Who(a)} ({training.Tier}) is losing a melee to {string.Join(", ", foes.Select(Who))} ({arc}) — {why}: it routs");
                     return rout;
                 }
             }
@@ -172,7 +172,7 @@ static class MeleeBreak
             {
                 FoughtOn++;
                 Why("nowhere to break to: fights on");
-                CombatCoreMod.Log($"Melee: {Who(a)} ({tier.Tier}) is losing a melee ({arc}) — {why ?? "held"}; no armed friend within 25 m and no gun: it fights on");
+                CombatCoreMod.Log($"Melee: {Who(a)} ({training.Tier}) is losing a melee ({arc}) — {why ?? "held"}; no armed friend within 25 m and no gun: it fights on");
                 return null;
             }
             var move = MoveFor(a, foes, friend, to, out var where);
@@ -180,7 +180,7 @@ static class MeleeBreak
             {
                 FoughtOn++;
                 Why("no way out of contact: fights on");
-                CombatCoreMod.Log($"Melee: {Who(a)} ({tier.Tier}) is losing a melee ({arc}) — {why ?? "held"}; no way out of contact: it fights on");
+                CombatCoreMod.Log($"Melee: {Who(a)} ({training.Tier}) is losing a melee ({arc}) — {why ?? "held"}; no way out of contact: it fights on");
                 return null;
             }
             BrokeOff++;
@@ -188,7 +188,7 @@ static class MeleeBreak
             Moves[a] = (move, now);
             a.Combat.DesiredPosture = PostureTypeOf.Standing;
             try { a.Attack?.AbortAttack(); } catch { }
-            CombatCoreMod.Log($"Melee: {Who(a)} ({tier.Tier}) breaks off a losing melee with {string.Join(", ", foes.Select(Who))} ({arc}) — {why ?? "held"}; {where}");
+            CombatCoreMod.Log($"Melee: {Who(a)} ({training.Tier}) breaks off a losing melee with {string.Join(", ", foes.Select(Who))} ({arc}) — {why ?? "held"}; {where}");
             return move;
         }
         catch (Exception e) { CombatCoreMod.Log("melee break-off decide failed: " + e.Message); return null; }
@@ -199,13 +199,13 @@ static class MeleeBreak
     static Agent Cover(Agent a, List<Agent> foes, double now)
     {
         var range2 = 625.0;
-        return ((Entity)a).Map.GetSpawnedEntities<Agent>()
+        return a.Map.GetSpawnedEntities<Agent>()
             .Where(x => x != a && !x.IsDeadOrDowned && x.Faction == a.Faction
-                && ((Entity)x).PositionWorld.DistanceSquaredTo(((Entity)a).PositionWorld) <= range2
+                && x.PositionWorld.DistanceSquaredTo(a.PositionWorld) <= range2
                 && !Wounded.HoldsBack(x) && !(x.ActiveTask is TaskFlee))
             .Where(x => { var w = x.Inventory?.PrimaryWeapon; return w != null && w.WeaponDec.IsRanged && w.HasAmmoAvailable; })
             .Where(x => Fight.ThreatsNear(x, 8, 3.0).All(e => !InMelee(x, e, now)))
-            .OrderBy(x => ((Entity)x).PositionWorld.DistanceSquaredTo(((Entity)a).PositionWorld))
+            .OrderBy(x => x.PositionWorld.DistanceSquaredTo(a.PositionWorld))
             .FirstOrDefault();
     }
 
@@ -224,7 +224,7 @@ static class MeleeBreak
         foreach (var off in offsets)
         {
             var dest = (anchor + d * off).ToMapSpace().ToWorldSpace();
-            if (foes.Any(e => Adjacent2(dest, e.PositionWorld))) continue;
+            if (foes.Any(e => SameOrAdjacent(dest, e.PositionWorld))) continue;
             var step = new TaskMove(a, dest, false, false);
             if (step.CanComplete())
             {
@@ -237,7 +237,7 @@ static class MeleeBreak
         return null;
     }
 
-    static bool Adjacent2(Vector3 p, Vector3 q)
+    static bool SameOrAdjacent(Vector3 p, Vector3 q)
     {
         var a = p.ToMapSpace(); var b = q.ToMapSpace();
         a.Y = b.Y = 0;

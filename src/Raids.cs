@@ -235,13 +235,13 @@ internal static class Raids
             SetByMod = requested,
         };
         Active[g] = r;
-        Raids_++;
+        Begun++;
         switch (plan)
         {
-            case RaidRules.Plan.Probe: PlanCount0++; break;
-            case RaidRules.Plan.Assault: PlanCount1++; break;
-            case RaidRules.Plan.LootAndRun: PlanCount2++; break;
-            default: PlanCount3++; break;
+            case RaidRules.Plan.Probe: ProbePlans++; break;
+            case RaidRules.Plan.Assault: AssaultPlans++; break;
+            case RaidRules.Plan.LootAndRun: LootAndRunPlans++; break;
+            default: SiegePlans++; break;
         }
         CombatCoreMod.Log($"Raid: {Name(g)} on the colony — plan {plan}{(requested ? " (set by a mod)" : DevPlan != null ? " (dev file)" : "")}: {ar} gun(s) {am} blade(s) {au} unarmed vs the colony's {cr}/{cm}/{cu} (strength ratio {ratio:0.00})");
         Enter(g, r, StartPhase(plan), "start");
@@ -273,10 +273,10 @@ internal static class Raids
         {
             PulledOut++;
             // Who is missing, and whether down, gone or running.
-            var short_ = string.Join(", ", r.Roster.Where(a => a != null &&
+            var missing = string.Join(", ", r.Roster.Where(a => a != null &&
                 (!a.IsSpawned || a.IsDeadOrDowned || Routing(a)))
                 .Select(a => a.ShortNameOrLabel + (a.IsDeadOrDowned ? " down" : !a.IsSpawned ? " gone" : " running")));
-            Leave(g, r, map, $"losses mount: {lost} of {r.Size} lost ({short_})");
+            Leave(g, r, map, $"losses mount: {lost} of {r.Size} lost ({missing})");
             return;
         }
         if (alive == 0) return;
@@ -301,9 +301,9 @@ internal static class Raids
         {
             case RaidRules.Plan.Probe:
                 // Leave a fixed time after first contact, or after a while without any.
-                if (!double.IsNaN(r.FirstContact) && clock - r.FirstContact >= 30)
+                if (!double.IsNaN(r.FirstContact) && clock - r.FirstContact >= RaidRules.ProbeContactS)
                 { Leave(g, r, map, "probed the defence for 30s"); return; }
-                if (double.IsNaN(r.FirstContact) && clock - r.Since >= 150)
+                if (double.IsNaN(r.FirstContact) && clock - r.Since >= RaidRules.ApproachS)
                 { Leave(g, r, map, "probed and found nobody"); return; }
                 if (engaging) Enter(g, r, RaidRules.Phase.Fight, "contact");
                 break;
@@ -317,17 +317,17 @@ internal static class Raids
             case RaidRules.Plan.Siege:
                 if (r.Phase == RaidRules.Phase.Siege)
                 {
-                    if (settled < 240) break;
+                    if (settled < RaidRules.SiegeS) break;
                     // After the siege: storm the colony, or leave.
-                    var siegePeople = map.GetSpawnedEntities<Ascent.Entities.Human>()
+                    var colonyDown = map.GetSpawnedEntities<Ascent.Entities.Human>()
                         .Count(h => h.Faction == Ascent.Worlds.FactionDecOf.Player && h.IsDeadOrDowned)
                         + map.GetSpawnedEntities<Ascent.Entities.Corpse>().Count(c => c.Owner?.Faction == Ascent.Worlds.FactionDecOf.Player);
-                    if (RaidRules.AfterSiege(siegePeople, lost) == RaidRules.After.Assault)
+                    if (RaidRules.AfterSiege(colonyDown, lost) == RaidRules.After.Assault)
                     {
                         SiegeAssaults++;
                         if (g.Objective is Ascent.AI.Objective_GuardArea sg) sg.Bounds = r.Area;
                         r.Plan = RaidRules.Plan.Assault;
-                        Enter(g, r, RaidRules.Phase.Approach, $"siege over, {siegePeople} of the colony down — storms it");
+                        Enter(g, r, RaidRules.Phase.Approach, $"siege over, {colonyDown} of the colony down — storms it");
                         break;
                     }
                     Leave(g, r, map, "siege over, the colony held"); break;
@@ -337,9 +337,9 @@ internal static class Raids
                 if (engaging) { Enter(g, r, RaidRules.Phase.Fight, "contact"); break; }
                 var inColony = Living(g).Any(a => InArea(r.Area, a.PositionWorld));
                 if ((r.Phase == RaidRules.Phase.Fight || r.Phase == RaidRules.Phase.Approach) && inColony &&
-                    quiet >= 15 && settled >= 15)
+                    quiet >= RaidRules.QuietS && settled >= 15)
                 { Enter(g, r, RaidRules.Phase.Search, double.IsInfinity(quiet) ? "in the colony, nobody in sight" : "quiet for 15s"); break; }
-                if (r.Phase == RaidRules.Phase.Search && settled >= 60)
+                if (r.Phase == RaidRules.Phase.Search && settled >= RaidRules.SearchS)
                 { Enter(g, r, RaidRules.Phase.Loot, "searched 60s, found nobody"); break; }
                 if (r.Phase == RaidRules.Phase.Loot && LootDone(g, r, clock))
                 { Leave(g, r, map, r.Hauls > 0 ? $"looted {r.Hauls} haul(s)" : "nothing left to take"); break; }
@@ -349,11 +349,11 @@ internal static class Raids
 
     private static bool LootDone(Ascent.Maps.AgentGroup g, Raid r, double clock)
     {
-        if (clock - r.PhaseSince >= 60) return true;
+        if (clock - r.PhaseSince >= RaidRules.LootS) return true;
         // Also done once nobody standing has a loot trip left: two trips each, or given up on.
         var standing = Living(g).Where(a => !Routing(a)).ToList();
         return standing.Count > 0 &&
-            standing.All(a => r.Trips.GetValueOrDefault(a) >= 2 || r.Trips.GetValueOrDefault(a) < 0);
+            standing.All(a => r.Trips.GetValueOrDefault(a) >= RaidRules.LootTrips || r.Trips.GetValueOrDefault(a) < 0);
     }
 
     // Hold a small area out from the colony, on the side the group came from.
@@ -509,7 +509,7 @@ internal static class Raids
             if (Carried(human) > had.Item2) { r.Trips[a] = r.Trips.GetValueOrDefault(a) + 1; r.Hauls++; HaulsTotal++; }
             else if ((r.Fails[a] = r.Fails.GetValueOrDefault(a) + 1) >= 3) r.Trips[a] = -1;
         }
-        if (r.Trips.GetValueOrDefault(a) >= 2 || r.Trips.GetValueOrDefault(a) < 0) return null;
+        if (r.Trips.GetValueOrDefault(a) >= RaidRules.LootTrips || r.Trips.GetValueOrDefault(a) < 0) return null;
         var clock = Game.Now() / 100.0;
         if (Claimed.Count > 300) Claimed.Clear();
         bool Unclaimed(object o) { return !Claimed.TryGetValue(o, out var c) || c.Item1 == a || clock - c.Item2 > 30 || c.Item1.IsDeadOrDowned; }
@@ -623,10 +623,10 @@ internal static class Raids
         catch { return false; }
     }
 
-    internal static long Gone, Raids_, PlanCount0, PlanCount1, PlanCount2, PlanCount3, Searches, Looted, PickedUp, Left, PulledOut, Sieges, SiegeAssaults;
+    internal static long Gone, Begun, ProbePlans, AssaultPlans, LootAndRunPlans, SiegePlans, Searches, Looted, PickedUp, Left, PulledOut, Sieges, SiegeAssaults;
 
     internal static string Report() =>
-        $"raids{(Off ? " (OFF)" : "")}: {Raids_} (probe {PlanCount0}, assault {PlanCount1}, loot and run {PlanCount2}, siege {PlanCount3}) " +
+        $"raids{(Off ? " (OFF)" : "")}: {Begun} (probe {ProbePlans}, assault {AssaultPlans}, loot and run {LootAndRunPlans}, siege {SiegePlans}) " +
         $"searches {Searches} loot trips {PickedUp} (off bodies {Looted}) hauls carried {HaulsTotal} sieges {Sieges} (then stormed {SiegeAssaults}) left {Left} (pulled out on losses {PulledOut}; off the map {Gone}) " +
         $"[{string.Join(", ", LeaveWhy.Select(kv => $"{kv.Key} {kv.Value}"))}] active now {Active.Count(kv => kv.Value.Phase != RaidRules.Phase.Leaving)}";
 }

@@ -121,12 +121,12 @@ namespace AshCombatCore
             {
                 if (a.IsDeadOrDowned || a.Combat == null || !(a is Human) || tracked(a)) continue;
                 if (!Broken(a, mindStateOf)) continue;
-                Agent left = Fight.ThreatsNear(a, 1, 40).FirstOrDefault();
-                if (left == null) continue; // broken with no one near: nothing to adopt him for
+                Agent threat = Fight.ThreatsNear(a, 1, 40).FirstOrDefault();
+                if (threat == null) continue; // broken with no one near: nothing to adopt him for
                 string mind = mindStateOf != null ? mindStateOf(a) : null;
-                bool bystander = mind != null && mind.IndexOf("Panic", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool panic = mind != null && mind.IndexOf("Panic", StringComparison.OrdinalIgnoreCase) >= 0;
                 Adopted++;
-                adopt(a, left, bystander, bystander ? $"Mental States: {mind}" : "the game's Fleeing");
+                adopt(a, threat, panic, panic ? $"Mental States: {mind}" : "the game's Fleeing");
             }
         }
 
@@ -135,7 +135,7 @@ namespace AshCombatCore
         internal static bool ComesRoundAlone(Agent a, double clock, double panicS, out string why)
         {
             why = null;
-            bool clear = Fight.ThreatsNear(a, 1, 25).Count == 0 && !Fight.RecentlyUnderFire(a);
+            bool clear = Fight.ThreatsNear(a, 1, RallyRules.DangerM).Count == 0 && !Fight.RecentlyUnderFire(a);
             if (!clear || !OutOfDangerSince.ContainsKey(a))
             {
                 if (!clear) OutOfDangerSince.Remove(a);
@@ -147,7 +147,7 @@ namespace AshCombatCore
             if (!RallyRules.RecoversAlone(t, panicS, settled)) return false;
             OutOfDangerSince.Remove(a);
             Alone++;
-            why = $"comes round alone ({t}: {panicS:0}s of panic, out of danger {settled:0}s — no enemy within {25d:0} m, not shot at)";
+            why = $"comes round alone ({t}: {panicS:0}s of panic, out of danger {settled:0}s — no enemy within {RallyRules.DangerM:0} m, not shot at)";
             return true;
         }
 
@@ -193,10 +193,9 @@ namespace AshCombatCore
                 double move = PlanarM(a.PositionWorld, toWhom.PositionWorld);
                 if (move <= 6) return still + "back beside " + toWhom.ShortNameOrLabel;
                 string ordered = Regroup.Order(a, new double[] { toWhom.PositionWorld.X, toWhom.PositionWorld.Y, toWhom.PositionWorld.Z });
-                string move2 = ordered != null
+                return ordered != null
                     ? $"{still}rejoins ({ordered})"
                     : $"{still}goes back to {toWhom.ShortNameOrLabel}{(toWhom == officer ? " (its officer)" : "")}, {move:0} m";
-                return move2;
             }
             catch (Exception e) { return "rejoins (" + e.Message + ")"; }
         }

@@ -28,7 +28,7 @@ namespace AshCombatCore
         internal static readonly bool Off = File.Exists(Path.Combine(Path.GetTempPath(), "ashcombatcore.noregroup"));
         static readonly string DevFile = Path.Combine(Path.GetTempPath(), "ashcombatcore.regroupdev");
 
-        internal static long Started;
+        internal static long Begun;
         internal static long Ordered;
         internal static long Moves;
         internal static long Retargets;
@@ -98,7 +98,7 @@ namespace AshCombatCore
         static bool Quiet(Agent a, double clock)
         {
             double since = Fight.LastUnderFire.TryGetValue(a, out double at) ? clock - at : double.MaxValue;
-            if (since < 4) return false;
+            if (since < RegroupRules.QuietS) return false;
             return RegroupRules.Quiet(since, Fight.SeenNow(a, Fight.ThreatsNear(a, 4, 60)));
         }
 
@@ -211,8 +211,7 @@ namespace AshCombatCore
                 if (RegroupRules.Arrived(gap)) continue;
                 job.FromM = gap; job.Rally = what;
                 Of[a] = job; moving++;
-                var move2 = MoveTo(a, job, rally.Value);
-                Hand(a, move2);
+                Hand(a, MoveTo(a, job, rally.Value));
             }
             Ordered++;
             if (point != null) OnPoint++;
@@ -290,7 +289,7 @@ namespace AshCombatCore
                 bool sees = false;
                 try { sees = g.KnownEnemies != null && g.KnownEnemies.Count > 0; } catch { }
                 if (sees || members.Any(Fight.RecentlyUnderFire)) LastFight[g] = clock;
-                if (!LastFight.TryGetValue(g, out double seen) || clock - seen > 60) continue;
+                if (!LastFight.TryGetValue(g, out double seen) || clock - seen > RegroupRules.FightMemoryS) continue;
 
                 foreach (var a in members)
                 {
@@ -310,13 +309,13 @@ namespace AshCombatCore
                     if (!RegroupRules.Gathers(joinTier, knight != null, gap))
                     {
                         Skip(a, clock, knight == null ? $"a Recruit strayed {gap:0} m with no officer in its unit: stays where it is"
-                            : $"a Recruit strayed {gap:0} m, its officer too far ({30:0} m): stays where it is");
+                            : $"a Recruit strayed {gap:0} m, its officer too far ({RegroupRules.RecruitOfficerM:0} m): stays where it is");
                         continue;
                     }
                     var job = new Job { Since = clock, FromM = gap, Rally = what };
                     var move = MoveTo(a, job, rally.Value);
                     if (move == null) { EndedAt[a] = clock; continue; }
-                    Of[a] = job; Started++;
+                    Of[a] = job; Begun++;
                     if (knight != null) OnOfficer++; else OnBody++;
                     CombatCoreMod.Log($"Regroup: {Who(a)} ({joinTier}, {Game.SideOf(a)}) strayed {gap:0} m from {what} — goes back before it fights on" +
                         $" (its group {(sees ? "sees the enemy" : $"in a fight {clock - seen:0}s ago")}; {Who(a)} quiet: not shot at, nobody in sight)" +
@@ -358,7 +357,7 @@ namespace AshCombatCore
             if (RegroupRules.Over(RegroupRules.Arrived(gap), hot, j.IsOrdered, clock - j.Since))
             {
                 End(a, j, RegroupRules.Arrived(gap) ? $"back with its unit on {what}"
-                    : hot ? "in contact on the way: fights from there" : $"ran out its {60:0}s", clock);
+                    : hot ? "in contact on the way: fights from there" : $"ran out its {RegroupRules.MaxS:0}s", clock);
                 return;
             }
             // a colonist that has taken up another task once its move had started
@@ -370,7 +369,7 @@ namespace AshCombatCore
                 End(a, j, "the player's order", clock); return;
             }
             // re-aim only when the rally has moved far enough
-            if (isOurs && PlanarM(j.Heading, rally.Value) < 5) return;
+            if (isOurs && PlanarM(j.Heading, rally.Value) < RegroupRules.RetargetM) return;
             // held for now (pinned): keep the job, hand no new move
             if (why != null) return;
             var next = MoveTo(a, j, rally.Value);
@@ -456,14 +455,14 @@ namespace AshCombatCore
             CombatCoreMod.Log($"Regroup (dev): {Who(a)} ({Game.SideOf(a)}) sent {PlanarM(best, from):0} m off from its group, to stray");
         }
 
-        internal static void Started_()
+        internal static void Started()
         {
             CombatCoreMod.Log(Off ? "regroup OFF (ashcombatcore.noregroup present)" : "regroup: on");
         }
 
         internal static string Report()
         {
-            return $"regroup{(Off ? " (OFF)" : "")}: strayed and went back {Started} (on an officer {OnOfficer}, the main body {OnBody}) ordered {Ordered} (to a point {OnPoint}) moves {Moves} re-aimed {Retargets} " +
+            return $"regroup{(Off ? " (OFF)" : "")}: strayed and went back {Begun} (on an officer {OnOfficer}, the main body {OnBody}) ordered {Ordered} (to a point {OnPoint}) moves {Moves} re-aimed {Retargets} " +
                 $"back with the unit {Gathered} ended [{string.Join(", ", EndWhy.Select(kv => kv.Key + " " + kv.Value))}] active {Of.Count} dev sent off {DevSent} " +
                 $"[not: {string.Join(", ", WhyNot.Select(kv => kv.Key + " " + kv.Value))}]";
         }

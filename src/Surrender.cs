@@ -119,7 +119,7 @@ internal static class Surrender
             foreach (var a in map.GetSpawnedEntities<Agent>())
             {
                 if (a.IsDeadOrDowned || a.Faction is null || a.Faction == FactionDecOf.Player || a.Combat is null || Out(a)) continue;
-                if (CheckedAt.TryGetValue(a, out var at) && clock - at < 1.0 && clock >= at) continue;
+                if (CheckedAt.TryGetValue(a, out var at) && clock - at < SurrenderRules.CheckS && clock >= at) continue;
                 CheckedAt[a] = clock;
                 var foes = Fight.ThreatsNear(a, 30, 20);
                 if (foes.Count == 0) continue;
@@ -191,7 +191,7 @@ internal static class Surrender
         }
         foreach (var a in Ours.Keys.ToList())
         {
-            var tid = Ours[a];
+            var held = Ours[a];
             if (a is null || a.Health is null || a.Health.IsDead || !Out(a) || !a.IsSpawned)
             {
                 Ours.Remove(a!);
@@ -201,19 +201,19 @@ internal static class Surrender
                 {
                     var lastH = LastHealth.TryGetValue(a, out var h) ? h.ToString("P0") : "?";
                     var noticed = died && HitsSince.GetValueOrDefault(a) == 0 ? ": died of wounds already taken" : "";
-                    CombatCoreMod.Log($"Surrender: {Who(a)}'s surrender ended after {clock - tid.Since:0}s — {(died ? "dead" : "captured, its timer, or another mod")} (health last read {lastH}, hits taken while surrendered {HitsSince.GetValueOrDefault(a)}{noticed})");
+                    CombatCoreMod.Log($"Surrender: {Who(a)}'s surrender ended after {clock - held.Since:0}s — {(died ? "dead" : "captured, its timer, or another mod")} (health last read {lastH}, hits taken while surrendered {HitsSince.GetValueOrDefault(a)}{noticed})");
                 }
                 LastHealth.Remove(a!); HitsSince.Remove(a!);
                 continue;
             }
             LastHealth[a] = Wounded.HealthOf(a);
-            var foe = Fight.ThreatsNear(a, 1, 25).FirstOrDefault();
-            var pheidaAlive = a.Map is { } m
+            var foe = Fight.ThreatsNear(a, 1, SurrenderRules.FreedClearM).FirstOrDefault();
+            var friend = a.Map is { } m
                 ? m.GetSpawnedEntities<Agent>().Where(x => x != a && !x.IsDeadOrDowned && x.Faction == a.Faction && !Out(x)).OrderBy(x => x.PositionWorld.DistanceSquaredTo(a.PositionWorld)).FirstOrDefault()
                 : null;
-            var nearest = pheidaAlive is null ? double.PositiveInfinity : Dist(a, pheidaAlive);
-            var safe = foe is null ? (double.IsNaN(tid.SafeSince) ? clock : tid.SafeSince) : double.NaN;
-            Ours[a] = (tid.Since, safe);
+            var nearest = friend is null ? double.PositiveInfinity : Dist(a, friend);
+            var safe = foe is null ? (double.IsNaN(held.SafeSince) ? clock : held.SafeSince) : double.NaN;
+            Ours[a] = (held.Since, safe);
             var verdict = SurrenderRules.Free(nearest, double.IsNaN(safe) ? double.NaN : clock - safe);
             if (verdict != SurrenderRules.Release.None)
             {
@@ -223,8 +223,8 @@ internal static class Surrender
                 if (Exit(a, freed ? "freed" : "slipped away"))
                 {
                     if (freed) Freed++; else Slipped++;
-                    var why = freed ? $"{pheidaAlive!.ShortNameOrLabel} {nearest:0} m away, no enemy within {25:0} m for {clock - safe:0}s" : $"nobody guarding (no enemy within {25:0} m for {clock - safe:0}s)";
-                    CombatCoreMod.Log($"Surrender: {Who(a)} " + (freed ? "is freed — " : "slips away — ") + why + (freed ? " — after" : ", after") + $" {clock - tid.Since:0}s" + (freed ? "; fights on" : ""));
+                    var why = freed ? $"{friend!.ShortNameOrLabel} {nearest:0} m away, no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s" : $"nobody guarding (no enemy within {SurrenderRules.FreedClearM:0} m for {clock - safe:0}s)";
+                    CombatCoreMod.Log($"Surrender: {Who(a)} " + (freed ? "is freed — " : "slips away — ") + why + (freed ? " — after" : ", after") + $" {clock - held.Since:0}s" + (freed ? "; fights on" : ""));
                 }
                 try { a.RefreshActiveTask(); }
                 catch { /* a work assignment is not this mod's to break */ }
