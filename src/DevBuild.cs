@@ -17,16 +17,16 @@ namespace AshCombatCore;
 /// </summary>
 internal static class DevBuild
 {
-    private static readonly string File_ = System.IO.Path.Combine(
+    private static readonly string DevFile = System.IO.Path.Combine(
         System.IO.Path.GetTempPath(), "ashcombatcore.builddev");
 
     internal static void FrameTick()
     {
         try
         {
-            if (!DevFiles.Exists(File_)) return;
-            var raw = System.IO.File.ReadAllText(File_).Trim();
-            System.IO.File.Delete(File_); // one-shot
+            if (!DevFiles.Exists(DevFile)) return;
+            var raw = System.IO.File.ReadAllText(DevFile).Trim();
+            System.IO.File.Delete(DevFile); // one-shot
             var args = raw.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
             // Absolute form: one x,z anchor, ground re-read from the terrain.
             var map = Ascent.Worlds.World.Active?.ActiveMap;
