@@ -19,7 +19,7 @@ namespace AshCombatCore
         private static long _lastLaunches;
         private static DateTime _lastHookLog;
 
-        internal static double TunedSecondsSinceLast()
+        internal static double RealSecondsSinceLast()
         {
             var now = Game.Now();
             if (now <= 0) return 0;
@@ -30,7 +30,7 @@ namespace AshCombatCore
 
         internal static void Tick()
         {
-            var dt = TunedSecondsSinceLast();
+            var dt = RealSecondsSinceLast();
             if (dt <= 0) return;
             Suppression.DecayAll(dt, p => CombatCoreMod.TrainingOf(p).DecayMult);
             Shock.DecayAll(dt);
