@@ -44,16 +44,16 @@ abstract public class CoreNode : DecisionNode
                 return true;
             }
 
-            object behaviour;
-            Behaviour subscriber;
-            behaviour = CombatCoreMod.Registry.Dispatch(Anchor, Game.SideOf(agent), agent, out subscriber, Game.OnBehaviourError);
-            task = behaviour as Ascent.AI.Task;
+            object answer;
+            Behaviour chosen;
+            answer = CombatCoreMod.Registry.Dispatch(Anchor, Game.SideOf(agent), agent, out chosen, Game.OnBehaviourError);
+            task = answer as Ascent.AI.Task;
             // Marked so CoreTasks.PlayersOrder does not count this task as the player's own order.
             if (task != null && Anchor != Anchor.Npc) CoreTasks.Note(task);
             // A non-null result that is not a task is reported against its behaviour rather than
             // the node's error count, and the node returns false.
-            if (behaviour != null && task == null) Game.OnBehaviourError(subscriber, new System.InvalidCastException(
-                "returned a " + behaviour.GetType().Name + ", not a game Task"));
+            if (answer != null && task == null) Game.OnBehaviourError(chosen, new System.InvalidCastException(
+                "returned a " + answer.GetType().Name + ", not a game Task"));
             return task != null;
         }
         catch (System.Exception e) { Game.NodeError(Anchor, e); task = null; return false; }
