@@ -76,18 +76,18 @@ namespace RenriMex.NativeKit
         {
             if (m == null) return false;
             Assembly own = typeof(HarmonyLib.Harmony).Assembly;
-            bool oc(Type t)
+            bool FromOwn(Type t)
             {
                 if (t == null) return false;
                 // Arrays, pointers and by-ref types are judged by their element type, so a ref
                 // parameter of this build's Harmony counts.
-                if (t.HasElementType) return oc(t.GetElementType());
+                if (t.HasElementType) return FromOwn(t.GetElementType());
                 // A generic type counts if any argument does, such as a List of this build's
                 // HarmonyMethod, though List itself comes from the core library.
-                if (t.IsGenericType && t.GetGenericArguments().Any(oc)) return true;
+                if (t.IsGenericType && t.GetGenericArguments().Any(FromOwn)) return true;
                 return t.Assembly == own;
             }
-            return oc(m.ReturnType) || m.GetParameters().Any(p => oc(p.ParameterType));
+            return FromOwn(m.ReturnType) || m.GetParameters().Any(p => FromOwn(p.ParameterType));
         }
     }
 }
