@@ -19,13 +19,13 @@ namespace RenriMex.NativeKit
     internal sealed class LoaderCopy
     {
         private readonly object _harmony;
-        private readonly Type _method;      // HarmonyLib.HarmonyMethod
+        private readonly Type _harmonyMethod; // HarmonyLib.HarmonyMethod
         private readonly MethodInfo _patch; // Harmony.Patch(MethodBase, HarmonyMethod... x4)
 
         private LoaderCopy(object harmony, Type method, MethodInfo patch)
         {
             _harmony = harmony;
-            _method = method;
+            _harmonyMethod = method;
             _patch = patch;
         }
 
@@ -63,7 +63,7 @@ namespace RenriMex.NativeKit
             object[] args = new object[_patch.GetParameters().Length];
             args[0] = original;
             for (int i = 0; i < 4; i++)
-                args[i + 1] = methods[i] == null ? null : Activator.CreateInstance(_method, new object[] { methods[i] });
+                args[i + 1] = methods[i] == null ? null : Activator.CreateInstance(_harmonyMethod, new object[] { methods[i] });
             try { _patch.Invoke(_harmony, args); }
             catch (TargetInvocationException e) { throw e.InnerException ?? e; }
         }
