@@ -217,7 +217,7 @@ namespace AshCombatCore
                 var map = pawn.Map; if (map == null || enemy == null || enemy.IsDeadOrDowned) return false;
                 var range = 3f;
                 var w = enemy.Combat?.ActiveWeapon ?? enemy.Inventory?.PrimaryWeapon;
-                if (w?.WeaponDec != null && w.WeaponDec.IsRanged) range = Math.Max(range, (float)w.WeaponDec.Range);
+                if (w?.WeaponDec != null && w.WeaponDec.IsRanged) range = Math.Max(range, w.WeaponDec.Range);
                 if (enemy.PositionWorld.DistanceSquaredTo(pawn.PositionWorld) > range * range) return false;
                 var from = enemy.PositionWorld;
                 return LineOfSight.IsVisibleTo(enemy, pawn, map, ref from);

@@ -212,7 +212,7 @@ namespace AshCombatCore
 		void Reorder()
 		{
 			_ordered.Clear();
-			foreach (Anchor a in (Anchor[])Enum.GetValues(typeof(Anchor)))
+			foreach (Anchor a in Enum.GetValues(typeof(Anchor)))
 				_ordered[a] = _byId.Values
 					.Where(b => b.Anchor == a)
 					.OrderByDescending(b => b.Priority)

@@ -39,7 +39,7 @@ internal static class NpcPosture
             var toil = a.ActiveTask != null && CurrentToil != null
                 ? CurrentToil.GetValue(a.ActiveTask) as Toil : null;
             return $"{a.ActiveTask?.GetType().Name ?? "no task"}/{toil?.GetType().Name ?? "-"} " +
-                $"wants {(toil?.RequiredPosture as Dec.Dec)?.DecName ?? "none"}, " +
+                $"wants {toil?.RequiredPosture?.DecName ?? "none"}, " +
                 $"desired {a.Combat?.DesiredPosture?.DecName ?? "?"}";
         }
         catch (System.Exception ex) { return "? " + ex.Message; }

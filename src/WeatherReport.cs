@@ -47,7 +47,7 @@ internal static class WeatherReport
         if (r == null || !r.TryGetValue("Sight", out object o) || o == null) return 1.0;
         try
         {
-            double v = Convert.ToDouble((object)o, System.Globalization.CultureInfo.InvariantCulture);
+            double v = Convert.ToDouble(o, System.Globalization.CultureInfo.InvariantCulture);
             if (double.IsNaN(v)) return 1.0;
             // Example: 1.7 reads as 1, -2 as 0, and the string "0.4" as 0.4.
             return v < 0.0 ? 0.0 : (v > 1.0 ? 1.0 : v);
