@@ -303,7 +303,7 @@ namespace AshCombatCore
 
 		/// <summary>The sightings flagged as flankers, newest first.</summary>
 		public IEnumerable<Sighting> Flanks =>
-			System.Linq.Enumerable.Where(_sightings.Values, s => s.Flank)
+			_sightings.Values.Where(s => s.Flank)
 				.OrderByDescending(s => s.SeenAt);
 
 		public bool TryLastKnown(object enemy, out Sighting s) => _sightings.TryGetValue(enemy ?? new object(), out s);
