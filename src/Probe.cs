@@ -28,7 +28,7 @@ internal static class Probe
                 CombatCoreMod.Registry.Register(new Behaviour
                 {
                     Id = id,
-                    Owner = "renrimex.combatcore",
+                    Owner = CombatCoreMod.ModId,
                     Anchor = anchor,
                     Priority = int.MinValue,
                     Sides = Side.All,
@@ -37,7 +37,7 @@ internal static class Probe
             }
             else
             {
-                CombatCoreMod.Registry.Unregister(id, "renrimex.combatcore");
+                CombatCoreMod.Registry.Unregister(id, CombatCoreMod.ModId);
             }
         }
         Seen.Clear();
