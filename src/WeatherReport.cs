@@ -56,7 +56,7 @@ internal static class WeatherReport
     }
 
     // The capability registry's exact spelling, shared with the weather mod.
-    public const string RegistryKey = "renrimex.native.capabilities";
+    public const string RegistryKey = RenriMex.NativeKit.Shared.RegistryKey;
     public const string CapabilityKey = "renrimex.world/weather@1";
 
     public static IDictionary<string, object> ReadRegistry()
