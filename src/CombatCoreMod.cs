@@ -583,7 +583,7 @@ namespace AshCombatCore
                     // A radius of zero or less falls back to 7. The threat query is the same call
                     // SeenStandingAt makes, so both members judge the pawn against the same
                     // threats.
-                    foreach (var c in Fight.CoverCandidatesNear(a, Fight.ThreatsNear(a, 3, 80d), r > 0 ? r : 7, null))
+                    foreach (var c in Fight.CoverCandidatesNear(a, Fight.ThreatsNear(a, 3, 80d), r > 0 ? r : Fight.CoverRadiusTiles, null))
                         cand.Add(new Dictionary<string, object>
                         {
                             ["x"] = c.At.X, ["y"] = c.At.Y, ["z"] = c.At.Z,
