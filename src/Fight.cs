@@ -19,7 +19,7 @@ namespace AshCombatCore
         private static long _lastLaunches;
         private static DateTime _lastHookLog;
 
-        internal static double TunedSecondsSinceLast()
+        internal static double RealSecondsSinceLast()
         {
             var now = Game.Now();
             if (now <= 0) return 0;
@@ -30,7 +30,7 @@ namespace AshCombatCore
 
         internal static void Tick()
         {
-            var dt = TunedSecondsSinceLast();
+            var dt = RealSecondsSinceLast();
             if (dt <= 0) return;
             Suppression.DecayAll(dt, p => CombatCoreMod.TrainingOf(p).DecayMult);
             Shock.DecayAll(dt);
@@ -217,7 +217,7 @@ namespace AshCombatCore
                 var map = pawn.Map; if (map == null || enemy == null || enemy.IsDeadOrDowned) return false;
                 var range = 3f;
                 var w = enemy.Combat?.ActiveWeapon ?? enemy.Inventory?.PrimaryWeapon;
-                if (w?.WeaponDec != null && w.WeaponDec.IsRanged) range = Math.Max(range, (float)w.WeaponDec.Range);
+                if (w?.WeaponDec != null && w.WeaponDec.IsRanged) range = Math.Max(range, w.WeaponDec.Range);
                 if (enemy.PositionWorld.DistanceSquaredTo(pawn.PositionWorld) > range * range) return false;
                 var from = enemy.PositionWorld;
                 return LineOfSight.IsVisibleTo(enemy, pawn, map, ref from);

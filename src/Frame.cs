@@ -212,7 +212,7 @@ namespace AshCombatCore
 		void Reorder()
 		{
 			_ordered.Clear();
-			foreach (Anchor a in (Anchor[])Enum.GetValues(typeof(Anchor)))
+			foreach (Anchor a in Enum.GetValues(typeof(Anchor)))
 				_ordered[a] = _byId.Values
 					.Where(b => b.Anchor == a)
 					.OrderByDescending(b => b.Priority)
@@ -303,7 +303,7 @@ namespace AshCombatCore
 
 		/// <summary>The sightings flagged as flankers, newest first.</summary>
 		public IEnumerable<Sighting> Flanks =>
-			System.Linq.Enumerable.Where(_sightings.Values, s => s.Flank)
+			_sightings.Values.Where(s => s.Flank)
 				.OrderByDescending(s => s.SeenAt);
 
 		public bool TryLastKnown(object enemy, out Sighting s) => _sightings.TryGetValue(enemy ?? new object(), out s);

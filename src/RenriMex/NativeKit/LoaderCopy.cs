@@ -19,13 +19,13 @@ namespace RenriMex.NativeKit
     internal sealed class LoaderCopy
     {
         private readonly object _harmony;
-        private readonly Type _method;      // HarmonyLib.HarmonyMethod
+        private readonly Type _harmonyMethod; // HarmonyLib.HarmonyMethod
         private readonly MethodInfo _patch; // Harmony.Patch(MethodBase, HarmonyMethod... x4)
 
         private LoaderCopy(object harmony, Type method, MethodInfo patch)
         {
             _harmony = harmony;
-            _method = method;
+            _harmonyMethod = method;
             _patch = patch;
         }
 
@@ -63,7 +63,7 @@ namespace RenriMex.NativeKit
             object[] args = new object[_patch.GetParameters().Length];
             args[0] = original;
             for (int i = 0; i < 4; i++)
-                args[i + 1] = methods[i] == null ? null : Activator.CreateInstance(_method, new object[] { methods[i] });
+                args[i + 1] = methods[i] == null ? null : Activator.CreateInstance(_harmonyMethod, new object[] { methods[i] });
             try { _patch.Invoke(_harmony, args); }
             catch (TargetInvocationException e) { throw e.InnerException ?? e; }
         }
@@ -76,18 +76,18 @@ namespace RenriMex.NativeKit
         {
             if (m == null) return false;
             Assembly own = typeof(HarmonyLib.Harmony).Assembly;
-            bool oc(Type t)
+            bool FromOwn(Type t)
             {
                 if (t == null) return false;
                 // Arrays, pointers and by-ref types are judged by their element type, so a ref
                 // parameter of this build's Harmony counts.
-                if (t.HasElementType) return oc(t.GetElementType());
+                if (t.HasElementType) return FromOwn(t.GetElementType());
                 // A generic type counts if any argument does, such as a List of this build's
                 // HarmonyMethod, though List itself comes from the core library.
-                if (t.IsGenericType && t.GetGenericArguments().Any(oc)) return true;
+                if (t.IsGenericType && t.GetGenericArguments().Any(FromOwn)) return true;
                 return t.Assembly == own;
             }
-            return oc(m.ReturnType) || m.GetParameters().Any(p => oc(p.ParameterType));
+            return FromOwn(m.ReturnType) || m.GetParameters().Any(p => FromOwn(p.ParameterType));
         }
     }
 }
