@@ -150,7 +150,7 @@ namespace AshCombatCore
             if (j?.Point != null) { what = "the marked point"; return j.Point; }
             var members = UnitOf(a, j);
             if (members.Count == 0) return null;
-            Agent knight = null; int ranked = -1; double rd = double.MaxValue;
+            Agent best = null; int ranked = -1; double rd = double.MaxValue;
             foreach (var m in members.Append(a))
             {
                 // a pawn chasing or withdrawing is not an officer to gather on
@@ -158,25 +158,25 @@ namespace AshCombatCore
                 Training t = CombatCoreMod.TrainingOf(m);
                 if (!t.Officer) continue;
                 double d = PlanarM(m.PositionWorld, a.PositionWorld);
-                if (t.Captaincy > ranked || (t.Captaincy == ranked && d < rd)) { knight = m; ranked = t.Captaincy; rd = d; }
+                if (t.Captaincy > ranked || (t.Captaincy == ranked && d < rd)) { best = m; ranked = t.Captaincy; rd = d; }
             }
             var body = RegroupRules.MainBody(members.Where(m => !Of.ContainsKey(m) && !Pursuit.Has(m)).Select(m => P(m.PositionWorld)).ToList());
             // the officer counts while it stands with the main body; an officer that
             // is itself walking back counts once it has arrived there
-            bool hereNow = knight != null && (body == null || (knight == a && Of.ContainsKey(a)
+            bool hereNow = best != null && (body == null || (best == a && Of.ContainsKey(a)
                 ? RegroupRules.Arrived(PlanarM(a.PositionWorld, Fight.Vec(body.Value)))
-                : !RegroupRules.Strayed(PlanarM(knight.PositionWorld, Fight.Vec(body.Value)))));
-            bool mineNow = knight != null && knight != a && hereNow;
-            if (knight == a && hereNow)
+                : !RegroupRules.Strayed(PlanarM(best.PositionWorld, Fight.Vec(body.Value)))));
+            bool mineNow = best != null && best != a && hereNow;
+            if (best == a && hereNow)
             {
                 officer = a; what = "itself (the officer)"; return a.PositionWorld;
             }
             if (mineNow)
             {
-                officer = knight; what = $"{Who(knight)} (its officer)"; return knight.PositionWorld;
+                officer = best; what = $"{Who(best)} (its officer)"; return best.PositionWorld;
             }
             if (body == null) return null;
-            what = knight == a ? "its men (the main body)" : "the main body";
+            what = best == a ? "its men (the main body)" : "the main body";
             return Fight.Vec(body.Value);
         }
 
@@ -232,7 +232,7 @@ namespace AshCombatCore
                 // a colonist busy with something of its own keeps it
                 if (IsColonist(a) && a.ActiveTask != null && !(a.ActiveTask is TaskCombatIdle)) return null;
 
-                var rally = RallyFor(a, j, out Agent knight, out string what);
+                var rally = RallyFor(a, j, out Agent officer, out string what);
                 if (rally == null) return null;
                 return MoveTo(a, j, rally.Value);
             }
@@ -300,15 +300,15 @@ namespace AshCombatCore
                     // a raid that has hit spreads out to cover ground - searching, looting
                     if (Raids.SpreadsOut(a)) { Why("its raid spreads out (search, loot)"); continue; }
 
-                    var rally = RallyFor(a, null, out Agent knight, out string what);
-                    if (rally == null || knight == a) continue;
+                    var rally = RallyFor(a, null, out Agent officer, out string what);
+                    if (rally == null || officer == a) continue;
                     double gap = PlanarM(a.PositionWorld, rally.Value);
                     if (!RegroupRules.Strayed(gap)) continue;
                     if (!Quiet(a, clock)) { Skip(a, clock, $"strayed {gap:0} m from {what} but in contact: fights where it is"); continue; }
                     var joinTier = CombatCoreMod.TrainingOf(a).Tier;
-                    if (!RegroupRules.Gathers(joinTier, knight != null, gap))
+                    if (!RegroupRules.Gathers(joinTier, officer != null, gap))
                     {
-                        Skip(a, clock, knight == null ? $"a Recruit strayed {gap:0} m with no officer in its unit: stays where it is"
+                        Skip(a, clock, officer == null ? $"a Recruit strayed {gap:0} m with no officer in its unit: stays where it is"
                             : $"a Recruit strayed {gap:0} m, its officer too far ({RegroupRules.RecruitOfficerM:0} m): stays where it is");
                         continue;
                     }
@@ -316,7 +316,7 @@ namespace AshCombatCore
                     var move = MoveTo(a, job, rally.Value);
                     if (move == null) { EndedAt[a] = clock; continue; }
                     Of[a] = job; Begun++;
-                    if (knight != null) OnOfficer++; else OnBody++;
+                    if (officer != null) OnOfficer++; else OnBody++;
                     CombatCoreMod.Log($"Regroup: {Who(a)} ({joinTier}, {Game.SideOf(a)}) strayed {gap:0} m from {what} — goes back before it fights on" +
                         $" (its group {(sees ? "sees the enemy" : $"in a fight {clock - seen:0}s ago")}; {Who(a)} quiet: not shot at, nobody in sight)" +
                         (a.ActiveTask is TaskFight ? "; it was walking to the fight alone" : ""));
@@ -346,7 +346,7 @@ namespace AshCombatCore
             {
                 End(a, j, why == "down" ? "went down" : why, clock); return;
             }
-            var rally = RallyFor(a, j, out Agent knight, out string what);
+            var rally = RallyFor(a, j, out Agent officer, out string what);
             if (rally == null) { End(a, j, "nobody left to gather on", clock); return; }
             if (what == "itself (the officer)")
             {
