@@ -198,6 +198,7 @@ internal static class Gunfire
     /// once its freeze is over, and turns those who face the shot toward it.
     internal static void FrameTick()
     {
+        if (ColonyHeardAt > Game.Now() / 100.0) ColonyHeardAt = double.NegativeInfinity;   // the clock went back: a new world, or none
         if (Off || Alerts.Count == 0) return;
         try
         {

@@ -19,7 +19,6 @@ public class PassTests
     public void Gunfire_near_the_colony_raises_the_alert_and_its_click_moves_the_camera_to_the_round()
     {
         ModGame.NewWorld(50, 30);
-        Gunfire.ColonyHeardAt = double.NegativeInfinity;           // a shot heard in an earlier test's world outlives it
         var ann = ModGame.Spawn("Ann", Plumb.Player, 10, 15, weapon: null);
         var rex = ModGame.Spawn("Rex", Plumb.Raiders, 30, 15);
         var tom = ModGame.Spawn("Tom", Plumb.Traders, 40, 15, weapon: null);
@@ -39,6 +38,17 @@ public class PassTests
         Assert.True(Plumb.Until(() => tom.IsDeadOrDowned, 60), "Tom never fell");
         Assert.True(Plumb.Until(() => !alert.Displayed, GunfireRules.AlertS + 5), "the alert stayed up");
         Assert.True(Plumb.Until(() => !Gunfire.Listening(ann), 1));
+
+        // A new world's clock starts again from 0: its shot, heard earlier on it than the last one above, is the round.
+        ModGame.NewWorld(50, 30);
+        ann = ModGame.Spawn("Ann", Plumb.Player, 10, 15, weapon: null);
+        rex = ModGame.Spawn("Rex", Plumb.Raiders, 30, 3);
+        tom = ModGame.Spawn("Tom", Plumb.Traders, 40, 3, weapon: null);
+        ModGame.Seconds(1);
+        rex.Tasks.Add(new TaskFight(rex, tom));
+        Assert.True(Plumb.Until(() => alert.Displayed, 10), "the gunfire alert never showed in the new world");
+        alert.Click();
+        Assert.True(CameraManager.Position.DistanceTo(rex.PositionWorld) < 4, "camera at " + CameraManager.Position);
     }
 
     [Fact]
